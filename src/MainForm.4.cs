@@ -1,0 +1,206 @@
+/*
+ * Builds the main window, where documents are listed by partner, and the modal per-partner payment
+ * workspace opened from it. LoadData reads documents and the shop name, then Filter narrows `data`
+ * by period, report mode, the unpaid box, the search text and the source, rebuilds the partner
+ * list and shows the selected partner's documents. OpenPaymentsCore builds its own grids, tabs and
+ * buttons around a local Showing routine that rebinds them. Each action calls paymentRepository
+ * and then RefreshAfterSave, which closes matching child forms and redraws. ValidateLayout and the
+ * testMode path check layout and behaviour without a real connection.
+ */
+using System.ComponentModel;
+using System.Data;
+namespace Plati;
+internal sealed partial class MainForm:Form{
+/// <summary>
+/// The shop part is added only when shopName is not blank, and it is trimmed; the user label goes
+/// through Dictionar.T so it follows the current language.
+/// </summary>
+void UpdateMainTitle()=>Text="PLATI v"+Program.AppVersion+(string.IsNullOrWhiteSpace(shopName)?"":" - "+shopName.Trim())+" - "+Dictionar.T("Utilizator")+": "+loginUser;
+/// <summary>
+/// Shared grid factory: read-only, single full-row selection, navy headers and alternating row
+/// colour; callers change sizing or docking afterwards.
+/// </summary>
+static DataGridView Grid()=>new(){Dock=DockStyle.Fill,ReadOnly=true,AllowUserToAddRows=false,AllowUserToDeleteRows=false,AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.None,AllowUserToOrderColumns=true,ColumnHeadersHeightSizeMode=DataGridViewColumnHeadersHeightSizeMode.AutoSize,SelectionMode=DataGridViewSelectionMode.FullRowSelect,MultiSelect=false,BackgroundColor=Color.White,RowHeadersVisible=false,EnableHeadersVisualStyles=false,ColumnHeadersDefaultCellStyle=new(){BackColor=Color.Navy,ForeColor=Color.White},AlternatingRowsDefaultCellStyle=new(){BackColor=Color.FromArgb(240,240,235)}};
+async Task OpenPaymentsCore(bool advancesOnly,int? customerId=null,string? customerName=null,bool testMode=false){
+// The workspace is in receipt mode only when a customerId is passed. Otherwise the partner comes
+// from the current main partner row, and the method returns with a message when that row's "Cod"
+// is not an int.
+var receipts=customerId is not null;int id;string name;if(customerId is int cid){id=cid;name=customerName??"";}else{if(partners.CurrentRow?.Cells["Cod"].Value is not int selected){Dictionar.Show("Selectati un partener din lista.");return;}id=selected;name=Convert.ToString(partners.CurrentRow.Cells["Partener"].Value)??"";}
+// invoiceView holds only for plain payments: not receipts and not advances. Sort and report mode
+// are copied from the main form once, at opening. bindingInvoices mutes the invoice
+// SelectionChanged handler while the grid rebinds. links maps a document id to the selection saved
+// for it.
+var invoiceView=!receipts && !advancesOnly; var invoiceSort=documentSort; var invoiceDue=report==ReportMode.DuePeriod; var invoiceUntil=report==ReportMode.UnpaidUntil; bool bindingInvoices=false; bool showAllActs=true; var detailRequest=0; var invoiceSource=new List<Document>(); DataTable? actTable=null; Dictionary<long,Dictionary<long,decimal>> links=new();
+using var form=new Form{Text=(receipts?"Incasare Facturi - ":advancesOnly?"Avansuri - ":"Plata Facturi - ")+name,Width=1250,Height=780,Icon=Program.LoadIcon(),StartPosition=FormStartPosition.CenterParent};
+// Column visibility is stored under keys that carry the direction, so payment and receipt layouts
+// are kept apart.
+var grid=Grid(); grid.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill; ColumnVisibility.Register(grid,"payments."+(receipts?"INCASARE":"PLATA")); var detail=Grid(); ColumnVisibility.Register(detail,"payments.detail."+(receipts?"INCASARE":"PLATA")); detail.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill; var invoiceGrid=Grid();
+if(invoiceView)ColumnVisibility.Register(invoiceGrid,"incoming.documents");
+// Size is set first so that SplitterDistance fits the container when it is assigned.
+var split=new SplitContainer{Dock=DockStyle.Fill,Orientation=Orientation.Horizontal,Size=new Size(1100,600),SplitterDistance=330}; TabControl? tabs=null; TabPage? invoiceActsTab=null; TabPage? allActsTab=null;
+// In invoice view the same `grid` control is later moved between the first two tabs, since a
+// control has only one parent; outside invoice view it sits in the upper panel.
+if(invoiceView){split.Panel1.Controls.Add(invoiceGrid);tabs=new(){Dock=DockStyle.Fill};invoiceActsTab=new("Acte factura");allActsTab=new("Toate actele partenerului");var docsTab=new TabPage("Documente act");invoiceActsTab.Controls.Add(grid);docsTab.Controls.Add(detail);tabs.TabPages.AddRange(new[]{invoiceActsTab,allActsTab,docsTab});split.Panel2.Controls.Add(tabs);}else{split.Panel1.Controls.Add(grid);split.Panel2.Controls.Add(detail);}
+var buttons=new FlowLayoutPanel{Dock=DockStyle.Top,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,Padding=new(4)};
+Button add=new Button{Text="Adaugare",Width=110},cancel=new Button{Text="Anulare act",Width=120},confirm=new Button{Text="Confirma ciorna",Width=135},edit=new Button{Text="Modificare / avans",Width=145},history=new Button{Text="Istoric act",Width=100},print=new Button{Text="Listare act",Width=90},bankPrint=new Button{Text="Model bancar",Width=120};
+var includeCancelled=new CheckBox{Text="Include anulate",AutoSize=true,Checked=false,Visible=!advancesOnly};
+// Starts from the main form's unpaid box but is shown only in invoice view.
+var includeUnpaid=new CheckBox{Text="Inclus Neplatite",AutoSize=true,Checked=unpaidOnly.Checked,Visible=invoiceView};
+// The flow break puts the two check boxes on a second row under the buttons.
+buttons.Controls.AddRange(new Control[]{add,edit,confirm,cancel,history,print,bankPrint});buttons.SetFlowBreak(bankPrint,true);buttons.Controls.AddRange(new Control[]{includeUnpaid,includeCancelled});
+var summary=new Label{Dock=DockStyle.Bottom,Height=45,Padding=new(6)};
+// The Fill control is added first, so the later docked summary and button bar take their edges
+// before the split fills the rest.
+form.Controls.Add(split);form.Controls.Add(summary);form.Controls.Add(buttons);
+// Redraws the workspace. In invoice view only invoiceGrid is rebound from PaymentInvoices. Outside
+// invoice view, the all-acts branch loads every act of the partner through paymentRepository.Open.
+// The other branch loads a statement for the selected act together with its saved selection in
+// links. Both keep rows by kind and, when the unpaid box is checked, only rows with nonzero
+// OUTSTANDING. SyncLinks errors are swallowed.
+async Task Showing(){var request=++detailRequest;summary.Text="Se citesc actele si soldurile...";
+ // Due mode keeps invoices due today or earlier, and until mode keeps those due strictly before
+ // the "to" date. The grid sort is restored from invoiceSort, with "Numar" as the fallback. Alert
+ // rows turn khaki. The first row is selected and used directly, because the handler is muted
+ // while bindingInvoices is true. SyncLinks runs once, and only when rows exist.
+ if(invoiceView){IEnumerable<Document> invoices=DocumentLists.PaymentInvoices(invoiceSource,id,includeUnpaid.Checked,from.Value.Date,to.Value.Date,Convert.ToString(sourceFilter.SelectedItem)??"",false,false);if(invoiceDue)invoices=invoices.Where(x=>x.Due.Date<=DateTime.Today);if(invoiceUntil)invoices=invoices.Where(x=>x.Due.Date<to.Value.Date);bool syncing=true;try{bindingInvoices=true;invoiceGrid.DataSource=DocumentLists.Table(invoices);DataGridWorkspace.PrepareBalanceColumns(invoiceGrid);DataGridWorkspace.Configure(invoiceGrid,new[]{"Numar","Data_doc","Data_rec","Partener","Valoare","Sold"},null,"Sold",false);invoiceGrid.Sort(DataGridWorkspace.SortColumn(invoiceGrid,invoiceSort)??invoiceGrid.Columns["Numar"],ListSortDirection.Ascending);foreach(DataGridViewRow invoiceRow in invoiceGrid.Rows)if(Convert.ToBoolean(invoiceRow.Cells["Alert"].Value))invoiceRow.DefaultCellStyle.BackColor=Color.Khaki;if(invoiceGrid.Rows.Count>0){invoiceGrid.CurrentCell=invoiceGrid.Rows[0].Cells["Numar"];UseInvoiceCurrent();}else syncing=false;}finally{bindingInvoices=false;}while(syncing){syncing=false;try{await SyncLinks(links,true);}catch{}}}
+ else if(showAllActs){actTable=DocumentLists.Table(await paymentRepository.Open(id,includeCancelled.Checked));try{await SyncLinks(links,true);}catch{}grid.DataSource=DocumentLists.Table(actTable.AsEnumerable().Where(row=>(paymentRepository.Kind(row.Field<string>("KIND")??"")!="D" && (paymentRepository.Kind(row.Field<string>("KIND")??"")=="D")==advancesOnly) && (!includeUnpaid.Checked || row.Field<decimal>("OUTSTANDING")!=0)));}
+ else{Document? d=grid.CurrentRow?.DataBoundItem as Document;if(d is null){summary.Text="Selectati un act.";grid.DataSource=null;detail.DataSource=null;return;}actTable=DocumentLists.Table(await paymentRepository.Statement(id,d.Id,links.TryGetValue(d.Id,out var selection)?selection:null));try{await SyncLinks(links,true);}catch{}grid.DataSource=DocumentLists.Table(actTable.AsEnumerable().Where(row=>(paymentRepository.Kind(row.Field<string>("KIND")??"")!="D" && (paymentRepository.Kind(row.Field<string>("KIND")??"")=="D")==advancesOnly) && (!includeUnpaid.Checked || row.Field<decimal>("OUTSTANDING")!=0)));}
+ // Detail rows are this partner's Details whose BoId equals the selected act's Id. With the unpaid
+ // box checked they are further limited to rows where Paid differs from Amount. Each row becomes
+ // one line per link, with Linked set to Applied, or 0 for a null link. Setting CurrentCell raises
+ // grid.SelectionChanged and so enqueues another refresh. The sum reads "SOLD" or else "Sold": two
+ // acts of 100 and 50.5 give "2 act(e), 150.50 sold filtrat", with separators taken from the
+ // culture.
+ detail.DataSource=grid.CurrentRow?.DataBoundItem is Document actDoc?DocumentLists.Table(System.Linq.Enumerable.SelectMany(System.Linq.Enumerable.Where(System.Linq.Enumerable.Where(await paymentRepository.Details(id),document=>document.BoId==actDoc.Id),row=>!includeUnpaid.Checked || row.Paid!=row.Amount),row=>System.Linq.Enumerable.Select(row.Links,link=>(row.Id,row.Party,row.Amount,row.Paid,Linked:link?.Applied??0)))):null;if(grid.Columns.Contains("BO_ID"))grid.Columns["BO_ID"].Visible=false;if(grid.Columns.Contains("REF"))grid.Columns["REF"].SortMode=DataGridViewColumnSortMode.NotSortable;grid.ClearSelection();if(grid.Rows.Count>0)grid.CurrentCell=grid.Rows[0].Cells[grid.Columns["NUMAR"]?.Index??0];if(grid.Columns.Contains("NUMAR"))DataGridWorkspace.Configure(grid,new[]{"NUMAR","DATA_DOC","DATA","PARTENER","VALOARE","ACHITAT","SOLD"},null,null,false);if(detail.Columns.Contains("BO_ID"))detail.Columns["BO_ID"].Visible=false;if(detail.Columns.Contains("Facturat"))detail.Columns["Facturat"].HeaderText="Linked";if(detail.Columns.Contains("LINKED"))detail.Columns["LINKED"].Visible=true;summary.Text=invoiceView?$"{grid.Rows.Count} factura(e) FURNIZOR_I. Selectia hibrida este salvata fara sa platiti inainte de Confirm.":$"{grid.Rows.Count} act(e), {grid.Rows.Cast<DataGridViewRow>().Sum(r=>Convert.ToDecimal(r.Cells[grid.Columns.Contains("SOLD")?"SOLD":"Sold"].Value)):N2} sold filtrat";}
+// Any kind other than "INCASARE" is treated as "PLATA" when matching child forms. The while loop
+// ends only once a closed form no longer appears in services.Forms. The main report is reset to
+// All and its unpaid box cleared, then Showing runs and the saved document is reselected by Id and
+// Kind. AutoBankReceipt is started without being awaited.
+async Task RefreshAfterSave(long docId,string kind,long movementId=0,bool printAfterSave=false){var customer=id;var dir=kind=="INCASARE"?"INCASARE":"PLATA";if(FormServices.Current is null)throw new InvalidOperationException("Services:FormServices nu este initializat.");var services=FormServices.Current;bool fromForm(Form? f)=>f is IPaymentForm frm && frm.CustomerId==customer && frm.Direction==dir;while(services.Forms.FirstOrDefault(fromForm) is IPaymentForm child)child.Close();if(printAfterSave)await PrintPayment(kind,docId);report=ReportMode.All;unpaidOnly.Checked=false;invoiceGrid.ClearSelection();grid.ClearSelection();links.Clear();await Showing();for(int a=0;a<grid.Rows.Count;a++){if(grid.Rows[a].DataBoundItem is Document d && d.Id==docId && (d.Kind??"")==kind){grid.CurrentCell=grid.Rows[a].Cells["NUMAR"];break;}}if(kind=="INCASARE")_=AutoBankReceipt(id,name);}
+// The sort is remembered so the next rebind in Showing restores it.
+invoiceGrid.Sorted+=(_,_)=>{invoiceSort=DataGridWorkspace.SortDefinition(invoiceGrid);};
+invoiceGrid.SelectionChanged+=(_,_)=>{if(!bindingInvoices)UseInvoiceCurrent();};
+// Positive amounts in the debit column are shown in red.
+invoiceGrid.CellFormatting+=(_,e)=>{if(e.ColumnIndex>=0&&invoiceGrid.Columns[e.ColumnIndex].DataPropertyName==DocumentLists.DebitColumn&&e.Value is decimal amount&&amount>0)e.CellStyle.ForeColor=Color.Red;};
+includeUnpaid.CheckedChanged+=(_,_)=>EnqueueRefresh();
+// Any tab but the first shows all the partner's acts. Tabs 0 and 1 take the shared grid, while tab
+// 2 leaves it where it was.
+if(tabs!=null)tabs.SelectedIndexChanged+=(_,_)=>{showAllActs=tabs.SelectedIndex!=0;if(tabs.SelectedIndex==1)allActsTab!.Controls.Add(grid);else if(tabs.SelectedIndex==0)invoiceActsTab!.Controls.Add(grid);EnqueueRefresh();};
+grid.SelectionChanged+=(_,_)=>EnqueueRefresh();
+// In invoice view, InvoiceSelectionForm receives the selection already saved for the current
+// invoice. After OK the new selection is stored under InvoiceId, kept while Showing redraws, then
+// written by SaveLinks and dropped. A saved AddPaymentForm refreshes through RefreshAfterSave
+// without being awaited. A null from CreateForm or any result other than OK changes nothing.
+add.Click+=async(_,_)=>{using IPaymentForm f=invoiceView?new InvoiceSelectionForm(id,name,invoiceSource,links.TryGetValue(((Document)(invoiceGrid.CurrentRow?.DataBoundItem??null!)).Id,out var prior)?prior:null):new AddPaymentForm(id,name,advancesOnly,advancesOnly?null:(grid.CurrentRow?.DataBoundItem as Document));using var d=CreateForm(f);if(d is null || d.ShowDialog(form)!=DialogResult.OK)return;links.Clear();unpaidOnly.Checked=false;if(f is InvoiceSelectionForm invoice)links[invoice.InvoiceId]=invoice.LinksData;if(f is AddPaymentForm payment)_=RefreshAfterSave(payment.DocumentId,payment.Kind,printAfterSave:payment.PrintAfterSave);else try{await Showing();await SaveLinks(links);links.Clear();}catch(Exception ex){Dictionar.Show(ex.Message);}};
+// Rows with Id -2 are DOC-2 distribution lines and cannot be edited as single acts. The same
+// AddPaymentForm is reused with Edit set.
+edit.Click+=async(_,_)=>{if(grid.CurrentRow?.DataBoundItem is not Document selected){Dictionar.Show("Selectati un document.");return;}if(selected.Id==-2){Dictionar.Show("Liniile din DOC-2 nu sunt partide individuale. Modificati DOC-2 sau faceti o plata curenta.");return;}using IPaymentForm f=new AddPaymentForm(id,name,advancesOnly,selected){Edit=true};using var d=CreateForm(f);if(d is null || d.ShowDialog(form)!=DialogResult.OK)return;links.Clear();unpaidOnly.Checked=false;if(f is AddPaymentForm payment)_=RefreshAfterSave(payment.DocumentId,payment.Kind,printAfterSave:payment.PrintAfterSave);else try{await Showing();await SaveLinks(links);links.Clear();}catch(Exception ex){Dictionar.Show(ex.Message);}};
+// A null Kind is confirmed and refreshed as "PLATA".
+confirm.Click+=async(_,_)=>{if(grid.CurrentRow?.DataBoundItem is not Document selected){Dictionar.Show("Selectati o ciorna.");return;}if(selected.Id==-2){Dictionar.Show("Trebuie sa aveti o ciorna DOC-1.");return;}try{await paymentRepository.Confirm(id,selected.Id,selected.Kind ?? "PLATA");await RefreshAfterSave(selected.Id,selected.Kind ?? "PLATA");}catch(Exception ex){Dictionar.Show(ex.Message);}};
+// Negative ids other than -2 are refused here. A -2 row cancels its DOC-2 through CancelDoc2 with
+// the parent BoId, and other acts go through Cancel. Each path asks for Yes first and refreshes on
+// success.
+cancel.Click+=async(_,_)=>{var d=grid.CurrentRow?.DataBoundItem as Document;if(d==null){Dictionar.Show("Selectati un document.");return;}if(d.Id<0&&d.Id!=-2){Dictionar.Show("Presele manuale se anuleaza prin butonul Anulare.");return;}if(d.Id==-2){if(MessageBox.Show(Dictionar.T("Anulati DOC-2 si presele globale aferente?"),Dictionar.T("Confirmare"),MessageBoxButtons.YesNo)!=DialogResult.Yes)return;try{await paymentRepository.CancelDoc2(id,d.BoId,d.Kind);await RefreshAfterSave(d.BoId,d.Kind);}catch(Exception ex){Dictionar.Show(ex.Message);}return;}if(MessageBox.Show(Dictionar.T("Anulati actul si miscarile legate de el?"),Dictionar.T("Confirmare"),MessageBoxButtons.YesNo)!=DialogResult.Yes)return;try{await paymentRepository.Cancel(d.BoId,d.Kind);await RefreshAfterSave(d.BoId,d.Kind);}catch(Exception ex){Dictionar.Show(ex.Message);}};
+// History is read by BoId and Kind and shown in its own modal grid, with columns sized to all
+// cells.
+history.Click+=async(_,_)=>{if(grid.CurrentRow?.DataBoundItem is not Document d){Dictionar.Show("Selectati un document.");return;}if(d.Id==-2){Dictionar.Show("DOC-2 nu are partide individuale; selectati actul parent și apasati Detalii pe linie afișată.");return;}try{var rows=await paymentRepository.History(d.BoId,d.Kind);using var history=new Form{Text="Istoric act - "+AddPaymentForm.Display(d),Width=900,Height=430,Icon=Program.LoadIcon(),
+ StartPosition=FormStartPosition.CenterParent};var g=Grid();ColumnVisibility.Register(g,"payments.history."+(receipts?"INCASARE":"PLATA"));g.Dock=DockStyle.Fill;g.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.AllCells;g.DataSource=DocumentLists.Table(rows);history.Controls.Add(g);history.ShowDialog(form);}catch(Exception ex){Dictionar.Show(ex.Message);}};
+// Prints the bank form for the selected act's Id, in the workspace direction. Invoice view and -2
+// rows are refused with a message.
+void OpenBankPrint(){if(invoiceView){Dictionar.Show("Modelul bancar se listeaza din fila Acte factura, dupa selectarea unui act.");return;}if(grid.CurrentRow?.DataBoundItem is not Document selected){Dictionar.Show("Selectati un act.");return;}if(selected.Id==-2){Dictionar.Show("Selectati actul parent al distribuirii DOC-2.");return;}new Modulprinter().ListareModelBancar(id,selected.Id,(receipts?"INCASARE":"PLATA"));}
+// The print kind is chosen like this: receipts always print "INCASARE". Otherwise a negative BoId
+// prints "MANUAL", AmountLabel "IN" prints "INCASARE", and anything else prints "PLATA". For
+// example, a payment act with BoId -5 prints as MANUAL. The print task is not awaited.
+print.Click+=(_,_)=>{if(invoiceView){Dictionar.Show("Foaia de plata se listeaza din fila Acte factura, dupa selectarea unui act.");return;}if(grid.CurrentRow?.DataBoundItem is not Document selected){Dictionar.Show("Selectati un act.");return;}if(selected.Id==-2){Dictionar.Show("Selectati actul parent al distribuirii DOC-2.");return;}_ = PrintPayment((receipts?"INCASARE":selected.BoId<0?"MANUAL":selected.AmountLabel=="IN"?"INCASARE":"PLATA"),selected.BoId);};
+bankPrint.Click+=(_,_)=>OpenBankPrint();
+// Setting SelectedIndex raises the tab handler above, which sets showAllActs and enqueues a
+// refresh; the grid is then also placed in the all-acts tab.
+if(tabs!=null){tabs.SelectedIndex=1;allActsTab!.Controls.Add(grid);showAllActs=true;}
+// Test mode draws once, shows the form off screen and outside the taskbar, pumps messages and
+// applies translations before the checks below.
+if(testMode){await Showing();form.ShowInTaskbar=false;form.StartPosition=FormStartPosition.Manual;form.Location=new Point(-20000,-20000);form.Show();Application.DoEvents();Dictionar.Refresh(form);
+ if(!invoiceView||tabs==null||!includeUnpaid.Visible)throw new Exception("Invoice workspace controls missing.");
+ // The workspace invoice grid must expose the same column names, in the same order, as the main
+ // documents grid.
+ if(!invoiceGrid.Columns.Cast<DataGridViewColumn>().Select(c=>c.Name).SequenceEqual(documents.Columns.Cast<DataGridViewColumn>().Select(c=>c.Name)))throw new Exception("Workspace grid differs from main grid.");
+ // The default view must open on the all-acts tab with exactly two rows, at least one of them in
+ // state CIORNA.
+ if(tabs.SelectedIndex!=1 || grid.Rows.Count!=2 || !grid.Rows.Cast<DataGridViewRow>().Any(r=>r.Cells["STARE"].Value?.ToString()=="CIORNA"))throw new Exception("Draft is not reachable in default payment view.");
+ // The row count after checking the box is compared with PaymentInvoices called with includeUnpaid
+ // true and without the due filters.
+ includeUnpaid.Checked=true;int unpaidRows=DocumentLists.PaymentInvoices(invoiceSource,id,true,from.Value.Date,to.Value.Date,Convert.ToString(sourceFilter.SelectedItem)??"",false,false).Count();if(invoiceGrid.Rows.Count!=unpaidRows)throw new Exception("Native unpaid checkbox did not filter invoice rows.");
+ // Switching back and forth must move the shared grid to each tab and keep both rows.
+ includeUnpaid.Checked=false; tabs.SelectedIndex=1; if(grid.Parent!=allActsTab || grid.Rows.Count!=2)throw new Exception("All-partner tab lost draft/advance."); tabs.SelectedIndex=0; if(grid.Parent!=invoiceActsTab)throw new Exception("Invoice tab did not restore payments grid.");
+ // A screenshot named by the current language is saved only when PLATI_INVOICE_QA names a folder.
+ string? qa=Environment.GetEnvironmentVariable("PLATI_INVOICE_QA"); if(qa!=null){Directory.CreateDirectory(qa);using var bmp=new Bitmap(form.Width,form.Height);form.DrawToBitmap(bmp,new Rectangle(0,0,form.Width,form.Height));bmp.Save(Path.Combine(qa,"invoice-workspace-"+Dictionar.Language+".png"));}
+// Returns before the handlers in the next line are wired and before ShowDialog.
+form.Close();Console.WriteLine("PASS native invoice workspace; main columns; unpaid checkbox; linked/all tab switching");return;}
+// The Shown event runs the first refresh. ShowDialog blocks until the workspace closes.
+includeCancelled.CheckedChanged+=(_,_)=>EnqueueRefresh();form.Shown+=(_,_)=>EnqueueRefresh();form.ShowDialog(this);await Task.CompletedTask;
+}
+/// <summary>
+/// Layout self-test: layoutTest stops LoadData on Shown, "all" must start unchecked, and one fixed
+/// record is loaded in place of database data.
+/// </summary>
+internal void ValidateLayout(){layoutTest=true;if(all.Checked)throw new Exception("All partners must be unchecked at startup.");ValidateReports();data=[new(1,1,"Partener de test","intrare","AB","123","2024-06-01","2024-06-01","2024-06-15",120,20,"RON")];
+#pragma warning disable CA1416
+// Reading Handle creates the window handle before Filter binds the grids.
+_=Handle;Filter();
+#pragma warning restore CA1416
+// At each of three widths the partner panel must stay at most 400 wide and the documents panel at
+// least 450. No filter toolbar control may end below the toolbar. "Valoare" must be at least 100
+// wide and "Cod" at most 90.
+ConfigurePartnerColumns();ConfigureDocumentColumns();foreach(int w in new[]{950,1250,1600}){Width=w;PerformLayout();var split=Controls.OfType<SplitContainer>().Single();split.PerformLayout();if(split.Panel1.Width>400||split.Panel2.Width<450)throw new Exception($"Invalid panel layout at {w}: {split.Panel1.Width}/{split.Panel2.Width}");var toolbar=(FlowLayoutPanel)search.Parent!;toolbar.PerformLayout();if(toolbar.Controls.Cast<Control>().Any(c=>c.Bottom>toolbar.ClientSize.Height))throw new Exception("Filter toolbar clipped at "+w);if(documents.Columns["Valoare"]!.Width<100 || partners.Columns["Cod"]!.Width>90)throw new Exception("Invalid column widths.");}}
+/// <summary>
+/// The reader and paymentRepository are built from the same credentials. The minimum width matches
+/// the smallest width that ValidateLayout checks.
+/// </summary>
+public MainForm(string db,string user,string password){Icon=Program.LoadIcon();loginUser=user;reader=new(db,user,password);paymentRepository=new(db,user,password);UpdateMainTitle();Width=1250;Height=760;MinimumSize=new Size(950,550);StartPosition=FormStartPosition.CenterScreen;BackColor=Color.FromArgb(212,208,200);
+// The "all" and unpaid boxes are stacked top-down so they take one toolbar slot.
+var top=new FlowLayoutPanel{Dock=DockStyle.Top,Height=42,Padding=new(6)};var dates=new FlowLayoutPanel{AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,FlowDirection=FlowDirection.TopDown,WrapContents=false,Margin=new(0)};dates.Controls.AddRange([all,unpaidOnly]);top.Controls.AddRange([new Label{Text="Cautare:",AutoSize=true,Padding=new(0,6,0,0)},search,periodLabel,from,to,dates,reload]);
+// Panel1 is fixed, so resizing the window widens only the documents side. Size is assigned before
+// the minimum sizes and SplitterDistance so that they fit.
+var split=new SplitContainer{Size=new(1200,600),Dock=DockStyle.Fill,FixedPanel=FixedPanel.Panel1,Panel1MinSize=230,Panel2MinSize=450,SplitterWidth=6,SplitterDistance=300};split.Panel1.Controls.Add(partners);split.Panel2.Controls.Add(documents);
+// Docked controls are added in reverse of their on-screen order: the Fill split first and the top
+// toolbar last, so the toolbar is docked outermost.
+var note=new Label{Dock=DockStyle.Top,Height=38,Text="Facturi si retururi BO / manuale. Valoare de plata = baza + TVA. Achitarile sunt numai din PLATI; avizele sunt separate.",ForeColor=Color.Navy,Padding=new(8)};Controls.Add(split);Controls.Add(totals);Controls.Add(status);Controls.Add(note);Controls.Add(top);InstallListControls(top,split);
+// The "layout-test" database name uses default menu preferences instead of loading saved ones.
+menuPreferences=db=="layout-test"?new MenuPreferences():MenuPreferences.Load(null);InstallMenus();
+// A double click on a partner leaves all-partners mode. Unchecking unpaid while an unpaid or due
+// report is active, or checking it during the Paid report, resets the report to All and the period
+// label to reception date.
+partners.DataBindingComplete+=(_,_)=>ConfigurePartnerColumns();documents.DataBindingComplete+=(_,_)=>ConfigureDocumentColumns();partners.CellDoubleClick+=(_,e)=>{if(e.RowIndex>=0){all.Checked=false;ShowDocuments();}};search.TextChanged+=(_,_)=>Filter();from.ValueChanged+=(_,_)=>Filter();to.ValueChanged+=(_,_)=>Filter();all.CheckedChanged+=(_,_)=>ShowDocuments();unpaidOnly.CheckedChanged+=(_,_)=>{if(!unpaidOnly.Checked&&report is ReportMode.Unpaid or ReportMode.UnpaidUntil or ReportMode.DuePeriod || unpaidOnly.Checked&&report==ReportMode.Paid){report=ReportMode.All;periodLabel.Text="Data receptiei:";}Filter();};
+// Partner selection changes are ignored while Filter rebinds, and nonzero "Sold" values are shown
+// in red.
+partners.SelectionChanged+=(_,_)=>{if(!binding)ShowDocuments();};reload.Click+=async(_,_)=>await LoadData();Shown+=async(_,_)=>{if(!layoutTest)await LoadData();};InitializeWorkspace();documents.CellFormatting+=(_,e)=>{if(e.ColumnIndex>=0&&documents.Columns[e.ColumnIndex].DataPropertyName=="Sold"&&e.Value is decimal d&&d!=0)e.CellStyle.ForeColor=Color.Red;};}
+void ConfigurePartnerColumns(){if(partners.Columns.Contains("Cod")){partners.Columns["Cod"]!.HeaderText="ID BO";partners.Columns["Cod"]!.Width=75;partners.Columns["Cod"]!.MinimumWidth=55;}if(partners.Columns.Contains("Partener")){partners.Columns["Partener"]!.AutoSizeMode=DataGridViewAutoSizeColumnMode.Fill;partners.Columns["Partener"]!.MinimumWidth=150;}}
+void ConfigureDocumentColumns()=>ConfigureDocumentColumns(documents);
+/// <summary>
+/// Every column starts at 80 minimum and 100 wide. When "Serie" is present it holds the series, and
+/// the "Numar" header changes from "Serie/Nr" back to "Numar". Value, paid and balance use two
+/// decimals and right alignment.
+/// </summary>
+static void ConfigureDocumentColumns(DataGridView target){foreach(DataGridViewColumn c in target.Columns){c.MinimumWidth=80;c.Width=100;}if(target.Columns.Contains("BO_ID"))target.Columns["BO_ID"]!.Visible=false;Dictionary<string,string> headers=new(){["Numar"]="Serie/Nr",["Data_doc"]="Data doc.",["Data_rec"]="Data rec.",["Scadenta"]="Data scad."};foreach(var h in headers)if(target.Columns.Contains(h.Key))target.Columns[h.Key]!.HeaderText=h.Value;if(target.Columns.Contains("Partener"))target.Columns["Partener"]!.Width=190;if(target.Columns.Contains("Tip"))target.Columns["Tip"]!.Width=80;if(target.Columns.Contains("Serie")){target.Columns["Serie"]!.Width=80;target.Columns["Numar"]!.HeaderText="Numar";}foreach(string n in new[]{"Valoare","Achitat","Sold"})if(target.Columns.Contains(n))target.Columns[n]!.Width=115;foreach(string n in new[]{"Valoare","Achitat","Sold"})if(target.Columns.Contains(n))target.Columns[n]!.DefaultCellStyle.Format="N2";foreach(string n in new[]{"Valoare","Achitat","Sold"})if(target.Columns.Contains(n))target.Columns[n]!.DefaultCellStyle.Alignment=DataGridViewContentAlignment.MiddleRight;}
+async Task LoadData(){
+// Generation and direction are captured before any await, so a reply for a workspace that changed
+// in the meantime can be recognised.
+var servedGeneration=workspaceGeneration;var servedDirection=workspaceDirection;
+// An empty list is used while the workspace is hidden, and receipts load through ReceiptDocuments.
+// If the form was disposed or the generation moved on, the results are dropped without touching
+// data. A missing "FIRMA.MAG_NUME" gives an empty shop name.
+reload.Enabled=false;status.Text="Se citesc documentele...";try{var loaded=workspaceVisible?servedDirection=="INCASARE"?await ReceiptDocuments():await reader.Load():[];var sh=await paymentRepository.Company();if(IsDisposed||servedGeneration!=workspaceGeneration)return;shopName=sh.GetValueOrDefault("FIRMA.MAG_NUME","");UpdateMainTitle();
+// On failure the previous data stays on screen. The reload button is enabled again whatever the
+// outcome, unless the form is disposed.
+data=loaded;Filter();status.Text=$"{data.Count} facturi/retururi citite. Ultima actualizare: {DateTime.Now:HH:mm:ss}.";}catch(Exception ex){if(!IsDisposed){status.Text="Citirea a esuat. Datele afisate anterior nu sunt actualizate.";Dictionar.Show(ex.Message,"Eroare conexiune",MessageBoxButtons.OK,MessageBoxIcon.Error);}}finally{if(!IsDisposed)reload.Enabled=true;}}
+/// <summary>
+/// A reversed period yields nothing. A first source entry means any source; otherwise a negative Id
+/// counts as "MANUAL" and others as "BO". For example, Id -7 is dropped while "BO" is selected.
+/// </summary>
+IEnumerable<Document> Filtered() => from.Value.Date>to.Value.Date?[]:data.Where(x=>MatchesReport(x)&&(!unpaidOnly.Checked||x.Value!=x.Paid)&&DocumentLists.Matches(x,search.Text)&&(sourceFilter.SelectedIndex<=0||(x.Id<0?"MANUAL":"BO")==Convert.ToString(sourceFilter.SelectedItem)));
+/// <summary>
+/// The selected partner is kept by "Cod" across the rebind. The binding flag keeps SelectionChanged
+/// from redrawing per row, so ShowDocuments runs once at the end. The invalid-interval message is
+/// written last, so it replaces the status text.
+/// </summary>
+void Filter(){SyncWorkspaceReport();var selectedPartner=partners.CurrentRow?.Cells["Cod"].Value as int?;var partnerTable=DocumentLists.Partners(Filtered());partnerTable.DefaultView.Sort=partnerOrder.SelectedIndex==1?"Cod ASC":"Partener ASC, Cod ASC";binding=true;try{partners.DataSource=partnerTable.DefaultView;if(selectedPartner!=null)foreach(DataGridViewRow row in partners.Rows)if((int)row.Cells["Cod"].Value==selectedPartner){partners.CurrentCell=row.Cells["Cod"];break;}}finally{binding=false;}ShowDocuments();if(from.Value.Date>to.Value.Date)status.Text="Interval de date invalid. Lista este goala.";}
+}
