@@ -225,7 +225,7 @@ static class CashLimits
     /// Row order here sets the order of the rows on screen, and LegalMax is both the starting value
     /// and the target of the reset button.
     /// </summary>
-    internal static readonly (string Id, string Label, decimal LegalMax)[] Values =
+    internal static readonly (string Key, string Label, decimal LegalMax)[] Values =
     {
         ("PAY_PERSON", "Plati PJ / partener / zi", 5000M),
         ("PAY_DAY", "Plati PJ / total zi", 10000M),

@@ -171,11 +171,11 @@ sealed partial class PaymentRepository{
  /// The isql path comes from PLATI_ISQL when that variable is set. Input is written as UTF-8
  /// without a byte-order mark, so no BOM bytes reach the script.
  /// </summary>
- async Task<List<Dictionary<string,string>>> Run(string sql){var startInfo=new ProcessStartInfo(Environment.GetEnvironmentVariable("PLATI_ISQL")??@"C:\Program Files\Firebird\Firebird_2_1\bin\isql.exe"){UseShellExecute=false,CreateNoWindow=true,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true,StandardInputEncoding=new UTF8Encoding(false),StandardOutputEncoding=Encoding.UTF8,StandardErrorEncoding=Encoding.UTF8};foreach(var x in new[]{"-b","-q","-ch","UTF8",vp})startInfo.ArgumentList.Add(x);startInfo.Environment["ISC_USER"]=vq;startInfo.Environment["ISC_PASSWORD"]=vr;using var process=Process.Start(startInfo)??throw new Exception("Nu se poate porni isql.");
+ async Task<List<Dictionary<string,string>>> Run(string sql){var startInfo=new ProcessStartInfo(Environment.GetEnvironmentVariable("PLATI_ISQL")??@"C:\Program Files\Firebird\Firebird_2_1\bin\isql.exe"){UseShellExecute=false,CreateNoWindow=true,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true,StandardOutputEncoding=Encoding.UTF8,StandardErrorEncoding=Encoding.UTF8};foreach(var x in new[]{"-b","-q","-ch","UTF8",vp})startInfo.ArgumentList.Add(x);startInfo.Environment["ISC_USER"]=vq;startInfo.Environment["ISC_PASSWORD"]=vr;using var process=Process.Start(startInfo)??throw new Exception("Nu se poate porni isql.");
   // Both output streams are read before the script is written, so neither pipe can fill up and
   // block isql.
   var output=process.StandardOutput.ReadToEndAsync();var error=process.StandardError.ReadToEndAsync();
-  await process.StandardInput.WriteAsync(sql);process.StandardInput.Close();using CancellationTokenSource timeout=new(TimeSpan.FromSeconds(60));
+  using(var input=new StreamWriter(process.StandardInput.BaseStream,new UTF8Encoding(false)))await input.WriteAsync(sql);using CancellationTokenSource timeout=new(TimeSpan.FromSeconds(60));
   try{await process.WaitForExitAsync(timeout.Token);}
   catch(OperationCanceledException){try{process.Kill(true);}catch{}throw new Exception("Operatia a depasit 60 secunde. Verificati lista inainte de a repeta salvarea.");}
   // Failure means a non-zero exit code or the text Statement failed in either stream; both streams

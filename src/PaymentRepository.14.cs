@@ -14,6 +14,8 @@ internal sealed partial class PaymentRepository
 {
     private sealed partial class cu
     {
+        public long id;
+
         /// <summary>
         /// Pending lists hold the negated id, so record 42 matches a document whose Id is -42.
         /// </summary>
@@ -23,6 +25,8 @@ internal sealed partial class PaymentRepository
 
         internal bool bhz(Document x) => x.Id == -id;
     }
+
+    private sealed class cs { public cs bhh = null!; public PaymentRepository bhc = null!; public PaymentRequest refund = null!; }
 
     private sealed class RefundScope
     {
@@ -68,9 +72,9 @@ internal sealed partial class PaymentRepository
         internal async Task<long> SaveTrackedAsync(PaymentRequest req)
         {
             await Repository.Save(req, false, 0L, 0, false);
-            // The new id comes from re-listing the partner's RON entries and matching NUMAR to the
-            // request number, so Single throws if that number is missing or repeated.
-            var inserted = (await Repository.List(req.Partner, req.Direction, "RON")).Single(x => x["NUMAR"] == req.Number);
+            // The new id comes from re-listing the partner's entries in the request's currency and
+            // matching NUMAR to the request number, so Single throws if that number is missing or repeated.
+            var inserted = (await Repository.List(req.Partner, req.Direction, req.Currency)).Single(x => x["NUMAR"] == req.Number);
             long id = long.Parse(inserted["ID"]);
             acts.Add(id);
             return id;
@@ -78,7 +82,7 @@ internal sealed partial class PaymentRepository
 
         internal async Task CancelAsync(long id, string direction)
         {
-            var loaded = (await Repository.List(1, direction, "RON")).Single(x => x["ID"] == id.ToString());
+            var loaded = (await Repository.List(1, direction, null)).Single(x => x["ID"] == id.ToString());
             // Passes the revision read just now, so the cancel targets the record's current
             // revision.
             await Repository.Cancel(id, int.Parse(loaded["REVIZIE"]));

@@ -33,6 +33,7 @@ public async Task RunRepositoryTestAsync()
  // doc and receipt stay 0 when their steps are never reached, and the cleanup statements still run
  // with those values.
  List<long>acts=new(),invoices=new(),accounts=new(),orders=new();long doc=0;int receipt=0;
+ bool IsTestOrder(CashOrder x)=>x.Number.StartsWith(tag);
  try
  {
   // Captures both partners' tax codes so the inner finally can put them back whatever the tax-code
@@ -76,7 +77,7 @@ public async Task RunRepositoryTestAsync()
   await SaveCashSettingsAsync(new Dictionary<string,string>{["CASH.LIMIT.PAY_PERSON"]="5000"});
   // Account kind 2 carries 100000 without error, so this payment must sit outside the cash totals.
   await SaveCashPaymentAsync(CashPayment(p1,100000m,"BANK",2,null,"RON",true,null));
-  foreach(int partner in new[]{p1,p2})if((await List(partner,"PLATA","RON")).Any(IsOtherPartnerPayment))throw new Exception("Repository returned another partner payment.");
+  foreach(int partner in new[]{p1,p2})if((await List(partner,"PLATA","RON")).Any(x=>x["BO_PARTENER_ID"]!=partner.ToString()))throw new Exception("Repository returned another partner payment.");
   doc=await SaveManual(new ManualInvoice(0,1,p1,"TEST","intrare",tag,tag,day,day,day,6000m,0m,"cash test",false,false,"RON"));
   // The invoice line uses the negated document ID, and the 4000 payment on a later date leaves
   // 2000 of the 6000 invoice for the cumulative check.
@@ -153,6 +154,31 @@ public async Task RunRepositoryTestAsync()
   if((await Details(manyAct)).Count!=30)throw new Exception("Many-invoice cash save lost allocations.");
   if((await PaymentDocumentLinks(p1,"PLATA")).Count(IsManyInvoiceLink)!=30)throw new Exception("Invoice-to-payment links missing.");
   Console.WriteLine("PASS 30 invoices in one confirmed cash transaction on Firebird 2.1");
+  // Helpers of the steps above. Every act takes the tag as series and number prefix, so cleanup finds it.
+  PaymentRequest CashPayment(int partner,decimal amount,string suffix,int type,DateTime? date,string currency,bool confirm,List<PaymentLine>? lines)=>new(partner,type,tag,tag+suffix,date??day,date??day,amount,"Cash test","","","","",confirm,lines??new(),null,"PLATA",null,currency);
+  async Task<long> SaveCashPaymentAsync(PaymentRequest r){await Save(r);long id=long.Parse((await List(r.Partner,r.Direction,r.Currency)).Single(x=>x["NUMAR"]==r.Number)["ID"]);acts.Add(id);return id;}
+  async Task SaveCashSettingsAsync(Dictionary<string,string> changes)=>await SaveCashSettings(await CashSettings(),changes);
+  async Task CancelTestActsAsync(){foreach(var x in await Run(ReadStart+"SELECT ID,REVIZIE FROM PLATI_ACTE WHERE SERIE="+Q(tag)+" AND STARE<>'ANULAT';\nROLLBACK;\nQUIT;\n"))await Cancel(long.Parse(x["ID"]),int.Parse(x["REVIZIE"]));}
+  Task TaxCodeOverLimit()=>SaveCashPaymentAsync(CashPayment(p2,1m,"TAX2",1,day.AddDays(25),"RON",true,null));
+  Task OverBoundary()=>SaveCashPaymentAsync(CashPayment(p1,.01m,"OVER",1,null,"RON",true,null));
+  Task OverAfterDraft()=>ConfirmDraft(draft,1);
+  Task OverDailyTotal()=>SaveCashPaymentAsync(CashPayment(p1,.01m,"DAY3",1,null,"RON",true,null));
+  Task OverCumulativeInvoice()=>SaveCashPaymentAsync(CashPayment(p1,2000m,"INV2",1,day.AddDays(2),"RON",true,new List<PaymentLine>{new PaymentLine(-doc,6000m,2000m,"RON")}));
+  Task OverMixed()=>AddOrder(day.AddDays(3),tag+"ORDOVER","PLATA",partners[0].Name,501m,cash,"test",false,"RON","GOODS",p1,null);
+  Task LoanPayment()=>AddOrder(day.AddDays(3),tag+"LOAN","PLATA",partners[0].Name,1m,cash,"test",false,"RON","LOAN",p1,null);
+  Task EuroWithoutRate()=>SaveCashPaymentAsync(CashPayment(p1,1m,"EURNORATE",1,euro,"EUR",true,null));
+  Task OverEuro()=>SaveCashPaymentAsync(CashPayment(p1,.01m,"EUROVER",1,euro,"EUR",true,null));
+  Task ChangeUsedRate()=>SaveCashSettingsAsync(new Dictionary<string,string>{[CashLimits.RateKey(euro)]="5.100000"});
+  Task OverCashAndCarry()=>SaveCashPaymentAsync(CashPayment(p1,.01m,"CCOVER",1,day.AddDays(5),"RON",true,null));
+  Task OverPrivatePerson()=>SaveCashPaymentAsync(CashPayment(p1,.01m,"PFOVER",1,day.AddDays(6),"RON",true,null));
+  Task OverAdvance()=>AddOrder(advanceDay,tag+"ADV2","PLATA","PF",1m,cash,"test",false,"RON","ADVANCE",null,"QAPERSON");
+  Task OverReceipt()=>SaveCashPaymentAsync(CashPayment(boPartner,501m,"BOOVER",1,boDay,"RON",true,null) with {Direction="INCASARE"});
+  Task SaveStaleSettings()=>SaveCashSettings(stale,new Dictionary<string,string>{["CASH.LIMIT.PAY_PERSON"]="4998"});
+  bool IsGoodsOrder(CashOrder x)=>x.Number==tag+"ORDOK";bool IsAdvanceOrder(CashOrder x)=>x.Number==tag+"ADV1";bool IsTransferOrder(CashOrder x)=>x.Number==tag+"TRANSFER";
+  bool IsManyInvoiceLink(Dictionary<string,string> x)=>x["ACT_ID"]==manyAct.ToString();
+  // Two racing requests for the same limit: true when this one committed, false when the limit or the lock stopped it.
+  async Task<bool> ConfirmConcurrentAsync(string suffix){try{await SaveCashPaymentAsync(CashPayment(p1,3000m,suffix,1,day.AddDays(20),"RON",true,null));return true;}catch(Exception x)when(x.Message.Contains("partener/persoana")||x.Message.Contains("O alta operatie")){return false;}}
+  async Task<bool> ConcurrentMixedAsync(bool order){try{if(order)await AddOrder(day.AddDays(21),tag+"MIXORD","PLATA",partners[0].Name,3000m,cash,"test",false,"RON","GOODS",p1,null);else await SaveCashPaymentAsync(CashPayment(p1,3000m,"MIXPAY",1,day.AddDays(21),"RON",true,null));return true;}catch(Exception x)when(x.Message.Contains("partener/persoana")||x.Message.Contains("O alta operatie")){return false;}}
   Console.WriteLine("PASS cash legal defaults; exact boundary; cumulative partner/day; global daily limit; drafts excluded; cancellation releases budget; bank excluded; invoice cash fragmentation across dates; mixed payment/disposition; loans rejected; BNR EUR conversion and used-rate protection; cash-and-carry/PF; stale settings; concurrent confirmation");
  }
  finally

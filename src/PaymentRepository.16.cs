@@ -65,7 +65,7 @@ internal sealed partial class PaymentRepository
                     var details = await OutgoingSettlementDetails(-id); if (details.Rows.Cast<DataRow>().Any(x => (string)x["Sursa"] == "BO") || details.Rows.Cast<DataRow>().Where(x => (string)x["Stare"] == "CONFIRMAT").Sum(x => (decimal)x["Valoare"]) != factor) throw new Exception("Manual outgoing settlement pane incorrect.");
                 }
                 var loaded = await LoadPayment(act, 2, "CONFIRMAT");
-                if (!loaded.Request.Lines.Any(x => x.SourceId == id)) throw new Exception("Manual identity lost.");
+                if (!loaded.Request.Lines.Any(x => x.DocumentId == -id)) throw new Exception("Manual identity lost.");
                 // Resaving the loaded request unchanged must succeed before the reducing edit is
                 // tried.
                 await Save(loaded.Request, false, act, 2, true);

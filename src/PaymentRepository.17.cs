@@ -59,6 +59,10 @@ internal sealed partial class PaymentRepository
     /// </summary>
     internal const string OpeningSeries = "SOLD_INITIAL";
     string boDatabase, boUser, boPassword;
+    string vp { get => boDatabase; set => boDatabase = value; }
+    string vq { get => boUser; set => boUser = value; }
+    string vr { get => boPassword; set => boPassword = value; }
+    string Database => vp; string User => vq; string Password => vr;
 
     /// <summary>
     /// Write prefix: a waiting snapshot transaction that first updates lock row 1, so concurrent
@@ -72,7 +76,7 @@ internal sealed partial class PaymentRepository
     /// is 1 when any act refers to the account, by either account column or by InferredBoAccount,
     /// or when any disposition refers to it.
     /// </summary>
-    public async Task<List<OwnAccount>> ManagedAccounts(int? partner)
+    public async Task<List<OwnAccount>> ManagedAccounts(int? partner = null)
     {
         // Only own accounts are first reconciled with the BO account, whose result then goes to
         // MarkBoAccounts.

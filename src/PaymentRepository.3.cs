@@ -157,9 +157,10 @@ internal sealed partial class PaymentRepository
     /// </summary>
     internal static string DefaultAccountKey(string kind,string currency)=>"CONT.IMPLICIT."+kind+"."+currency;
     /// <summary>
-    /// Reads both setting families in one query. BoCurrent marks the synced account. BoParameter
+    /// Reads both setting families in one query. CurrentBo marks the synced account. FromBo
     /// also marks any account ever recorded from BO, or one whose number matches the current BO
-    /// account. Default is true when the setting for the account's kind and currency holds its id.
+    /// account. IsDefault is true when the setting for the account's kind and currency holds its id;
+    /// with no such setting, the current BO account is the default.
     /// Sorting puts Id 0 first, then BO accounts, then currency and number.
     /// </summary>
     internal async Task<List<OwnAccount>> MarkBoAccounts(List<OwnAccount> accounts,BoOwnAccount? current)
@@ -167,8 +168,8 @@ internal sealed partial class PaymentRepository
         var values=await Run(ReadStart+"SELECT CHEIE,VALOARE FROM PLATI_SETARI WHERE CHEIE STARTING WITH 'BO.CONT_FIRMA.ID.' OR CHEIE STARTING WITH 'CONT.IMPLICIT.';\nROLLBACK;\nQUIT;\n");
         var ids=values.Where(x=>x["CHEIE"].StartsWith("BO.CONT_FIRMA.ID.",StringComparison.Ordinal)).Select(x=>long.Parse(x["VALOARE"])).ToHashSet();
         var defaults=values.Where(x=>x["CHEIE"].StartsWith("CONT.IMPLICIT.",StringComparison.Ordinal)).ToDictionary(x=>x["CHEIE"],x=>long.Parse(x["VALOARE"]));
-        return accounts.Select(a=>a with{BoCurrent=current!=null&&a.Id==current.PlatiAccountId,BoParameter=ids.Contains(a.Id)||(current!=null&&Norm(a.Account)==NormalizeAccount(current.Account)),Default=defaults.GetValueOrDefault(DefaultAccountKey(a.Kind,a.Currency))==a.Id})
-            .OrderByDescending(x=>x.Id==0).ThenByDescending(x=>x.BoCurrent||x.BoParameter).ThenBy(x=>x.Currency).ThenBy(x=>x.Account).ToList();
+        return accounts.Select(a=>a with{CurrentBo=current!=null&&a.Id==current.Id,FromBo=ids.Contains(a.Id)||(current!=null&&NormalizeAccount(a.Name)==NormalizeAccount(current.Account)),IsDefault=defaults.TryGetValue(DefaultAccountKey(a.Kind,a.Currency),out var d)?d==a.Id:current!=null&&a.Id==current.Id})
+            .OrderByDescending(x=>x.Id==0).ThenByDescending(x=>x.CurrentBo||x.FromBo).ThenBy(x=>x.Currency).ThenBy(x=>x.Name).ToList();
     }
     /// <summary>
     /// Applies only to saved CASA or BANCA accounts, and selecting one requires it to be active.

@@ -28,6 +28,10 @@ internal sealed partial class PaymentRepository
   // StartsWith lookups match only rows created here.
   string tag="BOACC"+Guid.NewGuid().ToString("N")[..10],iban="RO00"+tag.ToUpperInvariant();
   var accounts=new List<long>();var acts=new List<long>();long doc=0;
+  // Rewrites the BO company account rows that SyncBoOwnAccount reads; the finally block restores the snapshot.
+  Task SaveDetectedBoAccounts(string account,string bank)=>Run(Begin.Replace("SET TERM ^ ;\n","")+$"DELETE FROM PARAMETRI WHERE COD IN('SOC_CONT','SOC_BANCA');INSERT INTO PARAMETRI(COD,VALOARE) VALUES('SOC_CONT',{Q(account)});INSERT INTO PARAMETRI(COD,VALOARE) VALUES('SOC_BANCA',{Q(bank)});COMMIT;\nQUIT;\n");
+  // A confirmed bank payment of partner 1 on the fixture document, with the BO IBAN as firm account snapshot.
+  async Task<long> SavePayment(string number,long? account,decimal amount){await Save(new PaymentRequest(1,2,"TEST",number,DateTime.Today,DateTime.Today,amount,"BO account test","","",iban,"",true,new(){new(-doc,121m,amount,"RON")},account));long id=long.Parse((await List(1,"PLATA","RON")).Single(x=>x["NUMAR"]==number)["ID"]);acts.Add(id);return id;}
   try{
   await Run(Begin.Replace("SET TERM ^ ;\n","")+"DELETE FROM PLATI_SETARI WHERE CHEIE STARTING WITH 'CONT.IMPLICIT.';COMMIT;\nQUIT;\n");
   await SaveDetectedBoAccounts(iban,"BANK ONE");

@@ -173,7 +173,7 @@ sealed partial class PaymentRepository
         var key = settings.GetValueOrDefault("CASH.COMPANY", "NORMAL") == "NORMAL" ? "TILL" : "TILL_RETAIL";
         // A custom limit that parses with invariant culture wins. Otherwise the default comes from
         // CashLimits.Values, and Single throws if that key is absent or appears twice.
-        var limit = decimal.TryParse(settings.GetValueOrDefault("CASH.LIMIT." + key), NumberStyles.Number, CultureInfo.InvariantCulture, out var custom) ? custom : CashLimits.Values.Single(x => x.Key == key).Amount;
+        var limit = decimal.TryParse(settings.GetValueOrDefault("CASH.LIMIT." + key), NumberStyles.Number, CultureInfo.InvariantCulture, out var custom) ? custom : CashLimits.Values.Single(x => x.Key == key).LegalMax;
         decimal rate = 1;
         // A non-RON balance needs a positive rate for the given date. Without one, the method
         // returns a request for the rate instead of a warning.

@@ -91,7 +91,7 @@ internal sealed partial class PaymentRepository
     public async Task<ReportSnapshot> DetailedReport(DetailedReportKind kind,string direction,DateTime start,DateTime end,bool history=false,bool archived=false,string currency="RON",int? partner=null)
     {
         CurrencyRules.Require(currency);
-        if(kind==DetailedReportKind.DeliveryNotes||kind==DetailedReportKind.Requests)return await AvizReport(kind,start,end,direction,currency);
+        if(kind==DetailedReportKind.Avizes||kind==DetailedReportKind.AvizInvoices)return await AvizReport(kind,start,end,direction,currency);
         var _=DirectionSql(direction); if(start.Date>end.Date)throw new Exception("Interval invalid.");
         var master=new DataTable();var details=new DataTable();
         // Both tables share the long Cheie column, which links each detail row to its master row.

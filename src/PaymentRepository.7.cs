@@ -39,6 +39,9 @@ internal sealed partial class PaymentRepository
 		// A unique tag makes the account names unique, so the Single lookup below finds exactly
 		// the account just saved; accounts[0] is RON and accounts[1] is EUR.
 		string tag = "FX-" + Guid.NewGuid().ToString("N");
+		var scope = new ActScope { Repository = this, acts = acts };
+		Task<long> SaveTracked(PaymentRequest request) => scope.SaveTrackedAsync(request);
+		Task CancelTracked(long act, string direction) => scope.CancelAsync(act, direction);
 		try
 		{
 				string[] currencies = new string[2] { "RON", "EUR" };
@@ -217,7 +220,7 @@ internal sealed partial class PaymentRepository
 					List<ArchiveDocument> old = await ArchiveDocuments();
 					// Restores the archived manual invoice; without this, the Single lookup after
 					// cancellation would throw.
-					await SetArchived(old.Single((ArchiveDocument x) => x.Kind == "manual"), false);
+					await SetArchived(old.Single((ArchiveDocument x) => x.Id == id), false);
 					await CancelTracked(crossId, direction);
 					await CancelTracked(nativeId, direction);
 					// Cancelling both acts must bring paid back to 0.

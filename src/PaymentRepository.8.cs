@@ -95,6 +95,9 @@ sealed partial class PaymentRepository
         // database path ends with the test database file.
         if (!vp.EndsWith(@"\Tests\AvizFixture.fdb", StringComparison.OrdinalIgnoreCase)) throw new Exception("Manual archive test requires synthetic fixture.");
         var docs = new List<long>(); var acts = new List<long>();
+        var actScope = new ActScope { Repository = this, acts = acts };
+        Task<long> SaveInvoice(PaymentRequest r) => actScope.SaveTrackedAsync(r); Task ExcludeInvoice(long id, string direction) => actScope.CancelAsync(id, direction);
+        Task<ArchiveDocument> ArchiveDocument(long id) => actScope.FindArchivedAsync(id); Task<bool> ManualDocument(long id, bool incoming) => actScope.IsPendingAsync(id, incoming);
         try
         {
             // Incoming types (intrare, retur) are settled by PLATA acts and outgoing types by
@@ -107,8 +110,8 @@ sealed partial class PaymentRepository
                 // Base 100 and VAT 21 give a total of 121 times the sign. A GUID number keeps
                 // repeated runs from colliding with earlier invoices.
                 var d = new ManualInvoice(0, 1, 1, "TEST", type, "TEST", Guid.NewGuid().ToString("N"), DateTime.Today, DateTime.Today, DateTime.Today, 100 * sign, 21 * sign, "Archive test", false, false, "RON");
-                long manual = await SaveManual(d); long doc = manual; docs.Add(doc);
-                await WaitFor(async () => (await DetailedReport(DetailedReportKind.Documents, direction, DateTime.Today, DateTime.Today, false, false)).Master.Rows.Cast<DataRow>().Any(r => (long)r["ID"] == doc && (decimal)r["DUE"] > 0), "fully settled");
+                long manual = await SaveManual(d); long doc = manual; docs.Add(doc); var scope = new DocumentScope { Acts = actScope, doc = doc, d = d };
+                await wi(scope.ArchiveDocumentAsync, "fully settled");
                 var payment = new List<PaymentLine> { new(-doc, 121 * sign, 121 * sign, "RON") };
                 decimal paymentSum = 121 * sign; int paymentType = 1;
                 // A retur of -121 is paired with a new positive intrare of 121 in the same act.
@@ -122,37 +125,35 @@ sealed partial class PaymentRepository
                 }
                 var request = new PaymentRequest(1, paymentType, "TEST", Guid.NewGuid().ToString("N"), DateTime.Today, DateTime.Today, paymentSum, "Archive test", "", "", "", "", false, payment, null, direction, null, "RON", null);
                 // The same request is saved twice: first as a draft, then confirmed under a new
-                // number. The wait that follows expects the document's due amount to reach 0 once
-                // the confirmed act exists.
+                // number. Archiving must still be refused while the draft references the document.
                 long draft = await SaveInvoice(request);
                 long confirmed = await SaveInvoice(request with { Number = Guid.NewGuid().ToString("N"), Confirm = true });
-                await WaitFor(async () => (await DetailedReport(DetailedReportKind.Documents, direction, DateTime.Today, DateTime.Today, false, false)).Master.Rows.Cast<DataRow>().Any(r => (long)r["ID"] == doc && (decimal)r["DUE"] == 0), "draft");
+                scope.confirmed = confirmed; await wi(scope.ArchiveDocumentAgainAsync, "draft");
                 // The draft is excluded before archiving, so only the confirmed act still
                 // references the document.
                 await ExcludeInvoice(draft, direction);
                 // ArchiveDocument reads the document's current state, and SetArchived applies the
                 // archive flag using that state.
-                var before = await ArchiveDocument(doc); await SetArchived(before, true);
+                var before = await ArchiveDocument(doc); await SetArchived(before, true); scope.before = before;
                 // Once archived, the invoice must be missing from the manual list and from the
                 // active report but present when the archive flag of DetailedReport is true.
                 if (await ManualDocument(doc, incoming)) throw new Exception("Archived manual invoice visible.");
-                await WaitFor(async () => !(await DetailedReport(DetailedReportKind.Documents, direction, DateTime.Today, DateTime.Today, false, false)).Master.Rows.Cast<DataRow>().Any(r => (long)r["ID"] == doc), "Document changed");
-                if ((await DetailedReport(DetailedReportKind.Documents, direction, DateTime.Today, DateTime.Today, false, false)).Master.Rows.Cast<DataRow>().Any(r => (long)r["ID"] == doc)) throw new Exception("Archived manual invoice in active report.");
-                if (!(await DetailedReport(DetailedReportKind.Documents, direction, DateTime.Today, DateTime.Today, false, true)).Master.Rows.Cast<DataRow>().Any(r => (long)r["ID"] == doc)) throw new Exception("Archive report omitted manual invoice.");
-                var paymentRow = (await List(1, direction)).Single(x => long.Parse(x["ID"]) == confirmed);
-                // Allocations must survive archiving: two on the document for the retur case and
-                // one otherwise.
-                await WaitFor(async () => (await Allocations(doc)).Count == (type == "retur" ? 2 : 1), type == "retur" ? "Restore linked" : "Payment changed");
-                await WaitFor(async () => (await List(1, direction)).Any(x => long.Parse(x["ID"]) == confirmed && x["EXCLUS"] == "1"), "changed");
+                await wi(scope.ArchiveBefore, "Document changed");
+                if ((await DetailedReport(DetailedReportKind.Documents, direction, DateTime.Today, DateTime.Today, false, false)).Master.Rows.Cast<DataRow>().Any(scope.IsPendingRow)) throw new Exception("Archived manual invoice in active report.");
+                if (!(await DetailedReport(DetailedReportKind.Documents, direction, DateTime.Today, DateTime.Today, false, true)).Master.Rows.Cast<DataRow>().Any(scope.IsPendingRowAgain)) throw new Exception("Archive report omitted manual invoice.");
+                var paymentRow = (await List(1, direction)).Single(scope.IsConfirmedPayment); scope.payment = paymentRow;
+                // While the document is archived, cancelling its act and editing it are refused.
+                await wi(scope.CancelConfirmed, type == "retur" ? "Restore linked" : "Payment changed");
+                await wi(scope.UpdateInvoiceAsync, "changed");
                 // The state is read again instead of reusing before, because the earlier
                 // SetArchived changed the document.
                 var refreshed = await ArchiveDocument(doc); await SetArchived(refreshed, false);
                 if (!await ManualDocument(doc, incoming)) throw new Exception("Restored manual invoice absent.");
-                await WaitFor(async () => (await DetailedReport(DetailedReportKind.Documents, direction, DateTime.Today, DateTime.Today, false, false)).Master.Rows.Cast<DataRow>().Any(r => (long)r["ID"] == doc), "Document changed");
-                // Cancelling the confirmed act and waiting for zero allocations leaves the invoice
-                // unused, so the cleanup below can delete it.
+                await wi(scope.ArchiveBeforeAgain, "Document changed");
+                // Once the confirmed act is cancelled the invoice is unpaid again, so archiving is refused;
+                // the cleanup below can delete it.
                 await ExcludeInvoice(confirmed, direction);
-                await WaitFor(async () => (await Allocations(doc)).Count == 0, "fully settled");
+                await wi(scope.ArchiveDocumentFinalAsync, "fully settled");
             }
             Console.WriteLine("PASS manual archive/restore in four invoice types; draft/unpaid/stale protection; mixed-act cancellation protection; active/archive reports");
         }

@@ -61,7 +61,7 @@ var guard=$"IF(NOT EXISTS(SELECT 1 FROM {source} AND {reference}=DATE '{item.Ref
 var m=Regex.Match(script,@"\bBEGIN\r?\n");if(!m.Success)throw new Exception("Opening transaction body missing.");script=script.Insert(m.Index+m.Length,guard);
 // Adds a check that the invoice's V-P still equals the previewed balance wherever the save script
 // contains this marker. For example, a previewed 111 that is now 110 aborts the whole save.
-script=script.Replace("IF ((V-P>0","IF(V-P<>"+N(item.Balance)+") THEN EXCEPTION PLATI_VALIDATION 'Soldul facturii s-a schimbat; actualizati previzualizarea'; IF ((V-P>0",StringComparison.Ordinal);
+script=script.Replace("IF ((V-P>0","IF(V-P<>"+N(item.Balance)+") THEN EXCEPTION PLATI_VALIDATION 'Soldul facturii s-a schimbat; actualizati previzualizarea'; IF ((V-P>0");
 await Run(script);
 }
 public Task ReduceOpening(OpeningEntry entry,decimal remaining)
@@ -89,7 +89,7 @@ var script=BuildSave(request,true);if(script.Contains("COALESCE(SERIE,'' )")||sc
 // Inserts an earlier act in the same series before the save block, so the series comparison runs
 // against an existing row.
 var prior=$"INSERT INTO PLATI_ACTE(SENS,BO_PARTENER_ID,TIP_ACT,SERIE,NUMAR,DATA_ACT,DATA_SCAD,MONEDA,VALOARE,STARE) VALUES('PLATA',{incoming.Partner},7,'{OpeningSeries}',{Q(tag+"-PRIOR")},DATE '{DateTime.Today:yyyy-MM-dd}',DATE '{DateTime.Today:yyyy-MM-dd}','RON',1,'CONFIRMAT')^\n";
-script=script.Replace("EXECUTE BLOCK AS",prior+"EXECUTE BLOCK AS",StringComparison.Ordinal);
+script=script.Replace("EXECUTE BLOCK AS",prior+"EXECUTE BLOCK AS");
 // Afterwards no act numbered with the tag may remain, so both inserts must have been undone by the
 // script.
 await Run(script);if((await Run("SET BAIL ON;\nSET LIST ON;\nROLLBACK;\nSET TRANSACTION READ ONLY;\nSELECT COUNT(*) AS CNT FROM PLATI_ACTE WHERE NUMAR STARTING WITH "+Q(tag)+";\nROLLBACK;\nQUIT;\n")).Single()["CNT"]!="0")throw new Exception("Charset regression left records.");
@@ -103,6 +103,7 @@ var start=new DateTime(2026,11,1);
 // A different stored start date would make every ApplyOpening guard fail.
 var priorStart=await OpeningStart();if(priorStart.HasValue&&priorStart!=start)throw new Exception("Fixture already has a different opening date.");
 var docs=new List<long>();var acts=new List<long>();var tag="OPEN-"+Guid.NewGuid().ToString("N")[..8];
+Task<long> Synthetic(string type,string currency,DateTime received)=>new InvoiceFixture{repository=this,tag=tag,start=start,docs=docs}.Invoice(type,currency,received);
 try
 {
 // Dated the day before start, so it is a candidate. The next document falls on start itself and

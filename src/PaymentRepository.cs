@@ -81,23 +81,23 @@ sealed partial class PaymentRepository
  /// Succeeds only when the action throws with the given text. An action that does not throw fails
  /// the check. Any other exception passes the filter and propagates unchanged.
  /// </summary>
- internal static async Task vs(Func<Task>action,string message)
+ internal static async Task Must(Func<Task>action,string message)
  {
   try{await action();}catch(Exception x)when(x.Message.Contains(message)){return;}throw new("Expected rejection: "+message);
  }
  /// <summary>
  /// isql prints "&lt;null&gt;" for SQL NULL. Both that and a missing key become "".
  /// </summary>
- internal static string vt(Dictionary<string,string>x,string k)=>x.GetValueOrDefault(k,"")=="<null>"?"":x.GetValueOrDefault(k,"");
+ internal static string Value(Dictionary<string,string>x,string k)=>x.GetValueOrDefault(k,"")=="<null>"?"":x.GetValueOrDefault(k,"");
  /// <summary>
  /// Unparseable or empty text yields DBNull.Value, so the result can be stored in a DataTable cell.
  /// </summary>
- internal static object vu(Dictionary<string,string>x,string k)=>DateTime.TryParse(vt(x,k),System.Globalization.CultureInfo.InvariantCulture,out var value)?value:DBNull.Value;
+ internal static object Date(Dictionary<string,string>x,string k)=>DateTime.TryParse(Value(x,k),System.Globalization.CultureInfo.InvariantCulture,out var value)?value:DBNull.Value;
  /// <summary>
  /// Unlike vt, this indexes directly and throws KeyNotFoundException when the column is absent.
  /// </summary>
- internal static string vv(Dictionary<string,string>x,string k)=>x[k]=="<null>"?"":x[k];
- internal static async Task vw(Func<Task>action,string expected)
+ internal static string V(Dictionary<string,string>x,string k)=>x[k]=="<null>"?"":x[k];
+ internal static async Task AssertValidationAsync(Func<Task>action,string expected)
  {
   // This catch ignores case when matching, unlike the other rejection helpers.
   try{await action();}
@@ -108,7 +108,7 @@ sealed partial class PaymentRepository
  /// Dates are written as ISO yyyy-MM-dd literals, so the clause does not depend on the current
  /// culture. BETWEEN includes both ends.
  /// </summary>
- static string vy(string field,ref cm a)=>$"{field} BETWEEN DATE '{a.start:yyyy-MM-dd}' AND DATE '{a.end:yyyy-MM-dd}'";
+ static string RBounds(string field,ref DateTime start,ref DateTime end)=>$"{field} BETWEEN DATE '{start:yyyy-MM-dd}' AND DATE '{end:yyyy-MM-dd}'";
  internal static void vz(System.Data.DataTable table,string name,Type type){table.Columns.Add(name,type);}
  internal static string wa(Dictionary<string,string>x,string key)=>x.GetValueOrDefault(key,"")=="<null>"?"":x.GetValueOrDefault(key,"");
  /// <summary>
@@ -116,19 +116,19 @@ sealed partial class PaymentRepository
  /// </summary>
  internal static decimal wb(Dictionary<string,string>x,string key)=>decimal.TryParse(wa(x,key),System.Globalization.NumberStyles.Number,System.Globalization.CultureInfo.InvariantCulture,out var value)?value:0;
  internal static object wc(Dictionary<string,string>x,string key)=>DateTime.TryParse(wa(x,key),System.Globalization.CultureInfo.InvariantCulture,out var date)?date:DBNull.Value;
- internal static async Task wd(Func<Task>action,string message)
+ internal static async Task AssertFxInvalid(Func<Task>action,string message)
  {try{await action();}catch(Exception x)when(x.Message.Contains(message)){return;}throw new("Expected FX rejection: "+message);}
- internal static string we(Dictionary<string,string>x,string k)=>x.GetValueOrDefault(k,"")=="<null>"?"":x.GetValueOrDefault(k,"");
+ internal static string Field(Dictionary<string,string>x,string k)=>x.GetValueOrDefault(k,"")=="<null>"?"":x.GetValueOrDefault(k,"");
  /// <summary>
  /// Doubling apostrophes keeps the text inside one SQL string literal. For example, O'Hara becomes
  /// 'O''Hara'.
  /// </summary>
- internal static string wf(string s)=>"'"+s.Replace("'","''")+"'";
- internal static async Task wg(Func<Task>action,string message)
+ internal static string F(string s)=>"'"+s.Replace("'","''")+"'";
+ internal static async Task Expect(Func<Task>action,string message)
  {try{await action();}catch(Exception x)when(x.Message.Contains(message)){return;}throw new("Expected rejection: "+message);}
- internal static string wh(Dictionary<string,string>x,string k)=>x.GetValueOrDefault(k,"")=="<null>"?"":x.GetValueOrDefault(k,"");
+ internal static string Get(Dictionary<string,string>x,string k)=>x.GetValueOrDefault(k,"")=="<null>"?"":x.GetValueOrDefault(k,"");
  internal static async Task wi(Func<Task>action,string expected){try{await action();}catch(Exception x)when(x.Message.Contains(expected)){return;}throw new("Expected rejection: "+expected);}
- internal static async Task wj(Func<Task>action,string text){try{await action();}catch(Exception x)when(x.Message.Contains(text)){return;}throw new("Expected disposition rejection: "+text);}
+ internal static async Task Wrongful(Func<Task>action,string text){try{await action();}catch(Exception x)when(x.Message.Contains(text)){return;}throw new("Expected disposition rejection: "+text);}
  /// <summary>
  /// Single throws when no archive item, or more than one, has this BoId.
  /// </summary>
@@ -136,10 +136,11 @@ sealed partial class PaymentRepository
  /// <summary>
  /// wo returns null unless the cleaned text parses as an int under the current culture.
  /// </summary>
- internal static async Task wl(Func<Task>action,string msg){try{await action();}catch(Exception x)when(x.Message.Contains(msg)){return;}throw new("Expected rejection: "+msg);}static string wm(string name,ref av a)=>a.x.GetValueOrDefault(name,"")=="<null>"?"":a.x.GetValueOrDefault(name,"");static string wn(string k,ref ax a)=>a.x.GetValueOrDefault(k,"")=="<null>"?"":a.x.GetValueOrDefault(k,"");static int? wo(string k,ref ax a)=>int.TryParse(wn(k,ref a),out var v)?v:null;
+ internal static async Task wl(Func<Task>action,string msg){try{await action();}catch(Exception x)when(x.Message.Contains(msg)){return;}throw new("Expected rejection: "+msg);}static string wm(string name,Dictionary<string,string> a)=>a.GetValueOrDefault(name,"")=="<null>"?"":a.GetValueOrDefault(name,"");static string wn(string k,Dictionary<string,string> a)=>a.GetValueOrDefault(k,"")=="<null>"?"":a.GetValueOrDefault(k,"");static int? wo(string k,Dictionary<string,string> a)=>int.TryParse(wn(k,a),out var v)?v:null;
  /// <summary>
  /// ws reads only the company settings and has no "&lt;null&gt;" mapping. Missing keys print as
  /// empty text.
  /// </summary>
  static string wq(string key,ref bd a)=>a.x.GetValueOrDefault(key,"")=="<null>"?"":a.x.GetValueOrDefault(key,"");static string wr(string key,ref bi a)=>a.h.GetValueOrDefault(key,"")=="<null>"?"":a.h.GetValueOrDefault(key,"");static string ws(string key,ref bi a)=>a.company.GetValueOrDefault("FIRMA."+key,"");
+ struct bi{public Dictionary<string,string> h,company;} struct bd{public Dictionary<string,string> x;}
 }

@@ -349,7 +349,7 @@ QUIT;
  /// the invariant culture so its decimal separator is a dot.
  /// </summary>
  private static string CashLimit(string key)
- {var limit=CashLimits.Values.Single(x=>x.Key==key);return "CAST("+CashSetting(Q("CASH.LIMIT."+key),Q(limit.Limit.ToString(CultureInfo.InvariantCulture)))+" AS DECIMAL(18,2))";}
+ {var limit=CashLimits.Values.Single(x=>x.Key==key);return "CAST("+CashSetting(Q("CASH.LIMIT."+key),Q(limit.LegalMax.ToString(CultureInfo.InvariantCulture)))+" AS DECIMAL(18,2))";}
  /// <summary>
  /// Normalises a partner's fiscal code: spaces removed, upper-cased, a leading RO dropped, so ' ro
  /// 123 45' becomes 12345. A partner with an empty code becomes BO:&lt;id&gt;.
