@@ -2,13 +2,6 @@
  * Cancels the grid's current payment after a Yes/No prompt, reloads ctd's data, awaits cth, then
  * re-enables the button, and also declares report modes and an archive row record.
  */
-using Renrilix.Core;
-using Plati.Db;
-using Plati.Face;
-using Plati.Parse;
-using Renrilix.Core.Telefon;
-using Plati.Properties;
-
 namespace Plati;
 
 internal sealed partial class MainForm : Form
@@ -55,7 +48,11 @@ internal sealed partial class MainForm : Form
         Unpaid,
         Paid,
         DuePeriod,
-        UnpaidUntil
+        UnpaidUntil,
+        Overdue,
+        Current,
+        Supplier,
+        Client
     }
 }
 

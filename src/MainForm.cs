@@ -51,7 +51,6 @@ sealed partial class MainForm : Form
     /// Report filters picked from a menu. SelectReport sets the mode, and the self-test below
     /// expects checking the unpaid box to switch it back to All.
     /// </summary>
-    enum ReportMode { All, Paid, Unpaid, NegativeOrZero, OverpaidOrIncorrect, PastDue, MissingReceipt }
     ReportMode report = ReportMode.All;
     readonly string loginUser;
     string shopName;
