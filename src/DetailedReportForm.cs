@@ -169,6 +169,8 @@ sealed class DetailedReportForm : Form
                 master.Columns[column.Key]!.Width = column.Value;
         }
         if (kind is DetailedReportKind.Advances) { master.Columns["BO_rendezett"]!.Visible = false; master.Columns["Rest"]!.HeaderText = "Avans"; }
+        // The aviz report always puts 0 in BO_rendezett, so the column is hidden there too.
+        if (kind is DetailedReportKind.Avizes) master.Columns["BO_rendezett"]!.Visible = false;
         // Selects the first row and binds details explicitly, since SelectionChanged is not relied
         // on after a rebind.
         if (master.Rows.Count > 0) master.CurrentCell = master.Rows[0].Cells["Partener"]; BindDetails();

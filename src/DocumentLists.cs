@@ -23,7 +23,7 @@ static class DocumentLists {
     /// </summary>
     internal static bool Matches(Document x, string query) {
         var haystack = string.Join(" ", x.Name, x.Partner.ToString(CultureInfo.InvariantCulture), x.Series, x.Number, x.Series + "/" + x.Number, x.Series + x.Number);
-        return query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).All(term => CultureInfo.CurrentCulture.CompareInfo.IndexOf(haystack, term, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) >= 0);
+        return query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).All(term => TextSearch.IndexOf(haystack, term) >= 0);
     }
     internal static DataTable Documents(IEnumerable<Document> source) {
         // Unparseable text becomes DBNull so the typed DateTime columns still accept the row and

@@ -123,7 +123,7 @@ internal sealed class OrderManagerForm: Form
     /// query has no words, so All returns true and every row matches.
     /// </summary>
     internal static bool Matches(CashOrder row, string query, string account) => query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).All(word =>
-        CultureInfo.CurrentCulture.CompareInfo.IndexOf(string.Join(" ", row.Number, row.Person, row.Explanation, account), word, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) >= 0);
+        TextSearch.IndexOf(string.Join(" ", row.Number, row.Person, row.Explanation, account), word) >= 0);
 
     private void Filter(long? selected = null, string? sort = null)
     {

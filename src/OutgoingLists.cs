@@ -33,7 +33,7 @@ internal static class OutgoingLists
     internal static bool Search(string query, params string[] fields)
     {
         return query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).All(
-            w => CultureInfo.CurrentCulture.CompareInfo.IndexOf(string.Join(" ", fields), w, CompareOptions.IgnoreCase | CompareOptions.IgnoreNonSpace) >= 0);
+            w => TextSearch.IndexOf(string.Join(" ", fields), w) >= 0);
     }
     internal static DataTable Documents(IEnumerable<OutgoingDocument> source)
     {

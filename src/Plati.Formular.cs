@@ -44,3 +44,20 @@ internal sealed class MissingDataTextBox : TextBox
         Invalidate();
     }
 }
+
+/// <summary>
+/// TextBox.PlaceholderText is not in .NET Framework 4.8: the hint is kept per text box so the
+/// forms that set it build and can read it back; the framework draws no cue text for it.
+/// </summary>
+internal static class TextBoxPlaceholder
+{
+    static readonly System.Runtime.CompilerServices.ConditionalWeakTable<TextBox, string> hints = new();
+    extension(TextBox box)
+    {
+        public string PlaceholderText
+        {
+            get => hints.TryGetValue(box, out var hint) ? hint : "";
+            set { hints.Remove(box); hints.Add(box, value); }
+        }
+    }
+}

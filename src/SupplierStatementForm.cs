@@ -72,7 +72,7 @@ sealed class SupplierStatementForm:Form{
         // The search is split on whitespace and every term must appear in "Name Id", ignoring case
         // and accents. So "serban" matches a name spelled with Ș, and an empty search gives no
         // terms, which makes All true and lists every partner.
-        var matches=choices.Where(p=>partnerSearch.Text.Split((char[]?)null,StringSplitOptions.RemoveEmptyEntries).All(term=>System.Globalization.CultureInfo.CurrentCulture.CompareInfo.IndexOf(p.Name+" "+p.Id,term,System.Globalization.CompareOptions.IgnoreCase|System.Globalization.CompareOptions.IgnoreNonSpace)>=0)).ToList();
+        var matches=choices.Where(p=>partnerSearch.Text.Split((char[]?)null,StringSplitOptions.RemoveEmptyEntries).All(term=>TextSearch.IndexOf(p.Name+" "+p.Id, term)>=0)).ToList();
         partner.BeginUpdate();try{partner.Items.Clear();partner.Items.AddRange(matches.Cast<object>().ToArray());if(matches.Count>0)partner.SelectedItem=matches.FirstOrDefault(p=>p.Id==selected)??matches[0];}finally{partner.EndUpdate();}
         // Even when the selection does not change, the shown report is dropped, and Load stays off
         // with no partner selected.
