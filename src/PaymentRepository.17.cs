@@ -28,19 +28,24 @@ internal sealed partial class PaymentRepository
     const string ReadStart = "SET BAIL ON;\nSET LIST ON;\nROLLBACK;\nSET TRANSACTION READ ONLY;\n";
     bool? cashVoucherColumn;
     /// <summary>
-    /// The last three keys have no entry in BoCompanyMap, so they have no PARAMETRI counterpart.
+    /// The FIRMA.* keys that the prints, the bank forms and the main window read.
     /// </summary>
-    internal static readonly string[] CompanyKeys = ["FIRMA.SOCIETATE", "FIRMA.DENUMIRE", "FIRMA.FORMA_JURIDICA", "FIRMA.CIF", "FIRMA.RO", "FIRMA.IBAN", "FIRMA.BANCA", "firma_adresa", "SOC_ISJ", "SOC_BEN", "SOC_MENTIUNI"];
+    internal static readonly string[] CompanyKeys = ["FIRMA.NUME", "FIRMA.COD_FISCAL", "FIRMA.REG_COM", "FIRMA.ADRESA", "FIRMA.EMAIL", "FIRMA.TELEFON", "FIRMA.CONT", "FIRMA.BANCA", "FIRMA.MAG_NUME"];
+    /// <summary>
+    /// BO PARAMETRI code to FIRMA.* key, in the order of the company window's rows.
+    /// </summary>
     internal static readonly Dictionary<string, string> BoCompanyMap = new()
     {
-        ["FIRMA.SOCIETATE"] = "SOC_DENUMIRE",
-        ["FIRMA.DENUMIRE"] = "SOC_DENLUNGA",
-        ["FIRMA.FORMA_JURIDICA"] = "SOC_SOCIETATE",
-        ["FIRMA.CIF"] = "SOC_CIF",
-        ["FIRMA.RO"] = "SOC_RO",
-        ["FIRMA.IBAN"] = "SOC_CONTBANCA",
-        ["FIRMA.BANCA"] = "SOC_BANCA",
-        ["firma_adresa"] = "SOC_ADRESA"
+        ["SOC_NUME"] = "FIRMA.NUME",
+        ["SOC_ADRESA"] = "FIRMA.ADRESA",
+        ["SOC_CF"] = "FIRMA.COD_FISCAL",
+        ["SOC_REGCOM"] = "FIRMA.REG_COM",
+        ["SOC_MAGAZIN"] = "FIRMA.MAG_NUME",
+        ["SOC_MAG_ADRESA"] = "FIRMA.MAG_ADRESA",
+        ["SOC_CAPITAL"] = "FIRMA.CAPITAL",
+        ["SOC_CONT"] = "FIRMA.CONT",
+        ["SOC_BANCA"] = "FIRMA.BANCA",
+        ["SOC_SUCURSALA"] = "FIRMA.SUCURSALA"
     };
     /// <summary>
     /// Reads both company-data sources in one script and tags each row in RAND, 'C' for
