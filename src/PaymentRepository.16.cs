@@ -27,7 +27,7 @@ internal sealed partial class PaymentRepository
                 // example, retur gives incoming true, factor -1 and role PLATA.
                 int sign = type is "retur" or "storno" ? -1 : 1; decimal factor = sign; string role = incoming ? "PLATA" : "INCASARE";
                 var d = new ManualInvoice(0, 1, 1, "TEST", type, "TEST", Guid.NewGuid().ToString("N"), DateTime.Today, DateTime.Today, DateTime.Today, 100m * factor, 21m * factor, "O'Brien / arvíztűrő", false, false, "RON");
-                long id = await SaveManual(d); ids.Add(id);
+                long id = await SaveManual(d); ids.Add(id); var scope = new dh { bjh = this, id = id };
                 // Saving the same unsaved invoice (Id 0) again must be rejected as a duplicate.
                 await Expect(() => SaveManual(d), "Duplicate manual invoice");
                 d = d with { Id = id };
@@ -35,7 +35,7 @@ internal sealed partial class PaymentRepository
                 await SaveManual(d with { Note = "Modified" }); await Expect(() => SaveManual(d), "changed");
                 d = d with { Revision = 2 };
                 // The source total is base plus VAT: (100 + 21) × factor, so retur must read -121.
-                decimal sourceTotal = incoming ? (await new BoReader(Database, User, Password).Load()).Single(x => x.Id == id).Value : (await Outgoing()).Single(x => x.Id == id).Value;
+                decimal sourceTotal = incoming ? (await new BoReader(Database, User, Password).Load()).Single(scope.bjk).Value : (await Outgoing()).Single(scope.bjl).Value;
                 if (sourceTotal != 121m * factor) throw new Exception("Manual invoice source total incorrect.");
                 // Only negative incoming invoices use kind 7 with amount 0. Every other case uses
                 // an amount equal to factor.
@@ -49,13 +49,14 @@ internal sealed partial class PaymentRepository
                     request = request with { Lines = new() { new PaymentLine(-id, -121m, -1m, "RON"), new PaymentLine(-negativeId, 121m, 1m, "RON") } };
                 }
                 else request = request with { Lines = new() { new PaymentLine(-id, 121m * factor, factor, "RON") } };
-                await Expect(() => ExcludeManual(d), "Manual invoice changed");
+                // A confirmed save that expects a different invoice value is refused.
+                scope.d = d; scope.request = request; await Expect(scope.SaveConfirmedWithRaisedExpectation, "Manual invoice changed");
                 await Save(request, false, 0, 0, false);
                 // The new act is found by its unique number in the list and its ID column is
                 // parsed.
-                long act = long.Parse((await List(1, role, "RON")).Single(x => x.ContainsValue(request.Number))["ID"]); actIds.Add(act);
-                // Cancelling must fail while the act still has active allocations.
-                await Expect(() => Cancel(act, 3), "active allocations");
+                long act = long.Parse((await List(1, role, "RON")).Single(scope.HasRequestNumber)["ID"]); actIds.Add(act); scope.act = act;
+                // Excluding the invoice must fail while the act still has active allocations.
+                await Expect(scope.ExcludeInvoice, "active allocations");
                 await ConfirmDraft(act, 1); var print = await PaymentPrint(act, 2);
                 PaymentPrintLayout.CheckSnapshot(print, act, 2, "CONFIRMAT", request.Amount, request.Lines.Sum(x => x.Amount));
                 if (role == "INCASARE")
@@ -65,23 +66,23 @@ internal sealed partial class PaymentRepository
                     var details = await OutgoingSettlementDetails(-id); if (details.Rows.Cast<DataRow>().Any(x => (string)x["Sursa"] == "BO") || details.Rows.Cast<DataRow>().Where(x => (string)x["Stare"] == "CONFIRMAT").Sum(x => (decimal)x["Valoare"]) != factor) throw new Exception("Manual outgoing settlement pane incorrect.");
                 }
                 var loaded = await LoadPayment(act, 2, "CONFIRMAT");
-                if (!loaded.Request.Lines.Any(x => x.DocumentId == -id)) throw new Exception("Manual identity lost.");
+                scope.loaded = loaded; if (!loaded.Request.Lines.Any(scope.IsManualLine)) throw new Exception("Manual identity lost.");
                 // Resaving the loaded request unchanged must succeed before the reducing edit is
                 // tried.
                 await Save(loaded.Request, false, act, 2, true);
                 // For amount 0 the expected error is "Alocari invalide". Otherwise it is "cannot
                 // be reduced".
-                await Expect(() => Save(request with { Lines = new() { new PaymentLine(-id, 60m * request.Amount, request.Amount, "RON") } }, false, act, 2, true), request.Amount == 0 ? "Alocari invalide" : "cannot be reduced");
+                await Expect(scope.SaveLoadedWithoutLines, request.Amount == 0 ? "Alocari invalide" : "cannot be reduced");
                 var report = await DetailedReport(DetailedReportKind.Documents, role, DateTime.Today, DateTime.Today, false);
-                var doc = report.Master.Rows.Cast<DataRow>().Single(x => (long)x["DOCUMENT_ID"] == id);
-                if ((decimal)doc["Valoare"] != 121m * factor || (decimal)doc["PLATI_rendezett"] != factor || !report.Details.Rows.Cast<DataRow>().Any(x => (long)x["DOCUMENT_ID"] == id)) throw new Exception("Manual report totals/details incorrect.");
+                var doc = report.Master.Rows.Cast<DataRow>().Single(scope.IsManualRow);
+                if ((decimal)doc["Valoare"] != 121m * factor || (decimal)doc["PLATI_rendezett"] != factor || !report.Details.Rows.Cast<DataRow>().Any(scope.IsManualKeyRow)) throw new Exception("Manual report totals/details incorrect.");
                 // Exclusion is blocked while allocations are active. Cancelling releases them.
                 await Expect(() => ExcludeManual(d), "active allocations"); await Cancel(act, 3);
-                // The first exclusion attempt after cancellation must fail on protected history,
-                // and the repeated call must succeed.
-                await Expect(() => ExcludeManual(d), "protected history"); await ExcludeManual(d);
-                // Confirming the cancelled act must now fail.
-                await Expect(() => ConfirmDraft(act, 3), "unavailable");
+                // Editing the invoice after cancellation must fail on protected history, while
+                // excluding it succeeds.
+                await Expect(scope.SaveInvoice, "protected history"); await ExcludeManual(d);
+                // Confirming against the excluded invoice must now fail.
+                await Expect(scope.SaveConfirmed, "unavailable");
             }
             await TestManualArchive();
             Console.WriteLine("PASS manual incoming/return/outgoing/storno; base+VAT; edit/stale; draft/confirm/advance/cancel; report; active allocation protection; exclusion");
