@@ -1,0 +1,149 @@
+/*
+ * Translates the program's Romanian texts into Hungarian or English and shows its messages. The
+ * table below is keyed by the Romanian source text; in RO, or for a text with no entry, T returns
+ * the text unchanged, so data codes such as CH, OP, BO and COMP pass through as they are. Apply and
+ * Refresh walk a window and translate only captions: titles, labels, buttons, group boxes, panels
+ * and tab pages, menu and tool strip items, and grid header texts. Each object's Romanian source is
+ * remembered, so switching languages back and forth works; names, cells, text boxes, combo boxes,
+ * dates and numbers are never touched.
+ */
+using System.Runtime.CompilerServices;
+
+namespace Plati;
+
+internal static class Dictionar
+{
+    static readonly Dictionary<string, (string Hu, string En)> Table = new()
+    {
+        ["PLATI - Conectare"] = ("PLATI - Bejelentkezés", "PLATI - Sign in"),
+        [LoginFailure.AuthenticationMessage] = ("Hibás felhasználónév vagy jelszó.\nEllenőrizze a bejelentkezési adatokat, és próbálja újra. A jelszóban a kis- és nagybetűk különböznek.", "Incorrect user name or password.\nCheck the sign-in details and try again. The password is case-sensitive."),
+        ["Conectare nereusita"] = ("Sikertelen bejelentkezés", "Sign-in failed"),
+        ["Baza de date"] = ("Adatbázis", "Database"),
+        ["Utilizator"] = ("Felhasználó", "User"),
+        ["Parola"] = ("Jelszó", "Password"),
+        ["Limba"] = ("Nyelv", "Language"),
+        ["Conectare"] = ("Bejelentkezés", "Sign in"),
+        ["Renunta"] = ("Mégse", "Cancel"),
+        ["Administrare"] = ("Adminisztráció", "Administration"),
+        ["Operatii"] = ("Műveletek", "Operations"),
+        ["Rapoarte"] = ("Jelentések", "Reports"),
+        ["Iesire din program"] = ("Kilépés a programból", "Exit program"),
+        ["Manual de utilizare (F1)"] = ("Felhasználói kézikönyv (F1)", "User manual (F1)"),
+        ["Manual de utilizare"] = ("Felhasználói kézikönyv", "User manual"),
+        ["Plati"] = ("Kifizetések", "Payments"),
+        ["Incasari"] = ("Befizetések", "Receipts"),
+        ["Plata Facturi"] = ("Számlák kifizetése", "Pay invoices"),
+        ["Incasare Facturi"] = ("Számlák befizetése", "Collect invoices"),
+        ["Ciorne operate"] = ("Rögzített piszkozatok", "Saved drafts"),
+        ["Registre"] = ("Nyilvántartások", "Registers"),
+        ["Fisa Furnizor"] = ("Szállítói karton", "Supplier statement"),
+        ["Fisa Client"] = ("Vevői karton", "Customer statement"),
+        ["Arhivare"] = ("Archiválás", "Archiving"),
+        ["Administrare Meniuri"] = ("Menük adminisztrációja", "Menu administration"),
+        ["Ferestre coloane"] = ("Ablakok oszlopai", "Window columns"),
+        ["Limite numerar"] = ("Készpénzkorlátok", "Cash limits"),
+        ["Confirmare"] = ("Megerősítés", "Confirmation"),
+        ["Iesiti din program?"] = ("Kilép a programból?", "Exit the program?"),
+        ["Coloane afisate"] = ("Megjelenített oszlopok", "Visible columns"),
+        ["Lipsa date"] = ("Nincs adat", "No data"),
+        ["Pagina"] = ("Oldal", "Page"),
+    };
+
+    /// <summary>
+    /// The Romanian source and the text last written for one control, menu item or grid column.
+    /// </summary>
+    sealed class Source { internal string Ro = "", Shown = ""; }
+    static readonly ConditionalWeakTable<object, Source> Sources = new();
+    static readonly HashSet<Form> Seen = new();
+    static bool initialized;
+
+    internal static string Language { get; private set; } = "RO";
+    internal static string ManualFileName => "Plati_kezikonyv_" + Language + ".pdf";
+    internal static Func<IWin32Window?, bool>? ExitConfirmationForTest { get; set; }
+
+    internal static void SetLanguage(string code)
+    {
+        code = (code ?? "").Trim().ToUpperInvariant();
+        Language = code is "HU" or "EN" ? code : "RO";
+    }
+
+    internal static string T(string text) =>
+        Language == "RO" || text == null || !Table.TryGetValue(text, out var t) ? text : Language == "HU" ? t.Hu : t.En;
+
+    internal static DialogResult Show(string text, string caption = "", MessageBoxButtons buttons = MessageBoxButtons.OK, MessageBoxIcon icon = MessageBoxIcon.None) =>
+        MessageBox.Show(T(text), T(caption), buttons, icon);
+
+    internal static DialogResult Show(IWin32Window owner, string text, string caption = "", MessageBoxButtons buttons = MessageBoxButtons.OK, MessageBoxIcon icon = MessageBoxIcon.None) =>
+        MessageBox.Show(owner, T(text), T(caption), buttons, icon);
+
+    internal static bool ConfirmExit(IWin32Window owner) =>
+        ExitConfirmationForTest != null ? ExitConfirmationForTest(owner) : Show(owner, "Iesiti din program?", "PLATI", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
+
+    internal static bool Confirm(string text) => Show(text, "Confirmare", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes;
+
+    /// <summary>
+    /// Windows opened from now on are translated when the first message after their opening passes
+    /// through the loop, before they are painted. InputNavigation.Initialize() (here) and
+    /// ColumnVisibility.Observe(form) (before Refresh, while titles are still Romanian) belong here
+    /// once their files are in the build.
+    /// </summary>
+    internal static void Initialize()
+    {
+        if (initialized) return;
+        initialized = true;
+        Application.AddMessageFilter(new NewWindows());
+    }
+
+    sealed class NewWindows : IMessageFilter
+    {
+        public bool PreFilterMessage(ref Message m)
+        {
+            foreach (Form form in Application.OpenForms)
+                if (Seen.Add(form))
+                {
+                    form.Disposed += (_, _) => Seen.Remove(form);
+                    Refresh(form);
+                }
+            return false;
+        }
+    }
+
+    internal static void Apply(Control root) => Refresh(root);
+
+    internal static void Refresh(Control root)
+    {
+        // Data controls are left whole, together with their inner parts.
+        if (root is TextBoxBase or ListControl or UpDownBase or DateTimePicker) return;
+        // Panel covers TabPage, FlowLayoutPanel and TableLayoutPanel.
+        if (root is Form or Label or ButtonBase or GroupBox or Panel) root.Text = Translate(root, root.Text);
+        if (root is ToolStrip strip) Refresh(strip.Items);
+        if (root is DataGridView grid)
+        {
+            foreach (DataGridViewColumn column in grid.Columns) column.HeaderText = Translate(column, column.HeaderText);
+            return;
+        }
+        foreach (Control child in root.Controls) Refresh(child);
+    }
+
+    static void Refresh(ToolStripItemCollection items)
+    {
+        foreach (ToolStripItem item in items)
+        {
+            if (item is ToolStripControlHost host) { Refresh(host.Control); continue; }
+            item.Text = Translate(item, item.Text);
+            if (item is ToolStripDropDownItem menu) Refresh(menu.DropDownItems);
+        }
+    }
+
+    /// <summary>
+    /// A text that differs from the one last written was set by the program, so it becomes the
+    /// new source; the result is always T(source), so repeated passes change nothing.
+    /// </summary>
+    static string Translate(object owner, string text)
+    {
+        if (string.IsNullOrEmpty(text)) return text;
+        var source = Sources.GetValue(owner, _ => new Source { Ro = text, Shown = text });
+        if (text != source.Shown) source.Ro = text;
+        return source.Shown = T(source.Ro);
+    }
+}
