@@ -83,15 +83,15 @@ internal static class Dictionar
 
     /// <summary>
     /// Windows opened from now on are translated when the first message after their opening passes
-    /// through the loop, before they are painted. InputNavigation.Initialize() (here) and
-    /// ColumnVisibility.Observe(form) (before Refresh, while titles are still Romanian) belong here
-    /// once their files are in the build.
+    /// through the loop, before they are painted. Enter/Shift+Enter navigation starts here, and each
+    /// new window gets its saved column choices (before Refresh, while titles are still Romanian).
     /// </summary>
     internal static void Initialize()
     {
         if (initialized) return;
         initialized = true;
         Application.AddMessageFilter(new NewWindows());
+        InputNavigation.Initialize();
     }
 
     sealed class NewWindows : IMessageFilter
@@ -102,6 +102,7 @@ internal static class Dictionar
                 if (Seen.Add(form))
                 {
                     form.Disposed += (_, _) => Seen.Remove(form);
+                    ColumnVisibility.Observe(form);
                     Refresh(form);
                 }
             return false;
