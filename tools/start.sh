@@ -1,4 +1,4 @@
 #!/bin/bash
-# Starts Plati on a virtual display, with Plati.ini and the Help manuals beside the exe.
-cd "$(dirname "$0")/.." && . tools/setup.sh && dotnet build Plati.csproj -v q -nologo && \
+# Starts Plati on a virtual display, with Plati.ini and the Help manuals beside the exe, on freshly built databases.
+cd "$(dirname "$0")/.." && . tools/setup.sh && bash tools/databases.sh && dotnet build Plati.csproj -v q -nologo && \
   cd bin/Debug/net48 && MONO_IOMAP=all xvfb-run -a mono Plati.exe "$@"
