@@ -237,7 +237,7 @@ internal sealed partial class PaymentRepository
             // Allocating balance + 1 (for example 11 against a balance of 10) must fail. This
             // shows that existing BO receipts already reduce what is available.
             bool over = false; try { await Save(req with { Confirm = true, Amount = positive.Balance + 1, Lines = new() { new PaymentLine(positive.Id, positive.Value, positive.Balance + 1, "RON") } }, true); }
-            catch (Exception ex) when (ex.Message.Contains("Allocation exceeds")) { over = true; }
+            catch (Exception ex) when (ex.Message.Contains("Sold disponibil:")) { over = true; }
             if (!over) throw new("Existing BO receipts not deducted from available balance.");
             // Saving as a draft gives revision 1, and ConfirmDraft raises it to 2.
             await Save(req);

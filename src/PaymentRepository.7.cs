@@ -176,14 +176,14 @@ internal sealed partial class PaymentRepository
 						PaymentPrintLayout.Draw(graphics, new Rectangle(55, 55, 717, 1059), fxSnapshot, PaymentPrintLayout.Paginate(fxSnapshot, 85), ref first, 1);
 						image.Save(Path.Combine(folderName, "fx-payment-print.png"));
 					}
-					// Inside the loop, docs.Last() is the current invoice. The EUR report must
+					// The report keys manual invoices by their negated id. The EUR report must
 					// show 121 settled and nothing left, counted in euros.
-					DataRow row = (await DetailedReport(DetailedReportKind.Documents, direction, DateTime.Today, DateTime.Today, false, false, "EUR")).Master.Rows.Cast<DataRow>().Single((DataRow x) => x["ID"].ToString() == docs.Last().ToString());
+					DataRow row = (await DetailedReport(DetailedReportKind.Documents, direction, DateTime.Today, DateTime.Today, false, false, "EUR")).Master.Rows.Cast<DataRow>().Single((DataRow x) => (long)x["Cheie"] == -id);
 					if ((decimal)row["PLATI_rendezett"] != 121m || (decimal)row["Rest"] != 0m)
 					{
 						throw new Exception("EUR report uses payment currency instead of invoice currency.");
 					}
-					row = (await DetailedReport(DetailedReportKind.Payments, direction, DateTime.Today, DateTime.Today, false, false, "RON")).Master.Rows.Cast<DataRow>().Single((DataRow x) => x["ID"].ToString() == crossId.ToString());
+					row = (await DetailedReport(DetailedReportKind.Payments, direction, DateTime.Today, DateTime.Today, false, false, "RON")).Master.Rows.Cast<DataRow>().Single((DataRow x) => (long)x["Cheie"] == crossId);
 					if ((decimal)row["PLATI_rendezett"] != 512.35m)
 					{
 						throw new Exception("RON act report sums native EUR instead of RON.");
@@ -193,21 +193,24 @@ internal sealed partial class PaymentRepository
 					{
 						throw new Exception("FX acts list missing currencies.");
 					}
-					// Each operation here must fail: re-confirming a confirmed act, a rate that no
-					// longer matches the amount, and a EUR account on a RON act. The text argument
-					// is tied to each rejection.
-					await AssertFxInvalid(() => ConfirmDraft(crossId, 1), "header cannot change");
-					await AssertFxInvalid(() => Save(cross with
+					// Each operation here must fail: an allocation edit that changes the confirmed
+					// header's rate, EUR lines on a RON act without a manual rate, and a EUR account
+					// on a RON act. The text argument is tied to each rejection.
+					await AssertFxInvalid(() => Save(loaded.Request with
 					{
 						ExchangeRate = 5m
+					}, true, crossId, 3, true), "header cannot change");
+					await AssertFxInvalid(() => Save(cross with
+					{
+						ExchangeRate = null
 					}, true, crossId, 2), "curs manual");
 					await AssertFxInvalid(() => Save(cross with
 					{
 						FirmAccountId = eur
 					}, true, crossId, 2), "Invalid payment account");
-					// The lookup is by the native act's number, and the archived item must report
+					// The lookup is by the manual invoice's id, and the archived item must report
 					// EUR.
-					ArchiveDocument fx = (await ArchiveDocuments()).Single((ArchiveDocument x) => x.Number == native.Number);
+					ArchiveDocument fx = (await ArchiveDocuments()).Single((ArchiveDocument x) => x.Id == id);
 					if (fx.Currency != "EUR")
 					{
 						throw new Exception("Archive currency missing.");
@@ -256,20 +259,13 @@ internal sealed partial class PaymentRepository
 				{
 					throw new Exception("Signed FX half-cent rounding incorrect.");
 				}
-				// Types 3 and 4 must reject RON acts settling EUR lines. Here docs.Last() is the
-				// storno invoice.
+				// Types 3 and 4 (CEC, bilet la ordin) must reject the refund as a EUR act.
 				int[] types = new int[2] { 3, 4 };
+				cs outer = new cs { bhc = this, refund = refund };
+				outer.bhh = outer;
 				for (int k = 0; k < types.Length; k++)
 				{
-					int type = types[k];
-					await AssertFxInvalid(
-						() => Save(new PaymentRequest(type, 2, "FX", Guid.NewGuid().ToString("N"),
-							DateTime.Today, DateTime.Today, 21m, "EUR cross",
-							"", "", tag + "RON", "TEST", false, new List<PaymentLine>(1)
-							{
-								new PaymentLine(-docs.Last(), 121m, 21m, "EUR")
-							}, accounts[0], "INCASARE", null, "RON", 5m), false),
-						"CEC/BO");
+					await AssertFxInvalid(new RefundScope { type = types[k], Outer = outer }.SaveRefundAsync, "CEC/BO");
 				}
 				Console.WriteLine("PASS EUR invoices; native EUR and manual-rate RON settlement; signed refund; per-allocation rounding; account currency; draft/confirm/cancel; archive; currency-separated reports and print");
 		}
