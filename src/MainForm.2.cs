@@ -173,50 +173,12 @@ internal sealed partial class MainForm:Form{
         var history=new CheckBox{Text="Include anulate",AutoSize=true};
         tools.Controls.AddRange([add,edit,cancel,history]);
         dialog.Controls.Add(manual);
-        // This label is Controls[1] because the grid was added first; the local Refresh finds the
-        // label by that index.
         dialog.Controls.Add(new Label{Dock=DockStyle.Top,Height=45,Text="Facturi manuale numai in PLATI. Baza + TVA; retur/storno negativ. Facturile cu istoric de alocari nu pot fi modificate; actele active impiedica anularea.\nAchitare: Acte de plata / Acte de incasare. Arhivare / restaurare: meniul Arhivare."});
         dialog.Controls.Add(tools);
-        var rows=new List<ManualInvoice>();
-        add.Click+=(_,_)=>{
-            using var form=new ManualInvoiceForm(paymentRepository);
-            if(form.ShowDialog(dialog)==DialogResult.OK){
-                paymentRepository.AddManual(form.Invoice!);
-                // Refresh runs before the main data reload so the new invoice's row exists before
-                // it is selected by ID.
-                Refresh();data=Documents.Load(client.Snapshot());Filter();
-                manual.Rows.Cast<DataGridViewRow>().FirstOrDefault(r=>Convert.ToInt64(r.Cells["ID"].Value)==form.Invoice!.Id)!.Selected=true;
-            }
-        };
-        edit.Click+=(_,_)=>{
-            if(manual.CurrentRow?.Tag is not ManualInvoice current){Dictionar.Show("Selectati o factura.");return;}
-            // Any voucher usage, allocation or credit blocks an edit; for example, Allocations 0
-            // and Credits 50 give a sum of 50 and block it.
-            if(rows.Exists(x=>x.Id==current.Id&&(x.VoucherUsage>0||x.Allocations+x.Credits>0))){Dictionar.Show("Completarea consuma deja valoarea; stornati separat creditul.");return;}
-            using var form=new ManualInvoiceForm(paymentRepository,current);
-            if(form.ShowDialog(dialog)==DialogResult.OK){
-                paymentRepository.UpdateManual(form.Invoice!);
-                Refresh();data=Documents.Load(client.Snapshot());Filter();
-                manual.Rows.Cast<DataGridViewRow>().FirstOrDefault(r=>Convert.ToInt64(r.Cells["ID"].Value)==form.Invoice!.Id)!.Selected=true;
-            }
-        };
-        cancel.Click+=(_,_)=>{
-            if(manual.CurrentRow?.Tag is not ManualInvoice current){Dictionar.Show("Selectati o factura.");return;}
-            if(rows.Exists(x=>x.Id==current.Id&&(x.VoucherUsage>0||x.Allocations+x.Credits>0))){Dictionar.Show("Anularea blocata. Verificati referintele BO/alocarile.");return;}
-            if(Dictionar.Confirm("Anulare logica factura manuala. Se pastreaza istoricul."))
-                try{paymentRepository.CancelManual(current.Id);Refresh();data=Documents.Load(client.Snapshot());Filter();}
-                catch(BusyDocumentException ex){Dictionar.Show(ex.Message);}
-        };
-        // Toggling the checkbox reloads the grid, including or excluding cancelled invoices.
-        history.CheckedChanged+=(_,_)=>Refresh();
-        dialog.Shown+=(_,_)=>{Refresh();manual.AutoResizeColumns(DataGridViewAutoSizeColumnsMode.AllCells);};
+        // The handlers live in ManualInvoicesDialog (MainForm.5.cs, Plati.cs), which reads these controls.
+        var v=new ManualInvoicesDialog{owner=this,form=dialog,grid=manual,history=history,top=tools,rows=[]};
+        add.Click+=v.NewClick;edit.Click+=v.EditClick;cancel.Click+=v.CancelClick;history.CheckedChanged+=v.HistoryChanged;dialog.Shown+=v.RefreshClick;
         dialog.ShowDialog(this);
-        // Reloads the grid from the repository according to the history checkbox and rewrites the
-        // help label to show the current history state.
-        void Refresh(){
-            rows=paymentRepository.Manuals(history.Checked);ManualInvoices.Fill(manual,rows);
-            ((Label)dialog.Controls[1]).Text=$"Facturi manuale PLATI. Istoric: {history.Checked}. Baza + TVA; retur/storno negativ; maxim 500 caractere descriere.";
-        }
         }finally{dialog.Dispose();}
     }
 

@@ -21,6 +21,7 @@ internal sealed partial class MainForm : Form
         // Tooltips are enabled for the whole strip; the Root helper below adds each new branch at
         // the top level, and later steps relocate some of them.
         var menu = new MenuStrip { ShowItemToolTips = true };
+        var actions = new MenuActions { menu = menu, owner = this };
 
         ToolStripMenuItem Root(string text)
         {
@@ -30,46 +31,46 @@ internal sealed partial class MainForm : Form
         }
 
         var ops = Root("Operatii");
-        Item(ops, "Documente de intrari", () => from.Value = new DateTime(2024, 1, 1));
+        Item(ops, "Documente de intrari", actions.OpenPaymentReceipts);
         Item(ops, "Documente de iesiri", () => OpenOutgoing(false));
         Item(ops, "Facturi manuale PLATI", OpenManualInvoices);
         Item(ops, "EUR - facturi / plati / incasari", OpenFx);
         var collectionMenu = new ToolStripMenuItem("Incasari") { Name = "/operatii/incasari" };
         ops.DropDownItems.Add(collectionMenu);
-        Item(collectionMenu, "Incasare Facturi", OpenReceipt);
+        Item(collectionMenu, "Incasare Facturi", actions.OpenReceiptInvoices);
         // DropDownItems[^1] is the entry that Item has just appended, so it gets the Name here;
         // the same pattern is used for the payment entry below.
         collectionMenu.DropDownItems[^1].Name = "/operatii/acte-de-incasare";
-        Item(collectionMenu, "Ciorne operate", OpenReceipts);
-        Item(ops, "Chitante BO - vizualizare", OpenBoReceiptSettlements);
+        Item(collectionMenu, "Ciorne operate", actions.OpenReceiptDrafts);
+        Item(ops, "Chitante BO - vizualizare", actions.OpenOutgoingConsole);
         Item(ops, "Inchidere avize cu facturi", OpenAvizes);
         var paymentMenu = new ToolStripMenuItem("Plati") { Name = "/operatii/plati" };
         ops.DropDownItems.Insert(0, paymentMenu);
-        Item(paymentMenu, "Plata Facturi", OpenPayments);
+        Item(paymentMenu, "Plata Facturi", actions.OpenPaymentInvoices);
         paymentMenu.DropDownItems[^1].Name = "/operatii/acte-de-plata";
-        Item(paymentMenu, "Ciorne operate", OpenPayments_ciorne);
+        Item(paymentMenu, "Ciorne operate", actions.OpenPaymentDrafts);
         // Removing and reinserting at index 1 places Incasari directly after Plati, which was
         // inserted at index 0.
         ops.DropDownItems.Remove(collectionMenu);
         ops.DropDownItems.Insert(1, collectionMenu);
         var rep = Root("Rapoarte");
         rep.Name = "ReportsMenu";
-        Item(rep, "Fisa Furnizor", () => report = ReportMode.Supplier);
-        Item(rep, "Fisa Client", () => report = ReportMode.Client);
+        Item(rep, "Fisa Furnizor", actions.OpenSupplierStatement);
+        Item(rep, "Fisa Client", actions.OpenCustomerStatement);
         var orders = new ToolStripMenuItem("Dispozitii") { Name = "/dispozitii" };
         ops.DropDownItems.Add(orders);
-        Item(orders, "Dispozitii de plata", OpenPaymentOrders);
-        Item(orders, "Dispozitii de incasare", OpenReceiptOrders);
+        Item(orders, "Dispozitii de plata", actions.OpenPaymentOrders);
+        Item(orders, "Dispozitii de incasare", actions.OpenReceiptOrders);
         var registers = new ToolStripMenuItem("Registre") { Name = "Registers" };
         rep.DropDownItems.Add(registers);
         var cashMenu = new ToolStripMenuItem("Registru de casa") { Name = "/registru-de-casa" };
         registers.DropDownItems.Add(cashMenu);
-        Item(cashMenu, "Registru de casa RON", () => OpenCashRegister("RON"));
-        Item(cashMenu, "Registru de casa EUR", () => OpenCashRegister("EUR"));
+        Item(cashMenu, "Registru de casa RON", actions.OpenCashRon);
+        Item(cashMenu, "Registru de casa EUR", actions.OpenCashEur);
         var bankMenu = new ToolStripMenuItem("Registru de banca") { Name = "/registru-de-banca" };
         registers.DropDownItems.Add(bankMenu);
-        Item(bankMenu, "Registru de banca RON", () => OpenBankRegister("RON"));
-        Item(bankMenu, "Registru de banca EUR", () => OpenBankRegister("EUR"));
+        Item(bankMenu, "Registru de banca RON", actions.OpenBankRon);
+        Item(bankMenu, "Registru de banca EUR", actions.OpenBankEur);
 
         var up = Root("Actualizare");
         Item(up, "Sold initial - clienti / furnizori", OpenOpeningSettlements);
@@ -83,14 +84,14 @@ internal sealed partial class MainForm : Form
         var cent = Root("Centralizator");
         Item(cent, "Centralizator pe parteneri", ShowPartnerSummary);
         Item(cent, "Facturi manuale PLATI", OpenManualInvoices);
-        Item(cent, "Documente cu detalii acte", OpenDocumentsWithAccountDetails);
-        Item(cent, "Acte cu detalii documente", OpenAccountsWithDocumentDetails);
-        Item(cent, "CEC / BO scadente", OpenScadenteCecBo);
-        Item(cent, "Dispozitii de incasare - plata", OpenDispositions);
-        Item(cent, "Avansuri - perioada / toti partenerii", ShowAdvancesReport);
+        Item(cent, "Documente cu detalii acte", actions.ReportDocuments);
+        Item(cent, "Acte cu detalii documente", actions.ReportPayments);
+        Item(cent, "CEC / BO scadente", actions.ReportDueInstruments);
+        Item(cent, "Dispozitii de incasare - plata", actions.ReportOrders);
+        Item(cent, "Avansuri - perioada / toti partenerii", actions.ReportAdvances);
         Item(cent, "Avansuri - partenerul selectat", OpenAdvances);
-        Item(cent, "Avize inchise / neinchise in perioada", OpenClosedOpenAvize);
-        Item(cent, "Facturi care au inchis avize", OpenInvoicesClosingAvizes);
+        Item(cent, "Avize inchise / neinchise in perioada", actions.ReportAvizes);
+        Item(cent, "Facturi care au inchis avize", actions.ReportAvizInvoices);
         Item(cent, "Avize si facturi asociate", OpenAvizes);
         cent.DropDownItems.Add(new ToolStripSeparator());
         Item(cent, "Export CSV (Excel)", ExportCsv);
@@ -103,7 +104,7 @@ internal sealed partial class MainForm : Form
         // any failure in either step is shown with the menu title instead.
         Item(check, "Actualizare din supermarket-bo", async () =>
         {
-            try { await paymentRepository.DetectBoUpdate(); await LoadData(); Dictionar.Show("Actualizarea BO a fost sincronizata si baza PLATI a fost compactata."); }
+            try { await paymentRepository.DetectBoUpdate(); await LoadData(); Dictionar.Show("Contul firmei din BO a fost sincronizat in PLATI."); }
             catch (Exception ex) { Dictionar.Show(ex.Message, "Actualizare BO"); }
         });
 
@@ -120,13 +121,13 @@ internal sealed partial class MainForm : Form
         // Entries are named by index, so indexes 0, 1 and 2 hold only while the three Item calls
         // stay in this order.
         admin.DropDownItems[0].Name = "AdministrationMenus";
-        Item(admin, "Ferestre coloane", ResetColumnsPrompt);
+        Item(admin, "Ferestre coloane", actions.OpenColumnAdministration);
         admin.DropDownItems[1].Name = "AdministrationColumns";
         Item(admin, "Limite numerar", () =>
         {
             try
             {
-                using var form = new CashLimitsForm();
+                using var form = new CashLimitForm(paymentRepository);
                 form.ShowDialog(this);
             }
             catch (Exception ex)
@@ -153,7 +154,7 @@ internal sealed partial class MainForm : Form
 
         menu.Items.Add(exitMenu);
         menu.Items.Add(manualMenu);
-        FormClosing += (_, _) => MenuVisibility.Capture(menu.Items, "");
+        FormClosing += actions.ConfirmClosing;
 
         // Centralizator becomes a submenu of Rapoarte, which also holds Registre.
         cent.Name = "/centralizator";
@@ -277,9 +278,9 @@ internal sealed partial class MainForm : Form
             while (position < rows.Count && y + lineHeight < e.MarginBounds.Bottom - 35)
             {
                 Document r = rows[position++];
-                // Partner and series/number pass through Shorten with their column widths. Amounts
+                // Partner and series/number pass through Cut with their column widths. Amounts
                 // are right-aligned in 12 characters with two decimals.
-                string line = $"{Shorten(r.Name, 28),-28} {Shorten($"{r.Series}/{r.Number}", 18),-18} {r.Due,-10} {r.Value,12:N2} {r.Paid,12:N2} {r.Value - r.Paid,12:N2}";
+                string line = $"{Cut(r.Name, 28),-28} {Cut($"{r.Series}/{r.Number}", 18),-18} {r.Due,-10} {r.Value,12:N2} {r.Paid,12:N2} {r.Value - r.Paid,12:N2}";
                 e.Graphics.DrawString(line, font, Brushes.Black, e.MarginBounds.Left, y);
                 y += lineHeight;
             }

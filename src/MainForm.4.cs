@@ -3,8 +3,8 @@
  * workspace opened from it. LoadData reads documents and the shop name, then Filter narrows `data`
  * by period, report mode, the unpaid box, the search text and the source, rebuilds the partner
  * list and shows the selected partner's documents. OpenPaymentsCore builds its own grids, tabs and
- * buttons around a local Showing routine that rebinds them. Each action calls paymentRepository
- * and then RefreshAfterSave, which closes matching child forms and redraws. ValidateLayout and the
+ * buttons and hands them to a PartnerPaymentsView, whose handlers call paymentRepository and
+ * reload the acts. ValidateLayout and the
  * testMode path check layout and behaviour without a real connection.
  */
 using System.ComponentModel;
@@ -52,73 +52,15 @@ var summary=new Label{Dock=DockStyle.Bottom,Height=45,Padding=new(6)};
 // The Fill control is added first, so the later docked summary and button bar take their edges
 // before the split fills the rest.
 form.Controls.Add(split);form.Controls.Add(summary);form.Controls.Add(buttons);
-// Redraws the workspace. In invoice view only invoiceGrid is rebound from PaymentInvoices. Outside
-// invoice view, the all-acts branch loads every act of the partner through paymentRepository.Open.
-// The other branch loads a statement for the selected act together with its saved selection in
-// links. Both keep rows by kind and, when the unpaid box is checked, only rows with nonzero
-// OUTSTANDING. SyncLinks errors are swallowed.
-async Task Showing(){var request=++detailRequest;summary.Text="Se citesc actele si soldurile...";
- // Due mode keeps invoices due today or earlier, and until mode keeps those due strictly before
- // the "to" date. The grid sort is restored from invoiceSort, with "Numar" as the fallback. Alert
- // rows turn khaki. The first row is selected and used directly, because the handler is muted
- // while bindingInvoices is true. SyncLinks runs once, and only when rows exist.
- if(invoiceView){IEnumerable<Document> invoices=DocumentLists.PaymentInvoices(invoiceSource,id,includeUnpaid.Checked,from.Value.Date,to.Value.Date,Convert.ToString(sourceFilter.SelectedItem)??"",false,false);if(invoiceDue)invoices=invoices.Where(x=>x.Due.Date<=DateTime.Today);if(invoiceUntil)invoices=invoices.Where(x=>x.Due.Date<to.Value.Date);bool syncing=true;try{bindingInvoices=true;invoiceGrid.DataSource=DocumentLists.Table(invoices);DataGridWorkspace.PrepareBalanceColumns(invoiceGrid);DataGridWorkspace.Configure(invoiceGrid,new[]{"Numar","Data_doc","Data_rec","Partener","Valoare","Sold"},null,"Sold",false);invoiceGrid.Sort(DataGridWorkspace.SortColumn(invoiceGrid,invoiceSort)??invoiceGrid.Columns["Numar"],ListSortDirection.Ascending);foreach(DataGridViewRow invoiceRow in invoiceGrid.Rows)if(Convert.ToBoolean(invoiceRow.Cells["Alert"].Value))invoiceRow.DefaultCellStyle.BackColor=Color.Khaki;if(invoiceGrid.Rows.Count>0){invoiceGrid.CurrentCell=invoiceGrid.Rows[0].Cells["Numar"];UseInvoiceCurrent();}else syncing=false;}finally{bindingInvoices=false;}while(syncing){syncing=false;try{await SyncLinks(links,true);}catch{}}}
- else if(showAllActs){actTable=DocumentLists.Table(await paymentRepository.Open(id,includeCancelled.Checked));try{await SyncLinks(links,true);}catch{}grid.DataSource=DocumentLists.Table(actTable.AsEnumerable().Where(row=>(paymentRepository.Kind(row.Field<string>("KIND")??"")!="D" && (paymentRepository.Kind(row.Field<string>("KIND")??"")=="D")==advancesOnly) && (!includeUnpaid.Checked || row.Field<decimal>("OUTSTANDING")!=0)));}
- else{Document? d=grid.CurrentRow?.DataBoundItem as Document;if(d is null){summary.Text="Selectati un act.";grid.DataSource=null;detail.DataSource=null;return;}actTable=DocumentLists.Table(await paymentRepository.Statement(id,d.Id,links.TryGetValue(d.Id,out var selection)?selection:null));try{await SyncLinks(links,true);}catch{}grid.DataSource=DocumentLists.Table(actTable.AsEnumerable().Where(row=>(paymentRepository.Kind(row.Field<string>("KIND")??"")!="D" && (paymentRepository.Kind(row.Field<string>("KIND")??"")=="D")==advancesOnly) && (!includeUnpaid.Checked || row.Field<decimal>("OUTSTANDING")!=0)));}
- // Detail rows are this partner's Details whose BoId equals the selected act's Id. With the unpaid
- // box checked they are further limited to rows where Paid differs from Amount. Each row becomes
- // one line per link, with Linked set to Applied, or 0 for a null link. Setting CurrentCell raises
- // grid.SelectionChanged and so enqueues another refresh. The sum reads "SOLD" or else "Sold": two
- // acts of 100 and 50.5 give "2 act(e), 150.50 sold filtrat", with separators taken from the
- // culture.
- detail.DataSource=grid.CurrentRow?.DataBoundItem is Document actDoc?DocumentLists.Table(System.Linq.Enumerable.SelectMany(System.Linq.Enumerable.Where(System.Linq.Enumerable.Where(await paymentRepository.Details(id),document=>document.BoId==actDoc.Id),row=>!includeUnpaid.Checked || row.Paid!=row.Amount),row=>System.Linq.Enumerable.Select(row.Links,link=>(row.Id,row.Party,row.Amount,row.Paid,Linked:link?.Applied??0)))):null;if(grid.Columns.Contains("BO_ID"))grid.Columns["BO_ID"].Visible=false;if(grid.Columns.Contains("REF"))grid.Columns["REF"].SortMode=DataGridViewColumnSortMode.NotSortable;grid.ClearSelection();if(grid.Rows.Count>0)grid.CurrentCell=grid.Rows[0].Cells[grid.Columns["NUMAR"]?.Index??0];if(grid.Columns.Contains("NUMAR"))DataGridWorkspace.Configure(grid,new[]{"NUMAR","DATA_DOC","DATA","PARTENER","VALOARE","ACHITAT","SOLD"},null,null,false);if(detail.Columns.Contains("BO_ID"))detail.Columns["BO_ID"].Visible=false;if(detail.Columns.Contains("Facturat"))detail.Columns["Facturat"].HeaderText="Linked";if(detail.Columns.Contains("LINKED"))detail.Columns["LINKED"].Visible=true;summary.Text=invoiceView?$"{grid.Rows.Count} factura(e) FURNIZOR_I. Selectia hibrida este salvata fara sa platiti inainte de Confirm.":$"{grid.Rows.Count} act(e), {grid.Rows.Cast<DataGridViewRow>().Sum(r=>Convert.ToDecimal(r.Cells[grid.Columns.Contains("SOLD")?"SOLD":"Sold"].Value)):N2} sold filtrat";}
-// Any kind other than "INCASARE" is treated as "PLATA" when matching child forms. The while loop
-// ends only once a closed form no longer appears in services.Forms. The main report is reset to
-// All and its unpaid box cleared, then Showing runs and the saved document is reselected by Id and
-// Kind. AutoBankReceipt is started without being awaited.
-async Task RefreshAfterSave(long docId,string kind,long movementId=0,bool printAfterSave=false){var customer=id;var dir=kind=="INCASARE"?"INCASARE":"PLATA";if(FormServices.Current is null)throw new InvalidOperationException("Services:FormServices nu este initializat.");var services=FormServices.Current;bool fromForm(Form? f)=>f is IPaymentForm frm && frm.CustomerId==customer && frm.Direction==dir;while(services.Forms.FirstOrDefault(fromForm) is IPaymentForm child)child.Close();if(printAfterSave)await PrintPayment(kind,docId);report=ReportMode.All;unpaidOnly.Checked=false;invoiceGrid.ClearSelection();grid.ClearSelection();links.Clear();await Showing();for(int a=0;a<grid.Rows.Count;a++){if(grid.Rows[a].DataBoundItem is Document d && d.Id==docId && (d.Kind??"")==kind){grid.CurrentCell=grid.Rows[a].Cells["NUMAR"];break;}}if(kind=="INCASARE")_=AutoBankReceipt(id,name);}
-// The sort is remembered so the next rebind in Showing restores it.
-invoiceGrid.Sorted+=(_,_)=>{invoiceSort=DataGridWorkspace.SortDefinition(invoiceGrid);};
-invoiceGrid.SelectionChanged+=(_,_)=>{if(!bindingInvoices)UseInvoiceCurrent();};
-// Positive amounts in the debit column are shown in red.
-invoiceGrid.CellFormatting+=(_,e)=>{if(e.ColumnIndex>=0&&invoiceGrid.Columns[e.ColumnIndex].DataPropertyName==DocumentLists.DebitColumn&&e.Value is decimal amount&&amount>0)e.CellStyle.ForeColor=Color.Red;};
-includeUnpaid.CheckedChanged+=(_,_)=>EnqueueRefresh();
-// Any tab but the first shows all the partner's acts. Tabs 0 and 1 take the shared grid, while tab
-// 2 leaves it where it was.
-if(tabs!=null)tabs.SelectedIndexChanged+=(_,_)=>{showAllActs=tabs.SelectedIndex!=0;if(tabs.SelectedIndex==1)allActsTab!.Controls.Add(grid);else if(tabs.SelectedIndex==0)invoiceActsTab!.Controls.Add(grid);EnqueueRefresh();};
-grid.SelectionChanged+=(_,_)=>EnqueueRefresh();
-// In invoice view, InvoiceSelectionForm receives the selection already saved for the current
-// invoice. After OK the new selection is stored under InvoiceId, kept while Showing redraws, then
-// written by SaveLinks and dropped. A saved AddPaymentForm refreshes through RefreshAfterSave
-// without being awaited. A null from CreateForm or any result other than OK changes nothing.
-add.Click+=async(_,_)=>{using IPaymentForm f=invoiceView?new InvoiceSelectionForm(id,name,invoiceSource,links.TryGetValue(((Document)(invoiceGrid.CurrentRow?.DataBoundItem??null!)).Id,out var prior)?prior:null):new AddPaymentForm(id,name,advancesOnly,advancesOnly?null:(grid.CurrentRow?.DataBoundItem as Document));using var d=CreateForm(f);if(d is null || d.ShowDialog(form)!=DialogResult.OK)return;links.Clear();unpaidOnly.Checked=false;if(f is InvoiceSelectionForm invoice)links[invoice.InvoiceId]=invoice.LinksData;if(f is AddPaymentForm payment)_=RefreshAfterSave(payment.DocumentId,payment.Kind,printAfterSave:payment.PrintAfterSave);else try{await Showing();await SaveLinks(links);links.Clear();}catch(Exception ex){Dictionar.Show(ex.Message);}};
-// Rows with Id -2 are DOC-2 distribution lines and cannot be edited as single acts. The same
-// AddPaymentForm is reused with Edit set.
-edit.Click+=async(_,_)=>{if(grid.CurrentRow?.DataBoundItem is not Document selected){Dictionar.Show("Selectati un document.");return;}if(selected.Id==-2){Dictionar.Show("Liniile din DOC-2 nu sunt partide individuale. Modificati DOC-2 sau faceti o plata curenta.");return;}using IPaymentForm f=new AddPaymentForm(id,name,advancesOnly,selected){Edit=true};using var d=CreateForm(f);if(d is null || d.ShowDialog(form)!=DialogResult.OK)return;links.Clear();unpaidOnly.Checked=false;if(f is AddPaymentForm payment)_=RefreshAfterSave(payment.DocumentId,payment.Kind,printAfterSave:payment.PrintAfterSave);else try{await Showing();await SaveLinks(links);links.Clear();}catch(Exception ex){Dictionar.Show(ex.Message);}};
-// A null Kind is confirmed and refreshed as "PLATA".
-confirm.Click+=async(_,_)=>{if(grid.CurrentRow?.DataBoundItem is not Document selected){Dictionar.Show("Selectati o ciorna.");return;}if(selected.Id==-2){Dictionar.Show("Trebuie sa aveti o ciorna DOC-1.");return;}try{await paymentRepository.Confirm(id,selected.Id,selected.Kind ?? "PLATA");await RefreshAfterSave(selected.Id,selected.Kind ?? "PLATA");}catch(Exception ex){Dictionar.Show(ex.Message);}};
-// Negative ids other than -2 are refused here. A -2 row cancels its DOC-2 through CancelDoc2 with
-// the parent BoId, and other acts go through Cancel. Each path asks for Yes first and refreshes on
-// success.
-cancel.Click+=async(_,_)=>{var d=grid.CurrentRow?.DataBoundItem as Document;if(d==null){Dictionar.Show("Selectati un document.");return;}if(d.Id<0&&d.Id!=-2){Dictionar.Show("Presele manuale se anuleaza prin butonul Anulare.");return;}if(d.Id==-2){if(MessageBox.Show(Dictionar.T("Anulati DOC-2 si presele globale aferente?"),Dictionar.T("Confirmare"),MessageBoxButtons.YesNo)!=DialogResult.Yes)return;try{await paymentRepository.CancelDoc2(id,d.BoId,d.Kind);await RefreshAfterSave(d.BoId,d.Kind);}catch(Exception ex){Dictionar.Show(ex.Message);}return;}if(MessageBox.Show(Dictionar.T("Anulati actul si miscarile legate de el?"),Dictionar.T("Confirmare"),MessageBoxButtons.YesNo)!=DialogResult.Yes)return;try{await paymentRepository.Cancel(d.BoId,d.Kind);await RefreshAfterSave(d.BoId,d.Kind);}catch(Exception ex){Dictionar.Show(ex.Message);}};
-// History is read by BoId and Kind and shown in its own modal grid, with columns sized to all
-// cells.
-history.Click+=async(_,_)=>{if(grid.CurrentRow?.DataBoundItem is not Document d){Dictionar.Show("Selectati un document.");return;}if(d.Id==-2){Dictionar.Show("DOC-2 nu are partide individuale; selectati actul parent și apasati Detalii pe linie afișată.");return;}try{var rows=await paymentRepository.History(d.BoId,d.Kind);using var history=new Form{Text="Istoric act - "+AddPaymentForm.Display(d),Width=900,Height=430,Icon=Program.LoadIcon(),
- StartPosition=FormStartPosition.CenterParent};var g=Grid();ColumnVisibility.Register(g,"payments.history."+(receipts?"INCASARE":"PLATA"));g.Dock=DockStyle.Fill;g.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.AllCells;g.DataSource=DocumentLists.Table(rows);history.Controls.Add(g);history.ShowDialog(form);}catch(Exception ex){Dictionar.Show(ex.Message);}};
-// Prints the bank form for the selected act's Id, in the workspace direction. Invoice view and -2
-// rows are refused with a message.
-void OpenBankPrint(){if(invoiceView){Dictionar.Show("Modelul bancar se listeaza din fila Acte factura, dupa selectarea unui act.");return;}if(grid.CurrentRow?.DataBoundItem is not Document selected){Dictionar.Show("Selectati un act.");return;}if(selected.Id==-2){Dictionar.Show("Selectati actul parent al distribuirii DOC-2.");return;}new Modulprinter().ListareModelBancar(id,selected.Id,(receipts?"INCASARE":"PLATA"));}
-// The print kind is chosen like this: receipts always print "INCASARE". Otherwise a negative BoId
-// prints "MANUAL", AmountLabel "IN" prints "INCASARE", and anything else prints "PLATA". For
-// example, a payment act with BoId -5 prints as MANUAL. The print task is not awaited.
-print.Click+=(_,_)=>{if(invoiceView){Dictionar.Show("Foaia de plata se listeaza din fila Acte factura, dupa selectarea unui act.");return;}if(grid.CurrentRow?.DataBoundItem is not Document selected){Dictionar.Show("Selectati un act.");return;}if(selected.Id==-2){Dictionar.Show("Selectati actul parent al distribuirii DOC-2.");return;}_ = PrintPayment((receipts?"INCASARE":selected.BoId<0?"MANUAL":selected.AmountLabel=="IN"?"INCASARE":"PLATA"),selected.BoId);};
-bankPrint.Click+=(_,_)=>OpenBankPrint();
+// The handlers live in PartnerPaymentsView (Plati.cs, Plati.civet.cs, MainForm.6.cs), which reads these controls and locals.
+var v=new PartnerPaymentsView{owner=this,receipts=receipts,id=id,name=name,advancesOnly=advancesOnly,testMode=testMode,invoiceView=invoiceView,invoiceSort=invoiceSort,invoiceDue=invoiceDue,invoiceUntil=invoiceUntil,showAllActs=showAllActs,invoiceSource=invoiceSource,links=links,form=form,grid=grid,detail=detail,invoiceGrid=invoiceGrid,tabs=tabs!,invoiceActsTab=invoiceActsTab!,allActsTab=allActsTab!,includeUnpaid=includeUnpaid,includeCancelled=includeCancelled,summary=summary,add=add,edit=edit,confirm=confirm,cancel=cancel,print=print,bankPrint=bankPrint};
+invoiceGrid.Sorted+=v.InvoiceSortChanged;invoiceGrid.SelectionChanged+=v.InvoiceSelectionChanged;invoiceGrid.CellFormatting+=v.InvoiceGridCellFormatting;includeUnpaid.CheckedChanged+=v.SyncRequested;if(tabs!=null)tabs.SelectedIndexChanged+=v.TabsSelectedIndexChanged;grid.SelectionChanged+=v.LoadDetail;add.Click+=v.AddClick;edit.Click+=v.EditClick;confirm.Click+=v.ConfirmClick;cancel.Click+=v.cancel_Click;history.Click+=v.HistoryClick;print.Click+=v.PrintClick;bankPrint.Click+=v.BankPrintClick;
 // Setting SelectedIndex raises the tab handler above, which sets showAllActs and enqueues a
 // refresh; the grid is then also placed in the all-acts tab.
 if(tabs!=null){tabs.SelectedIndex=1;allActsTab!.Controls.Add(grid);showAllActs=true;}
 // Test mode draws once, shows the form off screen and outside the taskbar, pumps messages and
 // applies translations before the checks below.
-if(testMode){await Showing();form.ShowInTaskbar=false;form.StartPosition=FormStartPosition.Manual;form.Location=new Point(-20000,-20000);form.Show();Application.DoEvents();Dictionar.Refresh(form);
+if(testMode){await v.LoadPayments();form.ShowInTaskbar=false;form.StartPosition=FormStartPosition.Manual;form.Location=new Point(-20000,-20000);form.Show();Application.DoEvents();Dictionar.Refresh(form);
  if(!invoiceView||tabs==null||!includeUnpaid.Visible)throw new Exception("Invoice workspace controls missing.");
  // The workspace invoice grid must expose the same column names, in the same order, as the main
  // documents grid.
@@ -128,7 +70,7 @@ if(testMode){await Showing();form.ShowInTaskbar=false;form.StartPosition=FormSta
  if(tabs.SelectedIndex!=1 || grid.Rows.Count!=2 || !grid.Rows.Cast<DataGridViewRow>().Any(r=>r.Cells["STARE"].Value?.ToString()=="CIORNA"))throw new Exception("Draft is not reachable in default payment view.");
  // The row count after checking the box is compared with PaymentInvoices called with includeUnpaid
  // true and without the due filters.
- includeUnpaid.Checked=true;int unpaidRows=DocumentLists.PaymentInvoices(invoiceSource,id,true,from.Value.Date,to.Value.Date,Convert.ToString(sourceFilter.SelectedItem)??"",false,false).Count();if(invoiceGrid.Rows.Count!=unpaidRows)throw new Exception("Native unpaid checkbox did not filter invoice rows.");
+ includeUnpaid.Checked=true;int unpaidRows=DocumentLists.PaymentInvoices(v.invoiceSource,id,true,from.Value.Date,to.Value.Date,Convert.ToString(sourceFilter.SelectedItem)??"",false,false).Count();if(invoiceGrid.Rows.Count!=unpaidRows)throw new Exception("Native unpaid checkbox did not filter invoice rows.");
  // Switching back and forth must move the shared grid to each tab and keep both rows.
  includeUnpaid.Checked=false; tabs.SelectedIndex=1; if(grid.Parent!=allActsTab || grid.Rows.Count!=2)throw new Exception("All-partner tab lost draft/advance."); tabs.SelectedIndex=0; if(grid.Parent!=invoiceActsTab)throw new Exception("Invoice tab did not restore payments grid.");
  // A screenshot named by the current language is saved only when PLATI_INVOICE_QA names a folder.
@@ -136,7 +78,7 @@ if(testMode){await Showing();form.ShowInTaskbar=false;form.StartPosition=FormSta
 // Returns before the handlers in the next line are wired and before ShowDialog.
 form.Close();Console.WriteLine("PASS native invoice workspace; main columns; unpaid checkbox; linked/all tab switching");return;}
 // The Shown event runs the first refresh. ShowDialog blocks until the workspace closes.
-includeCancelled.CheckedChanged+=(_,_)=>EnqueueRefresh();form.Shown+=(_,_)=>EnqueueRefresh();form.ShowDialog(this);await Task.CompletedTask;
+includeCancelled.CheckedChanged+=v.ReloadRequested;form.Shown+=v.ReloadRequestedAlt;form.ShowDialog(this);await Task.CompletedTask;
 }
 /// <summary>
 /// Layout self-test: layoutTest stops LoadData on Shown, "all" must start unchecked, and one fixed

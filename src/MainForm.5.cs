@@ -150,10 +150,10 @@ internal sealed partial class MainForm : Form
 
     private void UnpaidOnlyChanged(object? sender, EventArgs e)
     {
-        // Unpaid, Overdue and Current reports need unpaidOnly, and Paid contradicts it. When the
+        // Unpaid, DuePeriod and UnpaidUntil reports need unpaidOnly, and Paid contradicts it. When the
         // checkbox conflicts with the report, the report falls back to All and the period label is
         // reset before filtering.
-        if ((!unpaidOnly.Checked && report is ReportMode.Unpaid or ReportMode.Overdue or ReportMode.Current) ||
+        if ((!unpaidOnly.Checked && report is ReportMode.Unpaid or ReportMode.DuePeriod or ReportMode.UnpaidUntil) ||
             (unpaidOnly.Checked && report == ReportMode.Paid))
         { report = ReportMode.All; periodLabel.Text = "Data receptiei:"; }
         Filter();

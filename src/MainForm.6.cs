@@ -6,11 +6,12 @@ namespace Plati;
 
 internal sealed partial class MainForm : Form
 {
+    sealed partial class PartnerPaymentsView{
     /// <summary>
     /// The returned task is discarded, so any failure inside the try block is shown to the user by
     /// the method itself.
     /// </summary>
-    private void cancel_Click(object sender, EventArgs e) => _ = CancelSelectedSafeAsync();
+    internal void cancel_Click(object sender, EventArgs e) => _ = CancelSelectedSafeAsync();
 
     private async Task CancelSelectedSafeAsync()
     {
@@ -41,6 +42,7 @@ internal sealed partial class MainForm : Form
             }
         }
     }
+    }
 
     private enum ReportMode
     {
@@ -48,11 +50,7 @@ internal sealed partial class MainForm : Form
         Unpaid,
         Paid,
         DuePeriod,
-        UnpaidUntil,
-        Overdue,
-        Current,
-        Supplier,
-        Client
+        UnpaidUntil
     }
 }
 

@@ -127,56 +127,9 @@ sealed partial class MainForm : Form
             form.Controls.Add(new Label{Dock=DockStyle.Bottom,Height=36,
                 Text="Avizele sunt separate de lista de datorii. Asocierea nu creeaza o plata si nu modifica documentele BO."});
             form.Controls.Add(controls);
-            // aa holds avizes, ff holds invoices and ll holds existing links, all replaced
-            // together by each Refresh. The loading flag stops RefreshInvoices from reading the
-            // lists while a reload rebinding raises SelectionChanged.
-            List<LinkDocument> aa=[],ff=[]; List<AvizLink> ll=[]; bool loading=false;
-            async Task Refresh()
-            {
-                try
-                {
-                    // The finally block clears loading and then calls RefreshInvoices once, so the
-                    // invoice grid is rebuilt only after all three lists hold the new data.
-                    loading=true;
-                    (aa,ff,ll)=await paymentRepository.AvizDocuments();
-                    avizes.DataSource=aa.Select(x=>new{OK=x.Id,Partener=x.Partner,Denumire=x.Name,
-                        Document=$"{x.Series}{x.Number}".Trim(),Data=x.Date,Valoare=x.Value,Sold=x.Sold}).ToList();
-                    RefreshInvoices();
-                    links.DataSource=ll.Select(x=>new{OK=x.Id,Aviz=x.AvizNumber,Factura=x.InvoiceNumber,
-                        Valoare=x.LinkedValue,x.Status,x.CreatedAt,x.Note}).ToList();
-                }
-                catch(Exception e){Dictionar.Show(e.Message,"Avize");}
-                finally{loading=false; RefreshInvoices();}
-            }
-            // Data is fetched on Shown, so the window appears first and the query runs while it is
-            // visible.
-            form.Shown+=async(_,_)=>await Refresh();
-            void RefreshInvoices()
-            {
-                // Without a selected aviz there is no partner to match, and the invoice grid keeps
-                // its previous contents.
-                if(loading || avizes.CurrentRow is null)return;
-                int avizId=(int)avizes.CurrentRow.Cells["OK"].Value;
-                // Only invoices of the same partner as the selected aviz with a positive Sold are
-                // offered, so fully settled invoices cannot be linked.
-                invoices.DataSource=ff.Where(x=>x.Partner==aa.First(a=>a.Id==avizId).Partner && x.Sold>0)
-                    .Select(x=>new{OK=x.Id,Partener=x.Partner,Denumire=x.Name,
-                        Document=$"{x.Series}{x.Number}".Trim(),Data=x.Date,Valoare=x.Value,x.Sold}).ToList();
-                // The closed value defaults to the aviz's remaining Sold. For example, an aviz of
-                // 500 already linked for 200 proposes 300.
-                value.Value=aa.First(x=>x.Id==avizId).Sold;
-            }
-            avizes.SelectionChanged+=(_,_)=>RefreshInvoices();
-            // If either grid has no current row, the cast throws and the message is shown through
-            // the catch. A successful link triggers a full Refresh so all three grids reflect it.
-            add.Click+=async(_,_)=>{try{int avizId=(int)avizes.CurrentRow.Cells["OK"].Value,
-                invoiceId=(int)invoices.CurrentRow.Cells["OK"].Value;
-                await paymentRepository.LinkAviz(avizId,invoiceId,value.Value);await Refresh();}
-                catch(Exception e){Dictionar.Show(e.Message,"Avize");}};
-            delete.Click+=async(_,_)=>{try{int id=(int)links.CurrentRow.Cells["OK"].Value;
-                await paymentRepository.DeleteAvizLink(id);await Refresh();}
-                catch(Exception e){Dictionar.Show(e.Message,"Avize");}};
-            refresh.Click+=async(_,_)=>await Refresh();
+            // The handlers live in AvizLinksDialog (MainForm.5.cs), which reads these controls.
+            var v=new AvizLinksDialog{owner=this,form=form,avizes=avizes,invoices=invoices,links=links,value=value,add=add,avizDocuments=[],invoiceDocuments=[],activeLinks=[]};
+            form.Shown+=v.DialogShown;avizes.SelectionChanged+=v.AvizChanged;add.Click+=v.AddClick;delete.Click+=v.RemoveClick;refresh.Click+=v.RefreshClick;
             form.ShowDialog(this);
         }
         finally { form.Dispose(); }
@@ -200,7 +153,7 @@ sealed partial class MainForm : Form
         List<OwnAccount> accounts;
         try
         {
-            accounts = (await paymentRepository.OwnAccounts()).Where(x => x.Purpose == kind && x.Currency == currency).ToList();
+            accounts = (await paymentRepository.OwnAccounts()).Where(x => x.Kind == kind && x.Currency == currency).ToList();
         }
         catch (Exception ex) { Dictionar.Show(ex.Message); return; }
         // Inactive accounts still count toward the list, but at least one active account must
@@ -213,7 +166,7 @@ sealed partial class MainForm : Form
             // The accounts are queried again after the account manager closes, so a cash or bank
             // account added there is picked up. If there is still no active account, nothing
             // opens.
-            try{ accounts=(await paymentRepository.OwnAccounts()).Where(x=>x.Purpose==kind && x.Currency==currency).ToList(); }
+            try{ accounts=(await paymentRepository.OwnAccounts()).Where(x=>x.Kind==kind && x.Currency==currency).ToList(); }
             catch(Exception ex){ Dictionar.Show(ex.Message); return; }
             if (!accounts.Any(x=>x.Active)) return;
         }
@@ -235,53 +188,9 @@ sealed partial class MainForm : Form
             var printLines=new List<string>();
             var total=new Label{Dock=DockStyle.Bottom,Height=105};
             controls.Controls.AddRange(new Control[]{choose,begin,end,update,export,print});form.Controls.Add(grid);form.Controls.Add(total);form.Controls.Add(controls);
-            // csv holds the rows of the last export. renderedAccount, renderedStart and
-            // renderedEnd record the account and period of the last successful Load, so Print can
-            // tell whether the grid still matches the chosen filters.
-            var csv=new List<string[]>();long renderedAccount=0;DateTime renderedStart=DateTime.MinValue,renderedEnd=DateTime.MinValue;
-            print.Click+=async(_,_)=>{try{var account=(OwnAccount)choose.SelectedItem;var s=begin.Value.Date;var fin=end.Value.Date;
-                // When print lines exist, the selected grid rows are turned into (date, in, out)
-                // keys, skipping rows with an empty first cell. These keys narrow the lines the
-                // repository returns.
-                var selected=printLines.Count==0?null:grid.SelectedRows.Cast<DataGridViewRow>().Where(row=>row.Cells[0].Value is not null).Select(row=>(DateTime.Parse(row.Cells[0].Value.ToString()!),int.Parse(row.Cells["Intrari"].Value?.ToString()??"0"),int.Parse(row.Cells["Iesiri"].Value?.ToString()??"0"))).ToHashSet();
-                // Lines are fetched again only when the account or period differs from the last
-                // Load. Field separators are replaced with a visible column divider.
-                var lines=printLines.Count==0||(renderedAccount==account.Id&&renderedStart==s&&renderedEnd==fin)?printLines:(await paymentRepository.OwnAccountModelLines(account.Id,s,fin,selected?.ToArray())).Select(x=>x.Replace(";","  | ")).ToList();
-                // Page templates are the PDFs under ModelePrint/CASA-BANCA, ordered by file name,
-                // so their order decides which template serves which page.
-                var pages=Directory.GetFiles(Path.Combine(AppContext.BaseDirectory,"ModelePrint","CASA-BANCA"),"*.pdf").Order().ToArray();var written=new List<string>();
-                // Pages are written only when exactly three templates exist. Otherwise no file is
-                // produced and only the message box is shown.
-                if(pages.Length==3){var bodyLength=107-(6+(lines.Count+2)*2+8+1+5+108+20+3);var total=(int)Math.Ceiling((lines.Count+4d)/bodyLength);var split=lines.Select((line,i)=>(line,i)).GroupBy(x=>x.i/bodyLength).OrderBy(x=>x.Key).Select(x=>x.Select(y=>y.line).ToList()).ToList();for(int page=1;page<=total;page++){var fit=new List<string>(split[page-1]);
-                        // The first page receives the leading lines as a header, the last page
-                        // receives the movement count, and both receive the signature block with
-                        // the login user and today's date. Middle pages use the second template.
-                        if(page==1)fit.InsertRange(0,lines.Take(6));if(page==total)fit.Add("Au fost inregistrate "+split[page-1].Count+" miscari.");if(page==1||page==total)fit.AddRange(new[]{"Numele si semnatura "+loginUser,"Data "+DateTime.Now.ToString("yyyy-MM-dd"),"","Nume si semnatura Utilizator"});AccountingPageRenderer.WriteText(fit,pages[page==1?0:page==total?2:1],Path.GetTempPath(),"Registru_"+account.Code+"_pagina_"+page);written.Add(page+".pdf");}}
-                MessageBox.Show(printLines.Count==0?"Ultima interogare nu contine miscari. Nu am listat.":"Listare generata: "+string.Join(", ",written),"Registru",MessageBoxButtons.OK,printLines.Count==0?MessageBoxIcon.Warning:MessageBoxIcon.Information);
-            }catch(Exception ex){Dictionar.Show(ex.Message);}};
-            // Changing the account or pressing Actualizare re-runs the same query, keeping the
-            // grid, CSV buffer and print state in step.
-            update.Click+=async(_,_)=>await Load();choose.SelectedIndexChanged+=async(_,_)=>await Load();
-            // Export writes whatever csv held after the last Load, joined with semicolons, so it
-            // matches the grid rather than the current filter controls.
-            export.Click+=( _,_)=>{var dialog=new SaveFileDialog{Filter="CSV|*.csv",FileName="registru_"+((OwnAccount)choose.SelectedItem).Code+".csv"};
-                if(dialog.ShowDialog()==DialogResult.OK)File.WriteAllLines(dialog.FileName,csv.Select(x=>string.Join(";",x)));};
-            async Task Load()
-            {
-                // The operation column shows the source alone, or the source followed by the BO
-                // transaction number when one exists.
-                try{var account=(OwnAccount)choose.SelectedItem;GridDateSearch.ClearStale(grid);var movements=(await paymentRepository.OwnAccountLedger(account.Id,begin.Value.Date,end.Value.Date)).Select(x=>new{Data=x.Date,Document=x.Document,Operatie=string.IsNullOrWhiteSpace(x.BoTransaction)?x.Source:x.Source+" #"+x.BoTransaction,Partener=x.Partner,Intrari=x.In,Iesiri=x.Out,Sold=x.Balance,Moneda=x.Currency,Nr=x.BoString}).ToList();
-                    grid.DataSource=movements;GridDateSearch.Igualat(grid,"Data");
-                    // These values are recorded only after the query succeeds. A failed load
-                    // leaves the previous account and period in place.
-                    renderedAccount=account.Id;renderedStart=begin.Value.Date;renderedEnd=end.Value.Date;
-                    csv=[["Data","Document","Operatie","Partener","Intrari","Iesiri","Sold","Moneda"]];
-                    printLines=[];
-                    // The totals come from the selected OwnAccount object loaded when the dialog
-                    // opened, not from the movements just queried.
-                    csv.AddRange(movements.Select(x=>new[]{x.Data.ToString("yyyy-MM-dd"),x.Document,x.Operatie,x.Partener,x.Intrari.ToString("N2"),x.Iesiri.ToString("N2"),x.Sold.ToString("N2"),x.Moneda}));total.Text=$"Listare pe zi: {account.Currency} {account.Balance:N2}\nListare pe perioada: {account.Currency} {account.PeriodBalance:N2}";}
-                catch(Exception ex){Dictionar.Show(ex.Message);}}
-            form.Shown+=async(_,_)=>await Load();form.ShowDialog(this);await Task.CompletedTask;
+            // The handlers live in LedgerView (Plati.cs), which reads these controls.
+            var v=new LedgerView{kind=kind,currency=currency,owner=this,form=form,grid=grid,choose=choose,begin=begin,end=end,update=update,total=total,printLines=printLines,csvRows=[]};
+            update.Click+=v.UpdateClicked;choose.SelectedIndexChanged+=v.AccountChanged;begin.ValueChanged+=v.PeriodChanged;end.ValueChanged+=v.PeriodChanged;export.Click+=v.ExportClicked;print.Click+=v.PrintClicked;form.Shown+=v.UpdateClicked;form.ShowDialog(this);await Task.CompletedTask;
         }
         finally{form.Dispose();}
     }

@@ -91,6 +91,11 @@ internal sealed partial class PaymentRepository
             .ToList();
         return partner is null ? await MarkBoAccounts(list, bo) : list;
     }
+    /// <summary>
+    /// Menu "Actualizare din supermarket-bo": brings into PLATI the BO data the repository keeps in
+    /// step, today only the company account (EnsureBoOwnAccount).
+    /// </summary>
+    internal Task DetectBoUpdate() => EnsureBoOwnAccount();
     public Task SaveManagedAccount(int? partner, OwnAccount? old, string name, string bank, string kind,
         decimal opening, DateTime since, bool active, string currency = "RON", bool? defaultAccount = null)
     {

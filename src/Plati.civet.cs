@@ -1,5 +1,5 @@
 /*
- * Event handlers of the nested hp class connect the payment screen's controls to
+ * Event handlers of the nested PartnerPaymentsView class connect the payment screen's controls to
  * ctd.paymentRepository. Invoice selection and tab changes call ctf. The detail loader fetches
  * allocation rows for the current act and drops responses that arrive too late. Add and Edit open
  * a PaymentEditor, and Confirm confirms the draft through the repository. After an accepted edit
@@ -12,8 +12,9 @@ using System.Data;
 namespace Plati;
 sealed partial class MainForm
 {
-    private sealed partial class hp
+    private sealed partial class PartnerPaymentsView
     {
+        MainForm ctd=>owner; Task<List<Document>> cte()=>LoadInvoiceSource(); void ctf()=>RefreshActs(); void ctg()=>RefreshInvoices(); Task cth()=>LoadPayments();
         internal void InvoiceSelectionChanged(object? a, EventArgs b)
         {
             // Selection events raised while bindingInvoices is set are ignored, so ctf runs only

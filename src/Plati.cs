@@ -20,7 +20,7 @@ namespace Plati;
 
 sealed partial class MainForm : Form
 {
-sealed partial class ManualInvoiceActions
+sealed partial class ManualInvoicesDialog
 {
     /// <summary>
     /// When isNew is false, the current invoice is edited, and the method returns without a message
@@ -28,9 +28,9 @@ sealed partial class ManualInvoiceActions
     /// failed save, so the loop ends only on a successful save or when the dialog is closed with
     /// anything other than OK.
     /// </summary>
-    internal async Task AddOrdinary(bool isNew)
+    internal async Task EditInvoice(bool isNew)
     {
-        var current=isNew?null:CurrentInvoice();
+        var current=isNew?null:Selected();
         if (!isNew&&(current==null||current.Excluded||current.Archived))return;
         var columns=await owner.paymentRepository.ManualPartners();
         using var editor=new ManualInvoiceEditor(columns,current,"RON");
@@ -42,7 +42,7 @@ sealed partial class ManualInvoiceActions
                 // Automatic acts are reloaded before the owner's data, and only after SaveManual
                 // has finished. Any exception from these three awaits is shown, and the dialog
                 // then reopens.
-                await ReloadAutomaticActsAndReturn();
+                await Reload();
                 await owner.LoadData();
                 return;
             }

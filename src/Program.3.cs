@@ -99,7 +99,7 @@ static class Program
         }
         if (args.FirstOrDefault() == "--check-cash-limits")
         {
-            try { new PaymentRepository(args[1], Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").TestCashLimits().GetAwaiter().GetResult(); }
+            try { new PaymentRepository(args[1], Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").RunRepositoryTestAsync().GetAwaiter().GetResult(); }
             catch (Exception ex) { Console.Error.WriteLine(ex); Environment.ExitCode = 1; }
             return;
         }
@@ -359,7 +359,7 @@ static class Program
         {
             // This check and the orders, advanced and fx checks default the database argument to
             // an empty string instead of "localhost:plati-bo".
-            try { new PaymentRepository(args.ElementAtOrDefault(1) ?? "", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").TestManual().GetAwaiter().GetResult(); }
+            try { new PaymentRepository(args.ElementAtOrDefault(1) ?? "", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").TestManualLifecycleAsync().GetAwaiter().GetResult(); }
             catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
             return;
         }
@@ -438,7 +438,7 @@ static class Program
         // Applies the Windows Forms startup configuration. It has to run before any form is
         // created, which is why every check above it is console-only and every check below it may
         // create windows.
-        ApplicationConfiguration.Initialize();
+        Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
         if (args.FirstOrDefault() == "--check-navigation")
         {
             try { InputNavigation.Test(); }
@@ -487,13 +487,13 @@ static class Program
                 {
                     // Reading Handle forces the native window to be created without showing it, so
                     // constructor and handle-creation code run and can throw.
-                    using var login = new Login(test, selected); _ = login.Handle;
+                    using var choice = new Login(test, selected); _ = choice.Handle;
                     string expected = selected == "DB.Remote" ? test[1].Database : test[0].Database;
-                    if (login.Database != expected) throw new Exception("Incorrect selection: " + selected);
+                    if (choice.Database != expected) throw new Exception("Incorrect selection: " + selected);
                 }
                 // An empty connection list must throw ArgumentException. The plain Exception
                 // thrown when construction succeeds is not caught here and fails the check.
-                try { using var login = new Login([], null); throw new Exception("Empty list accepted."); }
+                try { using var empty = new Login([], null); throw new Exception("Empty list accepted."); }
                 catch (ArgumentException) { }
                 // The account manager is built once with a null argument and once with 1 to
                 // exercise both layouts. "layout-test" is only a database name passed to the
