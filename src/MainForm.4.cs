@@ -82,9 +82,10 @@ includeCancelled.CheckedChanged+=v.ReloadRequested;form.Shown+=v.ReloadRequested
 }
 /// <summary>
 /// Layout self-test: layoutTest stops LoadData on Shown, "all" must start unchecked, and one fixed
-/// record is loaded in place of database data.
+/// record is loaded in place of database data. The form is shown off screen with the workspace
+/// visible, because hidden split panels have no width under Mono.
 /// </summary>
-internal void ValidateLayout(){layoutTest=true;if(all.Checked)throw new Exception("All partners must be unchecked at startup.");ValidateReports();data=[new(1,1,"Partener de test","intrare","AB","123","2024-06-01","2024-06-01","2024-06-15",120,20,"RON")];
+internal void ValidateLayout(){layoutTest=true;ShowInTaskbar=false;StartPosition=FormStartPosition.Manual;Location=new(-20000,-20000);SetWorkspaceVisible(true);Show();if(all.Checked)throw new Exception("All partners must be unchecked at startup.");ValidateReports();data=[new(1,1,"Partener de test","intrare","AB","123","2024-06-01","2024-06-01","2024-06-15",120,20,"RON")];
 #pragma warning disable CA1416
 // Reading Handle creates the window handle before Filter binds the grids.
 _=Handle;Filter();

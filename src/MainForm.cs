@@ -56,8 +56,8 @@ sealed partial class MainForm : Form
     string shopName;
     readonly BoReader reader;
     readonly PaymentRepository paymentRepository;
-    readonly DataGridView partners = new();
-    readonly DataGridView documents = new();
+    readonly DataGridView partners = Grid();
+    readonly DataGridView documents = Grid();
     readonly TextBox search = new();
     readonly Label totals = new(), status = new();
     readonly Button reload = new();
