@@ -42,7 +42,7 @@ sealed partial class MainForm : Form
     bool workspaceVisible;
     string workspaceDirection = "";
     Control[] workspaceControls = [];
-    readonly Button workspaceAction = new();
+    readonly Button workspaceAction = new() { Dock = DockStyle.Top, Height = 40 };
     readonly ComboBox workspaceReport = new();
     bool changingWorkspace;
     MenuPreferences menuPreferences = MenuPreferences.Default;
@@ -59,11 +59,11 @@ sealed partial class MainForm : Form
     readonly DataGridView partners = Grid();
     readonly DataGridView documents = Grid();
     readonly TextBox search = new();
-    readonly Label totals = new(), status = new();
-    readonly Button reload = new();
-    readonly CheckBox all = new() { Text = "Afiseaza toate documentele" };
-    readonly CheckBox unpaidOnly = new() { Text = "Documente neachitate" };
-    readonly DateTimePicker from = new(), to = new();
+    readonly Label totals = new() { Dock = DockStyle.Bottom }, status = new() { Dock = DockStyle.Bottom };
+    readonly Button reload = new() { Text = "Actualizare", Width = 110 };
+    readonly CheckBox all = new() { Text = "Afiseaza toate documentele", AutoSize = true };
+    readonly CheckBox unpaidOnly = new() { Text = "Documente neachitate", AutoSize = true };
+    readonly DateTimePicker from = new() { Format = DateTimePickerFormat.Short, Width = 110 }, to = new() { Format = DateTimePickerFormat.Short, Width = 110 };
     /// <summary>
     /// The full document set behind both grids. Filtering and sorting always start from this list.
     /// </summary>
