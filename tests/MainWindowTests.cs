@@ -1,6 +1,5 @@
-// The main window and the program's start: the console switches run Plati.exe under Mono, the rest drive MainForm's own
-// self-tests in the test process.
-using System.Diagnostics;
+// The main window: loaded from plati-bo, and its own self-tests of the payments screen and of the exit.
+using System.Reflection;
 using Plati;
 using Xunit;
 
@@ -8,37 +7,23 @@ namespace Plati.Tests;
 
 public class MainWindowTests
 {
-    static (int Code, string Output) Run(params string[] args)
+    [Fact]
+    public void LoadDataListsThePartnersOfPlatiBo()
     {
-        // The program's own build output (Plati.ini, Help/ and its binding redirects beside the exe).
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(root.FullName, "Plati.csproj"))) root = root.Parent!;
-        var exe = Path.Combine(root.FullName, "bin", "Debug", "net48", "Plati.exe");
-        var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + string.Join(" ", args.Select(x => "\"" + x + "\"")))
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(exe)! };
-        using var process = Process.Start(start)!;
-        var error = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return (process.ExitCode, output + error.Result);
+        using var main = new MainForm("localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "");
+        _ = main.Handle;
+        // The menu's "Documente de intrari" opens the workspace, which loads on the window's own message loop.
+        Invoke(main, "OpenInvoiceWorkspace", "PLATA");
+        var status = (Label)typeof(MainForm).GetField("status", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main)!;
+        for (var i = 0; i < 3000 && !status.Text.Contains("citite"); i++) { Application.DoEvents(); Thread.Sleep(10); }
+        var partners = (DataGridView)typeof(MainForm).GetField("partners", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main)!;
+        var names = partners.Rows.Cast<DataGridViewRow>().Select(r => string.Join(" ", r.Cells.Cast<DataGridViewCell>().Select(c => c.Value))).ToList();
+        Assert.Contains(names, x => x.Contains("Alfa Distributie SRL"));
+        Assert.Contains(names, x => x.Contains("Brâncuși Materiale SRL"));
     }
 
-    [Fact]
-    public void CheckUiBuildsEveryWindow()
-    {
-        var (code, output) = Run("--check-ui");
-        Assert.True(code == 0, output);
-        Assert.Contains("OK login initialization and main layout", output);
-    }
-
-    [Fact]
-    public void ManualCaptureWritesTheScreens()
-    {
-        var folder = Path.Combine(Path.GetTempPath(), "plati-manual-" + Guid.NewGuid().ToString("N"));
-        var (code, output) = Run("--manual-capture", folder, "EN");
-        Assert.True(code == 0, output);
-        Assert.Equal(new[] { "advances-manual.png", "documents-manual.png" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(x => x));
-    }
+    static void Invoke(MainForm main, string name, params object[] args) =>
+        typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(main, args);
 
     [Fact]
     public void PartnerPaymentsScreenJoinsItsHandlers()

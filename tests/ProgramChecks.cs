@@ -1,6 +1,5 @@
 // Every console check, started the way its user starts it: Program.Main with the switch, reading
 // the exit code and what it prints. The databases are the ones tools/databases.sh builds.
-using System.Drawing;
 using System.Reflection;
 using Plati;
 using Xunit;
