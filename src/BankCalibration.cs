@@ -267,6 +267,8 @@ internal static class BankCalibration
             Icon = Program.LoadIcon()
         };
         var strip = preview.Controls.OfType<ToolStrip>().FirstOrDefault();
+        // Mono's preview has no ToolStrip and its print button does nothing: the program's own preview prints.
+        if (strip == null) { using var own = new StatementPreviewForm(document); own.ShowDialog(owner); return; }
         if (strip != null)
         {
             var print = new ToolStripButton("Imprimanta / PDF");

@@ -76,7 +76,8 @@ internal static class PaymentPrintLayout
         // never below 20. The lines are wrapped on the first page and reused, and another page is
         // requested while lines remain.
         document.PrintPage += (_, e) => { if (e.Graphics == null) return; using var font = new Font("Consolas", 9f); int width = Math.Max(20, (int)(e.MarginBounds.Width / e.Graphics.MeasureString("M", font, 1000, StringFormat.GenericTypographic).Width) - 2); lines ??= Paginate(snapshot, width); Draw(e.Graphics, e.MarginBounds, snapshot, lines, ref offset, ++page); e.HasMorePages = offset < lines.Count; };
-        using var preview = new PrintPreviewDialog { Document = document, Width = 1000, Height = 780, Icon = Program.LoadIcon() }; preview.ShowDialog(owner);
+        // The program's own preview: Mono's PrintPreviewDialog cannot send the pages to a printer.
+        using var preview = new StatementPreviewForm(document); preview.ShowDialog(owner);
     }
     internal static void CheckSnapshot(PaymentPrintSnapshot snapshot, long id, int revision, string state, decimal value, decimal allocated)
     {
