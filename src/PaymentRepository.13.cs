@@ -66,9 +66,9 @@ internal sealed partial class PaymentRepository
             Q("MONEDA"), decimal.TryParse(Q("CURS"), NumberStyles.Number, CultureInfo.InvariantCulture, out var rate) ? rate : null);
         return new PaymentEntry(id, revision, state, request);
 
-        // Returns an empty string when the column is absent or null, which is what lets the
-        // TryParse calls fall back to null.
-        string Q(string name) => row.GetValueOrDefault(name) ?? "";
+        // Returns an empty string when the column is absent or null (isql prints "<null>"), which
+        // is what lets the TryParse calls fall back to null.
+        string Q(string name) => row.GetValueOrDefault(name) is { } value && value != "<null>" ? value : "";
     }
 
     /// <summary>

@@ -100,6 +100,14 @@ public class MenuJobsOperations
     }
 
     [Fact]
+    public void EditingTheSampleActShowsItsEmptyFieldsEmpty()
+    {
+        using var main = Main();
+        var entry = Wait(() => Repository(main).LoadPayment(1, 1, "CONFIRMAT"));
+        Assert.Equal(("", ""), (entry.Request.Explanation, entry.Request.FirmAccount));
+    }
+
+    [Fact]
     public void M2ReceiptScreenShowsASavedReceipt()
     {
         using var main = Main(); var repository = Repository(main); var last = LastDocument(repository);
