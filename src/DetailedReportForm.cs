@@ -258,8 +258,7 @@ sealed class DetailedReportForm : Form
             e.Graphics.DrawString($"Pagina {page}", font, Brushes.Black, e.MarginBounds.Left, e.MarginBounds.Bottom - 20);
             e.HasMorePages = offset < wrapped.Count;
         };
-        using var dialog = new PrintPreviewDialog { Document = doc, Width = 1150, Height = 750, Icon = Program.LoadIcon() };
-        try { dialog.ShowDialog(this); } catch (Exception ex) { Dictionar.Show(ex.Message, "Listare"); }
+        try { using var dialog = new StatementPreviewForm(doc); dialog.ShowDialog(this); } catch (Exception ex) { Dictionar.Show(ex.Message, "Listare"); }
     }
     /// <summary>
     /// Cuts each line into pieces of exactly `width` characters, the last piece shorter, with no

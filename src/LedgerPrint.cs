@@ -60,9 +60,8 @@ internal static class PlainPrint
             e.MarginBounds.Bottom - 20);
         // With no lines, a single page is printed that holds only the title and the footer.
         e.HasMorePages = offset < wrapped.Count; };
-        using var dialog = new System.Windows.Forms.PrintPreviewDialog {
-            Document = document, Width = 1100, Height = 780,
-            Icon = Program.LoadIcon()};
+        // The program's own preview: Mono's PrintPreviewDialog cannot send the pages to a printer.
+        using var dialog = new StatementPreviewForm(document);
         dialog.ShowDialog(owner);
     }
 }
