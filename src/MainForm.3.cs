@@ -104,7 +104,7 @@ internal sealed partial class MainForm : Form
         // any failure in either step is shown with the menu title instead.
         Item(check, "Actualizare din supermarket-bo", async () =>
         {
-            try { await paymentRepository.DetectBoUpdate(); await LoadData(); Dictionar.Show("Contul firmei din BO a fost sincronizat in PLATI."); }
+            try { var account = await paymentRepository.DetectBoUpdate(); await LoadData(); Dictionar.Show(account is null ? "BO nu are cont al firmei; datele au fost reincarcate." : "Contul firmei din BO a fost sincronizat in PLATI."); }
             catch (Exception ex) { Dictionar.Show(ex.Message, "Actualizare BO"); }
         });
 
@@ -311,8 +311,9 @@ internal sealed partial class MainForm : Form
             string path = Path.Combine(AppContext.BaseDirectory, "Help", Dictionar.ManualFileName);
             if (!File.Exists(path)) throw new Exception("Manualul lipseste din folderul Help de langa EXE.");
             // UseShellExecute lets the system open the file with the program associated with its
-            // type, instead of trying to run it as an executable.
-            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+            // type, instead of trying to run it as an executable; Mono's shell execute finds no
+            // opener, so on Linux the desktop's opener xdg-open is started directly.
+            Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", "\"" + path + "\"") : new ProcessStartInfo(path) { UseShellExecute = true });
         }
         catch (Exception ex) { Dictionar.Show(ex.Message, "Manual de utilizare"); }
     }

@@ -100,7 +100,7 @@ internal sealed partial class PaymentRepository
     /// Menu "Actualizare din supermarket-bo": brings into PLATI the BO data the repository keeps in
     /// step, today only the company account (EnsureBoOwnAccount).
     /// </summary>
-    internal Task DetectBoUpdate() => EnsureBoOwnAccount();
+    internal Task<BoOwnAccount?> DetectBoUpdate() => EnsureBoOwnAccount();
     public Task SaveManagedAccount(int? partner, OwnAccount? old, string name, string bank, string kind,
         decimal opening, DateTime since, bool active, string currency = "RON", bool? defaultAccount = null)
     {
