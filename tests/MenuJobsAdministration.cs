@@ -194,6 +194,7 @@ public class MenuJobsAdministration
     [Fact]
     public void M21ExitAsksAndClosesOnlyOnYes()
     {
+        Dictionar.SetLanguage("RO");
         using var main = Main();
         main.StartPosition = FormStartPosition.Manual; main.Location = new Point(-30000, -30000); main.Show();
         string question = "";

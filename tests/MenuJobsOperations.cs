@@ -113,7 +113,8 @@ public class MenuJobsOperations
         using var main = Main(); var repository = Repository(main); var last = LastDocument(repository);
         try
         {
-            Wait(async () => { await repository.Save(new PaymentRequest(3, 2, "CH", Tag, DateTime.Today, DateTime.Today, 10m, "test", "", "", "", "", true, [new(101, 1190m, 10m)], 1, "INCASARE")); return 0; });
+            var bank = Wait(() => repository.OwnAccounts()).Single(x => x.CurrentBo).Id;
+            Wait(async () => { await repository.Save(new PaymentRequest(3, 2, "CH", Tag, DateTime.Today, DateTime.Today, 10m, "test", "", "", "", "", true, [new(101, 1190m, 10m)], bank, "INCASARE")); return 0; });
             Workspace(main, "INCASARE", "Șerban Comerț SRL");
             WithWindow(main, () => WorkspaceAction(main), form =>
             {
@@ -195,7 +196,8 @@ public class MenuJobsOperations
         using var main = Main(); var repository = Repository(main); long id = 0;
         try
         {
-            Wait(async () => { await repository.AddOrder(DateTime.Today, Tag, "PLATA", "Ion Pop", 50m, 1, "test", legalIdentity: "1234567890123"); return 0; });
+            var bank = Wait(() => repository.OwnAccounts()).Single(x => x.CurrentBo).Id;
+            Wait(async () => { await repository.AddOrder(DateTime.Today, Tag, "PLATA", "Ion Pop", 50m, bank, "test", legalIdentity: "1234567890123"); return 0; });
             var order = Wait(() => repository.Orders("PLATA")).Single(x => x.Number == Tag); id = order.Id;
             WithWindow(main, () => Handler(main, "OpenOrders", "PLATA"), form => Shows(form, Tag, "Ion Pop", "50.00"));
             Assert.Contains("Firma: Magazin Exemplu SRL", Wait(() => repository.OrderPrint(order.Id, 1)));
