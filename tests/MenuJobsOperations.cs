@@ -193,15 +193,16 @@ public class MenuJobsOperations
     [Fact]
     public void M8CashOrderIsListedAndPrintsTheCompany()
     {
-        using var main = Main(); var repository = Repository(main); long id = 0;
+        using var main = Main(); var repository = Repository(main); long id = 0, cash = 0;
         try
         {
-            var bank = Wait(() => repository.OwnAccounts()).Single(x => x.CurrentBo).Id;
-            Wait(async () => { await repository.AddOrder(DateTime.Today, Tag, "PLATA", "Ion Pop", 50m, bank, "test", legalIdentity: "1234567890123"); return 0; });
+            Wait(async () => { await repository.AddAccount(Tag, "", "CASA", 0m, DateTime.Today.AddYears(-1)); return 0; });
+            cash = Wait(() => repository.OwnAccounts()).Single(x => x.Name == Tag).Id;
+            Wait(async () => { await repository.AddOrder(DateTime.Today, Tag, "PLATA", "Ion Pop", 50m, cash, "test", legalIdentity: "1234567890123"); return 0; });
             var order = Wait(() => repository.Orders("PLATA")).Single(x => x.Number == Tag); id = order.Id;
             WithWindow(main, () => Handler(main, "OpenOrders", "PLATA"), form => Shows(form, Tag, "Ion Pop", "50.00"));
             Assert.Contains("Firma: Magazin Exemplu SRL", Wait(() => repository.OrderPrint(order.Id, 1)));
         }
-        finally { if (id > 0) Delete(repository, $"DELETE FROM PLATI_AUDIT WHERE OBIECT='PLATI_DISPOZITII' AND OBIECT_ID={id};\nDELETE FROM PLATI_SETARI WHERE CHEIE STARTING WITH 'CASH.ORDER.{id}.';\nDELETE FROM PLATI_DISPOZITII WHERE ID={id};\n"); }
+        finally { Delete(repository, $"DELETE FROM PLATI_AUDIT WHERE (OBIECT='PLATI_DISPOZITII' AND OBIECT_ID={id}) OR (OBIECT='PLATI_CONTURI' AND OBIECT_ID={cash});\nDELETE FROM PLATI_SETARI WHERE CHEIE STARTING WITH 'CASH.ORDER.{id}.';\nDELETE FROM PLATI_DISPOZITII WHERE ID={id};\nDELETE FROM PLATI_CONTURI WHERE ID={cash};\n"); }
     }
 }
