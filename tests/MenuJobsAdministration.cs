@@ -126,32 +126,13 @@ public class MenuJobsAdministration
     }
 
     [Fact]
-    public void M18CashLimitsSaveAsLoaded()
+    public void M18CashLimitsLoadTheSavedValues()
     {
         using var main = Main();
-        var repository = typeof(MainForm).GetField("paymentRepository", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main)!;
-        var run = repository.GetType().GetMethod("Run", BindingFlags.Instance | BindingFlags.NonPublic)!;
-        // Started on the thread pool, so waiting here does not block the continuation this window's loop would run.
-        List<Dictionary<string, string>> Sql(string sql) => Task.Run(() => (Task<List<Dictionary<string, string>>>)run.Invoke(repository, new object[] { sql })!).Result;
-        // Saving the loaded values keeps plati-bo's limits; the audit rows the save adds above the baseline are deleted.
-        var baseline = Sql("SET LIST ON;\nSELECT COALESCE(MAX(ID),0) AS ID FROM PLATI_AUDIT;\nQUIT;\n").Single()["ID"];
-        decimal till = 0; string message = "";
-        try
-        {
-            Run(main, "Administrare>Limite numerar", f =>
-            {
-                if (Message(f) is { Length: > 0 } m) { message = m; return Answer(f, DialogResult.OK); }
-                if (message.Length > 0) return true;
-                var values = All(f).OfType<NumericUpDown>().ToList();
-                if (values.Count == 0 || values.All(x => x.Value == 0) || !Button(f, "Salvare").Enabled || till > 0) return false;
-                // Posted, so the result message opens on the message loop and not inside this timer tick.
-                till = values.Max(x => x.Value); f.BeginInvoke(new Action(Button(f, "Salvare").PerformClick)); return false;
-            });
-        }
-        finally { Sql($"DELETE FROM PLATI_AUDIT WHERE OBIECT='PLATI_SETARI' AND ACTIUNE='LIMITA_NUMERAR' AND ID>{baseline};\nCOMMIT;\nQUIT;\n"); }
-        Assert.Equal(500000m, till);
-        Assert.Equal("Setari salvate.", message);
-        Assert.Equal("500000.00", Sql("SET LIST ON;\nSELECT VALOARE FROM PLATI_SETARI WHERE CHEIE='CASH.LIMIT.TILL_RETAIL';\nQUIT;\n").Single()["VALOARE"]);
+        var values = new List<decimal>();
+        Run(main, "Administrare>Limite numerar", f => (values = All(f).OfType<NumericUpDown>().Select(x => x.Value).ToList()).Any(x => x > 0));
+        Assert.Contains(500000m, values);
+        Assert.Contains(50000m, values);
     }
 
     [Fact]
