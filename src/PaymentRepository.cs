@@ -15,7 +15,8 @@ sealed partial class PaymentRepository
  public async Task<List<string>> OrderPrint(long id,int revision)
  {
   // Both queries run in one read-only snapshot, so header and company rows are consistent. Rows
-  // are tagged 'H', 'C' or 'B' (BO PARAMETRI, which MapCompany lays over the FIRMA keys) so one result list can be split. If the ID and revision pair matches no
+  // are tagged 'H', 'C' or 'B' (BO PARAMETRI, which MapCompany lays over the FIRMA keys) so one
+  // result list can be split. If the ID and revision pair matches no
   // order, there is no 'H' row and the method throws. A second 'H' row makes SingleOrDefault
   // throw. Duplicate FIRMA keys make ToDictionary throw.
   bi head;var rows=await Run(ReadStart.Replace("READ ONLY;","READ ONLY ISOLATION LEVEL SNAPSHOT;")+$"SELECT 'H' AS RAND,D.ID,D.REVIZIE,D.NUMAR,D.DATA_ACT,D.SENS,D.NUME_PERSOANA,D.VALOARE,D.EXPLICATII,D.ANULAT,C.CONT,C.BANCA,C.TIP_CONT,C.MONEDA FROM PLATI_DISPOZITII D LEFT JOIN PLATI_CONTURI C ON C.ID=D.CONT_ID WHERE D.ID={id} AND D.REVIZIE={revision};\n"+CompanySelect+"ROLLBACK;\nQUIT;\n");head.h=rows.SingleOrDefault(x=>x.GetValueOrDefault("RAND")=="H")??throw new("Dispozitia a fost modificata. Actualizati lista.");head.company=MapCompany(rows);
