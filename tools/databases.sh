@@ -11,7 +11,7 @@ for db in plati-bo "$dir/test data\\Tests\\AvizFixture.fdb" "$dir/test data\\Tes
  echo "CREATE DATABASE 'localhost:$db' DEFAULT CHARACTER SET UTF8;" | sql
  sql -i stubs/bo.sql "localhost:$db"
  [[ $db == *UpdateFixture* ]] && continue
- # The installer: Install/update.sql applied twice the way the program applies it (AUTODDL OFF, one COMMIT).
- for pass in 1 2; do printf 'SET AUTODDL OFF;\n%s\nCOMMIT;\n' "$(cat Install/update.sql)" | sql "localhost:$db"; done
+ # The installer: Install/update.sql applied once, the way the program applies it (AUTODDL OFF, then COMMIT).
+ printf 'SET AUTODDL OFF;\n%s\nCOMMIT;\n' "$(cat Install/update.sql)" | sql "localhost:$db"
  sql -i stubs/sample.sql "localhost:$db"
 done
