@@ -39,4 +39,24 @@ public class MainWindowTests
         using var main = new MainForm("layout-test", "", "");
         main.CheckExitConfirmation();
     }
+
+    [Fact]
+    public void EveryMenuEntryIsTranslatedInHuAndEn()
+    {
+        using var main = new MainForm("layout-test", "", "");
+        var entries = Entries(main.MainMenuStrip!.Items).Select(x => (Item: x, Ro: x.Text)).ToList();
+        try
+        {
+            foreach (var language in new[] { "HU", "EN" })
+            {
+                Dictionar.SetLanguage(language);
+                Dictionar.Refresh(main);
+                Assert.Empty(entries.Where(x => x.Item.Text == x.Ro).Select(x => language + ": " + x.Ro));
+            }
+        }
+        finally { Dictionar.SetLanguage("RO"); Dictionar.Refresh(main); }
+    }
+
+    static IEnumerable<ToolStripMenuItem> Entries(ToolStripItemCollection items) =>
+        items.OfType<ToolStripMenuItem>().SelectMany(x => Entries(x.DropDownItems).Prepend(x));
 }
