@@ -182,6 +182,9 @@ static class ColumnVisibility
       if (!Catalog.ContainsKey(key))
          Define(key, key, "Tabel", "");
       Bindings.Add(grid, new(key));
+      // Columns that a later binding makes get the preferences too. Apply is posted, so it first sees them after the
+      // window's own code, which runs on after the binding, has hidden the columns it hides itself.
+      grid.DataBindingComplete += (_, _) => SynchronizationContext.Current?.Post(_ => Apply(grid), null);
    }
    /// <summary>
    /// Walks the control tree depth first and does not look inside a grid's own child controls.

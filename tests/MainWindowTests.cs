@@ -10,16 +10,61 @@ public class MainWindowTests
     [Fact]
     public void LoadDataListsThePartnersOfPlatiBo()
     {
-        using var main = new MainForm("localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "");
-        _ = main.Handle;
-        // The menu's "Documente de intrari" opens the workspace, which loads on the window's own message loop.
-        Invoke(main, "OpenInvoiceWorkspace", "PLATA");
-        var status = (Label)typeof(MainForm).GetField("status", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main)!;
-        for (var i = 0; i < 3000 && !status.Text.Contains("citite"); i++) { Application.DoEvents(); Thread.Sleep(10); }
-        var partners = (DataGridView)typeof(MainForm).GetField("partners", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main)!;
+        using var main = Loaded();
+        var partners = Field<DataGridView>(main, "partners");
         var names = partners.Rows.Cast<DataGridViewRow>().Select(r => string.Join(" ", r.Cells.Cast<DataGridViewCell>().Select(c => c.Value))).ToList();
         Assert.Contains(names, x => x.Contains("Alfa Distributie SRL"));
         Assert.Contains(names, x => x.Contains("Brâncuși Materiale SRL"));
+    }
+
+    // A signed-in main window whose menu "Documente de intrari" has opened the workspace and loaded it on the window's
+    // own message loop.
+    static MainForm Loaded()
+    {
+        var main = new MainForm("localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "");
+        _ = main.Handle;
+        Invoke(main, "OpenInvoiceWorkspace", "PLATA");
+        WaitForLoad(main);
+        return main;
+    }
+
+    static void WaitForLoad(MainForm main)
+    {
+        var status = Field<Label>(main, "status");
+        for (var i = 0; i < 3000 && !status.Text.Contains("citite"); i++) { Application.DoEvents(); Thread.Sleep(10); }
+        for (var i = 0; i < 50; i++) { Application.DoEvents(); Thread.Sleep(10); }
+    }
+
+    static T Field<T>(MainForm main, string name) => (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(main)!;
+
+    // Administrare > Ferestre coloane saves through Commit; the documents arrive after the window opens, and again
+    // after Actualizare. BO_ID is hidden by the window's own code.
+    [Fact]
+    public void ColumnHiddenByPreferenceStaysHiddenWhenTheDocumentsArrive()
+    {
+        var file = ColumnPreferences.FilePath;
+        var saved = File.Exists(file) ? File.ReadAllBytes(file) : null;
+        var before = ColumnVisibility.Current();
+        var hidden = ColumnVisibility.Current();
+        hidden.Visibility["incoming.documents/Scadenta"] = false;
+        ColumnVisibility.Commit(hidden);
+        try
+        {
+            using var main = Loaded();
+            var documents = Field<DataGridView>(main, "documents");
+            for (var pass = 0; pass < 2; pass++)
+            {
+                Assert.Equal((false, false, true), (documents.Columns["Scadenta"]!.Visible, documents.Columns["BO_ID"]!.Visible, documents.Columns["Valoare"]!.Visible));
+                Field<Label>(main, "status").Text = "";
+                Field<Button>(main, "reload").PerformClick();
+                WaitForLoad(main);
+            }
+        }
+        finally
+        {
+            ColumnVisibility.Commit(before);
+            if (saved is { } bytes) File.WriteAllBytes(file, bytes); else File.Delete(file);
+        }
     }
 
     static void Invoke(MainForm main, string name, params object[] args) =>
