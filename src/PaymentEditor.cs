@@ -476,8 +476,8 @@ internal sealed class PaymentEditor : Form
         if (!accountChoicesLoaded && existing is null)
         {
             // For COMPENSARE the kind is null, so no account matches and no firm account is
-            // preselected.
-            OwnAccount? defaultOwn = accounts.FirstOrDefault(x => x.Kind == DefaultAccountKind && x.IsDefault && x.Active);
+            // preselected. The default is looked up among the RON accounts offered below.
+            OwnAccount? defaultOwn = accounts.FirstOrDefault(x => x.Kind == DefaultAccountKind && x.Currency == "RON" && x.IsDefault && x.Active);
             if (defaultOwn is not null)
             {
                 selectedFirm = defaultOwn.Id; draftOwnAccount = defaultOwn.Name; draftOwnBank = defaultOwn.Bank;

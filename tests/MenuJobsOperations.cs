@@ -125,6 +125,33 @@ public class MenuJobsOperations
         finally { foreach (var act in Wait(() => repository.List(3, "INCASARE")).Where(x => x["NUMAR"] == Tag)) DeleteAct(repository, long.Parse(act["ID"]), last); }
     }
 
+    // Plata Facturi > Adaugare with a default EUR cash account listed before the default RON one: the editor opens,
+    // on the RON default (the editor offers RON accounts only).
+    [Fact]
+    public void NewPaymentPreselectsTheRonDefaultBesideAnEurDefault()
+    {
+        using var main = Main(); var repository = Repository(main);
+        var defaults = "(SELECT VALOARE FROM PLATI_SETARI WHERE CHEIE='CONT.IMPLICIT.CASA.";
+        var saved = Wait(() => (Task<List<Dictionary<string, string>>>)typeof(PaymentRepository).GetMethod("Run", Private)!.Invoke(repository, [$"SET LIST ON;\nSELECT COALESCE({defaults}RON'),'0') AS RON, COALESCE({defaults}EUR'),'0') AS EUR FROM RDB$DATABASE;\nQUIT;\n"])!).Single();
+        try
+        {
+            foreach (var currency in new[] { "EUR", "RON" })
+                Wait(async () => { await repository.SaveManagedAccount(null, null, Tag + " CASA " + currency, "", "CASA", 0, DateTime.Today, true, currency, true); return 0; });
+            var ron = Wait(() => repository.OwnAccounts()).Single(x => x.Name == Tag + " CASA RON");
+            using var editor = new PaymentEditor(repository, 1, "Alfa Distributie SRL", [], Wait(() => repository.GetPartnerSettings(1)), null, false);
+            var load = editor.LoadOwnAccounts();
+            Until(() => load.IsCompleted);
+            load.GetAwaiter().GetResult();
+            Assert.Equal(ron.Id, (((ComboBox)typeof(PaymentEditor).GetField("firmAccounts", Private)!.GetValue(editor)!).SelectedItem as OwnAccount)?.Id);
+        }
+        finally
+        {
+            Delete(repository, $"DELETE FROM PLATI_AUDIT WHERE OBIECT='PLATI_CONTURI' AND OBIECT_ID IN(SELECT ID FROM PLATI_CONTURI WHERE CONT STARTING WITH '{Tag}');\n" +
+                $"DELETE FROM PLATI_CONTURI WHERE CONT STARTING WITH '{Tag}';\nUPDATE PLATI_SETARI SET VALOARE='{saved["RON"]}' WHERE CHEIE='CONT.IMPLICIT.CASA.RON';\n" +
+                $"UPDATE PLATI_SETARI SET VALOARE='{saved["EUR"]}' WHERE CHEIE='CONT.IMPLICIT.CASA.EUR';\n");
+        }
+    }
+
     [Fact]
     public void M3DraftQueueListsADraft()
     {
