@@ -296,8 +296,7 @@ internal sealed partial class MainForm : Form
             e.HasMorePages = position < rows.Count;
         };
 
-        using var preview = new PrintPreviewDialog { Document = docPrint, Width = 1150, Height = 750, Icon = Program.LoadIcon() };
-        try { preview.ShowDialog(this); }
+        try { using var preview = new StatementPreviewForm(docPrint); preview.ShowDialog(this); }
         catch (Exception ex) { Dictionar.Show(ex.Message, "Listare"); }
     }
 

@@ -204,7 +204,8 @@ QUIT;
         Modal(() => Click(main, "Centralizator pe parteneri"), f => { summary = Rows(Find<DataGridView>(f, _ => true)); return true; });
         Modal(() => Click(main, "Avansuri - partenerul selectat"), f => { advances = f.Text; return true; });
         var csv = SavedCsv(() => Click(main, "Export CSV (Excel)"));
-        Modal(() => Click(main, "Listare - previzualizare"), f => preview = f is PrintPreviewDialog { Document: not null });
+        // The program's own preview, whose Tiparire reaches the printer (Mono's preview dialog cannot print).
+        Modal(() => Click(main, "Listare - previzualizare"), f => preview = f is StatementPreviewForm && Get<Image[]>(f, "images").Length == 1 && Find<Button>(f, x => x.Text == "Tiparire").Enabled);
         Assert.Equal(new[] { "1|Alfa Distributie SRL|1|1|1190.00|0.00|1190.00" }, summary);
         Assert.Equal("Avansuri - Alfa Distributie SRL", advances);
         Assert.Equal(new[] { "Sursa;Partener;Serie;Numar;Data document;Data receptie;Scadenta;Valoare baza + TVA;Achitat PLATI;Sold", "\"BO\";\"Alfa Distributie SRL\";\"FA\";\"2001\";\"2026-09-05\";\"2026-09-06\";\"2026-10-05\";1190.00;0.00;1190.00" }, csv);
