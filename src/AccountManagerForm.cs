@@ -71,14 +71,14 @@ internal sealed class AccountManagerForm : Form
             bool selected = Convert.ToBoolean(grid.Rows[e.RowIndex].Cells["Implicit"].Value ?? false);
             await Guard(async () =>
             {
-                await repo.SetDefaultAccount(account, selected);
+                try { await repo.SetDefaultAccount(account, selected); }
                 // Reload rebuilds the grid because changing one default can change other rows of
-                // the same type and currency.
-                await Reload();
+                // the same type and currency, and after a failure it shows the stored value again.
+                finally { await Reload(); }
             });
         };
         add.Click += async (_, _) => await Guard(() => Edit(null));
-        edit.Click += async (_, _) => await Guard(() => Edit(Selected()));
+        edit.Click += async (_, _) => { if (Selected() is { } account) await Guard(() => Edit(account)); };
         // Toggling re-saves the selected account with every field unchanged except Active, passing
         // it as the original record.
         toggle.Click += async (_, _) => await Guard(async () =>

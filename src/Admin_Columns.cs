@@ -111,7 +111,7 @@ namespace Plati
         static bool Matches(string key, string caption, string query)
         {
             string text = (key + " " + caption + " " + Dictionar.T(caption)).Replace('_', ' ');
-            return query.Split((char[])null, StringSplitOptions.RemoveEmptyEntries).All(term => TextSearch.IndexOf(text, term) >= 0);
+            return query.Replace('_', ' ').Split((char[])null, StringSplitOptions.RemoveEmptyEntries).All(term => TextSearch.IndexOf(text, term) >= 0);
         }
         void Render()
         {

@@ -52,8 +52,6 @@ async Task<string> CurrentName(int id)=>(string)((await repo.BoPartners()).Rows.
 /// </summary>
 async Task Reload(){tools.Enabled=false;int?selected=Selected();
 try{var next=await repo.BoPartners();if(IsDisposed)return;data=next;loaded=DateTime.Now;Filter();
-// Columns NUME, ADRESA and CONT get 240 pixels and every other column gets 125.
-foreach(DataGridViewColumn c in grid.Columns)c.Width=c.Name is"NUME"or"ADRESA"or"CONT"?240:125;
 // If the previous partner is filtered out or gone, the grid keeps its default current row.
 if(selected!=null)foreach(DataGridViewRow r in grid.Rows)if((int)r.Cells["ID_PARTENER"].Value==selected){grid.CurrentCell=r.Cells["NUME"];break;}
 }
@@ -68,5 +66,8 @@ finally{if(!IsDisposed)tools.Enabled=true;}}
 void Filter(){if(data==null)return;string term=search.Text.Trim();var view=data.Clone();
 foreach(DataRow r in data.Rows)if(term.Length==0||r.ItemArray.Any(v=>(Convert.ToString(v)??"").Contains(term,StringComparison.CurrentCultureIgnoreCase)))view.ImportRow(r);
 grid.DataSource=view;
+// Binding recreates the columns, so each filter sets the widths again: NUME, ADRESA and CONT get
+// 240 pixels and every other column gets 125.
+foreach(DataGridViewColumn c in grid.Columns)c.Width=c.Name is"NUME"or"ADRESA"or"CONT"?240:125;
 status.Text=$"{view.Rows.Count} / {data.Rows.Count} parteneri BO | Citit: {loaded:dd.MM.yyyy HH:mm:ss}\nLista completa, inclusiv parteneri fara facturi. Datele BO sunt numai pentru vizualizare; setarile si conturile PLATI sunt separate.";}
 }

@@ -526,7 +526,7 @@ internal sealed class PaymentEditor : Form
         List<PaymentLine> result = [];
         foreach (DataGridViewRow row in grid.Rows)
         {
-            if (!decimal.TryParse(Convert.ToString(row.Cells["Alocare"].Value) ?? "0", NumberStyles.Number, CultureInfo.CurrentCulture, out decimal value)) throw new Exception("Alocare invalida.");
+            if (!decimal.TryParse(AllocationText(row), NumberStyles.Number, CultureInfo.CurrentCulture, out decimal value)) throw new Exception("Alocare invalida.");
             if (value == 0) continue;
             long id = Convert.ToInt64(row.Cells["ID"].Value);
             // Single throws unless exactly one document has the row's Id.
@@ -539,6 +539,11 @@ internal sealed class PaymentEditor : Form
         }
         return result;
     }
+
+    /// <summary>
+    /// The text of a row's Alocare cell; a cell left empty reads as 0.
+    /// </summary>
+    private static string AllocationText(DataGridViewRow row) => Convert.ToString(row.Cells["Alocare"].Value) is { Length: > 0 } text ? text : "0";
 
     /// <summary>
     /// A positive balance accepts amounts in (0, balance], a negative one amounts in [balance, 0),
@@ -575,7 +580,7 @@ internal sealed class PaymentEditor : Form
                 if (Convert.ToDecimal(row.Cells["Sold"].Value) <= 0) continue;
                 // Invoice rows must already hold non-negative allocations; otherwise the fill
                 // stops with a message and changes nothing.
-                if (!decimal.TryParse(Convert.ToString(row.Cells["Alocare"].Value), out decimal value) || value < 0) { Dictionar.Show("Verificati alocarile pozitive."); return; }
+                if (!decimal.TryParse(AllocationText(row), out decimal value) || value < 0) { Dictionar.Show("Verificati alocarile pozitive."); return; }
                 allocatedCredits += value;
             }
             // Amount -30 with no invoice allocation leaves -30; credit rows of -20 and -15 then
@@ -598,7 +603,7 @@ internal sealed class PaymentEditor : Form
             if (Convert.ToDecimal(row.Cells["Sold"].Value) >= 0) continue;
             // Return rows must hold zero or negative allocations, else the fill stops without
             // changes.
-            if (!decimal.TryParse(Convert.ToString(row.Cells["Alocare"].Value), out decimal value) || value > 0) { Dictionar.Show("Verificati alocarile negative."); return; }
+            if (!decimal.TryParse(AllocationText(row), out decimal value) || value > 0) { Dictionar.Show("Verificati alocarile negative."); return; }
             allocatedRefunds += value;
         }
         // Subtracting the negative refund total enlarges the sum for invoices: amount 30 with a

@@ -132,10 +132,11 @@ internal sealed partial class PaymentRepository
         sql += $"IF(EXISTS(SELECT 1 FROM PLATI_CONTURI WHERE {filter} AND MONEDA={Q(currency)} AND CONT={Q(name)} AND ID<>{id})) THEN EXCEPTION PLATI_VALIDATION 'Account already exists';\n";
         if (old is not null)
         {
-            // The revision check rejects an edit based on a stale list. Once an act or disposition
-            // uses the account, only ACTIV may change.
+            // The revision check rejects an edit based on a stale list. Once an act (by either
+            // account column or by InferredBoAccount, as FOLOSIT counts it) or a disposition uses
+            // the account, only ACTIV may change.
             sql += $"A={id}; IF(NOT EXISTS(SELECT 1 FROM PLATI_CONTURI WHERE ID=:A AND {filter} AND REVIZIE={old.Revision})) THEN EXCEPTION PLATI_VALIDATION 'Account changed; refresh list';\n"
-                + $"IF(EXISTS(SELECT 1 FROM PLATI_ACTE WHERE CONT_FIRMA_ID=:A OR CONT_PART_ID=:A) OR EXISTS(SELECT 1 FROM PLATI_DISPOZITII WHERE CONT_ID=:A)) THEN BEGIN IF(EXISTS(SELECT 1 FROM PLATI_CONTURI WHERE ID=:A AND (CONT IS DISTINCT FROM {Q(name)} OR BANCA IS DISTINCT FROM {Q(bank)} OR MONEDA<>{Q(currency)} OR TIP_CONT<>{Q(kind)} OR SOLD_INITIAL<>{N(opening)} OR DATA_SOLD IS DISTINCT FROM {(since == DateTime.MinValue ? "NULL" : $"DATE '{since:yyyy-MM-dd}'")}))) THEN EXCEPTION PLATI_VALIDATION 'Used account identity/opening cannot change; create a new account'; END\n";
+                + $"IF(EXISTS(SELECT 1 FROM PLATI_ACTE G JOIN PLATI_CONTURI C ON C.ID=:A WHERE G.CONT_FIRMA_ID=:A OR G.CONT_PART_ID=:A OR {InferredBoAccount("G", "C")}) OR EXISTS(SELECT 1 FROM PLATI_DISPOZITII WHERE CONT_ID=:A)) THEN BEGIN IF(EXISTS(SELECT 1 FROM PLATI_CONTURI WHERE ID=:A AND (CONT IS DISTINCT FROM {Q(name)} OR BANCA IS DISTINCT FROM {Q(bank)} OR MONEDA<>{Q(currency)} OR TIP_CONT<>{Q(kind)} OR SOLD_INITIAL<>{N(opening)} OR DATA_SOLD IS DISTINCT FROM {(since == DateTime.MinValue ? "NULL" : $"DATE '{since:yyyy-MM-dd}'")}))) THEN EXCEPTION PLATI_VALIDATION 'Used account identity/opening cannot change; create a new account'; END\n";
             // Writes the old value of each field before the UPDATE below overwrites it, one audit
             // row per field, even when it does not change.
             foreach (string field in new[] { "CONT", "BANCA", "TIP_CONT", OpeningSeries, "DATA_SOLD", "ACTIV", "MONEDA" })

@@ -69,9 +69,10 @@ static class SqlUpdatePolicy
     else if(At(i+1)!="BLOCK")throw new InvalidDataException("Este permis numai EXECUTE BLOCK / STATEMENT constant.");
    }
    if(word=="INSERT"&&At(i+1)=="INTO")RequirePlati(i+2);
-   // Skips the UPDATE of UPDATE OR INSERT and the UPDATE in trigger event lists such as BEFORE
-   // UPDATE or INSERT OR UPDATE, where no table name follows.
-   if(word=="UPDATE"&&At(i+1)!="OR"&&At(i-1)is not("BEFORE"or"AFTER"or"OR"))RequirePlati(i+1);
+   // Skips the UPDATE of UPDATE OR INSERT, the UPDATE in trigger event lists such as BEFORE
+   // UPDATE or INSERT OR UPDATE, and the ON UPDATE action of a foreign key, where no table name
+   // follows.
+   if(word=="UPDATE"&&At(i+1)!="OR"&&At(i-1)is not("BEFORE"or"AFTER"or"OR"or"ON"))RequirePlati(i+1);
    if(word=="DELETE"&&At(i+1)=="FROM")RequirePlati(i+2);
    if(word=="MERGE")
    {
@@ -87,9 +88,10 @@ static class SqlUpdatePolicy
    if(word=="NEXT"&&At(i+1)=="VALUE"&&At(i+2)=="FOR")RequirePlati(i+3);
    if(word is("CREATE"or"ALTER"or"DROP"))
    {
-    // DROP CONSTRAINT inside ALTER TABLE and the ALTER of CREATE OR ALTER are skipped because the
-    // enclosing statement already had its name checked.
-    if(word=="DROP"&&At(i+1)=="CONSTRAINT"||word=="ALTER"&&At(i-1)=="OR")continue;
+    // DROP CONSTRAINT and the DROP or ALTER of a column inside ALTER TABLE, which never start a
+    // statement, and the ALTER of CREATE OR ALTER are skipped because the enclosing statement
+    // already had its name checked.
+    if(word=="DROP"&&At(i+1)=="CONSTRAINT"||word=="ALTER"&&At(i-1)=="OR"||word!="CREATE"&&At(i-1)is not(""or";"or"^"))continue;
     int p=i+1;
     if(At(p)=="OR"&&At(p+1)=="ALTER")p+=2;
     if(At(p)=="UNIQUE")p++;
@@ -99,11 +101,12 @@ static class SqlUpdatePolicy
     RequirePlati(p+1,kind=="INDEX");
     if(word=="CREATE"&&kind is("INDEX"or"TRIGGER"))
     {
-     // Scans forward within the same statement to ON for an index or FOR for a trigger, so CREATE
-     // INDEX PLATI_X ON PARTENERI still fails on the table name.
+     // Scans forward within the same statement to ON for an index, or to the first FOR or ON for
+     // a trigger (FOR before its events, ON after them), so CREATE INDEX PLATI_X ON PARTENERI
+     // still fails on the table name and a later NEXT VALUE FOR in the body is not taken for it.
      string marker=kind=="INDEX"?"ON":"FOR";int m=p+2;
-     while(m<t.Count&&At(m)!=marker&&At(m)is not(";"or"^"))m++;
-     if(At(m)!=marker)throw new InvalidDataException("Lipseste tabelul pentru "+kind);
+     while(m<t.Count&&At(m)!=marker&&At(m)!="ON"&&At(m)is not(";"or"^"))m++;
+     if(At(m)!=marker&&At(m)!="ON")throw new InvalidDataException("Lipseste tabelul pentru "+kind);
      RequirePlati(m+1);
     }
    }

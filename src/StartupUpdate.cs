@@ -3,7 +3,7 @@
  * .processing name, read, validated by SqlUpdatePolicy and passed to the caller's execute
  * delegate, then deleted. An exclusively opened lock file makes a second instance fail instead of
  * running the same script. After a failure the file goes back to its original name so it can be
- * checked and run again.
+ * checked and run again; a script that ran but could not be deleted is kept as update.sql.done.
  */
 using System.Text;
 
@@ -59,9 +59,12 @@ internal static class StartupUpdate
             reader.Dispose();
             File.Delete(pending);
         } catch (Exception exception) {
-            // Restores the name only when no new update.sql has appeared, because File.Move throws
-            // if the target exists.
-            if (!File.Exists(original) && File.Exists(pending))
+            // A script that ran is set aside as update.sql.done, so no later start runs it again.
+            // Otherwise the name is restored only when no new update.sql has appeared, because
+            // File.Move throws if the target exists.
+            if (committed && File.Exists(pending))
+                File.Move(pending, original + ".done");
+            else if (!File.Exists(original) && File.Exists(pending))
                 File.Move(pending, original);
             throw new Exception((committed ? "Actualizarea SQL a reusit, " +
                 "dar fisierul nu a putut fi eliminat. " : "Actualizarea SQL " +

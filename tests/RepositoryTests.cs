@@ -1,6 +1,7 @@
 // The repository against plati-bo: the connection contract, one draft's life, and the rejections
 // that the payment and cash checks rest on. Rejected saves run with rollback, so nothing stays.
 using System.Data;
+using System.Reflection;
 using Plati;
 using Xunit;
 
@@ -49,6 +50,28 @@ public class RepositoryTests
         await Repository.Save(Payment(2, 1m, new PaymentLine(4, 2380m, 2m), new PaymentLine(5, -119m, -1m)), true);
         var error = await Assert.ThrowsAnyAsync<Exception>(() => Repository.Save(Payment(2, 3m, new PaymentLine(4, 2380m, 2m), new PaymentLine(5, -119m, 1m)), true));
         Assert.Contains("Sold disponibil: -119.00 RON", error.Message);
+    }
+
+    // A confirmed bank act that names the BO account only by its IBAN (no account id) uses that account too, so its
+    // opening balance can no longer change.
+    [Fact]
+    public async Task BoAccountUsedOnlyThroughItsIbanKeepsItsOpening()
+    {
+        var bo = (await Repository.ManagedAccounts()).Single(x => x.CurrentBo);
+        var payment = Payment(1, 1m, new PaymentLine(2, 1190m, 1m)) with { FirmAccount = bo.Name };
+        await Repository.Save(payment);
+        var act = (await Repository.List(1)).Single(x => x["NUMAR"] == payment.Number)["ID"];
+        try
+        {
+            var error = await Assert.ThrowsAnyAsync<Exception>(() => Repository.SaveManagedAccount(null, bo, bo.Name, bo.Bank, bo.Kind, bo.Opening + 1m, bo.Since, true, bo.Currency));
+            Assert.Contains("Used account identity/opening cannot change", error.Message);
+        }
+        finally
+        {
+            await (Task<List<Dictionary<string, string>>>)typeof(PaymentRepository).GetMethod("Run", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(Repository,
+                [$"SET BAIL ON;\nDELETE FROM PLATI_ALOCARI WHERE ACT_ID={act};\nDELETE FROM PLATI_AUDIT WHERE OBIECT='PLATI_ACTE' AND OBIECT_ID={act};\nDELETE FROM PLATI_ACTE WHERE ID={act};\n" +
+                 $"UPDATE PLATI_CONTURI SET SOLD_INITIAL={bo.Opening.ToString(System.Globalization.CultureInfo.InvariantCulture)} WHERE ID={bo.Id};\nCOMMIT;\nQUIT;\n"])!;
+        }
     }
 
     [Fact]

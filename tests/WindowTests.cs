@@ -1,5 +1,6 @@
 // Each window family through its own self-check, as --check-ui and --check-languages run them,
 // on sample rows and the "layout-test" repository that never reaches a database.
+using System.Reflection;
 using Plati;
 using Xunit;
 
@@ -24,6 +25,18 @@ public class WindowTests
     {
         using (var f = new FxPaymentEditor(Offline(), 1, "EXEMPLU SRL", "PLATA", [new(-1, 1, "EXEMPLU SRL", "intrare", "EU", "100", "2026-10-27", "2026-10-27", "2026-11-27", 121m, 0m, "EUR")])) f.TestView();
         FxPaymentEditor.TestQueuedDraft();
+    }
+
+    // A cleared Alocare cell (DBNull, as the grid stores a deleted text) counts as 0.
+    [Fact]
+    public void PaymentEditorReadsAClearedAllocationAsZero()
+    {
+        using var f = new PaymentEditor(Offline(), 1, "TEST", [new(1, 1, "TEST", "intrare", "", "1", "2026-01-01", "", "", 50m, 0m, "RON"), new(2, 1, "TEST", "intrare", "", "2", "2026-02-01", "", "", 60m, 0m, "RON")]);
+        object Field(string name) => typeof(PaymentEditor).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f)!;
+        foreach (DataGridViewRow row in ((DataGridView)Field("grid")).Rows) row.Cells["Alocare"].Value = Convert.ToInt64(row.Cells["ID"].Value) == 1 ? 10m : DBNull.Value;
+        typeof(PaymentEditor).GetMethod("ManualAllocationChanged", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(f, null);
+        Assert.Equal(10m, ((NumericUpDown)Field("amount")).Value);
+        Assert.DoesNotContain("Verificati", ((Label)Field("total")).Text);
     }
 
     [Fact]
