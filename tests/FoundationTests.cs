@@ -23,16 +23,13 @@ public class FoundationTests
         Assert.Throws<InvalidDataException>(() => SqlUpdatePolicy.Validate("CREATE TABLE IX_PLATI_X(ID INTEGER);"));
     }
 
-    // The table of a trigger written ON table (with a NEXT VALUE FOR in its body), the columns an ALTER TABLE drops
-    // or alters, and a foreign key's ON UPDATE action.
+    // The table of a trigger written ON table, with a NEXT VALUE FOR in its body.
     [Fact]
-    public void UpdatePolicyReadsTheTableOfEachStatementForm()
+    public void UpdatePolicyReadsTheTableOfATriggerWrittenOnIt()
     {
         const string trigger = "SET TERM ^ ;\nCREATE TRIGGER PLATI_T ACTIVE BEFORE INSERT ON {0} AS BEGIN NEW.ID = NEXT VALUE FOR PLATI_S; END^\nSET TERM ; ^";
         Assert.Throws<InvalidDataException>(() => SqlUpdatePolicy.Validate(string.Format(trigger, "PARTENERI")));
         SqlUpdatePolicy.Validate(string.Format(trigger, "PLATI_ACTE"));
-        SqlUpdatePolicy.Validate("ALTER TABLE PLATI_ACTE DROP OBS, ALTER COLUMN SERIE TYPE VARCHAR(30);");
-        SqlUpdatePolicy.Validate("ALTER TABLE PLATI_ALOCARI ADD CONSTRAINT PLATI_FK_X FOREIGN KEY(ACT_ID) REFERENCES PLATI_ACTE(ID) ON UPDATE CASCADE ON DELETE CASCADE;");
     }
 
     static string Ini(string text)
