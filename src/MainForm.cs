@@ -127,7 +127,7 @@ sealed partial class MainForm : Form
             form.Controls.Add(new Label{Dock=DockStyle.Bottom,Height=36,
                 Text="Avizele sunt separate de lista de datorii. Asocierea nu creeaza o plata si nu modifica documentele BO."});
             form.Controls.Add(controls);
-            // The handlers live in AvizLinksDialog (MainForm.5.cs), which reads these controls.
+            // The handlers live in AvizLinksDialog (MainForm.Documents.cs), which reads these controls.
             var v=new AvizLinksDialog{owner=this,form=form,avizes=avizes,invoices=invoices,links=links,value=value,add=add,avizDocuments=[],invoiceDocuments=[],activeLinks=[]};
             form.Shown+=v.DialogShown;avizes.SelectionChanged+=v.AvizChanged;add.Click+=v.AddClick;delete.Click+=v.RemoveClick;refresh.Click+=v.RefreshClick;
             form.ShowDialog(this);
@@ -188,7 +188,7 @@ sealed partial class MainForm : Form
             var printLines=new List<string>();
             var total=new Label{Dock=DockStyle.Bottom,Height=105};
             controls.Controls.AddRange(new Control[]{choose,begin,end,update,export,print});form.Controls.Add(grid);form.Controls.Add(total);form.Controls.Add(controls);
-            // The handlers live in LedgerView (Plati.cs), which reads these controls.
+            // The handlers live in LedgerView (MainForm.Views.cs), which reads these controls.
             var v=new LedgerView{kind=kind,currency=currency,owner=this,form=form,grid=grid,choose=choose,begin=begin,end=end,update=update,total=total,printLines=printLines,csvRows=[]};
             update.Click+=v.UpdateClicked;choose.SelectedIndexChanged+=v.AccountChanged;begin.ValueChanged+=v.PeriodChanged;end.ValueChanged+=v.PeriodChanged;export.Click+=v.ExportClicked;print.Click+=v.PrintClicked;form.Shown+=v.UpdateClicked;form.ShowDialog(this);await Task.CompletedTask;
         }

@@ -1,367 +1,583 @@
 /*
- * Runs self-checks against a live payments database and builds Firebird isql scripts for cash
- * settings and cash checks. The two tests each create an account with a unique GUID-based name.
- * They drive the repository's save, order and cancel methods and compare ledger sums and report
- * rows with expected numbers. Their finally blocks always delete the rows they created, after
- * bumping the PLATI_LOCKS revision. The static helpers rewrite generated PSQL so that IF
- * conditions containing subqueries run through EXECUTE STATEMENT, and build COALESCE expressions
- * that read PLATI_SETARI overrides with coded fallbacks.
+ * Starts the application either as a console self-check or as the normal login-then-main-window
+ * session, chosen by the first command-line argument. Each recognised switch builds its own
+ * PaymentRepository or BoReader, blocks on the async work, prints a result line, sets exit code 1
+ * on any exception and returns before a window is opened. Most database checks take the database
+ * from the second argument and the credentials from the ISC_USER and ISC_PASSWORD environment
+ * variables, with fixed fallbacks. Without a recognised switch, the language is loaded,
+ * connections are read from Plati.ini, the Login dialog runs and its choices open MainForm.
  */
-using System.Collections.Concurrent;
 using System.Data;
-using System.Globalization;
 using System.Reflection;
-using System.Text;
-using System.Text.Json;
-using System.Drawing.Printing;
+
 namespace Plati;
-internal sealed partial class PaymentRepository
+
+static class Program
 {
- /// <summary>
- /// Creates a bank account and saves two payments due in 3 and 4 days. It then checks that both the
- /// ledger movements and the due-instrument report are dated at the due date, not at today.
- /// </summary>
- public async Task TestBankDueDates()
- {
-  // account stays 0 until the lookup succeeds, so the finally block skips cleanup when the account
-  // was never found.
-  string name="TESTBANK-"+Guid.NewGuid().ToString("N");long account=0;
-  try
-  {
-   await AddAccount(name,"TEST","BANCA",0m,DateTime.Today);
-   var accounts=await OwnAccounts();
-   // Single throws if the GUID-based name matched no account or several accounts.
-   account=accounts.Single(x=>x.Name==name).Id;
-   var docs=await new BoReader(this.vp,this.vq,this.vr).Load();
-   // First throws when no loaded document has a positive Value, so the test needs at least one
-   // such document.
-   int supplier=docs.First(x=>x.Value>0).Partner;
-   foreach(int days in new[]{3,4})
-   {
-    // Each request has value 1 and a due date days ahead; two payments of 1 give the -2 total
-    // checked below.
-    var request=new PaymentRequest(supplier,days,"TEST",Guid.NewGuid().ToString("N"),DateTime.Today,DateTime.Today.AddDays(days),1m,
-            "Due date test","","",name,"TEST",true,new List<PaymentLine>(),account,"PLATA");
-    await Save(request,false,0,0,false);
-   }
-   var rows=await Movements(account);
-   // Expects exactly two movements, one at today+3 and one at today+4, summing to -2 because these
-   // outgoing payments are signed negative.
-   if(rows.Count!=2||!rows.Any(x=>x.Date==DateTime.Today.AddDays(3))||!rows.Any(x=>x.Date==DateTime.Today.AddDays(4))||rows.Sum(x=>x.Signed)!=-2m)
-    throw new Exception("CEC/BO due dates incorrect.");
-   var dueReport=await DetailedReport(DetailedReportKind.DueInstruments,"PLATA",DateTime.Today,DateTime.Today.AddDays(4),false,false,"RON");
-   var pays=await List(supplier,"PLATA","RON");
-   // Collects every confirmed TEST-series payment of this supplier, which can include older ones,
-   // so the report check below asks for at least two rather than exactly two.
-   var ownIds=pays.Where(x=>x["SERIE"]=="TEST"&&x["STARE"]=="CONFIRMAT").Select(x=>long.Parse(x["ID"])).ToHashSet();
-   if(dueReport.Master.Rows.Cast<DataRow>().Count(x=>ownIds.Contains((long)x["Cheie"])&&((DateTime)x["Scadenta"]==DateTime.Today.AddDays(3)||(DateTime)x["Scadenta"]==DateTime.Today.AddDays(4)))<2)
-    throw new Exception("Due-date report missed CEC/BO.");
-   Console.WriteLine("PASS CEC/BO bank movements and due-date report use due date");
-  }finally{
-   // Rolls back any open transaction, bumps the lock revision in a snapshot transaction and
-   // deletes audit rows before the acts and account they refer to; with BAIL ON the first failing
-   // statement stops the script before COMMIT.
-   if(account>0)await Run($"""
-SET BAIL ON;
-SET AUTODDL OFF;
-ROLLBACK;
-SET TRANSACTION READ WRITE WAIT ISOLATION LEVEL SNAPSHOT;
-UPDATE PLATI_LOCKS SET REVIZIE=REVIZIE+1 WHERE ID=1;
-DELETE FROM PLATI_AUDIT WHERE OBIECT='PLATI_ACTE' AND OBIECT_ID IN(SELECT ID FROM PLATI_ACTE WHERE CONT_FIRMA_ID={account});
-DELETE FROM PLATI_ACTE WHERE CONT_FIRMA_ID={account};
-DELETE FROM PLATI_AUDIT WHERE OBIECT='PLATI_CONTURI' AND OBIECT_ID={account};
-DELETE FROM PLATI_CONTURI WHERE ID={account};
-COMMIT;
-QUIT;
-""");
-  }
- }
- /// <summary>
- /// Exercises a cash account through receipts and payments, order printing, cancellation,
- /// stale-revision rejection, the opening-date guard and an assigned payment, checking the ledger
- /// sum after each step.
- /// </summary>
- public async Task TestCashBank()
- {
-  string name="TEST-"+Guid.NewGuid().ToString("N");long account=0;List<long> billIds=new();
-  try
-  {
-   await AddAccount(name,"TEST","CASA",100,DateTime.Today);
-   var accounts=await OwnAccounts();
-   account=accounts.Single(x=>x.Name==name).Id;
-   await AddOrder(DateTime.Today,name+"-I","INCASARE","Test",20,account,"Test incasare");
-   await AddOrder(DateTime.Today,name+"-P","PLATA","Test",5,account,"Test plata");
-   billIds=(await Orders()).Where(x=>x.Account==account).Select(x=>x.Id).ToList();
-   var rows=await Movements(account);
-   // A receipt of 20 and a payment of 5 give 15; the opening value of 100 is not part of the
-   // movement sum.
-   if(rows.Sum(x=>x.Signed)!=15m)throw new Exception("Cash ledger sum incorrect.");
-   var orders=await Orders();var outgoing=orders.Single(x=>x.Account==account&&x.Direction=="PLATA");
-   if(!(await OrderPrint(outgoing.Id,outgoing.Revision)).Contains("ACTIV"))throw new Exception("Active order print missing.");
-   // Cancelling the payment order of 5 removes it from the ledger, leaving 20.
-   await CancelOrder(outgoing);if((await Movements(account)).Sum(x=>x.Signed)!=20m)throw new Exception("Cancelled disposition still included.");
-   // Cancelling raises the order's revision by one, so the print must use Revision+1; the old
-   // revision must then fail with a message containing "modificata".
-   if(!(await OrderPrint(outgoing.Id,outgoing.Revision+1)).Any(x=>x.StartsWith("ANULAT")))throw new Exception("Cancelled order print missing.");
-   bool printStale=false;try{await OrderPrint(outgoing.Id,outgoing.Revision);}catch(Exception ex)when(ex.Message.Contains("modificata"))
-    {printStale=true;}
-   if(!printStale)throw new Exception("Stale order printed.");
-   // outgoing still carries the pre-cancel revision, so a second cancel must be refused as stale.
-   bool stale=false;try{await CancelOrder(outgoing);}catch(Exception ex)when(ex.Message.Contains("Disposition changed"))
-    {stale=true;}
-   if(!stale)throw new Exception("Stale disposition cancellation accepted.");
-   // The opening date is today, so an order dated yesterday must be rejected.
-   bool past=false;try{await AddOrder(DateTime.Today.AddDays(-1),name,"PLATA","Test",1,account,"",true,"RON","PF",null,null);}catch(Exception ex)when(ex.Message.Contains("before opening"))
-    {past=true;}
-   if(!past)throw new Exception("Movement before opening accepted.");
-   var docs=await new BoReader(this.vp,this.vq,this.vr).Load();
-   var supplier=docs.First(x=>x.Value>1);
-   // Number is the name without its five-character "TEST-" prefix plus "P", so it can be found
-   // again by NUMAR; the payment has value 3 and is dated today.
-   var request=new PaymentRequest(supplier.Partner,1,"TEST",name[5..]+"P",DateTime.Today,DateTime.Today,3,"Account ledger test",
-"","",name,"TEST",true,new List<PaymentLine>(),account,"PLATA");
-   await Save(request,false,0,0,false);
-   var pays=await List(supplier.Partner,"PLATA","RON");
-   var pay=pays.Single(x=>x["NUMAR"]==request.Number);
-   // 20 minus the assigned payment of 3 gives 17.
-   if((await Movements(account)).Sum(x=>x.Signed)!=17m)throw new Exception("Assigned payment missing from cash ledger.");
-   await Cancel(long.Parse(pay["ID"]),1);
-   if((await Movements(account)).Sum(x=>x.Signed)!=20m)throw new Exception("Cancelled payment still in cash ledger.");
-   Console.WriteLine("PASS account; cash in/out; ledger; assigned payment; cancellations; opening date protection");
-  }
-  finally
-  {
-   // When the account has no orders, -1 keeps the IN list valid SQL; CASH.ORDER.<id>. settings are
-   // removed before their orders, and allocations before the acts they belong to.
-   if(account>0){List<CashOrder> orders=(await Orders()).Where(x=>x.Account==account).ToList();string ids=orders.Count>0?
-    string.Join(",",orders.Select(x=>x.Id)):"-1";await Run($"""
-SET BAIL ON;
-SET AUTODDL OFF;
-ROLLBACK;
-SET TRANSACTION READ WRITE WAIT ISOLATION LEVEL SNAPSHOT;
-UPDATE PLATI_LOCKS SET REVIZIE=REVIZIE+1 WHERE ID=1;
-DELETE FROM PLATI_AUDIT WHERE OBIECT='PLATI_DISPOZITII' AND OBIECT_ID IN({ids});
-DELETE FROM PLATI_SETARI WHERE EXISTS(SELECT 1 FROM PLATI_DISPOZITII D WHERE D.CONT_ID={account}
- AND PLATI_SETARI.CHEIE STARTING WITH 'CASH.ORDER.'||CAST(D.ID AS VARCHAR(20))||'.');DELETE FROM PLATI_DISPOZITII WHERE CONT_ID={account};
-DELETE FROM PLATI_AUDIT WHERE OBIECT='PLATI_ACTE' AND OBIECT_ID IN(SELECT ID FROM PLATI_ACTE WHERE CONT_FIRMA_ID={account});
-DELETE FROM PLATI_ALOCARI WHERE ACT_ID IN(SELECT ID FROM PLATI_ACTE WHERE CONT_FIRMA_ID={account});
-DELETE FROM PLATI_ACTE WHERE CONT_FIRMA_ID={account};
-DELETE FROM PLATI_AUDIT WHERE OBIECT='PLATI_CONTURI' AND OBIECT_ID={account};
-DELETE FROM PLATI_CONTURI WHERE ID={account};
-COMMIT;
-QUIT;
-""");}
-  }
- }
- /// <summary>
- /// Scans generated PSQL for IF( conditions outside string literals. A condition that contains
- /// SELECT and is followed by THEN EXCEPTION PLATI_VALIDATION '&lt;code&gt;'; is replaced by an
- /// EXECUTE STATEMENT that stores a 0/1 result in CASH_FAIL and raises the same code. All other IF(
- /// blocks are copied unchanged.
- /// </summary>
- private static string DynamicCashChecks(string source)
- {
-  var output=new StringBuilder();int pos=0;
-  while(pos<source.Length)
-  {
-   int at=CashIf(source,pos);
-   if(at<0){output.Append(source[pos..]);break;}
-   output.Append(source,pos,at-pos);
-   // Scanning starts after "IF(" with depth 1 and stops at the matching ')'; parentheses inside
-   // quoted literals are ignored, and a doubled quote stays inside the literal.
-   int i=at+3,depth=1;bool quote=false;
-   for(;i<source.Length;i++)
-   {
-    char ch=source[i];
-    if(ch=='\''){if(quote&&i+1<source.Length&&source[i+1]=='\'')i++;else quote=!quote;}
-    else if(!quote){if(ch=='(')depth++;else if(ch==')'&&--depth==0)break;}
-   }
-   // Reaching the end of the text without the matching ')' leaves depth above zero.
-   if(depth!=0)throw new InvalidOperationException("Unbalanced generated cash check.");
-   string expression=source[(at+3)..i];int then=i+1;
-   // Conditions without SELECT, or not followed by this exact exception form, are copied through
-   // their closing ')' and scanning resumes after it.
-   if(!source.AsSpan(then).StartsWith(" THEN EXCEPTION PLATI_VALIDATION '",StringComparison.Ordinal)||!expression.Contains("SELECT",StringComparison.Ordinal))
-   {output.Append(source,at,i-at+1);pos=i+1;continue;}
-   const string prefix=" THEN EXCEPTION PLATI_VALIDATION '";int start=then+prefix.Length;
-   int stop=source.IndexOf("';",start,StringComparison.Ordinal);
-   if(stop<0)throw new InvalidOperationException("Invalid generated cash exception.");
-   string code=source[start..stop];
-   // Only codes starting with CASH_ are expected here; anything else aborts the rewrite.
-   if(!code.StartsWith("CASH_",StringComparison.Ordinal))throw new InvalidOperationException("Unexpected generated cash exception.");
-   // Turns the condition into a one-row query: condition X becomes SELECT CASE WHEN (X) THEN 1
-   // ELSE 0 END FROM RDB$DATABASE.
-   string probe="SELECT CASE WHEN ("+expression+") THEN 1 ELSE 0 END FROM RDB$DATABASE";
-   // The enclosing block must declare CASH_FAIL, as TestCashReadOnly does.
-   output.Append("EXECUTE STATEMENT ").Append(CashDynamicExpression(probe))
-    .Append(" INTO :CASH_FAIL; IF(CASH_FAIL=1) THEN EXCEPTION PLATI_VALIDATION ").Append(Q(code)).Append("; ");
-   // Resumes after the closing quote and semicolon, which drops the original IF statement.
-   pos=stop+2;
-  }return output.ToString();
- }
- /// <summary>
- /// Returns the index of the next case-sensitive IF( outside quoted text whose preceding character
- /// is not a letter, digit or underscore, so XIF( is skipped; returns -1 when there is none.
- /// </summary>
- private static int CashIf(string source,int start)
- {
-  bool quote=false;
-  for(int i=start;i+2<source.Length;i++)
-  {
-   if(source[i]=='\''){if(quote&&i+1<source.Length&&source[i+1]=='\'')i++;else quote=!quote;}
-   else if(!quote&&source[i]=='I'&&source[i+1]=='F'&&source[i+2]=='(')
-    if(i==0||(!char.IsLetterOrDigit(source[i-1])&&source[i-1]!='_'))return i;
-  }return -1;
- }
- /// <summary>
- /// Turns a query into an SQL string expression for EXECUTE STATEMENT. Literal text is gathered
- /// into chunks passed through Q. Each standalone :A becomes A's run-time value cast to text, with
- /// a null value written as NULL. Example: "X=:A" gives ("X=" through Q || COALESCE(CAST(A AS
- /// VARCHAR(30)),'NULL')).
- /// </summary>
- private static string CashDynamicExpression(string query)
- {
-  var pieces=new List<string>();var literal=new StringBuilder();bool quote=false;
-  for(int i=0;i<query.Length;i++)
-  {
-   char ch=query[i];
-   // Quotes and everything between them are copied as they are; a doubled quote inside a literal
-   // is copied as a pair without ending the literal.
-   if(ch=='\''){
-    literal.Append(ch);
-    if(quote&&i+1<query.Length&&query[i+1]=='\'') literal.Append(query[++i]);
-    else quote=!quote;
-    continue;
-   }
-   // :A only matches when followed by the end of text or a non-identifier character, so :AB and
-   // :A_1 stay literal.
-   if(!quote&&ch==':'&&i+1<query.Length&&query[i+1]=='A'&&(i+2==query.Length||(!char.IsLetterOrDigit(query[i+2])&&query[i+2]!='_')))
-   {
-    if(literal.Length>0){pieces.Add(Q(literal.ToString()));literal.Clear();}
-    pieces.Add("COALESCE(CAST(A AS VARCHAR(30)),'NULL')");
-    i++;
-    continue;
-   }
-   literal.Append(ch);
-  }
-  if(literal.Length>0)pieces.Add(Q(literal.ToString()));
-  return "("+string.Join("||",pieces)+")";
- }
- /// <summary>
- /// Checks once per instance whether CHITANTE has an IS_VOUCHER column and caches the answer in
- /// cashVoucherColumn; once it is set, later calls return at once.
- /// </summary>
- private async Task EnsureCashBoMetadata()
- {
-  if(this.cashVoucherColumn is not null) return;
-  var rows=await Run("""
-SET BAIL ON;
-SET LIST ON;
-ROLLBACK;
-SET TRANSACTION READ ONLY;
-SELECT COUNT(*) AS CNT FROM RDB$RELATION_FIELDS WHERE RDB$RELATION_NAME='CHITANTE' AND RDB$FIELD_NAME='IS_VOUCHER';
-ROLLBACK;
-QUIT;
-""");
-  this.cashVoucherColumn=rows.Single()["CNT"]!="0";
- }
- /// <summary>
- /// Without the voucher column, or before EnsureCashBoMetadata has run, every row passes via 1=1.
- /// Otherwise NULL counts as 'nu' and only values read as "no" are kept; e.g. ' n ' trims and
- /// upper-cases to N and passes, while 'YES' is filtered out.
- /// </summary>
- private string BoCashReceipt(string alias)
- {
-  if(this.cashVoucherColumn!=true) return "1=1";
-  return "UPPER(TRIM(COALESCE(CAST("+alias+".IS_VOUCHER AS VARCHAR(10)),'nu'))) IN('NU','0','FALSE','NO','N')";
- }
- /// <summary>
- /// Runs CashCheckSql output for both values of its fourth argument inside a read-only EXECUTE
- /// BLOCK that declares CASH_FAIL, then rolls back; completing shows the generated queries parse
- /// and run against the schema.
- /// </summary>
- internal async Task TestCashReadOnly()
- {
-  await EnsureCashBoMetadata();
-  await Run("SET BAIL ON;\nSET LIST ON;\nROLLBACK;\nSET TRANSACTION READ ONLY;\nSET TERM ^ ;\nEXECUTE BLOCK AS DECLARE VARIABLE CASH_FAIL INTEGER; BEGIN "+CashCheckSql(new DateTime(2097,12,31),0m,"RON",true,"'NORMAL'","","0",0,"GOODS",false)+
- CashCheckSql(new DateTime(2097,12,31),0m,"RON",false,"'NORMAL'","","0",0,"GOODS",false)+"END^\nSET TERM ; ^\nROLLBACK;\nQUIT;\n");
-  Console.WriteLine("PASS read-only cash queries on BO schema; voucher filtering="+this.cashVoucherColumn);
- }
- /// <summary>
- /// isql list output shows NULL as &lt;null&gt;, which is mapped to "" so it matches the empty
- /// default that SaveCashSettings uses for a missing key.
- /// </summary>
- internal async Task<Dictionary<string,string>> CashSettings()
-  => (await Run("SET BAIL ON;SET LIST ON;ROLLBACK;SET TRANSACTION READ ONLY;SELECT CHEIE,VALOARE FROM PLATI_SETARI WHERE CHEIE STARTING WITH 'CASH.';ROLLBACK;QUIT;"))
-   .ToDictionary(x=>x["CHEIE"],x=>x["VALOARE"]=="<null>"?"":x["VALOARE"]);
- /// <summary>
- /// Validates every change before any SQL is built, then writes all changes in one snapshot
- /// transaction that refuses values changed since they were read.
- /// </summary>
- internal Task SaveCashSettings(Dictionary<string,string> original,Dictionary<string,string> changes)
- {
-  foreach(var pair in changes)
-  {
-   // E.g. CASH.PARTNER.42=PF passes, CASH.PARTNER.0 fails because ids must be positive, and a rate
-   // of 4.9750001 fails because rounding to 6 places changes it.
-   if(pair.Key=="CASH.COMPANY")
-   {if(pair.Value is not("NORMAL"or"RETAIL"or"CASHCARRY")) throw new Exception("Date invalide.");}
-   else if(pair.Key.StartsWith("CASH.INSTALMENTS."))
-   {if(!int.TryParse(pair.Key[17..],out int id)||id<=0||pair.Value is not("0"or"1")) throw new Exception("Date invalide.");}
-   else if(pair.Key.StartsWith("CASH.PARTNER."))
-   {if(!int.TryParse(pair.Key[13..],out int id)||id<=0||pair.Value is not("NORMAL"or"CASHCARRY"or"PF")) throw new Exception("Date invalide.");}
-   else if(pair.Key.StartsWith("CASH.BNR."))
-   {if(!DateTime.TryParseExact(pair.Key[9..],"yyyyMMdd",CultureInfo.InvariantCulture,DateTimeStyles.None,out _)||
-     !decimal.TryParse(pair.Value,NumberStyles.Number,CultureInfo.InvariantCulture,out decimal rate)||rate<=0||rate>100000||decimal.Round(rate,6)!=rate)
-    throw new Exception("Curs BNR invalid.");}
-   else if(!CashLimits.Values.Any(x=>"CASH.LIMIT."+x.Key==pair.Key)||!decimal.TryParse(pair.Value,NumberStyles.Number,CultureInfo.InvariantCulture,out decimal limit)||
-    limit<=0||limit>100000000||decimal.Round(limit,2)!=limit)
-    throw new Exception("Plafon invalid.");
-  }
-  // The lock row is bumped both before and inside the block; the block raises if row 1 is missing,
-  // because an UPDATE of no rows would not fail.
-  var query=new StringBuilder("SET BAIL ON;\nSET LIST ON;\nSET AUTODDL OFF;\nROLLBACK;\nSET TRANSACTION READ WRITE WAIT ISOLATION LEVEL SNAPSHOT;\nUPDATE PLATI_LOCKS SET REVIZIE=REVIZIE+1 WHERE ID=1;\nSET TERM ^ ;\nEXECUTE BLOCK AS BEGIN IF(NOT EXISTS(SELECT 1 FROM PLATI_LOCKS WHERE ID=1)) THEN EXCEPTION PLATI_VALIDATION 'Missing PLATI lock row';UPDATE PLATI_LOCKS SET REVIZIE=REVIZIE+1 WHERE ID=1; ");
-  foreach(var pair in changes)
-  {
-   string current=original.GetValueOrDefault(pair.Key,"");
-   // Raises CASH_SETTINGS_STALE if the stored value differs from the value read, or if a key that
-   // was read has since been deleted; keys that were not read only get the first test.
-   query.Append($"IF(EXISTS(SELECT 1 FROM PLATI_SETARI WHERE CHEIE={Q(pair.Key)} AND VALOARE IS DISTINCT FROM {Q(current)}) OR {(original.ContainsKey(pair.Key)?$"NOT EXISTS(SELECT 1 FROM PLATI_SETARI WHERE CHEIE={Q(pair.Key)})":"1=0")}) THEN EXCEPTION PLATI_VALIDATION 'CASH_SETTINGS_STALE'; ");
-   // Changing an existing exchange rate is refused when a confirmed EUR act of type 1, or a
-   // non-cancelled order on an EUR cash account, is dated that day.
-   if(pair.Key.StartsWith("CASH.BNR.")&&original.ContainsKey(pair.Key)&&decimal.Parse(pair.Value,CultureInfo.InvariantCulture)!=decimal.Parse(current,CultureInfo.InvariantCulture))
-    query.Append($"IF(EXISTS(SELECT 1 FROM PLATI_ACTE WHERE TIP_ACT=1 AND STARE='CONFIRMAT' AND MONEDA='EUR' AND DATA_ACT=DATE '{DateTime.ParseExact(pair.Key[9..],"yyyyMMdd",CultureInfo.InvariantCulture):yyyy-MM-dd}') OR EXISTS(SELECT 1 FROM PLATI_DISPOZITII D JOIN PLATI_CONTURI C ON C.ID=D.CONT_ID WHERE C.TIP_CONT='CASA' AND C.MONEDA='EUR' AND D.ANULAT=0 AND D.DATA_ACT=DATE '{DateTime.ParseExact(pair.Key[9..],"yyyyMMdd",CultureInfo.InvariantCulture):yyyy-MM-dd}')) THEN EXCEPTION PLATI_VALIDATION 'CASH_RATE_USED'; ");
-   // Each change writes an audit row "key: old -> new" before the upsert keyed on CHEIE.
-   query.Append($"INSERT INTO PLATI_AUDIT(UTILIZATOR,OBIECT,ACTIUNE,DETALII) VALUES(CURRENT_USER,'PLATI_SETARI','LIMITA_NUMERAR',{Q(pair.Key+": "+current+" -> "+pair.Value)});UPDATE OR INSERT INTO PLATI_SETARI(CHEIE,VALOARE) VALUES({Q(pair.Key)},{Q(pair.Value)}) MATCHING(CHEIE); ");
-  }
-  // An exception inside the block, together with BAIL ON, stops the script before COMMIT, so no
-  // change from the batch is kept.
-  query.Append("END^\nSET TERM ; ^\nCOMMIT;\nQUIT;\n");
-  return Run(query.ToString());
- }
- /// <summary>
- /// key and fallback are SQL text, a quoted literal or an expression; the fallback applies when the
- /// row is missing or its value is NULL.
- /// </summary>
- private static string CashSetting(string key,string fallback)=>$"COALESCE((SELECT S.VALOARE FROM PLATI_SETARI S WHERE S.CHEIE={key}),{fallback})";
- /// <summary>
- /// Single throws unless exactly one CashLimits entry has this key; the default is formatted with
- /// the invariant culture so its decimal separator is a dot.
- /// </summary>
- private static string CashLimit(string key)
- {var limit=CashLimits.Values.Single(x=>x.Key==key);return "CAST("+CashSetting(Q("CASH.LIMIT."+key),Q(limit.LegalMax.ToString(CultureInfo.InvariantCulture)))+" AS DECIMAL(18,2))";}
- /// <summary>
- /// Normalises a partner's fiscal code: spaces removed, upper-cased, a leading RO dropped, so ' ro
- /// 123 45' becomes 12345. A partner with an empty code becomes BO:&lt;id&gt;.
- /// </summary>
- private static string CashEntity(string partner)=>$"(SELECT CASE WHEN P.CNP_COD_FISC IS NULL OR TRIM(P.CNP_COD_FISC)='' THEN 'BO:'||CAST(P.ID_PARTENER AS VARCHAR(20)) WHEN UPPER(SUBSTRING(REPLACE(TRIM(P.CNP_COD_FISC),' ','') FROM 1 FOR 2))='RO' THEN UPPER(SUBSTRING(REPLACE(TRIM(P.CNP_COD_FISC),' ','') FROM 3)) ELSE UPPER(REPLACE(TRIM(P.CNP_COD_FISC),' ','')) END FROM PARTENERI P WHERE P.ID_PARTENER={partner})";
- /// <summary>
- /// Normalises the same way in C# but has no BO fallback; e.g. "ro 1234" becomes "1234".
- /// </summary>
- private static string CashIdentity(string value){var id=value.Replace(" ","").ToUpperInvariant();return id.StartsWith("RO",StringComparison.Ordinal)?id[2..]:id;}
- /// <summary>
- /// partner is SQL text and is cast to VARCHAR(20) to build the CASH.PARTNER.&lt;id&gt; key; the
- /// category is NORMAL when no setting exists.
- /// </summary>
- private static string CashCategory(string partner)=>CashSetting("'CASH.PARTNER.'||CAST("+partner+" AS VARCHAR(20))","'NORMAL'");
+    internal static string AppVersion => typeof(Program).Assembly.GetName().Version!.ToString(3);
+    /// <summary>
+    /// Reads the icon embedded under "Plati.Toro.ico" and throws if the resource is absent. The
+    /// clone is returned so the caller gets an Icon that does not depend on the stream and the
+    /// source icon, both disposed at the end of the method; the caller owns the returned icon.
+    /// </summary>
+    internal static Icon LoadIcon()
+    {
+        using var s = typeof(Program).Assembly.GetManifestResourceStream("Plati.Toro.ico") ?? throw new InvalidOperationException("Application icon missing.");
+        using var generic = new Icon(s);
+        return (Icon)generic.Clone();
+    }
+
+    /// <summary>
+    /// Windows Forms needs a single-threaded apartment on the UI thread for dialogs, clipboard and
+    /// COM-based controls.
+    /// </summary>
+    [STAThread]
+    static void Main(string[] args)
+    {
+        // Only the first argument selects a check, and each check returns, so at most one runs per
+        // start. GetAwaiter().GetResult() blocks on the task and rethrows the original exception
+        // instead of an AggregateException, which keeps the printed message readable.
+        if (args.FirstOrDefault() == "--check-partners")
+        {
+            try
+            {
+                // When no database argument is given, the check uses "localhost:plati-bo".
+                var p = new PaymentRepository(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "");
+                var parents = p.BoPartners().GetAwaiter().GetResult();
+                // A repeated ID makes the distinct count smaller than the row count, for example
+                // 10 rows with 9 distinct IDs, and that throws.
+                if (parents.Rows.Cast<DataRow>().Select(r => (int)r["ID_PARTENER"]).Distinct().Count() != parents.Rows.Count)
+                    throw new Exception("Duplicate BO partner IDs.");
+                // with_bank counts partners whose CONT column is not null, empty or whitespace.
+                Console.WriteLine($"OK BO partners={parents.Rows.Count}; fields={parents.Columns.Count}; with_bank={parents.Rows.Cast<DataRow>().Count(r => !string.IsNullOrWhiteSpace((string)r["CONT"]))}");
+            }
+            catch (Exception ex) { Console.Error.WriteLine(ex.Message); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-bank-data")
+        {
+            try
+            {
+                var p = new PaymentRepository(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "");
+                // The third argument is parsed as a long and the fourth as an int and passed to
+                // PaymentPrint. If either is missing or not a number, the exception is caught
+                // below and reported as a failure.
+                var data = BankPrintData.From(p.PaymentPrint(long.Parse(args[2]), int.Parse(args[3])).GetAwaiter().GetResult());
+                Console.WriteLine($"Payer: {data.Payer.Name} | {data.Payer.Fiscal} | {data.Payer.Address} | {data.Payer.Iban} | {data.Payer.Bank}");
+                Console.WriteLine($"Beneficiary: {data.Beneficiary.Name} | {data.Beneficiary.Fiscal} | {data.Beneficiary.Address} | {data.Beneficiary.Iban} | {data.Beneficiary.Bank}");
+            }
+            catch (Exception ex) { Console.Error.WriteLine(ex.Message); Environment.ExitCode = 1; }
+            return;
+        }
+        // This check always uses "localhost:plati-bo" and ignores any database argument.
+        if (args.FirstOrDefault() == "--check-opening-charset")
+        {
+            try { new PaymentRepository("localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").TestOpeningCharset().GetAwaiter().GetResult(); }
+            catch (Exception ex) { Console.Error.WriteLine(ex); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-own-accounts")
+        {
+            try
+            {
+                var rows = new PaymentRepository(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").OwnAccounts().GetAwaiter().GetResult();
+                // Prints the total of own accounts, how many are flagged CurrentBo and how many
+                // are flagged IsDefault.
+                Console.WriteLine($"Own accounts={rows.Count}; BO current={rows.Count(x => x.CurrentBo)}; default accounts={rows.Count(x => x.IsDefault)}");
+            }
+            catch (Exception ex) { Console.Error.WriteLine(ex); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-cash-source")
+        {
+            // The database argument is required here and has no default. Without it, the index
+            // exception is caught and reported with exit code 1. The same holds for the next three
+            // checks.
+            try { new PaymentRepository(args[1], Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").TestCashReadOnly().GetAwaiter().GetResult(); }
+            catch (Exception ex) { Console.Error.WriteLine(ex); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-cash-limits")
+        {
+            try { new PaymentRepository(args[1], Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").RunRepositoryTestAsync().GetAwaiter().GetResult(); }
+            catch (Exception ex) { Console.Error.WriteLine(ex); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-bo-account")
+        {
+            try { new PaymentRepository(args[1], Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").TestBoOwnAccount().GetAwaiter().GetResult(); }
+            catch (Exception ex) { Console.Error.WriteLine(ex); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-opening")
+        {
+            try { new PaymentRepository(args[1], Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").TestOpening().GetAwaiter().GetResult(); }
+            catch (Exception ex) { Console.Error.WriteLine(ex); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-company-bo")
+        {
+            try
+            {
+                var p = new PaymentRepository(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "");
+                // Feeds MapCompany hand-built rows: a RAND "C" row keyed FIRMA.NUME with an old
+                // value, and RAND "B" rows keyed by COD for name, fiscal code and a placeholder
+                // account. This exercises the mapping without touching the database.
+                Dictionary<string, string> m = PaymentRepository.MapCompany([new() { ["RAND"] = "C", ["CHEIE"] = "FIRMA.NUME", ["VALOARE"] = "OLD" }, new() { ["RAND"] = "B", ["COD"] = "SOC_NUME", ["VALOARE"] = "BO NAME" }, new() { ["RAND"] = "B", ["COD"] = "SOC_CF", ["VALOARE"] = "RO123" }, new() { ["RAND"] = "B", ["COD"] = "SOC_CONT", ["VALOARE"] = "<cont>" }]);
+                // Expects the "B" name to replace the "C" value and the fiscal code to map to
+                // FIRMA.COD_FISCAL. With no "B" address row, FIRMA.ADRESA must stay empty, and
+                // BoCompanyAccount must return empty for the placeholder account. Any mismatch
+                // throws.
+                if (m["FIRMA.NUME"] != "BO NAME" || m["FIRMA.COD_FISCAL"] != "RO123" || m["FIRMA.ADRESA"] != "" || PaymentRepository.BoCompanyAccount(m) != "") throw new Exception("BO company precedence/mapping failed.");
+                var actual = p.Company().GetAwaiter().GetResult();
+                // For each BoCompanyMap entry, prints the entry's key with the live company value
+                // stored under the entry's mapped key.
+                foreach (var e in PaymentRepository.BoCompanyMap) Console.WriteLine($"{e.Key}={actual[e.Value]}");
+                Console.WriteLine("PASS BO company mapping; BO overrides stale PLATI values; missing BO fields remain empty; placeholder account rejected");
+            }
+            catch (Exception ex) { Console.Error.WriteLine(ex.Message); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-connections")
+        {
+            // Reads the connection list from the file in the second argument, or from Plati.ini
+            // beside the executable. It prints each option's key, description, database and Odbc
+            // value, so a malformed file surfaces as a failure.
+            try { foreach (var c in ConnectionSettings.Load(args.ElementAtOrDefault(1) ?? Path.Combine(AppContext.BaseDirectory, "Plati.ini"))) Console.WriteLine($"{c.Key}={c.Description}|{c.Database}|{c.Odbc}"); }
+            catch (Exception ex) { Console.Error.WriteLine(ex.Message); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check")
+        {
+            try
+            {
+                // Loads the documents through BoReader. Duplicate document IDs fail the check, in
+                // the same way partner IDs are checked above.
+                var docs = new BoReader(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").Load().GetAwaiter().GetResult();
+                if (docs.Select(x => x.Id).Distinct().Count() != docs.Count) throw new Exception("Duplicate document IDs.");
+                // Totals are formatted with the invariant culture, so the decimal separator is
+                // always a dot whatever the machine's regional settings.
+                Console.WriteLine($"OK documents={docs.Count}; partners={docs.Select(x => x.Partner).Distinct().Count()}; negatives={docs.Count(x => x.Value < 0)}; export_total={docs.Sum(x => x.Value).ToString(System.Globalization.CultureInfo.InvariantCulture)}; own_paid={docs.Sum(x => x.Paid).ToString(System.Globalization.CultureInfo.InvariantCulture)}");
+            }
+            catch (Exception ex) { Console.Error.WriteLine(ex.Message); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-statements")
+        {
+            try
+            {
+                var p = new PaymentRepository(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "");
+                // The same statement checks run once for payments (PLATA) and once for receipts
+                // (INCASARE).
+                foreach (var csv in new[] { "PLATA", "INCASARE" })
+                {
+                    // Runs the detailed document report over a range wide enough to include every
+                    // date and discards the result. Only a query error can fail this step.
+                    p.DetailedReport(DetailedReportKind.Documents, csv, new DateTime(1900, 1, 1), new DateTime(2100, 1, 1), false, true, "RON").GetAwaiter().GetResult();
+                    // For PLATA the partner is taken from the first BoReader document; for
+                    // INCASARE it comes from the first Outgoing row. First() throws when the
+                    // source is empty, so an empty source fails the check.
+                    var partner = csv == "PLATA" ? new BoReader(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").Load().GetAwaiter().GetResult().First().Partner : p.Outgoing().GetAwaiter().GetResult().First().Partner;
+                    var statement = p.PartnerStatement(partner, csv, new DateTime(1900, 1, 1), new DateTime(2100, 1, 1), "RON").GetAwaiter().GetResult();
+                    // The ledger is built only so that any error in StatementLedger.Build fails
+                    // the check; its result is not used.
+                    StatementLedger.Build(statement, new DateTime(1900, 1, 1), new DateTime(2100, 1, 1));
+                    if (statement.Master.Rows.Count == 0) throw new Exception("Expected nonempty statement.");
+                    // Every statement row must satisfy initial balance plus invoiced minus paid
+                    // equals final balance. For example, 100 + 50 − 30 must equal 120, otherwise
+                    // the check throws.
+                    if (statement.Master.Rows.Cast<DataRow>().Any(r => (decimal)r["Sold_initial"] + (decimal)r["Facturat_perioada"] - (decimal)r["Achitat_perioada"] != (decimal)r["Sold_final"])) throw new Exception("Statement balance identity failed.");
+                    // int.MaxValue is used as a partner ID expected to match nothing. Any row in
+                    // either table means the statement leaks data from other partners.
+                    var foreign = p.PartnerStatement(int.MaxValue, csv, new DateTime(1900, 1, 1), new DateTime(2100, 1, 1), "RON").GetAwaiter().GetResult();
+                    if (foreign.Master.Rows.Count != 0 || foreign.Details.Rows.Count != 0) throw new Exception("Statement partner isolation failed.");
+                    Console.WriteLine("PASS read-only partner statement " + csv + " invoices=" + statement.Master.Rows.Count);
+                }
+            }
+            catch (Exception ex) { Console.Error.WriteLine(ex); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-drafts")
+        {
+            try
+            {
+                var p = new PaymentRepository(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "");
+                foreach (var csv in new[] { "PLATA", "INCASARE" })
+                {
+                    var rows = p.PendingDrafts(csv).GetAwaiter().GetResult();
+                    // The pending queue for each direction may only hold rows whose STARE is
+                    // "CIORNA" and whose ARHIVAT is "0".
+                    if (rows.Any(r => r["STARE"] != "CIORNA" || r["ARHIVAT"] != "0")) throw new Exception("Nonpending record in queue.");
+                    Console.WriteLine("PASS read-only pending draft query " + csv + ": " + rows.Count);
+                }
+            }
+            catch (Exception ex) { Console.Error.WriteLine(ex); Environment.ExitCode = 1; }
+            return;
+        }
+
+        if (args.FirstOrDefault() == "--check-payments")
+        {
+            try
+            {
+                // The database and credentials are kept in locals because both the repository and
+                // BoReader need the same connection.
+                var po = args.ElementAtOrDefault(1) ?? "localhost:plati-bo";
+                var pu = Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA";
+                var pp = Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "";
+                var p = new PaymentRepository(po, pu, pp);
+                var docs = new BoReader(po, pu, pp).Load().GetAwaiter().GetResult();
+                // Picks the first incoming ("intrare") document with more than 1 left to pay. For
+                // example, value 100 with 98.5 paid leaves 1.5 and qualifies, so the allocations
+                // of 1 below fit its balance.
+                var n = docs.First(x => x.Type == "intrare" && x.Value - x.Paid > 1m);
+                var partner = n.Partner;
+                int user = 1; string employee = "TEST";
+                // A new 32-hex-digit GUID ("N" format) gives each run a payment number that cannot
+                // collide with stored ones.
+                var number = Guid.NewGuid().ToString("N");
+                // A confirmed request for amount 1 with one line allocating 1 against the chosen
+                // document, carrying the document's current value. The description includes an
+                // apostrophe and accented letters.
+                var payment = new PaymentRequest(partner, user, employee, number, DateTime.Today, DateTime.Today, 1m, "Rollback test: O'Brien / arvíztűrő", "", "", "", "", true, [new PaymentLine(n.Id, n.Value, 1m, "RON")]);
+                // Payment count for the partner before any save. The final step compares against
+                // it to prove that nothing was left behind.
+                var before = p.List(n.Partner).GetAwaiter().GetResult().Count;
+                // Every Save in this check passes true as its second argument, and each step
+                // reports its save as rolled back. The final count comparison checks that.
+                p.Save(payment, true).GetAwaiter().GetResult();
+                Console.WriteLine("PASS confirmed save rolled back");
+                // The with expression copies the request and changes only Confirm, so the same
+                // data is saved as a draft.
+                p.Save(payment with { Confirm = false }, true).GetAwaiter().GetResult();
+                Console.WriteLine("PASS draft save rolled back");
+                bool changedRejected = false;
+                // The line claims a document value 1 higher than the stored one. Save must reject
+                // it, and any exception counts as the expected rejection.
+                try { p.Save(payment with { Lines = [new PaymentLine(n.Id, n.Value + 1m, 1m, "RON")] }, true).GetAwaiter().GetResult(); }
+                catch (Exception) { changedRejected = true; }
+                if (!changedRejected) throw new Exception("Changed source was accepted.");
+                Console.WriteLine("PASS changed invoice rejected");
+                bool overpaymentRejected = false;
+                // Allocates the document's full value plus 1, which is more than the document's
+                // whole value. Only a rejection whose message has the "Sold disponibil:" text and
+                // the invoice number, and no "SQL>" text, passes. A raw database error does not
+                // count.
+                try { p.Save(payment with { Amount = n.Value + 1m, Lines = [new PaymentLine(n.Id, n.Value, n.Value + 1m, "RON")] }, true).GetAwaiter().GetResult(); }
+                catch (Exception ex) { overpaymentRejected = ex.Message.Contains("Sold disponibil:") && ex.Message.Contains(n.Number) && !ex.Message.Contains("SQL>"); }
+                if (!overpaymentRejected) throw new Exception("Overpayment accepted or friendly invoice message missing.");
+                Console.WriteLine("PASS overpayment rejected");
+                p.TestBlockedPayment(payment).GetAwaiter().GetResult();
+                var before_settings = p.GetPartnerSettings(n.Partner).GetAwaiter().GetResult();
+                // Saves changed settings with true as the fifth argument. Records compare by
+                // value, so reading the settings back must give a record equal to the one read
+                // before.
+                p.SavePartnerSettings(before_settings, true, 14, 2, "Rollback O'Brien", true).GetAwaiter().GetResult();
+                if (p.GetPartnerSettings(n.Partner).GetAwaiter().GetResult() != before_settings) throw new Exception("Settings rollback failed.");
+                Console.WriteLine("PASS partner settings save and rollback");
+                bool stale_settings_rejected = false;
+                // Id -999 makes the request not match the stored settings. Only an exception
+                // mentioning "Settings changed" passes; any other exception escapes the filter to
+                // the outer catch and fails the whole check.
+                try { p.SavePartnerSettings(before_settings with { Id = -999 }, false, 7, 1, "stale", true).GetAwaiter().GetResult(); }
+                catch (Exception ex) when (ex.Message.Contains("Settings changed")) { stale_settings_rejected = true; }
+                if (!stale_settings_rejected) throw new Exception("Stale settings accepted.");
+                Console.WriteLine("PASS stale partner settings rejected");
+                // Finds a document with a negative remaining balance (a credit) whose partner also
+                // has a document with more than 2 left to pay. First() throws when no such pair
+                // exists.
+                var invoice = docs.Where(x=>x.Value-x.Paid<0).Select(n=>new{Negative=n,Positive=docs.FirstOrDefault(d=>d.Partner==n.Partner&&d.Value-d.Paid>2m)}).First(x=>x.Positive!=null);
+                // The transfer is the smallest of 1, the credit's remaining size and half the open
+                // invoice's balance, floored to cents. For example, credit −0.757 and invoice
+                // balance 3 give min(1, 0.757, 1.5) = 0.757, floored to 0.75.
+                decimal transfer=Math.Min(1m,Math.Min(-(invoice.Negative.Value-invoice.Negative.Paid),(invoice.Positive.Value-invoice.Positive.Paid)/2));transfer=Math.Floor(transfer*100)/100;
+                // Allocates twice the transfer to the invoice and minus the transfer to the
+                // credit. The lines net to the request amount: 1.50 − 0.75 = 0.75.
+                var positiveRequest = payment with { Partner = invoice.Positive.Partner, Amount = transfer, Number = Guid.NewGuid().ToString("N"), Lines = [new PaymentLine(invoice.Positive.Id,invoice.Positive.Value,transfer*2,"RON"),new PaymentLine(invoice.Negative.Id,invoice.Negative.Value,-transfer,"RON")] };
+                p.Save(positiveRequest,true).GetAwaiter().GetResult();
+                Console.WriteLine("PASS invoice plus negative credit allocation rolled back");
+                // Type 7 with amount 0 and lines of +transfer and −transfer, so the credit offsets
+                // the invoice with no money moved.
+                p.Save(positiveRequest with { Type = 7, Amount=0, Lines = [new PaymentLine(invoice.Positive.Id,invoice.Positive.Value,transfer,"RON"),new PaymentLine(invoice.Negative.Id,invoice.Negative.Value,-transfer,"RON")] },true).GetAwaiter().GetResult();
+                Console.WriteLine("PASS zero cash compensation rolled back");
+                // Allocating a positive 1 against the negative document must be rejected with the
+                // "Operatia nu a fost salvata" message. Any other exception fails the check
+                // through the outer catch.
+                PaymentRequest sameSign=payment with{Partner=invoice.Negative.Partner,Lines=[new PaymentLine(invoice.Negative.Id,invoice.Negative.Value,1,"RON")]};var wrongSign=false;try{p.Save(sameSign,true).GetAwaiter().GetResult();}catch(Exception ex)when(ex.Message.Contains("Operatia nu a fost salvata")){wrongSign=true;}if(!wrongSign)throw new Exception("Wrong sign accepted.");Console.WriteLine("PASS wrong credit sign rejected");
+                p.TestLifecycle(payment).GetAwaiter().GetResult();
+                // If the partner's payment count differs from the count taken at the start, a test
+                // save persisted.
+                if (p.List(n.Partner).GetAwaiter().GetResult().Count != before) throw new Exception("Test left payment rows.");
+                Console.WriteLine("PASS no test payments persisted");
+            }
+            catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-avizes")
+        {
+            try { new PaymentRepository(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").TestAvizes().GetAwaiter().GetResult(); }
+            catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-cashbank")
+        {
+            try
+            {
+                var p = new PaymentRepository(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "");
+                // The three cash and bank checks run in order and stop at the first exception.
+                p.TestManagedAccounts().GetAwaiter().GetResult();
+                p.TestCashBank().GetAwaiter().GetResult();
+                p.TestBankDueDates().GetAwaiter().GetResult();
+            }
+            catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-company")
+        {
+            try { new PaymentRepository(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").TestCompany().GetAwaiter().GetResult(); }
+            catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-archive")
+        {
+            try { new PaymentRepository(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").TestArchive().GetAwaiter().GetResult(); }
+            catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-outgoing")
+        {
+            try { new PaymentRepository(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").TestOutgoing().GetAwaiter().GetResult(); }
+            catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-receipts")
+        {
+            try { new PaymentRepository(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").TestReceipts().GetAwaiter().GetResult(); }
+            catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-manual")
+        {
+            // This check and the orders, advanced and fx checks default the database argument to
+            // an empty string instead of "localhost:plati-bo".
+            try { new PaymentRepository(args.ElementAtOrDefault(1) ?? "", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").TestManualLifecycleAsync().GetAwaiter().GetResult(); }
+            catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-reports")
+        {
+            try { new PaymentRepository(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").TestReportQueries().GetAwaiter().GetResult(); }
+            catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-orders")
+        {
+            try { new PaymentRepository(args.ElementAtOrDefault(1) ?? "", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").TestCurrencyOrders().GetAwaiter().GetResult(); }
+            catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-connection")
+        {
+            try
+            {
+                var table = new PaymentRepository(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").ConnectionPreflight().GetAwaiter().GetResult();
+                foreach (DataRow row in table.Rows) Console.WriteLine(string.Join(" | ", row.ItemArray));
+                // The preflight table's Nivel column marks severity. Any "EROARE" row sets exit
+                // code 1 even though every row is still printed.
+                if (table.Rows.Cast<DataRow>().Any(x => (string)x["Nivel"] == "EROARE")) Environment.ExitCode = 1;
+            }
+            catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-integrity")
+        {
+            try
+            {
+                var table = new PaymentRepository(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").Integrity().GetAwaiter().GetResult();
+                foreach (DataRow row in table.Rows) Console.WriteLine(string.Join(" | ", row.ItemArray));
+                Console.WriteLine($"Integrity findings: {table.Rows.Count}");
+                // Integrity findings are all printed and counted. Only findings whose NIVEL is
+                // "EROARE" make the run fail.
+                if (table.Rows.Cast<DataRow>().Any(x => (string)x["NIVEL"] == "EROARE")) Environment.ExitCode = 1;
+            }
+            catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-advanced")
+        {
+            try { new PaymentRepository(args.ElementAtOrDefault(1) ?? "", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").TestAdvancedFeatures().GetAwaiter().GetResult(); }
+            catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-update")
+        {
+            try
+            {
+                // The startup update tests always run. The database script test runs only when a
+                // database argument is given. The script path comes from the third argument, or
+                // from Install/update.sql one folder above the executable.
+                StartupUpdateTests.Run().GetAwaiter().GetResult();
+                if (args.ElementAtOrDefault(1) is { } database)
+                    new PaymentRepository(database, Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "")
+                        .TestStartupSql(args.ElementAtOrDefault(2) ?? Path.Combine(AppContext.BaseDirectory, "..", "Install", "update.sql")).GetAwaiter().GetResult();
+            }
+            catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-fx")
+        {
+            try { new PaymentRepository(args.ElementAtOrDefault(1) ?? "", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").TestFx().GetAwaiter().GetResult(); }
+            catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-currency")
+        {
+            try { CurrencyRules.Test(); }
+            catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
+            return;
+        }
+        // Applies the Windows Forms startup configuration. It has to run before any form is
+        // created, which is why every check above it is console-only and every check below it may
+        // create windows.
+        Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
+        if (args.FirstOrDefault() == "--check-navigation")
+        {
+            try { InputNavigation.Test(); }
+            catch (Exception ex) { Console.Error.WriteLine(ex); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-languages")
+        {
+            try { LanguageTests.Run(); }
+            catch (Exception ex) { Console.Error.WriteLine(ex); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--manual-capture")
+        {
+            try
+            {
+                // The second argument is the output folder and is required; the third selects the
+                // language and defaults to "RO". The dictionary is initialised after the language
+                // is set so that captured screens use it.
+                Dictionar.SetLanguage(args.ElementAtOrDefault(2) ?? "RO");
+                Dictionar.Initialize();
+                ManualScreenshots.Capture(args.ElementAtOrDefault(1) ?? throw new Exception("Folder necesar."));
+            }
+            catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
+            return;
+        }
+        if (args.FirstOrDefault() == "--check-ui")
+        {
+            // The language comes from the second argument and defaults to "RO". It is set before
+            // Initialize, as at normal startup.
+            Dictionar.SetLanguage(args.ElementAtOrDefault(1) ?? "RO");
+            Dictionar.Initialize();
+            try
+            {
+                // Two connection options whose keys are the values the Login selection is tested
+                // with below.
+                var test = new List<ConnectionOption>
+                {
+                    new("DB.Local","Local","localhost","3050","plati-bo","local"),
+                    new("DB.Remote","Remote","example.invalid","3051","supermarket-bo","remote")
+                };
+                // Expected outcomes: no selection, "DB.Local" and a string that is not a key
+                // ("localhost:plati-bo") must all fall back to the first option. Only "DB.Remote"
+                // selects the second.
+                foreach (string? selected in new[] { null, "DB.Local", "DB.Remote", "localhost:plati-bo" })
+                {
+                    // Reading Handle forces the native window to be created without showing it, so
+                    // constructor and handle-creation code run and can throw.
+                    using var choice = new Login(test, selected); _ = choice.Handle;
+                    string expected = selected == "DB.Remote" ? test[1].Database : test[0].Database;
+                    if (choice.Database != expected) throw new Exception("Incorrect selection: " + selected);
+                }
+                // An empty connection list must throw ArgumentException. The plain Exception
+                // thrown when construction succeeds is not caught here and fails the check.
+                try { using var empty = new Login([], null); throw new Exception("Empty list accepted."); }
+                catch (ArgumentException) { }
+                // The account manager is built once with a null argument and once with 1 to
+                // exercise both layouts. "layout-test" is only a database name passed to the
+                // repository.
+                using (var f = new AccountManagerForm(new PaymentRepository("layout-test", "", ""), null, "Firma")) _ = f.Handle;
+                using (var f = new AccountManagerForm(new PaymentRepository("layout-test", "", ""), 1, "Test")) _ = f.Handle;
+                var firms = new List<CustomerChoice> { new(1, "TEST") };
+                using (var f = new ManualInvoiceEditor(firms, null, "RON")) { _ = f.Handle; f.PerformLayout(); }
+                using (var f = new MainForm("layout-test", "", "")) { f.ValidateLayout(); f.ValidateListBehavior(); }
+                var repository = new PaymentRepository("layout-test", "", "");
+                int user = 1; string employee = "Test";
+                var docs = new List<Document> { new(1, 1, "Test", "intrare", "A", "1", "2024-01-01", "2024-01-01", "2024-02-01", 100m, 0m, "RON") };
+                using (var editor = new PaymentEditor(repository, user, employee, docs)) { _ = editor.Handle; editor.PerformLayout(); }
+                var n = new Document(1, 1, "Test", "intrare", "A", "1", "2024-01-01", "2024-01-01", "2024-02-01", 100m, 10m, "RON");
+                int existingUser = 1, existingSequence = 1; string existingOperation = "A", existingNumber = "1";
+                DateTime existingDate = DateTime.Today, closureDate = DateTime.Today; decimal existingAmount = 20m;
+                string existingDescription="",existingLittleDescription="",existingDrawee="",existingReference="",existingBank="";
+                bool existingConfirm=false;
+                // A stored payment with 20 paid and one line allocating 10 against document 1. The
+                // two editors below open it as a draft and as a confirmed entry.
+                var existing = new PaymentRequest(existingUser, existingSequence, existingOperation, existingNumber,
+                    existingDate, closureDate, existingAmount, existingDescription,
+                    existingLittleDescription,
+                    existingDrawee, existingReference, existingBank,
+                    existingConfirm,
+                    [new PaymentLine(1, 100m, 10m, "RON")]);
+                using (var editor = new PaymentEditor(new PaymentRepository("layout-test", "", ""), 1, "Test", [n], null, new PaymentEntry(1, 1, "CIORNA", existing))) _ = editor.Handle;
+                using (var editor = new PaymentEditor(new PaymentRepository("layout-test", "", ""), 1, "Test", [n], null, new PaymentEntry(1, 1, "CONFIRMAT", existing with { Confirm = true }))) _ = editor.Handle;
+                // A storno receipt has a negative amount and a negative allocation against a
+                // document whose value is negative. Validate must accept it, and an editor must
+                // open on it.
+                var storno = existing with { Direction = "INCASARE", Amount = -10m, Lines = [new PaymentLine(2, -20m, -10m, "RON")] };
+                PaymentRepository.Validate(storno);
+                using (var editor = new PaymentEditor(new PaymentRepository("layout-test", "", ""), 1, "Test", [new Document(2, 1, "Test", "storno", "S", "2", "2024-01-01", "2024-01-01", "2024-01-01", -20m, -5m, "RON")], null, new PaymentEntry(1, 1, "CIORNA", storno), true)) _ = editor.Handle;
+                // The allocation must have the same sign as the balance and must not exceed its
+                // size. (−10, −20) and (10, 20) pass; (10, −20) fails on sign and (−21, −20) fails
+                // on size.
+                if (!PaymentEditor.WithinBalance(-10m,-20m)||PaymentEditor.WithinBalance(10m,-20m)||PaymentEditor.WithinBalance(-21m,-20m)||!PaymentEditor.WithinBalance(10m,20m))throw new Exception("Signed allocation bounds failed.");
+                using (var f = new FxWorkspace(new PaymentRepository("layout-test", "", ""))) _ = f.Handle;
+                using (var f = new PartnerDirectoryForm(new PaymentRepository("layout-test", "", ""))) _ = f.Handle;
+                using (var f = new PartnerSettingsForm(new PaymentRepository("layout-test", "", ""), new PartnerSettings(0, 1, false, null, null, "", "", "", 7), "Test")) _ = f.Handle;
+                using (var f = new OutgoingBrowserForm(new PaymentRepository("layout-test", "", ""), false)) f.Test();
+                using (var f = new OutgoingBrowserForm(new PaymentRepository("layout-test", "", ""), true)) f.Test();
+                var fxDocs = new List<Document> { new(-1, 1, "EXEMPLU SRL", "intrare", "EU", "100", "2026-10-27", "2026-10-27", "2026-11-27", 121m, 0m, "EUR") };
+                using (var f = new FxPaymentEditor(new PaymentRepository("layout-test", "", ""), 1, "EXEMPLU SRL", "PLATA", fxDocs)) f.TestView();
+                using (var f = new OrderManagerForm(new PaymentRepository("layout-test", "", ""), "PLATA")) f.Test();
+                using (var f = new CashOrderEditor(new List<OwnAccount>(), "INCASARE", "EUR")) _ = f.Handle;
+                // Both the Avizes and the Advances report kinds are opened and checked through
+                // TestView.
+                foreach (var kind in new[] { DetailedReportKind.Avizes, DetailedReportKind.Advances }) using (var f = new DetailedReportForm(new PaymentRepository("layout-test", "", ""), kind, DateTime.Today, DateTime.Today)) f.TestView();
+                // The static checks run after the forms, so a layout failure is reported before
+                // them.
+                PaymentRepository.TestConnectionContract();
+                BankCalibration.Test();
+                CurrencyRules.Test();
+                BankFormTests.Run();
+                PaymentPrintLayout.Test(); LedgerPrint.Test();
+                DetailedReportForm.ValidateExport();
+                using (var f = new DetailedReportForm(new PaymentRepository("layout-test", "", ""), DetailedReportKind.Documents, DateTime.Today.AddDays(-30), DateTime.Today)) _ = f.Handle;
+                // Printed only when every step above completed without an exception.
+                Console.WriteLine("OK login initialization and main layout at 950, 1250 and 1600 pixels.");
+            }
+            catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
+            return;
+        }
+        // Normal startup: the saved language preference is applied and the dictionary initialised
+        // before any window or message is shown.
+        Dictionar.SetLanguage(LoginPreferences.Load().Language);
+        Dictionar.Initialize();
+        List<ConnectionOption> connections;
+        // The connection list is read from Plati.ini beside the executable. If it cannot be read,
+        // the error is shown in a message box titled Plati.ini and the application exits without
+        // opening the login.
+        try { connections = ConnectionSettings.Load(Path.Combine(AppContext.BaseDirectory, "Plati.ini")); }
+        catch (Exception ex) { Dictionar.Show(ex.Message, "Plati.ini", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
+        // The first argument, if any, is passed as the preselected connection; the UI check above
+        // shows that a value which is not a key falls back to the first option.
+        using var login = new Login(connections, args.FirstOrDefault());
+        // Set only for the interactive login. The UI check leaves it unset.
+        login.RememberChoices = true;
+        // Closing or cancelling the login ends the program without opening the main window.
+        if (login.ShowDialog() != DialogResult.OK) return;
+        // MainForm receives the database, user and password chosen in the login, and the program
+        // ends when it closes.
+        Application.Run(new MainForm(login.Database, login.User, login.Password));
+    }
 }

@@ -175,7 +175,7 @@ internal sealed partial class MainForm:Form{
         dialog.Controls.Add(manual);
         dialog.Controls.Add(new Label{Dock=DockStyle.Top,Height=45,Text="Facturi manuale numai in PLATI. Baza + TVA; retur/storno negativ. Facturile cu istoric de alocari nu pot fi modificate; actele active impiedica anularea.\nAchitare: Acte de plata / Acte de incasare. Arhivare / restaurare: meniul Arhivare."});
         dialog.Controls.Add(tools);
-        // The handlers live in ManualInvoicesDialog (MainForm.5.cs, Plati.cs), which reads these controls.
+        // The handlers live in ManualInvoicesDialog (MainForm.Documents.cs, MainForm.Views.cs), which reads these controls.
         var v=new ManualInvoicesDialog{owner=this,form=dialog,grid=manual,history=history,top=tools,rows=[]};
         add.Click+=v.NewClick;edit.Click+=v.EditClick;cancel.Click+=v.CancelClick;history.CheckedChanged+=v.HistoryChanged;dialog.Shown+=v.RefreshClick;
         dialog.ShowDialog(this);

@@ -52,7 +52,7 @@ var summary=new Label{Dock=DockStyle.Bottom,Height=45,Padding=new(6)};
 // The Fill control is added first, so the later docked summary and button bar take their edges
 // before the split fills the rest.
 form.Controls.Add(split);form.Controls.Add(summary);form.Controls.Add(buttons);
-// The handlers live in PartnerPaymentsView (Plati.cs, Plati.civet.cs, MainForm.6.cs), which reads these controls and locals.
+// The handlers live in PartnerPaymentsView (MainForm.Views.cs, MainForm.PartnerPayments.cs, MainForm.CancelPayment.cs), which reads these controls and locals.
 var v=new PartnerPaymentsView{owner=this,receipts=receipts,id=id,name=name,advancesOnly=advancesOnly,testMode=testMode,invoiceView=invoiceView,invoiceSort=invoiceSort,invoiceDue=invoiceDue,invoiceUntil=invoiceUntil,showAllActs=showAllActs,invoiceSource=invoiceSource,links=links,form=form,grid=grid,detail=detail,invoiceGrid=invoiceGrid,tabs=tabs!,invoiceActsTab=invoiceActsTab!,allActsTab=allActsTab!,includeUnpaid=includeUnpaid,includeCancelled=includeCancelled,summary=summary,add=add,edit=edit,confirm=confirm,cancel=cancel,print=print,bankPrint=bankPrint};
 invoiceGrid.Sorted+=v.InvoiceSortChanged;invoiceGrid.SelectionChanged+=v.InvoiceSelectionChanged;invoiceGrid.CellFormatting+=v.InvoiceGridCellFormatting;includeUnpaid.CheckedChanged+=v.SyncRequested;if(tabs!=null)tabs.SelectedIndexChanged+=v.TabsSelectedIndexChanged;grid.SelectionChanged+=v.LoadDetail;add.Click+=v.AddClick;edit.Click+=v.EditClick;confirm.Click+=v.ConfirmClick;cancel.Click+=v.cancel_Click;history.Click+=v.HistoryClick;print.Click+=v.PrintClick;bankPrint.Click+=v.BankPrintClick;
 // Setting SelectedIndex raises the tab handler above, which sets showAllActs and refreshes the
