@@ -5,7 +5,7 @@
  */
 namespace Plati;
 
-internal static class InvoiceFiscalExtension
+internal static class ConnectionContract
 {
     internal static readonly Dictionary<string, string[]> BoMap = new()
     {

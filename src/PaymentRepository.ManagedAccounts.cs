@@ -52,8 +52,8 @@ internal sealed partial class PaymentRepository
     /// PLATI_SETARI and 'B' for PARAMETRI, so the caller can tell them apart.
     /// </summary>
     internal const string CompanySelect = "SELECT 'C' AS RAND,CHEIE,VALOARE FROM PLATI_SETARI WHERE CHEIE STARTING WITH 'FIRMA.';\nSELECT 'B' AS RAND,COD,VALOARE FROM PARAMETRI WHERE COD STARTING WITH 'SOC_';\n";
-    internal static readonly Dictionary<string, string[]> BoContract = InvoiceFiscalExtension.BoMap;
-    internal static readonly Dictionary<string, string[]> OwnContract = InvoiceFiscalExtension.Map;
+    internal static readonly Dictionary<string, string[]> BoContract = ConnectionContract.BoMap;
+    internal static readonly Dictionary<string, string[]> OwnContract = ConnectionContract.Map;
     /// <summary>
     /// Selects every allocation that links an EUR document to a RON act with a positive manual
     /// rate, returning both amounts and the rate.
