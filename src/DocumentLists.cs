@@ -53,7 +53,7 @@ static class DocumentLists {
             var paid = (decimal)row["Achitat"];
             // An invoice counts as draft when any act linked to its BO_ID is a CIORNA act, even if
             // other linked acts are not drafts.
-            var draft = links.TryGetValue((long)row["BO_ID"], out var acts_) && acts_.Keys.Any(drafts.Contains);
+            var draft = links.TryGetValue((long)row["BO_ID"], out var linkedActs) && linkedActs.Keys.Any(drafts.Contains);
             // Repeats the InvoiceState rule on the table values, so the two must change together.
             row["Stare"] = value == paid ? "Platit" : paid != 0 ? "Platit partial" : draft ? "Ciorna" : "Actualizat";
         }
@@ -80,11 +80,11 @@ static class DocumentLists {
         var result = source.Clone();
         if (!all) result.Columns.Add("Alocat_factura", typeof(decimal));
         var linked = invoice != null && links.TryGetValue(invoice.Value, out var value) ? value : new();
-        foreach (DataRow source_row in source.Rows) {
-            var id = (long)source_row["ID"];
+        foreach (DataRow sourceRow in source.Rows) {
+            var id = (long)sourceRow["ID"];
             if (!all && !linked.ContainsKey(id)) continue;
             var row = result.NewRow();
-            foreach (DataColumn column in source.Columns) row[column.ColumnName] = source_row[column];
+            foreach (DataColumn column in source.Columns) row[column.ColumnName] = sourceRow[column];
             // The ContainsKey check above guarantees the lookup succeeds.
             if (!all) row["Alocat_factura"] = linked[id];
             result.Rows.Add(row);
@@ -117,7 +117,7 @@ static class DocumentLists {
         foreach (var values in rows) {
             // With a partner given, a missing or non-numeric BO_PARTENER_ID drops the row.
             if (partner != null && (!int.TryParse(values.GetValueOrDefault("BO_PARTENER_ID"), out var id) || id != partner)) continue;
-            if (!includeOpening && values.GetValueOrDefault("TIP_ACT") == "7" && values.GetValueOrDefault("SERIE") == "SOLD_INITIAL") continue;
+            if (!includeOpening && values.GetValueOrDefault("TIP_ACT") == "7" && values.GetValueOrDefault("SERIE") == PaymentRepository.OpeningSeries) continue;
             if (!includeCancelled && values["STARE"] == "ANULAT") continue;
             var value = decimal.Parse(values["VALOARE"], CultureInfo.InvariantCulture);
             var allocated = decimal.Parse(values["ALOCAT"], CultureInfo.InvariantCulture);
