@@ -48,14 +48,14 @@ static class ColumnVisibility
    /// first loop gives key "statement.ledger.PLATA" with path "Rapoarte / Fisa Furnizor".
    /// </summary>
    static ColumnVisibility() {
-      foreach (var column in new[] { "PLATA", "INCASARE" })
-         Define("statement.ledger." + column, "Rapoarte / " + (column == "PLATA" ? "Fisa Furnizor" : "Fisa Client"),
+      foreach (var direction in new[] { "PLATA", "INCASARE" })
+         Define("statement.ledger." + direction, "Rapoarte / " + (direction == "PLATA" ? "Fisa Furnizor" : "Fisa Client"),
            "Operatii cronologice",
            "Data_doc|Document|Facturat|Achitat|Data_achitat|Tip_doc|Numar_doc|Sold");
       foreach (
-        var partnerType in new[] { "PLATA", "INCASARE" })
-         Define("drafts." + partnerType,
-           "Operatii / " + (partnerType == "PLATA" ? "Plati" : "Incasari") + " / Ciorne operate", "Ciorne operate",
+        var direction in new[] { "PLATA", "INCASARE" })
+         Define("drafts." + direction,
+           "Operatii / " + (direction == "PLATA" ? "Plati" : "Incasari") + " / Ciorne operate", "Ciorne operate",
            "Partener|SERIE|NUMAR|DATA_ACT|VALOARE|STARE|ALOCAT|AVANS|MONEDA");
       Define("incoming.partners", "Operatii / Documente de intrari", "Parteneri",
         "Cod|Partener");
@@ -66,14 +66,14 @@ static class ColumnVisibility
       Define("accounts.partner", "Administrare / Actualizare / Conturi partener PLATI", "Conturi",
         "ID|Sursa|Cont|Banca|Tip|Moneda|Sold_initial|La_data|Activ|Folosit|Revizie");
       foreach (
-        var type in new[] { "PLATA", "INCASARE" })
+        var direction in new[] { "PLATA", "INCASARE" })
       {
-         var program = "Operatii / " + (type == "PLATA" ? "Plata Facturi" : "Incasare Facturi");
-         Define("payments." + type, program, "Acte",
+         var path = "Operatii / " + (direction == "PLATA" ? "Plata Facturi" : "Incasare Facturi");
+         Define("payments." + direction, path, "Acte",
            "ID|Partener|TIP_ACT|SERIE|NUMAR|DATA_ACT|VALOARE|STARE|REVIZIE|ARHIVAT|ALOCAT|AVANS|MONEDA");
-         Define("payments.detail." + type, program, "Documente asociate",
+         Define("payments.detail." + direction, path, "Documente asociate",
            "BO_DOCUMENT_ID|SERIE|NUMAR|DATA_DOC|VALOARE_SNAPSHOT|VALOARE");
-         Define("editor." + type, program + " / Adaugare - Modificare", "Documente",
+         Define("editor." + direction, path + " / Adaugare - Modificare", "Documente",
            "Serie/Nr|Data doc.|Scadenta|Valoare|Achitat|Sold|Alocare|Integral");
       }
       Define("manual", "Operatii / Facturi manuale PLATI", "Facturi",
@@ -88,9 +88,9 @@ static class ColumnVisibility
               "Rapoarte / Registre / " + (account == "CASA" ? "Registru de casa" : "Registru de banca") + " / " + currency,
               "Miscari", "Data|Sursa|Numar|Explicatii|Incasare|Plata|Sold");
       foreach (
-        var orderPartner in new[] { "PLATA", "INCASARE" })
-         Define("orders." + orderPartner,
-           "Dispozitii / " + (orderPartner == "PLATA" ? "Dispozitii de plata" : "Dispozitii de incasare"), "Dispozitii",
+        var direction in new[] { "PLATA", "INCASARE" })
+         Define("orders." + direction,
+           "Dispozitii / " + (direction == "PLATA" ? "Dispozitii de plata" : "Dispozitii de incasare"), "Dispozitii",
            "ID|Data|Numar|Persoana|Cont|Moneda|Valoare|Stare|Explicatii|Revizie");
       Define("summary", "Centralizator / Centralizator pe parteneri", "Parteneri",
         "Cod|Partener|Documente|Neachitate|Valoare|Achitat|Sold");
