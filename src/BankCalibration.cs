@@ -206,7 +206,7 @@ internal static class BankCalibration
         // Printing values only onto the pre-printed form requires "STARE" to equal "CONFIRMAT" and
         // "ARHIVAT" not to be "1".
         if (profile.ValuesOnly &&
-            (data.H("STARE") != "CONFIRMAT" || data.H("ARHIVAT") == "1"))
+            (data.HeaderValue("STARE") != "CONFIRMAT" || data.HeaderValue("ARHIVAT") == "1"))
             throw new Exception("Tiparirea numai a valorilor pe formular necesita un act confirmat, ne-arhivat.");
         // Draws the layout once onto a throwaway bitmap, so any exception from Draw appears before
         // the preview dialog opens.

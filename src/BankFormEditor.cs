@@ -100,17 +100,17 @@ internal static class BankFormTests
         // Covers four cases: two directions, each with a positive and a negative amount. The
         // company must be payer for a PLATA with a positive amount or an INCASARE with a negative
         // one, and otherwise the partner must be payer. For example, INCASARE with -275.50 gives
-        // augmented true, so the company is payer. The amount must come out as 275.50 in every
+        // companyPays true, so the company is payer. The amount must come out as 275.50 in every
         // case.
-        foreach (var kind in new[] { "PLATA", "INCASARE" })
+        foreach (var direction in new[] { "PLATA", "INCASARE" })
         foreach (decimal multiplier in new[] { 1m, -1m })
         {
-            row["SENS"] = kind;
+            row["SENS"] = direction;
             row["VALOARE"] = (275.50m * multiplier).ToString(System.Globalization.CultureInfo.InvariantCulture);
             var candidate = BankPrintData.From(snapshot);
-            bool augmented = kind == "PLATA" ? multiplier > 0 : multiplier < 0;
-            if (candidate.Payer.Name != (augmented ? "EMITENT EXEMPLU SRL" : "BENEFICIAR EXEMPLU SRL") ||
-                candidate.Beneficiary.Name != (augmented ? "BENEFICIAR EXEMPLU SRL" : "EMITENT EXEMPLU SRL") ||
+            bool companyPays = direction == "PLATA" ? multiplier > 0 : multiplier < 0;
+            if (candidate.Payer.Name != (companyPays ? "EMITENT EXEMPLU SRL" : "BENEFICIAR EXEMPLU SRL") ||
+                candidate.Beneficiary.Name != (companyPays ? "BENEFICIAR EXEMPLU SRL" : "EMITENT EXEMPLU SRL") ||
                 candidate.Amount != 275.50m) throw new Exception("Bank form payer/refund mapping failed.");
         }
         row["SENS"] = "PLATA"; row["VALOARE"] = "275.50";

@@ -37,7 +37,7 @@ internal static class BankFormLayout
         using var title = new Font("Arial", 13, FontStyle.Bold);
         using var field = new Font("Arial", 8);
         // Series and number are both read from the header and are shown together in the heading.
-        string series = d.H("SERIE") + " / " + d.H("NUMAR");
+        string series = d.HeaderValue("SERIE") + " / " + d.HeaderValue("NUMAR");
 
         // The title, series and status line belong to the blank form, so they are left out when
         // only values are overprinted.
@@ -120,7 +120,7 @@ internal static class BankFormLayout
         int footnote = d.Kind == BankFormKind.OP ? 1005 : 620;
         if (!valuesOnly)
         {
-            DrawFit("MODEL PLATI - referinta bancara; nu inlocuieste fila CEC/BO emisa de banca. ID " + d.H("ID") + " / rev. " + d.H("REVIZIE"),
+            DrawFit("MODEL PLATI - referinta bancara; nu inlocuieste fila CEC/BO emisa de banca. ID " + d.HeaderValue("ID") + " / rev. " + d.HeaderValue("REVIZIE"),
                 new RectangleF(0, footnote, 1000, 22), 8, false, g);
         }
         // Restoring the saved state removes the translate and scale, so the caller's Graphics
@@ -136,22 +136,22 @@ internal static class BankFormLayout
     /// </summary>
     private static void DrawFit(string text, RectangleF r, float size, bool bold, Graphics g)
     {
-        using var f0 = new Font("Arial", size, bold ? FontStyle.Bold : FontStyle.Regular);
-        while (g.MeasureString(text, f0, new SizeF(r.Width, 10000)).Height > r.Height && size > 7)
+        using var requested = new Font("Arial", size, bold ? FontStyle.Bold : FontStyle.Regular);
+        while (g.MeasureString(text, requested, new SizeF(r.Width, 10000)).Height > r.Height && size > 7)
         {
             size -= 0.5f;
-            using var f1 = new Font("Arial", size, bold ? FontStyle.Bold : FontStyle.Regular);
-            if (g.MeasureString(text, f1, new SizeF(r.Width, 10000)).Height <= r.Height)
+            using var smaller = new Font("Arial", size, bold ? FontStyle.Bold : FontStyle.Regular);
+            if (g.MeasureString(text, smaller, new SizeF(r.Width, 10000)).Height <= r.Height)
             {
-                g.DrawString(text, f1, Brushes.Black, r);
+                g.DrawString(text, smaller, Brushes.Black, r);
                 return;
             }
         }
         // This test uses the starting font. It only passes when the text fitted at the requested
         // size and the loop never ran, so after a failed shrink it always throws.
-        if (g.MeasureString(text, f0, new SizeF(r.Width, 10000)).Height > r.Height)
+        if (g.MeasureString(text, requested, new SizeF(r.Width, 10000)).Height > r.Height)
             throw new Exception("Text prea lung pentru rubrica. Scurtati datele de listare.");
-        g.DrawString(text, f0, Brushes.Black, r);
+        g.DrawString(text, requested, Brushes.Black, r);
     }
 
     private static void Box(float x, float y, float w, float h, string caption, string text, Graphics g,
@@ -180,5 +180,5 @@ internal static class BankFormLayout
     /// dots. A missing or unparsable value throws from DateTime.Parse.
     /// </summary>
     private static string Date(string key, BankPrintData d) =>
-        DateTime.Parse(d.H(key), CultureInfo.InvariantCulture).ToString("dd.MM.yyyy");
+        DateTime.Parse(d.HeaderValue(key), CultureInfo.InvariantCulture).ToString("dd.MM.yyyy");
 }

@@ -14,13 +14,13 @@ using System.Globalization;
 internal record BankPrintData(BankFormKind Kind, PaymentPrintSnapshot Snapshot, BankParty Payer, BankParty Beneficiary, string IssuePlace, string PayPlace, string HolderIban, string Reference, bool Urgent, string Evidence = "")
 {
     /// <summary>
-    /// Reads VALOARE with a dot as decimal separator and, unlike H, without mapping the
+    /// Reads VALOARE with a dot as decimal separator and, unlike HeaderValue, without mapping the
     /// "&lt;null&gt;" marker.
     /// </summary>
     public decimal Signed => decimal.Parse(Snapshot.Header["VALOARE"], CultureInfo.InvariantCulture);
     public decimal Amount => Math.Abs(Signed);
     public string Title => Kind == BankFormKind.OP ? "ORDIN DE PLATA" : Kind == BankFormKind.CEC ? "CEC" : "BILET LA ORDIN";
-    public string H(string key) => Snapshot.Header.GetValueOrDefault(key, "") == "<null>" ? "" : Snapshot.Header.GetValueOrDefault(key, "");
+    public string HeaderValue(string key) => Snapshot.Header.GetValueOrDefault(key, "") == "<null>" ? "" : Snapshot.Header.GetValueOrDefault(key, "");
     public static BankPrintData From(PaymentPrintSnapshot s)
     {
         string H(string k) => s.Header.GetValueOrDefault(k, "") == "<null>" ? "" : s.Header.GetValueOrDefault(k, "");
@@ -39,12 +39,12 @@ internal record BankPrintData(BankFormKind Kind, PaymentPrintSnapshot Snapshot, 
         decimal value = decimal.Parse(H("VALOARE"), CultureInfo.InvariantCulture);
         // With SENS "PLATA" a positive value means the company pays; with any other SENS a
         // negative one does, e.g. -100 makes the company the payer and the partner the holder.
-        bool paymentSigned = H("SENS") == "PLATA" ? value > 0 : value < 0;
-        return new((BankFormKind)k, s, paymentSigned ? company : partner, paymentSigned ? partner : company, "", "", (paymentSigned ? partner : company).Iban, H("EXPLICATII"), false, "");
+        bool companyPays = H("SENS") == "PLATA" ? value > 0 : value < 0;
+        return new((BankFormKind)k, s, companyPays ? company : partner, companyPays ? partner : company, "", "", (companyPays ? partner : company).Iban, H("EXPLICATII"), false, "");
     }
     public void Validate()
     {
-        if (Amount == 0 || H("MONEDA") != "RON" || Kind is not BankFormKind.OP and not BankFormKind.CEC and not BankFormKind.BiletLaOrdin) throw new Exception("Modelul necesita o suma nenula in RON.");
+        if (Amount == 0 || HeaderValue("MONEDA") != "RON" || Kind is not BankFormKind.OP and not BankFormKind.CEC and not BankFormKind.BiletLaOrdin) throw new Exception("Modelul necesita o suma nenula in RON.");
         // Every printed text must be at most 1000 characters with no control characters other than
         // CR and LF.
         foreach (string value in new[] { Payer.Name, Payer.Fiscal, Payer.Address, Payer.Iban, Payer.Bank, Payer.Bic, Beneficiary.Name, Beneficiary.Fiscal, Beneficiary.Address, Beneficiary.Iban, Beneficiary.Bank, Beneficiary.Bic, IssuePlace, PayPlace, HolderIban, Reference, Evidence })
