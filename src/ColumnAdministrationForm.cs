@@ -35,11 +35,11 @@ namespace Plati
             StartPosition = FormStartPosition.CenterParent; saved = ColumnVisibility.Current(); working = saved.Clone();
             Label help = new() { Text = "Bifat = coloana vizibila. Setarile se pastreaza pentru utilizatorul Windows curent.", Dock = DockStyle.Top, Height = 45, Padding = new Padding(8) };
             FlowLayoutPanel top = new() { Dock = DockStyle.Top, Height = 42, Padding = new Padding(8, 4, 0, 0) };
-            Button b = new() { Text = "Reset filtre", AutoSize = true };
-            top.Controls.AddRange(new Control[] { new Label { Text = "Cautare", AutoSize = true, Padding = new Padding(0, 5, 0, 0) }, search, b });
+            Button reset = new() { Text = "Reset filtre", AutoSize = true };
+            top.Controls.AddRange(new Control[] { new Label { Text = "Cautare", AutoSize = true, Padding = new Padding(0, 5, 0, 0) }, search, reset });
             // Clearing the search raises TextChanged, so the reset button re-renders the tree
             // through the same path as typing.
-            b.Click += (_, _) => search.Clear(); search.TextChanged += (_, _) => Render();
+            reset.Click += (_, _) => search.Clear(); search.TextChanged += (_, _) => Render();
 
             FlowLayoutPanel buttons = new() { Dock = DockStyle.Bottom, Height = 50, Padding = new Padding(8) };
             Button save = new() { Text = "Salvare", AutoSize = true };

@@ -151,11 +151,11 @@ sealed class DetailedReportForm : Form
     {
         // Does nothing until a load has succeeded. The master table is rebuilt from the full
         // snapshot each time, so clearing the search restores every row.
-        if (!current || snapshot is null) return; var all = search.Text; var table = snapshot.Master.Clone();
+        if (!current || snapshot is null) return; var query = search.Text; var table = snapshot.Master.Clone();
         // A row is kept when it passes the link-state test and OutgoingLists.Search accepts the
         // search text against all of its cells as strings. Index 0 of linkState means no state
         // filter.
-        foreach (DataRow r in snapshot.Master.Rows) if ((kind != DetailedReportKind.Avizes || linkState.SelectedIndex == 0 || (string)r["Stare"] == Convert.ToString(linkState.SelectedItem)) && OutgoingLists.Search(all, r.ItemArray.Select(x => Convert.ToString(x) ?? "").ToArray())) table.ImportRow(r);
+        foreach (DataRow r in snapshot.Master.Rows) if ((kind != DetailedReportKind.Avizes || linkState.SelectedIndex == 0 || (string)r["Stare"] == Convert.ToString(linkState.SelectedItem)) && OutgoingLists.Search(query, r.ItemArray.Select(x => Convert.ToString(x) ?? "").ToArray())) table.ImportRow(r);
         // Rebinding regenerates the columns, so Configure and the overrides below must run after
         // every bind.
         master.DataSource = table; Configure(master);

@@ -38,20 +38,20 @@ internal static class PaymentPrintLayout
         // Each line counts with VALOARE_ACT, falling back to VALOARE. With the test data, a total
         // of -20 and one line of -15 leave -20 - (-15) = -5 unallocated.
         decimal total = ParseAmount(s.Header, "VALOARE"), allocated = s.Lines.Sum(x => x.ContainsKey("VALOARE_ACT") ? ParseAmount(x, "VALOARE_ACT") : ParseAmount(x, "VALOARE"));
-        var log = new List<string>
+        var content = new List<string>
         {"Firma: " + (C("NUME").Length == 0 ? "[necompletata - Actualizare / Firma]" : C("NUME")), "Cod fiscal: " + C("COD_FISCAL") + " | Registrul comertului: " + C("REG_COM"), "Adresa: " + C("ADRESA"), "Telefon: " + C("TELEFON") + " | E-mail: " + C("EMAIL"), "Date firma si nume partener: valorile curente la generarea fisei.", "", "Partener: " + H("PARTENER") + " | Cod BO: " + H("BO_PARTENER_ID"), "Tip act: " + H("TIP"), "Data act: " + Date("DATA_ACT") + " | Scadenta: " + Date("DATA_SCAD"), "Valoare act: " + total.ToString("N2") + " " + H("MONEDA"), "", "Cont firma (salvat in act): " + H("CONT_FIRMA_SNAPSHOT"), "Banca firma: " + H("BANCA_FIRMA_SNAPSHOT"), "Cont partener (salvat in act): " + H("CONT_PART_SNAPSHOT"), "Banca partener: " + H("BANCA_PART_SNAPSHOT"), "", "Explicatii: " + H("EXPLICATII"), "", "DOCUMENTE ALOCATE - moneda facturii si moneda actului sunt distincte"};
         int n = 0;
         // Each document adds three lines: its identity, its saved and allocated values in
         // DOC_MONEDA (the payment currency when that is blank), and the amount taken from the
         // payment in the payment currency.
-        foreach (var line in s.Lines) { string T(string k) => Clean(line.GetValueOrDefault(k)); log.Add($"{++n}. {T("SURSA")} | {T("TIP")} | {T("SERIE")} / {T("NUMAR")} | {T("DATA_DOC")}"); log.Add("   Valoare factura salvata: " + ParseAmount(line, "VALOARE_SNAPSHOT").ToString("N2") + " " + (T("DOC_MONEDA").Length == 0 ? H("MONEDA") : T("DOC_MONEDA")) + " | Alocat factura: " + ParseAmount(line, "VALOARE").ToString("N2") + " " + (T("DOC_MONEDA").Length == 0 ? H("MONEDA") : T("DOC_MONEDA"))); log.Add("   Din act: " + (line.ContainsKey("VALOARE_ACT") ? ParseAmount(line, "VALOARE_ACT") : ParseAmount(line, "VALOARE")).ToString("N2") + " " + H("MONEDA")); }
-        if (H("CURS").Length > 0) log.Add("Curs manual: 1 EUR = " + H("CURS") + " RON");
+        foreach (var line in s.Lines) { string T(string k) => Clean(line.GetValueOrDefault(k)); content.Add($"{++n}. {T("SURSA")} | {T("TIP")} | {T("SERIE")} / {T("NUMAR")} | {T("DATA_DOC")}"); content.Add("   Valoare factura salvata: " + ParseAmount(line, "VALOARE_SNAPSHOT").ToString("N2") + " " + (T("DOC_MONEDA").Length == 0 ? H("MONEDA") : T("DOC_MONEDA")) + " | Alocat factura: " + ParseAmount(line, "VALOARE").ToString("N2") + " " + (T("DOC_MONEDA").Length == 0 ? H("MONEDA") : T("DOC_MONEDA"))); content.Add("   Din act: " + (line.ContainsKey("VALOARE_ACT") ? ParseAmount(line, "VALOARE_ACT") : ParseAmount(line, "VALOARE")).ToString("N2") + " " + H("MONEDA")); }
+        if (H("CURS").Length > 0) content.Add("Curs manual: 1 EUR = " + H("CURS") + " RON");
         // n counts the documents written, so an empty list still prints a placeholder.
-        if (n == 0) log.Add("Fara documente alocate.");
-        log.AddRange(new[] { "", "Total alocat: " + allocated.ToString("N2"), "Nealocat / avans: " + (total - allocated).ToString("N2"), "", "ID act: " + H("ID") + " | Revizie: " + H("REVIZIE"), "Fisa de evidenta PLATI. Nu este formular bancar OP / CEC / BILET LA ORDIN." });
+        if (n == 0) content.Add("Fara documente alocate.");
+        content.AddRange(new[] { "", "Total alocat: " + allocated.ToString("N2"), "Nealocat / avans: " + (total - allocated).ToString("N2"), "", "ID act: " + H("ID") + " | Revizie: " + H("REVIZIE"), "Fisa de evidenta PLATI. Nu este formular bancar OP / CEC / BILET LA ORDIN." });
         // Splitting on newlines turns a multi-line field such as EXPLICATII into separate lines
         // before wrapping.
-        return log.SelectMany(x => x.Replace("\r", "").Split('\n')).ToList();
+        return content.SelectMany(x => x.Replace("\r", "").Split('\n')).ToList();
     }
     internal static List<string> Paginate(PaymentPrintSnapshot snapshot, int width) => DetailedReportForm.WrapLines(Lines(snapshot), width);
     internal static void Draw(Graphics graphics, Rectangle bounds, PaymentPrintSnapshot snapshot, List<string> lines, ref int offset, int page)

@@ -29,15 +29,15 @@ internal static class StatementLedger
         // ToDictionary throws if two master rows share a Cheie, and the lookup in the event loop
         // throws if a payment's Cheie has no master row.
         var docs=snapshot.Master.Rows.Cast<DataRow>().ToDictionary(r=>(long)r["Cheie"]);
-        var ev=new List<(DateTime Date,int Kind,long Key,string Type,string No,decimal Debit,decimal Credit)>();
-        foreach(DataRow d in snapshot.Master.Rows){var key=(long)d["Cheie"];var dt=(DateTime)d["Data"];if(dt.Date<from.Date||dt.Date>to.Date)continue;ev.Add((dt.Date,0,key,"","",(decimal)d["Facturat_perioada"],0));}
+        var events=new List<(DateTime Date,int Kind,long Key,string Type,string No,decimal Debit,decimal Credit)>();
+        foreach(DataRow d in snapshot.Master.Rows){var key=(long)d["Cheie"];var dt=(DateTime)d["Data"];if(dt.Date<from.Date||dt.Date>to.Date)continue;events.Add((dt.Date,0,key,"","",(decimal)d["Facturat_perioada"],0));}
         foreach(DataRow r in snapshot.Details.Rows)
         {string Text(string key)=>r.Table.Columns.Contains(key)?Convert.ToString(r[key])??"":"";var dt=(DateTime)r["Data"];if(dt.Date<from.Date||dt.Date>to.Date)continue;
-            ev.Add((dt.Date,1,(long)r["Cheie"],Text("Tip") switch{"CHITANTA"=>"CH","ORDIN DE PLATA"=>"OP","BILET LA ORDIN"=>"BO","COMPENSARE"=>"COMP",var x=>x},(Text("Serie")+"/"+Text("Numar")).Trim('/'),0,(decimal)r["Valoare"]));}
+            events.Add((dt.Date,1,(long)r["Cheie"],Text("Tip") switch{"CHITANTA"=>"CH","ORDIN DE PLATA"=>"OP","BILET LA ORDIN"=>"BO","COMPENSARE"=>"COMP",var x=>x},(Text("Serie")+"/"+Text("Numar")).Trim('/'),0,(decimal)r["Valoare"]));}
         // Events sort by date, then invoices (Kind 0) before payments on the same day, then Cheie,
         // then number, so equal input always gives the same row order. With Sample and a February
         // period: 100 opening, +50 on 5 Feb gives 150, −40 gives 110, −30 gives 80.
-        foreach(var e in ev.OrderBy(e=>e.Date).ThenBy(e=>e.Kind).ThenBy(e=>e.Key).ThenBy(e=>e.No,StringComparer.Ordinal))
+        foreach(var e in events.OrderBy(e=>e.Date).ThenBy(e=>e.Kind).ThenBy(e=>e.Key).ThenBy(e=>e.No,StringComparer.Ordinal))
         {balance+=e.Debit-e.Credit;var doc=docs[e.Key];
             t.Rows.Add(doc["Data"],(Convert.ToString(doc["Serie"])+"/"+doc["Numar"]).Trim('/'),e.Debit,e.Credit,e.Kind==1?(object)e.Date:DBNull.Value,Dictionar.T(e.Type),e.No,balance);}
         // In the sample, Sold_final sums to 60+20 = 80, which equals the running balance, so the
@@ -45,7 +45,7 @@ internal static class StatementLedger
         var expected=snapshot.Master.Rows.Cast<DataRow>().Sum(r=>(decimal)r["Sold_final"]);if(balance!=expected)throw new Exception("Statement balance mismatch.");
         // The closing totals cover only in-period debits and credits, so they leave out the
         // opening balance that the Sold column carries.
-        t.Rows.Add(DBNull.Value,Dictionar.T("Sold_final").Replace('_',' '),ev.Sum(e=>e.Debit),ev.Sum(e=>e.Credit),DBNull.Value,"","",balance);return t;
+        t.Rows.Add(DBNull.Value,Dictionar.T("Sold_final").Replace('_',' '),events.Sum(e=>e.Debit),events.Sum(e=>e.Credit),DBNull.Value,"","",balance);return t;
     }
 
     /// <summary>
