@@ -26,25 +26,25 @@ internal sealed class BoReader
     /// </summary>
     public static List<Dictionary<string, string>> Parse(string text)
     {
-        var rows = new List<Dictionary<string, string>>(); Dictionary<string, string>? r = null;
+        var rows = new List<Dictionary<string, string>>(); Dictionary<string, string>? row = null;
         foreach (var line in text.Split('\n')) {
             // Removes any run of leading "SQL>" prompts so a field line that follows a prompt
             // still matches.
-            string v = Regex.Replace(line.TrimEnd('\r'), @"^(SQL>\s*)+", "");
+            string clean = Regex.Replace(line.TrimEnd('\r'), @"^(SQL>\s*)+", "");
             // A row is stored only if it holds at least one field, so several blank lines in a row
             // never produce empty dictionaries.
-            if (string.IsNullOrWhiteSpace(v)) { if (r?.Count > 0) { rows.Add(r); r = null; } continue; }
+            if (string.IsNullOrWhiteSpace(clean)) { if (row?.Count > 0) { rows.Add(row); row = null; } continue; }
             // The name must start with an uppercase letter and be followed by at least two spaces.
             // The value takes the rest of the line, so single spaces inside it are kept. Lines in
             // any other shape are skipped without ending the current row.
-            var m = Regex.Match(v, @"^([A-Z][A-Z0-9_]*)\s{2,}(.*)$");
-            if (!m.Success) continue;
-            r ??= new();
+            var match = Regex.Match(clean, @"^([A-Z][A-Z0-9_]*)\s{2,}(.*)$");
+            if (!match.Success) continue;
+            row ??= new();
             // If a name repeats within one block, the later value overwrites the earlier one.
-            r[m.Groups[1].Value] = m.Groups[2].Value.Trim();
+            row[match.Groups[1].Value] = match.Groups[2].Value.Trim();
         }
         // Adds the last row when the output does not end with a blank line.
-        if (r?.Count > 0) rows.Add(r);
+        if (row?.Count > 0) rows.Add(row);
         return rows;
     }
     public async Task<List<Document>> Load()
