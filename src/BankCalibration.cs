@@ -140,16 +140,16 @@ internal static class BankCalibration
         // Each call adds a label and then a numeric box, which fills one row of the two-column
         // panel. Maximum is set before Value because values such as a Y of 297 exceed the
         // control's default maximum.
-        NumericUpDown row(string label, decimal value, decimal max)
+        NumericUpDown AddRow(string label, decimal value, decimal max)
         {
             var numeric = new NumericUpDown { Width = 180, DecimalPlaces = 2, Maximum = max, Value = value };
             panel.Controls.Add(new Label { Text = label, AutoSize = true });
             panel.Controls.Add(numeric);
             return numeric;
         }
-        var x = row("De la stanga (mm)", profile.X, 210);
-        var y = row("De sus (mm)", profile.Y, 297);
-        var width = row("Latimea modelului (mm)", profile.Width, 210);
+        var x = AddRow("De la stanga (mm)", profile.X, 210);
+        var y = AddRow("De sus (mm)", profile.Y, 297);
+        var width = AddRow("Latimea modelului (mm)", profile.Width, 210);
         // Load has already validated the profile, so its width is at least 50 and raising Minimum
         // here does not clamp it.
         width.Minimum = 50;
@@ -162,7 +162,7 @@ internal static class BankCalibration
         panel.Controls.Add(values);
         // Takes the current, unsaved control values, so the calibration sheet can test settings
         // before they are stored.
-        BankPrintProfile read() => new(x.Value, y.Value, width.Value, values.Checked);
+        BankPrintProfile ReadProfile() => new(x.Value, y.Value, width.Value, values.Checked);
         form.Controls.Add(panel);
         form.Controls.Add(new Label
         {
@@ -184,14 +184,14 @@ internal static class BankCalibration
         {
             try
             {
-                Save(data.Kind, read());
+                Save(data.Kind, ReadProfile());
                 form.DialogResult = DialogResult.OK;
             }
             catch (Exception ex) { Dictionar.Show(form, ex.Message, "Profil nesalvat"); }
         };
         test.Click += (_, _) =>
         {
-            try { Preview(form, data, read(), true); }
+            try { Preview(form, data, ReadProfile(), true); }
             catch (Exception ex) { Dictionar.Show(form, ex.Message, "Calibrare"); }
         };
         form.ShowDialog(owner);

@@ -29,7 +29,7 @@ internal record BankPrintData(BankFormKind Kind, PaymentPrintSnapshot Snapshot, 
         // An account written as "<...>" counts as no account.
         string Account(string value) => value.Trim().StartsWith('<') && value.Trim().EndsWith('>') ? "" : value;
         // TIP_ACT must be 2, 3 or 4, and is cast straight to the form kind below.
-        if (!int.TryParse(s.Header.GetValueOrDefault("TIP_ACT"), out int k) || k < 2 || k > 4)
+        if (!int.TryParse(s.Header.GetValueOrDefault("TIP_ACT"), out int actType) || actType < 2 || actType > 4)
             throw new Exception("Model bancar disponibil pentru OP, CEC si BILET LA ORDIN.");
         // Blank parts are dropped and repeats removed ignoring case, so a town equal to its county
         // prints once.
@@ -40,7 +40,7 @@ internal record BankPrintData(BankFormKind Kind, PaymentPrintSnapshot Snapshot, 
         // With SENS "PLATA" a positive value means the company pays; with any other SENS a
         // negative one does, e.g. -100 makes the company the payer and the partner the holder.
         bool companyPays = H("SENS") == "PLATA" ? value > 0 : value < 0;
-        return new((BankFormKind)k, s, companyPays ? company : partner, companyPays ? partner : company, "", "", (companyPays ? partner : company).Iban, H("EXPLICATII"), false, "");
+        return new((BankFormKind)actType, s, companyPays ? company : partner, companyPays ? partner : company, "", "", (companyPays ? partner : company).Iban, H("EXPLICATII"), false, "");
     }
     public void Validate()
     {
