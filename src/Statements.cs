@@ -30,7 +30,7 @@ internal static class StatementLedger
         // throws if a payment's Cheie has no master row.
         var docs=snapshot.Master.Rows.Cast<DataRow>().ToDictionary(r=>(long)r["Cheie"]);
         var events=new List<(DateTime Date,int Kind,long Key,string Type,string No,decimal Debit,decimal Credit)>();
-        foreach(DataRow d in snapshot.Master.Rows){var key=(long)d["Cheie"];var dt=(DateTime)d["Data"];if(dt.Date<from.Date||dt.Date>to.Date)continue;events.Add((dt.Date,0,key,"","",(decimal)d["Facturat_perioada"],0));}
+        foreach(DataRow invoice in snapshot.Master.Rows){var key=(long)invoice["Cheie"];var dt=(DateTime)invoice["Data"];if(dt.Date<from.Date||dt.Date>to.Date)continue;events.Add((dt.Date,0,key,"","",(decimal)invoice["Facturat_perioada"],0));}
         foreach(DataRow r in snapshot.Details.Rows)
         {string Text(string key)=>r.Table.Columns.Contains(key)?Convert.ToString(r[key])??"":"";var dt=(DateTime)r["Data"];if(dt.Date<from.Date||dt.Date>to.Date)continue;
             events.Add((dt.Date,1,(long)r["Cheie"],Text("Tip") switch{"CHITANTA"=>"CH","ORDIN DE PLATA"=>"OP","BILET LA ORDIN"=>"BO","COMPENSARE"=>"COMP",var x=>x},(Text("Serie")+"/"+Text("Numar")).Trim('/'),0,(decimal)r["Valoare"]));}
