@@ -43,13 +43,13 @@ static class Program
             {
                 // When no database argument is given, the check uses "localhost:plati-bo".
                 var p = new PaymentRepository(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "");
-                var parents = p.BoPartners().GetAwaiter().GetResult();
+                var partners = p.BoPartners().GetAwaiter().GetResult();
                 // A repeated ID makes the distinct count smaller than the row count, for example
                 // 10 rows with 9 distinct IDs, and that throws.
-                if (parents.Rows.Cast<DataRow>().Select(r => (int)r["ID_PARTENER"]).Distinct().Count() != parents.Rows.Count)
+                if (partners.Rows.Cast<DataRow>().Select(r => (int)r["ID_PARTENER"]).Distinct().Count() != partners.Rows.Count)
                     throw new Exception("Duplicate BO partner IDs.");
                 // with_bank counts partners whose CONT column is not null, empty or whitespace.
-                Console.WriteLine($"OK BO partners={parents.Rows.Count}; fields={parents.Columns.Count}; with_bank={parents.Rows.Cast<DataRow>().Count(r => !string.IsNullOrWhiteSpace((string)r["CONT"]))}");
+                Console.WriteLine($"OK BO partners={partners.Rows.Count}; fields={partners.Columns.Count}; with_bank={partners.Rows.Cast<DataRow>().Count(r => !string.IsNullOrWhiteSpace((string)r["CONT"]))}");
             }
             catch (Exception ex) { Console.Error.WriteLine(ex.Message); Environment.ExitCode = 1; }
             return;
@@ -123,12 +123,12 @@ static class Program
                 // Feeds MapCompany hand-built rows: a RAND "C" row keyed FIRMA.NUME with an old
                 // value, and RAND "B" rows keyed by COD for name, fiscal code and a placeholder
                 // account. This exercises the mapping without touching the database.
-                Dictionary<string, string> m = PaymentRepository.MapCompany([new() { ["RAND"] = "C", ["CHEIE"] = "FIRMA.NUME", ["VALOARE"] = "OLD" }, new() { ["RAND"] = "B", ["COD"] = "SOC_NUME", ["VALOARE"] = "BO NAME" }, new() { ["RAND"] = "B", ["COD"] = "SOC_CF", ["VALOARE"] = "RO123" }, new() { ["RAND"] = "B", ["COD"] = "SOC_CONT", ["VALOARE"] = "<cont>" }]);
+                Dictionary<string, string> mapped = PaymentRepository.MapCompany([new() { ["RAND"] = "C", ["CHEIE"] = "FIRMA.NUME", ["VALOARE"] = "OLD" }, new() { ["RAND"] = "B", ["COD"] = "SOC_NUME", ["VALOARE"] = "BO NAME" }, new() { ["RAND"] = "B", ["COD"] = "SOC_CF", ["VALOARE"] = "RO123" }, new() { ["RAND"] = "B", ["COD"] = "SOC_CONT", ["VALOARE"] = "<cont>" }]);
                 // Expects the "B" name to replace the "C" value and the fiscal code to map to
                 // FIRMA.COD_FISCAL. With no "B" address row, FIRMA.ADRESA must stay empty, and
                 // BoCompanyAccount must return empty for the placeholder account. Any mismatch
                 // throws.
-                if (m["FIRMA.NUME"] != "BO NAME" || m["FIRMA.COD_FISCAL"] != "RO123" || m["FIRMA.ADRESA"] != "" || PaymentRepository.BoCompanyAccount(m) != "") throw new Exception("BO company precedence/mapping failed.");
+                if (mapped["FIRMA.NUME"] != "BO NAME" || mapped["FIRMA.COD_FISCAL"] != "RO123" || mapped["FIRMA.ADRESA"] != "" || PaymentRepository.BoCompanyAccount(mapped) != "") throw new Exception("BO company precedence/mapping failed.");
                 var actual = p.Company().GetAwaiter().GetResult();
                 // For each BoCompanyMap entry, prints the entry's key with the live company value
                 // stored under the entry's mapped key.
@@ -169,16 +169,16 @@ static class Program
                 var p = new PaymentRepository(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "");
                 // The same statement checks run once for payments (PLATA) and once for receipts
                 // (INCASARE).
-                foreach (var csv in new[] { "PLATA", "INCASARE" })
+                foreach (var direction in new[] { "PLATA", "INCASARE" })
                 {
                     // Runs the detailed document report over a range wide enough to include every
                     // date and discards the result. Only a query error can fail this step.
-                    p.DetailedReport(DetailedReportKind.Documents, csv, new DateTime(1900, 1, 1), new DateTime(2100, 1, 1), false, true, "RON").GetAwaiter().GetResult();
+                    p.DetailedReport(DetailedReportKind.Documents, direction, new DateTime(1900, 1, 1), new DateTime(2100, 1, 1), false, true, "RON").GetAwaiter().GetResult();
                     // For PLATA the partner is taken from the first BoReader document; for
                     // INCASARE it comes from the first Outgoing row. First() throws when the
                     // source is empty, so an empty source fails the check.
-                    var partner = csv == "PLATA" ? new BoReader(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").Load().GetAwaiter().GetResult().First().Partner : p.Outgoing().GetAwaiter().GetResult().First().Partner;
-                    var statement = p.PartnerStatement(partner, csv, new DateTime(1900, 1, 1), new DateTime(2100, 1, 1), "RON").GetAwaiter().GetResult();
+                    var partner = direction == "PLATA" ? new BoReader(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "").Load().GetAwaiter().GetResult().First().Partner : p.Outgoing().GetAwaiter().GetResult().First().Partner;
+                    var statement = p.PartnerStatement(partner, direction, new DateTime(1900, 1, 1), new DateTime(2100, 1, 1), "RON").GetAwaiter().GetResult();
                     // The ledger is built only so that any error in StatementLedger.Build fails
                     // the check; its result is not used.
                     StatementLedger.Build(statement, new DateTime(1900, 1, 1), new DateTime(2100, 1, 1));
@@ -189,9 +189,9 @@ static class Program
                     if (statement.Master.Rows.Cast<DataRow>().Any(r => (decimal)r["Sold_initial"] + (decimal)r["Facturat_perioada"] - (decimal)r["Achitat_perioada"] != (decimal)r["Sold_final"])) throw new Exception("Statement balance identity failed.");
                     // int.MaxValue is used as a partner ID expected to match nothing. Any row in
                     // either table means the statement leaks data from other partners.
-                    var foreign = p.PartnerStatement(int.MaxValue, csv, new DateTime(1900, 1, 1), new DateTime(2100, 1, 1), "RON").GetAwaiter().GetResult();
+                    var foreign = p.PartnerStatement(int.MaxValue, direction, new DateTime(1900, 1, 1), new DateTime(2100, 1, 1), "RON").GetAwaiter().GetResult();
                     if (foreign.Master.Rows.Count != 0 || foreign.Details.Rows.Count != 0) throw new Exception("Statement partner isolation failed.");
-                    Console.WriteLine("PASS read-only partner statement " + csv + " invoices=" + statement.Master.Rows.Count);
+                    Console.WriteLine("PASS read-only partner statement " + direction + " invoices=" + statement.Master.Rows.Count);
                 }
             }
             catch (Exception ex) { Console.Error.WriteLine(ex); Environment.ExitCode = 1; }
@@ -202,13 +202,13 @@ static class Program
             try
             {
                 var p = new PaymentRepository(args.ElementAtOrDefault(1) ?? "localhost:plati-bo", Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA", Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "");
-                foreach (var csv in new[] { "PLATA", "INCASARE" })
+                foreach (var direction in new[] { "PLATA", "INCASARE" })
                 {
-                    var rows = p.PendingDrafts(csv).GetAwaiter().GetResult();
+                    var rows = p.PendingDrafts(direction).GetAwaiter().GetResult();
                     // The pending queue for each direction may only hold rows whose STARE is
                     // "CIORNA" and whose ARHIVAT is "0".
                     if (rows.Any(r => r["STARE"] != "CIORNA" || r["ARHIVAT"] != "0")) throw new Exception("Nonpending record in queue.");
-                    Console.WriteLine("PASS read-only pending draft query " + csv + ": " + rows.Count);
+                    Console.WriteLine("PASS read-only pending draft query " + direction + ": " + rows.Count);
                 }
             }
             catch (Exception ex) { Console.Error.WriteLine(ex); Environment.ExitCode = 1; }
@@ -221,27 +221,27 @@ static class Program
             {
                 // The database and credentials are kept in locals because both the repository and
                 // BoReader need the same connection.
-                var po = args.ElementAtOrDefault(1) ?? "localhost:plati-bo";
-                var pu = Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA";
-                var pp = Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "";
-                var p = new PaymentRepository(po, pu, pp);
-                var docs = new BoReader(po, pu, pp).Load().GetAwaiter().GetResult();
+                var database = args.ElementAtOrDefault(1) ?? "localhost:plati-bo";
+                var userName = Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA";
+                var password = Environment.GetEnvironmentVariable("ISC_PASSWORD") ?? "";
+                var p = new PaymentRepository(database, userName, password);
+                var docs = new BoReader(database, userName, password).Load().GetAwaiter().GetResult();
                 // Picks the first incoming ("intrare") document with more than 1 left to pay. For
                 // example, value 100 with 98.5 paid leaves 1.5 and qualifies, so the allocations
                 // of 1 below fit its balance.
-                var n = docs.First(x => x.Type == "intrare" && x.Value - x.Paid > 1m);
-                var partner = n.Partner;
-                int user = 1; string employee = "TEST";
+                var document = docs.First(x => x.Type == "intrare" && x.Value - x.Paid > 1m);
+                var partner = document.Partner;
+                int type = 1; string series = "TEST";
                 // A new 32-hex-digit GUID ("N" format) gives each run a payment number that cannot
                 // collide with stored ones.
                 var number = Guid.NewGuid().ToString("N");
                 // A confirmed request for amount 1 with one line allocating 1 against the chosen
                 // document, carrying the document's current value. The description includes an
                 // apostrophe and accented letters.
-                var payment = new PaymentRequest(partner, user, employee, number, DateTime.Today, DateTime.Today, 1m, "Rollback test: O'Brien / arvíztűrő", "", "", "", "", true, [new PaymentLine(n.Id, n.Value, 1m, "RON")]);
+                var payment = new PaymentRequest(partner, type, series, number, DateTime.Today, DateTime.Today, 1m, "Rollback test: O'Brien / arvíztűrő", "", "", "", "", true, [new PaymentLine(document.Id, document.Value, 1m, "RON")]);
                 // Payment count for the partner before any save. The final step compares against
                 // it to prove that nothing was left behind.
-                var before = p.List(n.Partner).GetAwaiter().GetResult().Count;
+                var before = p.List(document.Partner).GetAwaiter().GetResult().Count;
                 // Every Save in this check passes true as its second argument, and each step
                 // reports its save as rolled back. The final count comparison checks that.
                 p.Save(payment, true).GetAwaiter().GetResult();
@@ -253,7 +253,7 @@ static class Program
                 bool changedRejected = false;
                 // The line claims a document value 1 higher than the stored one. Save must reject
                 // it, and any exception counts as the expected rejection.
-                try { p.Save(payment with { Lines = [new PaymentLine(n.Id, n.Value + 1m, 1m, "RON")] }, true).GetAwaiter().GetResult(); }
+                try { p.Save(payment with { Lines = [new PaymentLine(document.Id, document.Value + 1m, 1m, "RON")] }, true).GetAwaiter().GetResult(); }
                 catch (Exception) { changedRejected = true; }
                 if (!changedRejected) throw new Exception("Changed source was accepted.");
                 Console.WriteLine("PASS changed invoice rejected");
@@ -262,51 +262,51 @@ static class Program
                 // whole value. Only a rejection whose message has the "Sold disponibil:" text and
                 // the invoice number, and no "SQL>" text, passes. A raw database error does not
                 // count.
-                try { p.Save(payment with { Amount = n.Value + 1m, Lines = [new PaymentLine(n.Id, n.Value, n.Value + 1m, "RON")] }, true).GetAwaiter().GetResult(); }
-                catch (Exception ex) { overpaymentRejected = ex.Message.Contains("Sold disponibil:") && ex.Message.Contains(n.Number) && !ex.Message.Contains("SQL>"); }
+                try { p.Save(payment with { Amount = document.Value + 1m, Lines = [new PaymentLine(document.Id, document.Value, document.Value + 1m, "RON")] }, true).GetAwaiter().GetResult(); }
+                catch (Exception ex) { overpaymentRejected = ex.Message.Contains("Sold disponibil:") && ex.Message.Contains(document.Number) && !ex.Message.Contains("SQL>"); }
                 if (!overpaymentRejected) throw new Exception("Overpayment accepted or friendly invoice message missing.");
                 Console.WriteLine("PASS overpayment rejected");
                 p.TestBlockedPayment(payment).GetAwaiter().GetResult();
-                var before_settings = p.GetPartnerSettings(n.Partner).GetAwaiter().GetResult();
+                var beforeSettings = p.GetPartnerSettings(document.Partner).GetAwaiter().GetResult();
                 // Saves changed settings with true as the fifth argument. Records compare by
                 // value, so reading the settings back must give a record equal to the one read
                 // before.
-                p.SavePartnerSettings(before_settings, true, 14, 2, "Rollback O'Brien", true).GetAwaiter().GetResult();
-                if (p.GetPartnerSettings(n.Partner).GetAwaiter().GetResult() != before_settings) throw new Exception("Settings rollback failed.");
+                p.SavePartnerSettings(beforeSettings, true, 14, 2, "Rollback O'Brien", true).GetAwaiter().GetResult();
+                if (p.GetPartnerSettings(document.Partner).GetAwaiter().GetResult() != beforeSettings) throw new Exception("Settings rollback failed.");
                 Console.WriteLine("PASS partner settings save and rollback");
-                bool stale_settings_rejected = false;
+                bool staleSettingsRejected = false;
                 // Id -999 makes the request not match the stored settings. Only an exception
                 // mentioning "Settings changed" passes; any other exception escapes the filter to
                 // the outer catch and fails the whole check.
-                try { p.SavePartnerSettings(before_settings with { Id = -999 }, false, 7, 1, "stale", true).GetAwaiter().GetResult(); }
-                catch (Exception ex) when (ex.Message.Contains("Settings changed")) { stale_settings_rejected = true; }
-                if (!stale_settings_rejected) throw new Exception("Stale settings accepted.");
+                try { p.SavePartnerSettings(beforeSettings with { Id = -999 }, false, 7, 1, "stale", true).GetAwaiter().GetResult(); }
+                catch (Exception ex) when (ex.Message.Contains("Settings changed")) { staleSettingsRejected = true; }
+                if (!staleSettingsRejected) throw new Exception("Stale settings accepted.");
                 Console.WriteLine("PASS stale partner settings rejected");
                 // Finds a document with a negative remaining balance (a credit) whose partner also
                 // has a document with more than 2 left to pay. First() throws when no such pair
                 // exists.
-                var invoice = docs.Where(x=>x.Value-x.Paid<0).Select(n=>new{Negative=n,Positive=docs.FirstOrDefault(d=>d.Partner==n.Partner&&d.Value-d.Paid>2m)}).First(x=>x.Positive!=null);
+                var pair = docs.Where(x=>x.Value-x.Paid<0).Select(n=>new{Negative=n,Positive=docs.FirstOrDefault(d=>d.Partner==n.Partner&&d.Value-d.Paid>2m)}).First(x=>x.Positive!=null);
                 // The transfer is the smallest of 1, the credit's remaining size and half the open
                 // invoice's balance, floored to cents. For example, credit −0.757 and invoice
                 // balance 3 give min(1, 0.757, 1.5) = 0.757, floored to 0.75.
-                decimal transfer=Math.Min(1m,Math.Min(-(invoice.Negative.Value-invoice.Negative.Paid),(invoice.Positive.Value-invoice.Positive.Paid)/2));transfer=Math.Floor(transfer*100)/100;
+                decimal transfer=Math.Min(1m,Math.Min(-(pair.Negative.Value-pair.Negative.Paid),(pair.Positive.Value-pair.Positive.Paid)/2));transfer=Math.Floor(transfer*100)/100;
                 // Allocates twice the transfer to the invoice and minus the transfer to the
                 // credit. The lines net to the request amount: 1.50 − 0.75 = 0.75.
-                var positiveRequest = payment with { Partner = invoice.Positive.Partner, Amount = transfer, Number = Guid.NewGuid().ToString("N"), Lines = [new PaymentLine(invoice.Positive.Id,invoice.Positive.Value,transfer*2,"RON"),new PaymentLine(invoice.Negative.Id,invoice.Negative.Value,-transfer,"RON")] };
+                var positiveRequest = payment with { Partner = pair.Positive.Partner, Amount = transfer, Number = Guid.NewGuid().ToString("N"), Lines = [new PaymentLine(pair.Positive.Id,pair.Positive.Value,transfer*2,"RON"),new PaymentLine(pair.Negative.Id,pair.Negative.Value,-transfer,"RON")] };
                 p.Save(positiveRequest,true).GetAwaiter().GetResult();
                 Console.WriteLine("PASS invoice plus negative credit allocation rolled back");
                 // Type 7 with amount 0 and lines of +transfer and −transfer, so the credit offsets
                 // the invoice with no money moved.
-                p.Save(positiveRequest with { Type = 7, Amount=0, Lines = [new PaymentLine(invoice.Positive.Id,invoice.Positive.Value,transfer,"RON"),new PaymentLine(invoice.Negative.Id,invoice.Negative.Value,-transfer,"RON")] },true).GetAwaiter().GetResult();
+                p.Save(positiveRequest with { Type = 7, Amount=0, Lines = [new PaymentLine(pair.Positive.Id,pair.Positive.Value,transfer,"RON"),new PaymentLine(pair.Negative.Id,pair.Negative.Value,-transfer,"RON")] },true).GetAwaiter().GetResult();
                 Console.WriteLine("PASS zero cash compensation rolled back");
                 // Allocating a positive 1 against the negative document must be rejected with the
                 // "Operatia nu a fost salvata" message. Any other exception fails the check
                 // through the outer catch.
-                PaymentRequest sameSign=payment with{Partner=invoice.Negative.Partner,Lines=[new PaymentLine(invoice.Negative.Id,invoice.Negative.Value,1,"RON")]};var wrongSign=false;try{p.Save(sameSign,true).GetAwaiter().GetResult();}catch(Exception ex)when(ex.Message.Contains("Operatia nu a fost salvata")){wrongSign=true;}if(!wrongSign)throw new Exception("Wrong sign accepted.");Console.WriteLine("PASS wrong credit sign rejected");
+                PaymentRequest sameSign=payment with{Partner=pair.Negative.Partner,Lines=[new PaymentLine(pair.Negative.Id,pair.Negative.Value,1,"RON")]};var wrongSign=false;try{p.Save(sameSign,true).GetAwaiter().GetResult();}catch(Exception ex)when(ex.Message.Contains("Operatia nu a fost salvata")){wrongSign=true;}if(!wrongSign)throw new Exception("Wrong sign accepted.");Console.WriteLine("PASS wrong credit sign rejected");
                 p.TestLifecycle(payment).GetAwaiter().GetResult();
                 // If the partner's payment count differs from the count taken at the start, a test
                 // save persisted.
-                if (p.List(n.Partner).GetAwaiter().GetResult().Count != before) throw new Exception("Test left payment rows.");
+                if (p.List(document.Partner).GetAwaiter().GetResult().Count != before) throw new Exception("Test left payment rows.");
                 Console.WriteLine("PASS no test payments persisted");
             }
             catch (Exception ex) { Console.Error.WriteLine(ex.ToString()); Environment.ExitCode = 1; }
@@ -475,7 +475,7 @@ static class Program
             {
                 // Two connection options whose keys are the values the Login selection is tested
                 // with below.
-                var test = new List<ConnectionOption>
+                var options = new List<ConnectionOption>
                 {
                     new("DB.Local","Local","localhost","3050","plati-bo","local"),
                     new("DB.Remote","Remote","example.invalid","3051","supermarket-bo","remote")
@@ -487,8 +487,8 @@ static class Program
                 {
                     // Reading Handle forces the native window to be created without showing it, so
                     // constructor and handle-creation code run and can throw.
-                    using var choice = new Login(test, selected); _ = choice.Handle;
-                    string expected = selected == "DB.Remote" ? test[1].Database : test[0].Database;
+                    using var choice = new Login(options, selected); _ = choice.Handle;
+                    string expected = selected == "DB.Remote" ? options[1].Database : options[0].Database;
                     if (choice.Database != expected) throw new Exception("Incorrect selection: " + selected);
                 }
                 // An empty connection list must throw ArgumentException. The plain Exception
@@ -504,24 +504,24 @@ static class Program
                 using (var f = new ManualInvoiceEditor(firms, null, "RON")) { _ = f.Handle; f.PerformLayout(); }
                 using (var f = new MainForm("layout-test", "", "")) { f.ValidateLayout(); f.ValidateListBehavior(); }
                 var repository = new PaymentRepository("layout-test", "", "");
-                int user = 1; string employee = "Test";
+                int partnerId = 1; string partnerName = "Test";
                 var docs = new List<Document> { new(1, 1, "Test", "intrare", "A", "1", "2024-01-01", "2024-01-01", "2024-02-01", 100m, 0m, "RON") };
-                using (var editor = new PaymentEditor(repository, user, employee, docs)) { _ = editor.Handle; editor.PerformLayout(); }
-                var n = new Document(1, 1, "Test", "intrare", "A", "1", "2024-01-01", "2024-01-01", "2024-02-01", 100m, 10m, "RON");
-                int existingUser = 1, existingSequence = 1; string existingOperation = "A", existingNumber = "1";
-                DateTime existingDate = DateTime.Today, closureDate = DateTime.Today; decimal existingAmount = 20m;
-                string existingDescription="",existingLittleDescription="",existingDrawee="",existingReference="",existingBank="";
+                using (var editor = new PaymentEditor(repository, partnerId, partnerName, docs)) { _ = editor.Handle; editor.PerformLayout(); }
+                var document = new Document(1, 1, "Test", "intrare", "A", "1", "2024-01-01", "2024-01-01", "2024-02-01", 100m, 10m, "RON");
+                int existingPartner = 1, existingType = 1; string existingSeries = "A", existingNumber = "1";
+                DateTime existingDate = DateTime.Today, existingDue = DateTime.Today; decimal existingAmount = 20m;
+                string existingExplanation="",existingPartnerAccount="",existingPartnerBank="",existingFirmAccount="",existingFirmBank="";
                 bool existingConfirm=false;
                 // A stored payment with 20 paid and one line allocating 10 against document 1. The
                 // two editors below open it as a draft and as a confirmed entry.
-                var existing = new PaymentRequest(existingUser, existingSequence, existingOperation, existingNumber,
-                    existingDate, closureDate, existingAmount, existingDescription,
-                    existingLittleDescription,
-                    existingDrawee, existingReference, existingBank,
+                var existing = new PaymentRequest(existingPartner, existingType, existingSeries, existingNumber,
+                    existingDate, existingDue, existingAmount, existingExplanation,
+                    existingPartnerAccount,
+                    existingPartnerBank, existingFirmAccount, existingFirmBank,
                     existingConfirm,
                     [new PaymentLine(1, 100m, 10m, "RON")]);
-                using (var editor = new PaymentEditor(new PaymentRepository("layout-test", "", ""), 1, "Test", [n], null, new PaymentEntry(1, 1, "CIORNA", existing))) _ = editor.Handle;
-                using (var editor = new PaymentEditor(new PaymentRepository("layout-test", "", ""), 1, "Test", [n], null, new PaymentEntry(1, 1, "CONFIRMAT", existing with { Confirm = true }))) _ = editor.Handle;
+                using (var editor = new PaymentEditor(new PaymentRepository("layout-test", "", ""), 1, "Test", [document], null, new PaymentEntry(1, 1, "CIORNA", existing))) _ = editor.Handle;
+                using (var editor = new PaymentEditor(new PaymentRepository("layout-test", "", ""), 1, "Test", [document], null, new PaymentEntry(1, 1, "CONFIRMAT", existing with { Confirm = true }))) _ = editor.Handle;
                 // A storno receipt has a negative amount and a negative allocation against a
                 // document whose value is negative. Validate must accept it, and an editor must
                 // open on it.
