@@ -17,7 +17,7 @@ internal static class RomanianMoney
     private static string Number(long n)
     {
         if (n == 0) return "zero";
-        string[] tens = { "", "mie", "milion", "miliard", "bilion", "biliard" };
+        string[] singular = { "", "mie", "milion", "miliard", "bilion", "biliard" };
         string[] plural = { "", "mii", "milioane", "miliarde", "bilioane", "biliarde" };
         List<string> parts = [];
         // Takes three digits per pass and prepends their words, skipping zero groups so 1000000
@@ -30,7 +30,7 @@ internal static class RomanianMoney
             // two digits are 0 or 20 and up, e.g. "douazeci de mii", and a final 2 turns feminine,
             // e.g. "doua milioane".
             if (scale == 0) parts.Insert(0, Small(chunk));
-            else parts.Insert(0, (chunk == 1 ? scale == 1 ? "o" : "un" : Small(chunk, scale == 1 || chunk % 10 == 2)) + (chunk == 1 ? " " + tens[scale] : (chunk % 100 >= 20 || chunk % 100 == 0 ? " de " : " ") + plural[scale]));
+            else parts.Insert(0, (chunk == 1 ? scale == 1 ? "o" : "un" : Small(chunk, scale == 1 || chunk % 10 == 2)) + (chunk == 1 ? " " + singular[scale] : (chunk % 100 >= 20 || chunk % 100 == 0 ? " de " : " ") + plural[scale]));
         }
         return string.Join(" ", parts);
     }
