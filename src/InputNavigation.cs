@@ -58,11 +58,11 @@ static class InputNavigation
  /// </summary>
  static IEnumerable<Control> Stops(Control c,Control? current=null)
  {
-  foreach(var ch in c.Controls.Cast<Control>().OrderBy(x=>x.TabIndex))
+  foreach(var child in c.Controls.Cast<Control>().OrderBy(x=>x.TabIndex))
   {
-   if(ch is TextBoxBase or ComboBox or NumericUpDown or DateTimePicker or CheckBox or RadioButton or ButtonBase or DataGridView)
-   {if(Usable(ch)||(ch==current&&ch.Enabled&&ch.Visible&&ch.CanSelect))yield return ch;}
-   else foreach(var grand in Stops(ch,current))yield return grand;
+   if(child is TextBoxBase or ComboBox or NumericUpDown or DateTimePicker or CheckBox or RadioButton or ButtonBase or DataGridView)
+   {if(Usable(child)||(child==current&&child.Enabled&&child.Visible&&child.CanSelect))yield return child;}
+   else foreach(var grand in Stops(child,current))yield return grand;
   }
  }
 
