@@ -124,10 +124,10 @@ static class SqlUpdatePolicy
   char separator=';';
   // Each SET TERM line must name the current separator as its old one: SET TERM ^ ; moves ; to ^,
   // and SET TERM ; ^ moves it back to ;.
-  foreach(Match ch in Regex.Matches(sql,@"(?im)^\s*SET\s+TERM\s+(\S)\s+(\S)\s*$"))
+  foreach(Match term in Regex.Matches(sql,@"(?im)^\s*SET\s+TERM\s+(\S)\s+(\S)\s*$"))
   {
-   if(ch.Groups[2].Value[0]!=separator)throw new InvalidDataException("SET TERM incorect.");
-   separator=ch.Groups[1].Value[0];
+   if(term.Groups[2].Value[0]!=separator)throw new InvalidDataException("SET TERM incorect.");
+   separator=term.Groups[1].Value[0];
   }
   if(separator!=';')throw new InvalidDataException("Restabiliti separatorul SQL cu SET TERM ; ^ la sfarsitul fisierului.");
   string At(int i)=>i>=0&&i<t.Count&&!t[i].Literal?t[i].Text:"";
