@@ -19,7 +19,7 @@ static class SqlUpdatePolicy
  private record Token(string Text,bool Literal=false);
  private static List<Token> Lex(string sql)
  {
-  var r=new List<Token>();
+  var tokens=new List<Token>();
   int i=0;while(i<sql.Length)
   {
    char c=sql[i];
@@ -41,21 +41,21 @@ static class SqlUpdatePolicy
     if(!closed)throw new InvalidDataException("Text SQL neinchis.");
     // Double-quoted identifiers are upper-cased and kept as non-literal names, so "plati_x" is
     // checked as PLATI_X.
-    r.Add(new(q==39?b.ToString():b.ToString().ToUpperInvariant(),q==39));continue;
+    tokens.Add(new(q==39?b.ToString():b.ToString().ToUpperInvariant(),q==39));continue;
    }
-   if(char.IsLetter(c)||c=='$'||c=='_'){int s=i++;while(i<sql.Length&&(char.IsLetterOrDigit(sql[i])||sql[i]=='$'||sql[i]=='_'))i++;r.Add(new(sql[s..i].ToUpperInvariant()));continue;}
-   r.Add(new(c.ToString()));i++;
+   if(char.IsLetter(c)||c=='$'||c=='_'){int s=i++;while(i<sql.Length&&(char.IsLetterOrDigit(sql[i])||sql[i]=='$'||sql[i]=='_'))i++;tokens.Add(new(sql[s..i].ToUpperInvariant()));continue;}
+   tokens.Add(new(c.ToString()));i++;
   }
-  return r;
+  return tokens;
  }
  internal static void Validate(string sql,int depth=0)
  {
   if(depth>8)throw new InvalidDataException("SQL dinamic prea adanc.");
-  var t=Lex(sql);
+  var tokens=Lex(sql);
   var prohibited=new HashSet<string>{"CONNECT","DISCONNECT","INPUT","OUTPUT","SHELL","QUIT","EXIT","GRANT","REVOKE","RECREATE","AUTOCOMMIT","EXTERNAL"};
-  for(int i=0;i<t.Count;i++)
+  for(int i=0;i<tokens.Count;i++)
   {
-   if(!t[i].Literal){string word=At(i);
+   if(!tokens[i].Literal){string word=At(i);
    if(prohibited.Contains(word))throw new InvalidDataException("Comanda nepermisa in update.sql: "+word);
    if(word=="EXECUTE")
    {
@@ -63,8 +63,8 @@ static class SqlUpdatePolicy
     {
      // Only the exact form EXECUTE STATEMENT 'text' followed by ; or ^ passes, so :X or 'a'||'b'
      // throws before any recursion.
-     if(i+2>=t.Count||!t[i+2].Literal||At(i+3)is not(";"or"^"))throw new InvalidDataException("EXECUTE STATEMENT necesita un text SQL constant, fara concatenare.");
-     Validate(t[i+2].Text,depth+1);
+     if(i+2>=tokens.Count||!tokens[i+2].Literal||At(i+3)is not(";"or"^"))throw new InvalidDataException("EXECUTE STATEMENT necesita un text SQL constant, fara concatenare.");
+     Validate(tokens[i+2].Text,depth+1);
     }
     else if(At(i+1)!="BLOCK")throw new InvalidDataException("Este permis numai EXECUTE BLOCK / STATEMENT constant.");
    }
@@ -105,7 +105,7 @@ static class SqlUpdatePolicy
      // a trigger (FOR before its events, ON after them), so CREATE INDEX PLATI_X ON PARTENERI
      // still fails on the table name and a later NEXT VALUE FOR in the body is not taken for it.
      string marker=kind=="INDEX"?"ON":"FOR";int m=p+2;
-     while(m<t.Count&&At(m)!=marker&&At(m)!="ON"&&At(m)is not(";"or"^"))m++;
+     while(m<tokens.Count&&At(m)!=marker&&At(m)!="ON"&&At(m)is not(";"or"^"))m++;
      if(At(m)!=marker&&At(m)!="ON")throw new InvalidDataException("Lipseste tabelul pentru "+kind);
      RequirePlati(m+1);
     }
@@ -130,7 +130,7 @@ static class SqlUpdatePolicy
    separator=term.Groups[1].Value[0];
   }
   if(separator!=';')throw new InvalidDataException("Restabiliti separatorul SQL cu SET TERM ; ^ la sfarsitul fisierului.");
-  string At(int i)=>i>=0&&i<t.Count&&!t[i].Literal?t[i].Text:"";
+  string At(int i)=>i>=0&&i<tokens.Count&&!tokens[i].Literal?tokens[i].Text:"";
   // Both the prefix test and the pattern must hold, so PLATI_ alone, an empty word or a name with
   // other characters is refused.
   void RequirePlati(int i,bool index=false){if(!At(i).StartsWith("PLATI_",StringComparison.Ordinal)&&!(index&&At(i).StartsWith("IX_PLATI_",StringComparison.Ordinal))||!Regex.IsMatch(At(i),@"^(?:IX_)?PLATI_[A-Z0-9_]+$"))throw new InvalidDataException("update.sql poate modifica numai obiecte PLATI_. Obiect neacceptat: "+At(i));}
