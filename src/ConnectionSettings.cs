@@ -23,17 +23,17 @@ static class ConnectionSettings
    /// <summary>
    /// Holds the number of the line being read, for the message that Invalid builds.
    /// </summary>
-   static int number;
+   static int lineNumber;
    public static List<ConnectionOption> Load(string path)
    {
       if (!File.Exists(path)) throw new InvalidDataException("Fisierul de configurare lipseste: " + path);
       List<ConnectionOption> options = [];
       HashSet<string> keys = new(StringComparer.OrdinalIgnoreCase);
       var inConnections = false;
-      number = 0;
+      lineNumber = 0;
       foreach (var raw in File.ReadLines(path))
       {
-         number++;
+         lineNumber++;
          var line = raw.Trim();
          if (line.Length == 0 || line.StartsWith(';') || line.StartsWith('#')) continue;
          if (line.StartsWith('['))
@@ -67,5 +67,5 @@ static class ConnectionSettings
       if (options.Count == 0) throw new InvalidDataException("Plati.ini nu contine conexiuni DB. valide in sectiunea [Connections].");
       return options;
    }
-   static void Invalid(string reason) => throw new InvalidDataException($"Plati.ini, linia {number}: {reason}");
+   static void Invalid(string reason) => throw new InvalidDataException($"Plati.ini, linia {lineNumber}: {reason}");
 }
