@@ -160,8 +160,8 @@ internal sealed class MenuAdministrationForm : Form
         };
         var exit = new Button { Text = "Iesire", AutoSize = true };
         var cancel = new Button { Text = "Renuntare", AutoSize = true };
-        var save1 = new Button { Text = "Salvare", AutoSize = true };
-        actions.Controls.AddRange(new Control[] { exit, cancel, save1 });
+        var saveButton = new Button { Text = "Salvare", AutoSize = true };
+        actions.Controls.AddRange(new Control[] { exit, cancel, saveButton });
         // The filling tree is added before the top and bottom panels, so those panels claim their
         // edges first and the tree takes the space that remains.
         Controls.Add(tree);
@@ -197,7 +197,7 @@ internal sealed class MenuAdministrationForm : Form
 
             dirty = true;
         };
-        save1.Click += (_, _) => Save();
+        saveButton.Click += (_, _) => Save();
         // Renuntare rebuilds the tree from saved, dropping unsaved checks and clearing dirty.
         cancel.Click += (_, _) => Populate();
         exit.Click += (_, _) => Close();
