@@ -70,17 +70,17 @@ internal static class MenuVisibility
         item.Locked || settings.Visibility.GetValueOrDefault(item.Key, true);
 
     /// <summary>
-    /// parent becomes false once an ancestor is hidden; every unlocked descendant is then hidden
+    /// parentVisible becomes false once an ancestor is hidden; every unlocked descendant is then hidden
     /// too, while its own stored setting is left untouched.
     /// </summary>
     internal static void Apply(
         List<MenuEntry> entries,
         MenuPreferences settings,
-        bool parent = true)
+        bool parentVisible = true)
     {
         foreach (var entry in entries)
         {
-            var visible = entry.Locked || (parent && OwnVisible(entry, settings));
+            var visible = entry.Locked || (parentVisible && OwnVisible(entry, settings));
             entry.Item.Available = visible;
             // Uses the enabled state from capture rather than the current one, so repeated Apply
             // calls restore items correctly; the tests treat a disabled hidden item as one whose
@@ -343,11 +343,11 @@ internal sealed class MenuAdministrationForm : Form
     /// Applies the same rule as Apply, so a node is checked only when its entry would actually be
     /// visible; an entry under an unchecked parent appears unchecked whatever its own setting is.
     /// </summary>
-    private void Build(TreeNodeCollection nodes, List<MenuEntry> values, bool parent)
+    private void Build(TreeNodeCollection nodes, List<MenuEntry> values, bool parentVisible)
     {
         foreach (var value in values)
         {
-            var visible = value.Locked || (parent && MenuVisibility.OwnVisible(value, saved));
+            var visible = value.Locked || (parentVisible && MenuVisibility.OwnVisible(value, saved));
             var node = new TreeNode(Dictionar.T(value.Caption))
             {
                 Name = value.Key,
