@@ -1,5 +1,5 @@
 /*
- * Cancels the grid's current payment after a Yes/No prompt, reloads ctd's data, awaits cth, then
+ * Cancels the grid's current payment after a Yes/No prompt, reloads owner's data, awaits LoadPayments, then
  * re-enables the button, and also declares report modes and an archive row record.
  */
 namespace Plati;
@@ -24,9 +24,9 @@ internal sealed partial class MainForm : Form
         {
             // ConfigureAwait(true) keeps each continuation on the UI thread, which the later
             // control updates need.
-            await ctd.paymentRepository.Cancel(Convert.ToInt64(grid.CurrentRow.Cells["ID"].Value), Convert.ToInt32(grid.CurrentRow.Cells["REVIZIE"].Value)).ConfigureAwait(true);
-            await ctd.LoadData().ConfigureAwait(true);
-            await cth().ConfigureAwait(true);
+            await owner.paymentRepository.Cancel(Convert.ToInt64(grid.CurrentRow.Cells["ID"].Value), Convert.ToInt32(grid.CurrentRow.Cells["REVIZIE"].Value)).ConfigureAwait(true);
+            await owner.LoadData().ConfigureAwait(true);
+            await LoadPayments().ConfigureAwait(true);
         }
         catch (Exception ex)
         {

@@ -1,9 +1,9 @@
 /*
  * Event handlers of the nested PartnerPaymentsView class connect the payment screen's controls to
- * ctd.paymentRepository. Invoice selection and tab changes call ctf. The detail loader fetches
+ * owner.paymentRepository. Invoice selection and tab changes call RefreshActs. The detail loader fetches
  * allocation rows for the current act and drops responses that arrive too late. Add and Edit open
  * a PaymentEditor, and Confirm confirms the draft through the repository. After an accepted edit
- * or a confirmation, the handlers call ctd.LoadData and await cth. History and the two print
+ * or a confirmation, the handlers call owner.LoadData and await LoadPayments. History and the two print
  * handlers read ID and REVIZIE from the current row and open modal windows. Each async handler
  * disables its button while it runs and re-enables it only if the form still exists.
  */
@@ -14,12 +14,11 @@ sealed partial class MainForm
 {
     private sealed partial class PartnerPaymentsView
     {
-        MainForm ctd=>owner; Task<List<Document>> cte()=>LoadInvoiceSource(); void ctf()=>RefreshActs(); void ctg()=>RefreshInvoices(); Task cth()=>LoadPayments();
         internal void InvoiceSelectionChanged(object? a, EventArgs b)
         {
-            // Selection events raised while bindingInvoices is set are ignored, so ctf runs only
+            // Selection events raised while bindingInvoices is set are ignored, so RefreshActs runs only
             // for changes made outside invoice binding.
-            if (!bindingInvoices) ctf();
+            if (!bindingInvoices) RefreshActs();
         }
         internal void InvoiceGridCellFormatting(object? a, DataGridViewCellFormattingEventArgs e)
         {
@@ -28,16 +27,16 @@ sealed partial class MainForm
             if (e.ColumnIndex >= 0 && invoiceGrid.Columns[e.ColumnIndex].Name == "Sold" && e.Value is decimal sold && sold != 0)
                 e.CellStyle!.ForeColor = System.Drawing.Color.Red;
         }
-        internal void SyncRequested(object? a, EventArgs b) => ctg();
+        internal void SyncRequested(object? a, EventArgs b) => RefreshInvoices();
         internal void TabsSelectedIndexChanged(object? a, EventArgs b)
         {
-            // Index 2 leaves the shared grid where it is and skips ctf. Index 0 puts the grid in
+            // Index 2 leaves the shared grid where it is and skips RefreshActs. Index 0 puts the grid in
             // invoiceActsTab with showAllActs false. Index 1 puts it in allActsTab with
             // showAllActs true.
             if (tabs.SelectedIndex == 2) return;
             showAllActs = tabs.SelectedIndex == 1;
             (showAllActs ? allActsTab : invoiceActsTab).Controls.Add(grid);
-            ctf();
+            RefreshActs();
         }
         internal async void LoadDetail(object? a, EventArgs b)
         {
@@ -52,7 +51,7 @@ sealed partial class MainForm
             if (selected == null || !long.TryParse(selected.ToString(), out var act)) { detail.DataSource = null; return; }
             try
             {
-                var details = await ctd.paymentRepository.Details(act);
+                var details = await owner.paymentRepository.Details(act);
                 // The current row is checked again after the await because the selection may have
                 // moved to another act while the details were loading.
                 if (form.IsDisposed || request != detailRequest || grid.CurrentRow?.Cells["ID"].Value?.ToString() != act.ToString()) return;
@@ -73,20 +72,20 @@ sealed partial class MainForm
             add.Enabled = false;
             try
             {
-                var partnerSettings = await ctd.paymentRepository.GetPartnerSettings(id);
+                var partnerSettings = await owner.paymentRepository.GetPartnerSettings(id);
                 // The blocked check applies only to payments. When receipts is true, a blocked
                 // partner can still get a new act.
                 if (partnerSettings.Blocked && !receipts) { Dictionar.Show("Partener blocat la plata in PLATI."); return; }
-                var selectionCandidates = await cte();
-                using var editor = new PaymentEditor(ctd.paymentRepository, id, name, selectionCandidates, partnerSettings, null, receipts);
+                var selectionCandidates = await LoadInvoiceSource();
+                using var editor = new PaymentEditor(owner.paymentRepository, id, name, selectionCandidates, partnerSettings, null, receipts);
                 await editor.LoadOwnAccounts();
                 if (editor.ShowDialog(form) == DialogResult.OK)
                 {
                     // Data is reloaded only on OK. Setting index 1 first runs
                     // TabsSelectedIndexChanged, which moves the grid to the all-acts tab.
                     if (tabs != null) tabs.SelectedIndex = 1;
-                    await ctd.LoadData();
-                    await cth();
+                    await owner.LoadData();
+                    await LoadPayments();
                 }
             }
             catch (Exception ex) { if (!form.IsDisposed) Dictionar.Show(ex.Message, "Act nou"); }
@@ -103,16 +102,16 @@ sealed partial class MainForm
                 var stare = Convert.ToString(grid.CurrentRow.Cells["STARE"].Value) ?? "";
                 // REVIZIE and STARE are taken from the selected row, so LoadPayment receives the
                 // revision and state the user saw.
-                var header = await ctd.paymentRepository.LoadPayment(act, revizie, stare);
-                var selectionCandidates = await cte();
-                var partnerSettings = await ctd.paymentRepository.GetPartnerSettings(id);
-                using var editor = new PaymentEditor(ctd.paymentRepository, id, name, selectionCandidates, partnerSettings, header, receipts);
+                var header = await owner.paymentRepository.LoadPayment(act, revizie, stare);
+                var selectionCandidates = await LoadInvoiceSource();
+                var partnerSettings = await owner.paymentRepository.GetPartnerSettings(id);
+                using var editor = new PaymentEditor(owner.paymentRepository, id, name, selectionCandidates, partnerSettings, header, receipts);
                 await editor.LoadOwnAccounts();
                 if (editor.ShowDialog(form) == DialogResult.OK)
                 {
                     if (tabs != null) tabs.SelectedIndex = 1;
-                    await ctd.LoadData();
-                    await cth();
+                    await owner.LoadData();
+                    await LoadPayments();
                 }
             }
             catch (Exception ex) { Dictionar.Show(ex.Message, "Modificare act"); }
@@ -126,7 +125,7 @@ sealed partial class MainForm
             if (grid.CurrentRow.Cells["STARE"].Value?.ToString() != "CIORNA") { Dictionar.Show("Selectati o ciorna."); return; }
             if (Dictionar.Show("Confirmati alocarile si moneda RON? Confirmarea va reduce soldul documentelor.", "Confirmare ciorna", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
             confirm.Enabled = false;
-            try { await ctd.paymentRepository.ConfirmDraft(Convert.ToInt64(grid.CurrentRow.Cells["ID"].Value), Convert.ToInt32(grid.CurrentRow.Cells["REVIZIE"].Value)); await ctd.LoadData(); await cth(); }
+            try { await owner.paymentRepository.ConfirmDraft(Convert.ToInt64(grid.CurrentRow.Cells["ID"].Value), Convert.ToInt32(grid.CurrentRow.Cells["REVIZIE"].Value)); await owner.LoadData(); await LoadPayments(); }
             catch (Exception ex) { Dictionar.Show(ex.Message); }
             finally { if (!form.IsDisposed) confirm.Enabled = true; }
         }
@@ -137,7 +136,7 @@ sealed partial class MainForm
             try
             {
                 var act = Convert.ToInt64(grid.CurrentRow.Cells["ID"].Value);
-                var rows = await ctd.paymentRepository.Audit(act);
+                var rows = await owner.paymentRepository.Audit(act);
                 // The audit window is modal and owned by form. The using declaration disposes it
                 // once ShowDialog returns.
                 using var history = new Form { Text = "Istoric act de plata " + act, Width = 1100, Height = 600, Icon = Program.LoadIcon(), StartPosition = FormStartPosition.CenterParent };
@@ -168,7 +167,7 @@ sealed partial class MainForm
                 var revision = Convert.ToInt32(grid.CurrentRow.Cells["REVIZIE"].Value);
                 // PrintClick loads the same PaymentPrint snapshot. Here it feeds BankFormEditor,
                 // and there it goes to PaymentPrintLayout.Preview.
-                var snapshot = await ctd.paymentRepository.PaymentPrint(id, revision);
+                var snapshot = await owner.paymentRepository.PaymentPrint(id, revision);
                 if (form.IsDisposed) return;
                 using var editor = new BankFormEditor(snapshot);
                 editor.ShowDialog(form);
@@ -180,14 +179,14 @@ sealed partial class MainForm
         {
             if (grid.CurrentRow == null) return;
             print.Enabled = false;
-            try { var id = Convert.ToInt64(grid.CurrentRow.Cells["ID"].Value); var revision = Convert.ToInt32(grid.CurrentRow.Cells["REVIZIE"].Value); var snapshot = await ctd.paymentRepository.PaymentPrint(id, revision); if (!form.IsDisposed) PaymentPrintLayout.Preview(form, snapshot);}
+            try { var id = Convert.ToInt64(grid.CurrentRow.Cells["ID"].Value); var revision = Convert.ToInt32(grid.CurrentRow.Cells["REVIZIE"].Value); var snapshot = await owner.paymentRepository.PaymentPrint(id, revision); if (!form.IsDisposed) PaymentPrintLayout.Preview(form, snapshot);}
             catch (Exception ex) { if (!form.IsDisposed) Dictionar.Show(ex.Message, "Listare act"); }
             finally { if (!form.IsDisposed) print.Enabled = true; }
         }
         /// <summary>
-        /// ReloadRequested and ReloadRequestedAlt have identical bodies that only await cth.
+        /// ReloadRequested and ReloadRequestedAlt have identical bodies that only await LoadPayments.
         /// </summary>
-        internal async void ReloadRequested(object? a, EventArgs b) => await cth();
-        internal async void ReloadRequestedAlt(object? a, EventArgs b) => await cth();
+        internal async void ReloadRequested(object? a, EventArgs b) => await LoadPayments();
+        internal async void ReloadRequestedAlt(object? a, EventArgs b) => await LoadPayments();
     }
 }
