@@ -11,7 +11,7 @@ internal sealed partial class MainForm : Form
     /// The returned task is discarded, so any failure inside the try block is shown to the user by
     /// the method itself.
     /// </summary>
-    internal void cancel_Click(object sender, EventArgs e) => _ = CancelSelectedSafeAsync();
+    internal void CancelClick(object sender, EventArgs e) => _ = CancelSelectedSafeAsync();
 
     private async Task CancelSelectedSafeAsync()
     {

@@ -54,7 +54,7 @@ var summary=new Label{Dock=DockStyle.Bottom,Height=45,Padding=new(6)};
 form.Controls.Add(split);form.Controls.Add(summary);form.Controls.Add(buttons);
 // The handlers live in PartnerPaymentsView (MainForm.Views.cs, MainForm.PartnerPayments.cs, MainForm.CancelPayment.cs), which reads these controls and locals.
 var v=new PartnerPaymentsView{owner=this,receipts=receipts,id=id,name=name,advancesOnly=advancesOnly,testMode=testMode,invoiceView=invoiceView,invoiceSort=invoiceSort,invoiceDue=invoiceDue,invoiceUntil=invoiceUntil,showAllActs=showAllActs,invoiceSource=invoiceSource,links=links,form=form,grid=grid,detail=detail,invoiceGrid=invoiceGrid,tabs=tabs!,invoiceActsTab=invoiceActsTab!,allActsTab=allActsTab!,includeUnpaid=includeUnpaid,includeCancelled=includeCancelled,summary=summary,add=add,edit=edit,confirm=confirm,cancel=cancel,print=print,bankPrint=bankPrint};
-invoiceGrid.Sorted+=v.InvoiceSortChanged;invoiceGrid.SelectionChanged+=v.InvoiceSelectionChanged;invoiceGrid.CellFormatting+=v.InvoiceGridCellFormatting;includeUnpaid.CheckedChanged+=v.SyncRequested;if(tabs!=null)tabs.SelectedIndexChanged+=v.TabsSelectedIndexChanged;grid.SelectionChanged+=v.LoadDetail;add.Click+=v.AddClick;edit.Click+=v.EditClick;confirm.Click+=v.ConfirmClick;cancel.Click+=v.cancel_Click;history.Click+=v.HistoryClick;print.Click+=v.PrintClick;bankPrint.Click+=v.BankPrintClick;
+invoiceGrid.Sorted+=v.InvoiceSortChanged;invoiceGrid.SelectionChanged+=v.InvoiceSelectionChanged;invoiceGrid.CellFormatting+=v.InvoiceGridCellFormatting;includeUnpaid.CheckedChanged+=v.SyncRequested;if(tabs!=null)tabs.SelectedIndexChanged+=v.TabsSelectedIndexChanged;grid.SelectionChanged+=v.LoadDetail;add.Click+=v.AddClick;edit.Click+=v.EditClick;confirm.Click+=v.ConfirmClick;cancel.Click+=v.CancelClick;history.Click+=v.HistoryClick;print.Click+=v.PrintClick;bankPrint.Click+=v.BankPrintClick;
 // Setting SelectedIndex raises the tab handler above, which sets showAllActs and refreshes the
 // acts; the grid is then also placed in the all-acts tab.
 if(tabs!=null){tabs.SelectedIndex=1;allActsTab!.Controls.Add(grid);showAllActs=true;}
@@ -78,7 +78,7 @@ if(testMode){await v.LoadPayments();form.ShowInTaskbar=false;form.StartPosition=
 // Returns before the handlers in the next line are wired and before ShowDialog.
 form.Close();Console.WriteLine("PASS native invoice workspace; main columns; unpaid checkbox; linked/all tab switching");return;}
 // The Shown event runs the first refresh. ShowDialog blocks until the workspace closes.
-includeCancelled.CheckedChanged+=v.ReloadRequested;form.Shown+=v.ReloadRequestedAlt;form.ShowDialog(this);await Task.CompletedTask;
+includeCancelled.CheckedChanged+=v.ReloadRequested;form.Shown+=v.ReloadRequested;form.ShowDialog(this);await Task.CompletedTask;
 }
 /// <summary>
 /// Layout self-test: layoutTest stops LoadData on Shown, "all" must start unchecked, and one fixed

@@ -14,21 +14,21 @@ sealed partial class MainForm
 {
     private sealed partial class PartnerPaymentsView
     {
-        internal void InvoiceSelectionChanged(object? a, EventArgs b)
+        internal void InvoiceSelectionChanged(object? sender, EventArgs e)
         {
             // Selection events raised while bindingInvoices is set are ignored, so RefreshActs runs only
             // for changes made outside invoice binding.
             if (!bindingInvoices) RefreshActs();
         }
-        internal void InvoiceGridCellFormatting(object? a, DataGridViewCellFormattingEventArgs e)
+        internal void InvoiceGridCellFormatting(object? sender, DataGridViewCellFormattingEventArgs e)
         {
             // Row headers give a ColumnIndex of -1 and are skipped. Only a nonzero decimal in the
             // Sold column turns red, and zero or non-decimal values keep the default colour.
             if (e.ColumnIndex >= 0 && invoiceGrid.Columns[e.ColumnIndex].Name == "Sold" && e.Value is decimal sold && sold != 0)
                 e.CellStyle!.ForeColor = System.Drawing.Color.Red;
         }
-        internal void SyncRequested(object? a, EventArgs b) => RefreshInvoices();
-        internal void TabsSelectedIndexChanged(object? a, EventArgs b)
+        internal void SyncRequested(object? sender, EventArgs e) => RefreshInvoices();
+        internal void TabsSelectedIndexChanged(object? sender, EventArgs e)
         {
             // Index 2 leaves the shared grid where it is and skips RefreshActs. Index 0 puts the grid in
             // invoiceActsTab with showAllActs false. Index 1 puts it in allActsTab with
@@ -38,7 +38,7 @@ sealed partial class MainForm
             (showAllActs ? allActsTab : invoiceActsTab).Controls.Add(grid);
             RefreshActs();
         }
-        internal async void LoadDetail(object? a, EventArgs b)
+        internal async void LoadDetail(object? sender, EventArgs e)
         {
             if (testMode) { detail.DataSource = null; return; }
             // Each call increments detailRequest, and a response is applied only if no later call
@@ -65,7 +65,7 @@ sealed partial class MainForm
             catch (Exception ex) { if (!form.IsDisposed) Dictionar.Show(ex.Message); }
         }
 
-        internal async void AddClick(object? a, EventArgs b)
+        internal async void AddClick(object? sender, EventArgs e)
         {
             // The button stays disabled through the settings lookup, the editor dialog and the
             // reload, so a second click cannot open another editor.
@@ -91,7 +91,7 @@ sealed partial class MainForm
             catch (Exception ex) { if (!form.IsDisposed) Dictionar.Show(ex.Message, "Act nou"); }
             finally { if (!form.IsDisposed) add.Enabled = true; }
         }
-        internal async void EditClick(object? a, EventArgs b)
+        internal async void EditClick(object? sender, EventArgs e)
         {
             if (grid.CurrentRow == null) return;
             edit.Enabled = false;
@@ -117,7 +117,7 @@ sealed partial class MainForm
             catch (Exception ex) { Dictionar.Show(ex.Message, "Modificare act"); }
             finally { if (!form.IsDisposed) edit.Enabled = true; }
         }
-        internal async void ConfirmClick(object? a, EventArgs b)
+        internal async void ConfirmClick(object? sender, EventArgs e)
         {
             if (grid.CurrentRow == null) return;
             // Only rows whose STARE is CIORNA are confirmed. Any answer other than Yes returns
@@ -130,7 +130,7 @@ sealed partial class MainForm
             finally { if (!form.IsDisposed) confirm.Enabled = true; }
         }
 
-        internal async void HistoryClick(object? a, EventArgs b)
+        internal async void HistoryClick(object? sender, EventArgs e)
         {
             if (grid.CurrentRow == null) return;
             try
@@ -155,7 +155,7 @@ sealed partial class MainForm
             }
             catch (Exception ex) { Dictionar.Show(ex.Message, "Istoric"); }
         }
-        internal async void BankPrintClick(object? a, EventArgs b)
+        internal async void BankPrintClick(object? sender, EventArgs e)
         {
             if (grid.CurrentRow == null) return;
             bankPrint.Enabled = false;
@@ -175,7 +175,7 @@ sealed partial class MainForm
             catch (Exception ex) { if (!form.IsDisposed) Dictionar.Show(ex.Message, "Model bancar");}
             finally { if (!form.IsDisposed) bankPrint.Enabled = true; }
         }
-        internal async void PrintClick(object? a, EventArgs b)
+        internal async void PrintClick(object? sender, EventArgs e)
         {
             if (grid.CurrentRow == null) return;
             print.Enabled = false;
@@ -183,10 +183,6 @@ sealed partial class MainForm
             catch (Exception ex) { if (!form.IsDisposed) Dictionar.Show(ex.Message, "Listare act"); }
             finally { if (!form.IsDisposed) print.Enabled = true; }
         }
-        /// <summary>
-        /// ReloadRequested and ReloadRequestedAlt have identical bodies that only await LoadPayments.
-        /// </summary>
-        internal async void ReloadRequested(object? a, EventArgs b) => await LoadPayments();
-        internal async void ReloadRequestedAlt(object? a, EventArgs b) => await LoadPayments();
+        internal async void ReloadRequested(object? sender, EventArgs e) => await LoadPayments();
     }
 }
