@@ -31,7 +31,7 @@ internal sealed partial class MainForm : Form
         }
 
         var ops = Root("Operatii");
-        Item(ops, "Documente de intrari", actions.OpenPaymentReceipts);
+        Item(ops, "Documente de intrari", actions.OpenPaymentInvoices);
         Item(ops, "Documente de iesiri", () => OpenOutgoing(false));
         Item(ops, "Facturi manuale PLATI", OpenManualInvoices);
         Item(ops, "EUR - facturi / plati / incasari", OpenFx);

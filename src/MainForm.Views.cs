@@ -63,10 +63,8 @@ public ToolStripMenuItem AddMenu(string name){var item=new ToolStripMenuItem(nam
 /// </summary>
 public void OpenPaymentInvoices(){owner.OpenInvoiceWorkspace("PLATA");}
 public void OpenReceiptInvoices(){owner.OpenInvoiceWorkspace("INCASARE");}
-public void OpenCashReceipts(){owner.OpenInvoiceWorkspace("INCASARE");}
 public void OpenReceiptDrafts(){owner.OpenDraftQueue("INCASARE");}
 public void OpenOutgoingConsole(){owner.OpenOutgoing(true);}
-public void OpenPaymentReceipts(){owner.OpenInvoiceWorkspace("PLATA");}
 public void OpenPaymentDrafts(){owner.OpenDraftQueue("PLATA");}
 public void OpenSupplierStatement(){using var dialog=new SupplierStatementForm(owner.paymentRepository,"PLATA");dialog.ShowDialog(owner);}
 public void OpenCustomerStatement(){using var dialog=new SupplierStatementForm(owner.paymentRepository,"INCASARE");dialog.ShowDialog(owner);}
@@ -111,7 +109,6 @@ public string kind;public string currency;public DateTimePicker begin;public Dat
 /// An account matches on both kind and currency, for example CASA with EUR.
 /// </summary>
 public bool MatchesAccount(OwnAccount x)=>x.Kind==kind&&x.Currency==currency;
-public bool MatchesDefaultAccount(OwnAccount x)=>x.Kind==kind&&x.Currency==currency;
 public async Task RefreshLedger()
 {
     // A reversed range is rejected before the button is disabled, so nothing needs restoring.
@@ -230,8 +227,7 @@ public void RefreshActs()
 {
 // The counter is incremented and the detail grid is cleared on every call, even when there are no
 // acts yet.
-int f=detailRequest;
-detailRequest=f+1;
+detailRequest++;
 detail.DataSource=null;
 
 if (actTable==null) return;
@@ -255,7 +251,7 @@ if(previous.HasValue)foreach(DataGridViewRow row in grid.Rows)if(Convert.ToInt64
 /// totals value, paid amount and balance for the listed invoices. RefreshActs runs last so the act
 /// list follows the reselected invoice.
 /// </summary>
-public void RefreshInvoices(){if(!invoiceView){RefreshActs();return;}var selected=invoiceGrid.CurrentRow?.Cells["BO_ID"].Value as long?;var list=DocumentLists.PaymentInvoices(invoiceSource,id,includeUnpaid.Checked,owner.from.Value.Date,owner.to.Value.Date,System.Convert.ToString(owner.sourceFilter.SelectedItem)??"",invoiceDue,invoiceUntil).ToList();bindingInvoices=true;try{var table=DocumentLists.Documents(list);DocumentLists.ApplyInvoiceStates(table,actTable,links);table.DefaultView.Sort=invoiceSort;invoiceGrid.DataSource=table.DefaultView;MainForm.ConfigureDocumentColumns(invoiceGrid);ColumnVisibility.Apply(invoiceGrid);if(selected.HasValue)foreach(DataGridViewRow row in invoiceGrid.Rows)if((long)row.Cells["BO_ID"].Value==selected.Value){invoiceGrid.CurrentCell=row.Cells.Cast<DataGridViewCell>().First(c=>c.Visible);break;}Label summaryLabel=summary;summaryLabel.Text=$"{name} | Facturi: {list.Count} | Valoare: {list.Sum(x=>x.Value):N2} | Achitat: {list.Sum(x=>x.Paid):N2} | Sold: {list.Sum(x=>x.Value-x.Paid):N2} RON\n{owner.from.Value:dd.MM.yyyy} - {owner.to.Value:dd.MM.yyyy}";}finally{bindingInvoices=false;}RefreshActs();}
+public void RefreshInvoices(){if(!invoiceView){RefreshActs();return;}var selected=invoiceGrid.CurrentRow?.Cells["BO_ID"].Value as long?;var list=DocumentLists.PaymentInvoices(invoiceSource,id,includeUnpaid.Checked,owner.from.Value.Date,owner.to.Value.Date,System.Convert.ToString(owner.sourceFilter.SelectedItem)??"",invoiceDue,invoiceUntil).ToList();bindingInvoices=true;try{var table=DocumentLists.Documents(list);DocumentLists.ApplyInvoiceStates(table,actTable,links);table.DefaultView.Sort=invoiceSort;invoiceGrid.DataSource=table.DefaultView;MainForm.ConfigureDocumentColumns(invoiceGrid);ColumnVisibility.Apply(invoiceGrid);if(selected.HasValue)foreach(DataGridViewRow row in invoiceGrid.Rows)if((long)row.Cells["BO_ID"].Value==selected.Value){invoiceGrid.CurrentCell=row.Cells.Cast<DataGridViewCell>().First(c=>c.Visible);break;}summary.Text=$"{name} | Facturi: {list.Count} | Valoare: {list.Sum(x=>x.Value):N2} | Achitat: {list.Sum(x=>x.Paid):N2} | Sold: {list.Sum(x=>x.Value-x.Paid):N2} RON\n{owner.from.Value:dd.MM.yyyy} - {owner.to.Value:dd.MM.yyyy}";}finally{bindingInvoices=false;}RefreshActs();}
 /// <summary>
 /// Test mode uses the owner's data and two synthetic acts, one confirmed and one draft, both linked
 /// to the partner's first invoice, with no repository calls. Otherwise links are rebuilt only in
@@ -263,12 +259,12 @@ public void RefreshInvoices(){if(!invoiceView){RefreshActs();return;}var selecte
 /// document 7 and act 1001 worth 3 and 2 give links[7][1001] = 5, and rows whose DOC_ID does not
 /// parse are skipped. Disposal is checked after the awaits, before any grid is touched.
 /// </summary>
-public async System.Threading.Tasks.Task LoadPayments(){if(testMode){invoiceSource=owner.data.ToList();var first=new Dictionary<string,string>{["ID"]="1001",["BO_PARTENER_ID"]=id.ToString(),["PARTENER"]=name,["TIP_ACT"]="1",["SERIE"]="CH",["NUMAR"]="QA",["DATA_ACT"]="2026-10-29",["VALOARE"]="10",["STARE"]="CONFIRMAT",["REVIZIE"]="1",["ARHIVAT"]="0",["ALOCAT"]="10",["MONEDA"]="RON"};var enters=new Dictionary<string,string>(first){["ID"]="1002",["STARE"]="CIORNA",["ALOCAT"]="0"};actTable=DocumentLists.Payments(new[]{first,enters},false,false,id);var test=invoiceSource.First(x=>x.Partner==id).Id;links=new Dictionary<long,Dictionary<long,decimal>>{[test]=new Dictionary<long,decimal>{[1001]=10,[1002]=5}};RefreshInvoices();return;}try{var rows=await owner.paymentRepository.List(id,receipts?"INCASARE":"PLATA","RON");if(invoiceView){invoiceSource=await LoadInvoiceSource();var payments=await owner.paymentRepository.PaymentDocumentLinks(id,"PLATA");links=payments.Where(x=>long.TryParse(x.GetValueOrDefault("DOC_ID"),out _)).GroupBy(x=>long.Parse(x["DOC_ID"])).ToDictionary(g=>g.Key,g=>g.GroupBy(x=>long.Parse(x["ACT_ID"])).ToDictionary(a=>a.Key,a=>a.Sum(x=>decimal.Parse(x["VALOARE"],CultureInfo.InvariantCulture))));}if(form.IsDisposed)return;actTable=DocumentLists.Payments(rows,advancesOnly,includeCancelled.Checked,id);RefreshInvoices();}catch(Exception ex){if(!form.IsDisposed)Dictionar.Show(ex.Message,"Plata Facturi");}}
+public async System.Threading.Tasks.Task LoadPayments(){if(testMode){invoiceSource=owner.data.ToList();var confirmed=new Dictionary<string,string>{["ID"]="1001",["BO_PARTENER_ID"]=id.ToString(),["PARTENER"]=name,["TIP_ACT"]="1",["SERIE"]="CH",["NUMAR"]="QA",["DATA_ACT"]="2026-10-29",["VALOARE"]="10",["STARE"]="CONFIRMAT",["REVIZIE"]="1",["ARHIVAT"]="0",["ALOCAT"]="10",["MONEDA"]="RON"};var draft=new Dictionary<string,string>(confirmed){["ID"]="1002",["STARE"]="CIORNA",["ALOCAT"]="0"};actTable=DocumentLists.Payments(new[]{confirmed,draft},false,false,id);var firstInvoice=invoiceSource.First(x=>x.Partner==id).Id;links=new Dictionary<long,Dictionary<long,decimal>>{[firstInvoice]=new Dictionary<long,decimal>{[1001]=10,[1002]=5}};RefreshInvoices();return;}try{var rows=await owner.paymentRepository.List(id,receipts?"INCASARE":"PLATA","RON");if(invoiceView){invoiceSource=await LoadInvoiceSource();var documentLinks=await owner.paymentRepository.PaymentDocumentLinks(id,"PLATA");links=documentLinks.Where(x=>long.TryParse(x.GetValueOrDefault("DOC_ID"),out _)).GroupBy(x=>long.Parse(x["DOC_ID"])).ToDictionary(g=>g.Key,g=>g.GroupBy(x=>long.Parse(x["ACT_ID"])).ToDictionary(a=>a.Key,a=>a.Sum(x=>decimal.Parse(x["VALOARE"],CultureInfo.InvariantCulture))));}if(form.IsDisposed)return;actTable=DocumentLists.Payments(rows,advancesOnly,includeCancelled.Checked,id);RefreshInvoices();}catch(Exception ex){if(!form.IsDisposed)Dictionar.Show(ex.Message,"Plata Facturi");}}
 /// <summary>
 /// Only sort changes made by the user are kept, and RefreshInvoices reapplies them on the next
 /// binding.
 /// </summary>
-public void InvoiceSortChanged(object sender,System.EventArgs e){if(!bindingInvoices&&invoiceGrid.DataSource is DataView selected)invoiceSort=selected.Sort;}
+public void InvoiceSortChanged(object sender,System.EventArgs e){if(!bindingInvoices&&invoiceGrid.DataSource is DataView view)invoiceSort=view.Sort;}
 
 }
 }
