@@ -115,11 +115,11 @@ internal sealed partial class MainForm : Form
             if (g.Columns.Contains(name)) g.Columns[name].DefaultCellStyle.Format = "N2";
     }
 
-    internal static void Item(ToolStripMenuItem g, string title, Action action)
+    internal static void Item(ToolStripMenuItem parent, string title, Action action)
     {
         ToolStripMenuItem item = new(title);
         item.Click += (_, _) => action();
-        g.DropDownItems.Add(item);
+        parent.DropDownItems.Add(item);
     }
 
     /// <summary>
@@ -129,7 +129,7 @@ internal sealed partial class MainForm : Form
     /// </summary>
     internal static string Cut(string value, int length) => value.Length <= length ? value : value[..(length - 1)] + "~";
 
-    private void ConfiguredGridBindingComplete(object? sender, DataGridViewBindingCompleteEventArgs e) => ConfigurePartnerColumns();
+    private void PartnersBindingComplete(object? sender, DataGridViewBindingCompleteEventArgs e) => ConfigurePartnerColumns();
 
     private void DocumentsBindingComplete(object? sender, DataGridViewBindingCompleteEventArgs e) => ConfigureDocumentColumns();
 
