@@ -53,14 +53,14 @@ var summary=new Label{Dock=DockStyle.Bottom,Height=45,Padding=new(6)};
 // before the split fills the rest.
 form.Controls.Add(split);form.Controls.Add(summary);form.Controls.Add(buttons);
 // The handlers live in PartnerPaymentsView (MainForm.Views.cs, MainForm.PartnerPayments.cs, MainForm.CancelPayment.cs), which reads these controls and locals.
-var v=new PartnerPaymentsView{owner=this,receipts=receipts,id=id,name=name,advancesOnly=advancesOnly,testMode=testMode,invoiceView=invoiceView,invoiceSort=invoiceSort,invoiceDue=invoiceDue,invoiceUntil=invoiceUntil,showAllActs=showAllActs,invoiceSource=invoiceSource,links=links,form=form,grid=grid,detail=detail,invoiceGrid=invoiceGrid,tabs=tabs!,invoiceActsTab=invoiceActsTab!,allActsTab=allActsTab!,includeUnpaid=includeUnpaid,includeCancelled=includeCancelled,summary=summary,add=add,edit=edit,confirm=confirm,cancel=cancel,print=print,bankPrint=bankPrint};
-invoiceGrid.Sorted+=v.InvoiceSortChanged;invoiceGrid.SelectionChanged+=v.InvoiceSelectionChanged;invoiceGrid.CellFormatting+=v.InvoiceGridCellFormatting;includeUnpaid.CheckedChanged+=v.SyncRequested;if(tabs!=null)tabs.SelectedIndexChanged+=v.TabsSelectedIndexChanged;grid.SelectionChanged+=v.LoadDetail;add.Click+=v.AddClick;edit.Click+=v.EditClick;confirm.Click+=v.ConfirmClick;cancel.Click+=v.CancelClick;history.Click+=v.HistoryClick;print.Click+=v.PrintClick;bankPrint.Click+=v.BankPrintClick;
+var view=new PartnerPaymentsView{owner=this,receipts=receipts,id=id,name=name,advancesOnly=advancesOnly,testMode=testMode,invoiceView=invoiceView,invoiceSort=invoiceSort,invoiceDue=invoiceDue,invoiceUntil=invoiceUntil,showAllActs=showAllActs,invoiceSource=invoiceSource,links=links,form=form,grid=grid,detail=detail,invoiceGrid=invoiceGrid,tabs=tabs!,invoiceActsTab=invoiceActsTab!,allActsTab=allActsTab!,includeUnpaid=includeUnpaid,includeCancelled=includeCancelled,summary=summary,add=add,edit=edit,confirm=confirm,cancel=cancel,print=print,bankPrint=bankPrint};
+invoiceGrid.Sorted+=view.InvoiceSortChanged;invoiceGrid.SelectionChanged+=view.InvoiceSelectionChanged;invoiceGrid.CellFormatting+=view.InvoiceGridCellFormatting;includeUnpaid.CheckedChanged+=view.SyncRequested;if(tabs!=null)tabs.SelectedIndexChanged+=view.TabsSelectedIndexChanged;grid.SelectionChanged+=view.LoadDetail;add.Click+=view.AddClick;edit.Click+=view.EditClick;confirm.Click+=view.ConfirmClick;cancel.Click+=view.CancelClick;history.Click+=view.HistoryClick;print.Click+=view.PrintClick;bankPrint.Click+=view.BankPrintClick;
 // Setting SelectedIndex raises the tab handler above, which sets showAllActs and refreshes the
 // acts; the grid is then also placed in the all-acts tab.
 if(tabs!=null){tabs.SelectedIndex=1;allActsTab!.Controls.Add(grid);showAllActs=true;}
 // Test mode draws once, shows the form off screen and outside the taskbar, pumps messages and
 // applies translations before the checks below.
-if(testMode){await v.LoadPayments();form.ShowInTaskbar=false;form.StartPosition=FormStartPosition.Manual;form.Location=new Point(-20000,-20000);form.Show();Application.DoEvents();Dictionar.Refresh(form);
+if(testMode){await view.LoadPayments();form.ShowInTaskbar=false;form.StartPosition=FormStartPosition.Manual;form.Location=new Point(-20000,-20000);form.Show();Application.DoEvents();Dictionar.Refresh(form);
  if(!invoiceView||tabs==null||!includeUnpaid.Visible)throw new Exception("Invoice workspace controls missing.");
  // The workspace invoice grid must expose the same column names, in the same order, as the main
  // documents grid.
@@ -70,7 +70,7 @@ if(testMode){await v.LoadPayments();form.ShowInTaskbar=false;form.StartPosition=
  if(tabs.SelectedIndex!=1 || grid.Rows.Count!=2 || !grid.Rows.Cast<DataGridViewRow>().Any(r=>r.Cells["STARE"].Value?.ToString()=="CIORNA"))throw new Exception("Draft is not reachable in default payment view.");
  // The row count after checking the box is compared with PaymentInvoices called with includeUnpaid
  // true and without the due filters.
- includeUnpaid.Checked=true;int unpaidRows=DocumentLists.PaymentInvoices(v.invoiceSource,id,true,from.Value.Date,to.Value.Date,Convert.ToString(sourceFilter.SelectedItem)??"",false,false).Count();if(invoiceGrid.Rows.Count!=unpaidRows)throw new Exception("Native unpaid checkbox did not filter invoice rows.");
+ includeUnpaid.Checked=true;int unpaidRows=DocumentLists.PaymentInvoices(view.invoiceSource,id,true,from.Value.Date,to.Value.Date,Convert.ToString(sourceFilter.SelectedItem)??"",false,false).Count();if(invoiceGrid.Rows.Count!=unpaidRows)throw new Exception("Native unpaid checkbox did not filter invoice rows.");
  // Switching back and forth must move the shared grid to each tab and keep both rows.
  includeUnpaid.Checked=false; tabs.SelectedIndex=1; if(grid.Parent!=allActsTab || grid.Rows.Count!=2)throw new Exception("All-partner tab lost draft/advance."); tabs.SelectedIndex=0; if(grid.Parent!=invoiceActsTab)throw new Exception("Invoice tab did not restore payments grid.");
  // A screenshot named by the current language is saved only when PLATI_INVOICE_QA names a folder.
@@ -78,7 +78,7 @@ if(testMode){await v.LoadPayments();form.ShowInTaskbar=false;form.StartPosition=
 // Returns before the handlers in the next line are wired and before ShowDialog.
 form.Close();Console.WriteLine("PASS native invoice workspace; main columns; unpaid checkbox; linked/all tab switching");return;}
 // The Shown event runs the first refresh. ShowDialog blocks until the workspace closes.
-includeCancelled.CheckedChanged+=v.ReloadRequested;form.Shown+=v.ReloadRequested;form.ShowDialog(this);await Task.CompletedTask;
+includeCancelled.CheckedChanged+=view.ReloadRequested;form.Shown+=view.ReloadRequested;form.ShowDialog(this);await Task.CompletedTask;
 }
 /// <summary>
 /// Layout self-test: layoutTest stops LoadData on Shown, "all" must start unchecked, and one fixed
@@ -131,7 +131,7 @@ var servedGeneration=workspaceGeneration;var servedDirection=workspaceDirection;
 // An empty list is used while the workspace is hidden, and receipts load through ReceiptDocuments.
 // If the form was disposed or the generation moved on, the results are dropped without touching
 // data. A missing "FIRMA.MAG_NUME" gives an empty shop name.
-reload.Enabled=false;status.Text="Se citesc documentele...";try{var loaded=workspaceVisible?servedDirection=="INCASARE"?await ReceiptDocuments():await reader.Load():[];var sh=await paymentRepository.Company();if(IsDisposed||servedGeneration!=workspaceGeneration)return;shopName=sh.GetValueOrDefault("FIRMA.MAG_NUME","");UpdateMainTitle();
+reload.Enabled=false;status.Text="Se citesc documentele...";try{var loaded=workspaceVisible?servedDirection=="INCASARE"?await ReceiptDocuments():await reader.Load():[];var company=await paymentRepository.Company();if(IsDisposed||servedGeneration!=workspaceGeneration)return;shopName=company.GetValueOrDefault("FIRMA.MAG_NUME","");UpdateMainTitle();
 // On failure the previous data stays on screen. The reload button is enabled again whatever the
 // outcome, unless the form is disposed.
 data=loaded;Filter();status.Text=$"{data.Count} facturi/retururi citite. Ultima actualizare: {DateTime.Now:HH:mm:ss}.";}catch(Exception ex){if(!IsDisposed){status.Text="Citirea a esuat. Datele afisate anterior nu sunt actualizate.";Dictionar.Show(ex.Message,"Eroare conexiune",MessageBoxButtons.OK,MessageBoxIcon.Error);}}finally{if(!IsDisposed)reload.Enabled=true;}}

@@ -36,11 +36,11 @@ internal sealed partial class MainForm:Form{
         workspaceAction.UseVisualStyleBackColor=false;
         workspaceAction.Font=new Font(Font,FontStyle.Bold);
         workspaceControls=Controls.Cast<Control>().Where(c=>c is not MenuStrip).ToArray();
-        var topLayout=Controls.OfType<SplitContainer>().Single();
-        topLayout.Panel1.Controls.Remove(partnerTotals);
+        var split=Controls.OfType<SplitContainer>().Single();
+        split.Panel1.Controls.Remove(partnerTotals);
         var actionPanel=new Panel{Dock=DockStyle.Top,Height=155};
         partnerTotals.Dock=DockStyle.Fill;actionPanel.Controls.Add(partnerTotals);actionPanel.Controls.Add(workspaceAction);
-        topLayout.Panel1.Controls.Add(actionPanel);
+        split.Panel1.Controls.Add(actionPanel);
         workspaceAction.Click+=async (_,_)=>{
             // Receipts need a selected partner whose Cod cell holds an int and pass that partner's
             // code and name; payments open without a partner.
@@ -176,8 +176,8 @@ internal sealed partial class MainForm:Form{
         dialog.Controls.Add(new Label{Dock=DockStyle.Top,Height=45,Text="Facturi manuale numai in PLATI. Baza + TVA; retur/storno negativ. Facturile cu istoric de alocari nu pot fi modificate; actele active impiedica anularea.\nAchitare: Acte de plata / Acte de incasare. Arhivare / restaurare: meniul Arhivare."});
         dialog.Controls.Add(tools);
         // The handlers live in ManualInvoicesDialog (MainForm.Documents.cs, MainForm.Views.cs), which reads these controls.
-        var v=new ManualInvoicesDialog{owner=this,form=dialog,grid=manual,history=history,top=tools,rows=[]};
-        add.Click+=v.NewClick;edit.Click+=v.EditClick;cancel.Click+=v.CancelClick;history.CheckedChanged+=v.HistoryChanged;dialog.Shown+=v.RefreshClick;
+        var invoicesDialog=new ManualInvoicesDialog{owner=this,form=dialog,grid=manual,history=history,top=tools,rows=[]};
+        add.Click+=invoicesDialog.NewClick;edit.Click+=invoicesDialog.EditClick;cancel.Click+=invoicesDialog.CancelClick;history.CheckedChanged+=invoicesDialog.HistoryChanged;dialog.Shown+=invoicesDialog.RefreshClick;
         dialog.ShowDialog(this);
         }finally{dialog.Dispose();}
     }

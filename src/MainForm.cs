@@ -128,8 +128,8 @@ sealed partial class MainForm : Form
                 Text="Avizele sunt separate de lista de datorii. Asocierea nu creeaza o plata si nu modifica documentele BO."});
             form.Controls.Add(controls);
             // The handlers live in AvizLinksDialog (MainForm.Documents.cs), which reads these controls.
-            var v=new AvizLinksDialog{owner=this,form=form,avizes=avizes,invoices=invoices,links=links,value=value,add=add,avizDocuments=[],invoiceDocuments=[],activeLinks=[]};
-            form.Shown+=v.DialogShown;avizes.SelectionChanged+=v.AvizChanged;add.Click+=v.AddClick;delete.Click+=v.RemoveClick;refresh.Click+=v.RefreshClick;
+            var linkDialog=new AvizLinksDialog{owner=this,form=form,avizes=avizes,invoices=invoices,links=links,value=value,add=add,avizDocuments=[],invoiceDocuments=[],activeLinks=[]};
+            form.Shown+=linkDialog.DialogShown;avizes.SelectionChanged+=linkDialog.AvizChanged;add.Click+=linkDialog.AddClick;delete.Click+=linkDialog.RemoveClick;refresh.Click+=linkDialog.RefreshClick;
             form.ShowDialog(this);
         }
         finally { form.Dispose(); }
@@ -189,8 +189,8 @@ sealed partial class MainForm : Form
             var total=new Label{Dock=DockStyle.Bottom,Height=105};
             controls.Controls.AddRange(new Control[]{choose,begin,end,update,export,print});form.Controls.Add(grid);form.Controls.Add(total);form.Controls.Add(controls);
             // The handlers live in LedgerView (MainForm.Views.cs), which reads these controls.
-            var v=new LedgerView{kind=kind,currency=currency,owner=this,form=form,grid=grid,choose=choose,begin=begin,end=end,update=update,total=total,printLines=printLines,csvRows=[]};
-            update.Click+=v.UpdateClicked;choose.SelectedIndexChanged+=v.AccountChanged;begin.ValueChanged+=v.PeriodChanged;end.ValueChanged+=v.PeriodChanged;export.Click+=v.ExportClicked;print.Click+=v.PrintClicked;form.Shown+=v.UpdateClicked;form.ShowDialog(this);await Task.CompletedTask;
+            var ledger=new LedgerView{kind=kind,currency=currency,owner=this,form=form,grid=grid,choose=choose,begin=begin,end=end,update=update,total=total,printLines=printLines,csvRows=[]};
+            update.Click+=ledger.UpdateClicked;choose.SelectedIndexChanged+=ledger.AccountChanged;begin.ValueChanged+=ledger.PeriodChanged;end.ValueChanged+=ledger.PeriodChanged;export.Click+=ledger.ExportClicked;print.Click+=ledger.PrintClicked;form.Shown+=ledger.UpdateClicked;form.ShowDialog(this);await Task.CompletedTask;
         }
         finally{form.Dispose();}
     }
