@@ -100,7 +100,7 @@ ConfigurePartnerColumns();ConfigureDocumentColumns();foreach(int w in new[]{950,
 /// </summary>
 public MainForm(string db,string user,string password){Icon=Program.LoadIcon();loginUser=user;reader=new(db,user,password);paymentRepository=new(db,user,password);UpdateMainTitle();Width=1250;Height=760;MinimumSize=new Size(950,550);StartPosition=FormStartPosition.CenterScreen;BackColor=Color.FromArgb(212,208,200);
 // The "all" and unpaid boxes are stacked top-down so they take one toolbar slot.
-var top=new FlowLayoutPanel{Dock=DockStyle.Top,Height=42,Padding=new(6)};var dates=new FlowLayoutPanel{AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,FlowDirection=FlowDirection.TopDown,WrapContents=false,Margin=new(0)};dates.Controls.AddRange([all,unpaidOnly]);top.Controls.AddRange([new Label{Text="Cautare:",AutoSize=true,Padding=new(0,6,0,0)},search,periodLabel,from,to,dates,reload]);
+var top=new FlowLayoutPanel{Dock=DockStyle.Top,Height=42,Padding=new(6)};var boxes=new FlowLayoutPanel{AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,FlowDirection=FlowDirection.TopDown,WrapContents=false,Margin=new(0)};boxes.Controls.AddRange([all,unpaidOnly]);top.Controls.AddRange([new Label{Text="Cautare:",AutoSize=true,Padding=new(0,6,0,0)},search,periodLabel,from,to,boxes,reload]);
 // Panel1 is fixed, so resizing the window widens only the documents side. Size is assigned before
 // the minimum sizes and SplitterDistance so that they fit.
 var split=new SplitContainer{Size=new(1200,600),Dock=DockStyle.Fill,FixedPanel=FixedPanel.Panel1,Panel1MinSize=230,Panel2MinSize=450,SplitterWidth=6,SplitterDistance=300};split.Panel1.Controls.Add(partners);split.Panel2.Controls.Add(documents);

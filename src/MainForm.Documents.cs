@@ -109,10 +109,10 @@ internal sealed partial class MainForm : Form
     /// Only the columns among the four names that the grid actually has get the "N2" format.
     /// Missing ones are skipped.
     /// </summary>
-    internal static void Money(DataGridView g)
+    internal static void Money(DataGridView grid)
     {
         foreach (string name in new[] { "Value", "Linked", "Remaining", "Amount" })
-            if (g.Columns.Contains(name)) g.Columns[name].DefaultCellStyle.Format = "N2";
+            if (grid.Columns.Contains(name)) grid.Columns[name].DefaultCellStyle.Format = "N2";
     }
 
     internal static void Item(ToolStripMenuItem parent, string title, Action action)

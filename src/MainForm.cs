@@ -160,8 +160,8 @@ sealed partial class MainForm : Form
         // exist before the register opens.
         if (!accounts.Any(x=>x.Active))
         {
-            string caption = kind == "CASA" ? "Nu exista o casa activa in aceasta moneda. Parametrii BO definesc contul bancar, nu casa. Introduceti casa, moneda si soldul initial real. Deschideti conturile proprii?" : "Nu exista un cont bancar activ in aceasta moneda. Verificati SOC_CONT in BO sau adaugati un cont propriu. Deschideti conturile proprii?";
-            if (Dictionar.Show(this, caption, "Lipseste contul de registru", MessageBoxButtons.YesNo, MessageBoxIcon.Information)!=DialogResult.Yes) return;
+            string message = kind == "CASA" ? "Nu exista o casa activa in aceasta moneda. Parametrii BO definesc contul bancar, nu casa. Introduceti casa, moneda si soldul initial real. Deschideti conturile proprii?" : "Nu exista un cont bancar activ in aceasta moneda. Verificati SOC_CONT in BO sau adaugati un cont propriu. Deschideti conturile proprii?";
+            if (Dictionar.Show(this, message, "Lipseste contul de registru", MessageBoxButtons.YesNo, MessageBoxIcon.Information)!=DialogResult.Yes) return;
             OpenAccounts();
             // The accounts are queried again after the account manager closes, so a cash or bank
             // account added there is picked up. If there is still no active account, nothing
@@ -272,7 +272,7 @@ sealed partial class MainForm : Form
         };
         // A click on a grid header stores the DataView's new Sort, so a later rebind restores the
         // user's column order instead of the menu choice.
-        documents.Sorted += (_, _) => { if (!bindingDocuments && documents.DataSource is DataView v) documentSort = v.Sort; };
+        documents.Sorted += (_, _) => { if (!bindingDocuments && documents.DataSource is DataView view) documentSort = view.Sort; };
         reset.Click += (_, _) => {
             // Every selection change here already calls Filter. The final Filter applies the
             // cleared search, the unpaid flag and the All report together.
