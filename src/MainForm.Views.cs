@@ -103,7 +103,7 @@ public void ConfirmClosing(object sender,FormClosingEventArgs e){if(e.CloseReaso
 /// currently show.
 /// </summary>
 sealed class LedgerView{
-public string kind;public string currency;public DateTimePicker begin;public DateTimePicker end;public Button update;public ComboBox choose;public MainForm owner;public List<string[]> csvRows;public Form form;public DataGridView grid;public List<string> printLines;public long renderedAccount;public DateTime renderedStart;public DateTime renderedEnd;public Label total;
+public string kind;public string currency;public DateTimePicker begin;public DateTimePicker end;public Button update;public ComboBox accountChoice;public MainForm owner;public List<string[]> csvRows;public Form form;public DataGridView grid;public List<string> printLines;public long renderedAccount;public DateTime renderedStart;public DateTime renderedEnd;public Label total;
 
 /// <summary>
 /// An account matches on both kind and currency, for example CASA with EUR.
@@ -118,7 +118,7 @@ public async Task RefreshLedger()
     {
         // If nothing is selected, the cast yields null and reading Since throws. The catch below
         // reports this.
-        var account=(OwnAccount)choose.SelectedItem;
+        var account=(OwnAccount)accountChoice.SelectedItem;
         // A start date earlier than the account's opening-balance date is moved forward to that
         // date. If the end date then falls before it, the refresh stops, and the finally block
         // re-enables the button.
@@ -157,7 +157,7 @@ public async Task RefreshLedger()
         // The awaits may outlast a form close or a change of account or dates. Results for a
         // selection that is no longer current are not bound, and the rendered fields stay
         // unchanged.
-        if(form.IsDisposed || choose.SelectedItem is not OwnAccount selected || selected.Id!=account.Id || begin.Value.Date!=periodStart || end.Value.Date!=periodEnd) return;
+        if(form.IsDisposed || accountChoice.SelectedItem is not OwnAccount selected || selected.Id!=account.Id || begin.Value.Date!=periodStart || end.Value.Date!=periodEnd) return;
         grid.DataSource=table;
         printLines=LedgerPrint.Lines(account,periodStart,periodEnd,opening,ledger,unassigned);
         renderedAccount=account.Id;
@@ -183,7 +183,7 @@ public async Task RefreshLedger()
 /// Printing is refused unless the selected account and dates equal the last rendered ones, so
 /// printLines always match the grid.
 /// </summary>
-public void PrintClicked(object sender,EventArgs e){var account=choose.SelectedItem as OwnAccount;if(account is null||account.Id!=renderedAccount||begin.Value.Date!=renderedStart||end.Value.Date!=renderedEnd){Dictionar.Show("Actualizati registrul inainte de listare.");return;}try{PlainPrint.Preview(form,kind=="CASA"?"PLATI - Registru de casa":"PLATI - Registru de banca",printLines,true);}catch(Exception ex){Dictionar.Show(ex.Message,"Listare registru");}}
+public void PrintClicked(object sender,EventArgs e){var account=accountChoice.SelectedItem as OwnAccount;if(account is null||account.Id!=renderedAccount||begin.Value.Date!=renderedStart||end.Value.Date!=renderedEnd){Dictionar.Show("Actualizati registrul inainte de listare.");return;}try{PlainPrint.Preview(form,kind=="CASA"?"PLATI - Registru de casa":"PLATI - Registru de banca",printLines,true);}catch(Exception ex){Dictionar.Show(ex.Message,"Listare registru");}}
 /// <summary>
 /// These async void handlers rely on RefreshLedger catching its own exceptions.
 /// </summary>
@@ -194,7 +194,7 @@ public async void AccountChanged(object sender,EventArgs e)=>await RefreshLedger
 /// semicolon-separated line per row, with every cell passed through CsvCell, in UTF-8 with a byte
 /// order mark.
 /// </summary>
-public void ExportClicked(object sender,EventArgs e){var account=choose.SelectedItem as OwnAccount;if(account is null||account.Id!=renderedAccount||begin.Value.Date!=renderedStart||end.Value.Date!=renderedEnd){Dictionar.Show("Actualizati registrul inainte de export.");return;}using SaveFileDialog dialog=new(){Filter="CSV (*.csv)|*.csv",FileName="Registru_"+kind+"_"+currency+".csv"};if(dialog.ShowDialog(form)!=DialogResult.OK)return;try{File.WriteAllLines(dialog.FileName,new[]{"Moneda;Data;Sursa;Numar;Explicatii;Incasare;Plata;Sold"}.Concat(csvRows.Select(x=>string.Join(";",x.Select(MainForm.CsvCell)))),new UTF8Encoding(true));}catch(Exception ex){Dictionar.Show(ex.Message);}}
+public void ExportClicked(object sender,EventArgs e){var account=accountChoice.SelectedItem as OwnAccount;if(account is null||account.Id!=renderedAccount||begin.Value.Date!=renderedStart||end.Value.Date!=renderedEnd){Dictionar.Show("Actualizati registrul inainte de export.");return;}using SaveFileDialog dialog=new(){Filter="CSV (*.csv)|*.csv",FileName="Registru_"+kind+"_"+currency+".csv"};if(dialog.ShowDialog(form)!=DialogResult.OK)return;try{File.WriteAllLines(dialog.FileName,new[]{"Moneda;Data;Sursa;Numar;Explicatii;Incasare;Plata;Sold"}.Concat(csvRows.Select(x=>string.Join(";",x.Select(MainForm.CsvCell)))),new UTF8Encoding(true));}catch(Exception ex){Dictionar.Show(ex.Message);}}
 public async void PeriodChanged(object sender,EventArgs e)=>await RefreshLedger();
 
 }

@@ -176,10 +176,10 @@ sealed partial class MainForm : Form
         {
             var grid=Grid();ColumnVisibility.Register(grid,"ledger."+kind+"."+currency);grid.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.Fill;
             var controls=new FlowLayoutPanel{Dock=DockStyle.Top,Height=45};
-            var choose=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList,Width=260};
+            var accountChoice=new ComboBox{DropDownStyle=ComboBoxStyle.DropDownList,Width=260};
             // All matching accounts, active or not, are listed and the first is preselected. Its
             // change handler is attached only later, so this assignment does not trigger a load.
-            choose.Items.AddRange(accounts.Cast<object>().ToArray());choose.SelectedIndex=0;
+            accountChoice.Items.AddRange(accounts.Cast<object>().ToArray());accountChoice.SelectedIndex=0;
             var begin=new DateTimePicker{Format=DateTimePickerFormat.Short,Width=110,Value=DateTime.Today.AddDays(-30)};
             var end=new DateTimePicker{Format=DateTimePickerFormat.Short,Width=110};
             var update=new Button{Text="Actualizare",Width=110};
@@ -187,10 +187,10 @@ sealed partial class MainForm : Form
             var print=new Button{Text="Listare",Width=90};
             var printLines=new List<string>();
             var total=new Label{Dock=DockStyle.Bottom,Height=105};
-            controls.Controls.AddRange(new Control[]{choose,begin,end,update,export,print});form.Controls.Add(grid);form.Controls.Add(total);form.Controls.Add(controls);
+            controls.Controls.AddRange(new Control[]{accountChoice,begin,end,update,export,print});form.Controls.Add(grid);form.Controls.Add(total);form.Controls.Add(controls);
             // The handlers live in LedgerView (MainForm.Views.cs), which reads these controls.
-            var ledger=new LedgerView{kind=kind,currency=currency,owner=this,form=form,grid=grid,choose=choose,begin=begin,end=end,update=update,total=total,printLines=printLines,csvRows=[]};
-            update.Click+=ledger.UpdateClicked;choose.SelectedIndexChanged+=ledger.AccountChanged;begin.ValueChanged+=ledger.PeriodChanged;end.ValueChanged+=ledger.PeriodChanged;export.Click+=ledger.ExportClicked;print.Click+=ledger.PrintClicked;form.Shown+=ledger.UpdateClicked;form.ShowDialog(this);await Task.CompletedTask;
+            var ledger=new LedgerView{kind=kind,currency=currency,owner=this,form=form,grid=grid,accountChoice=accountChoice,begin=begin,end=end,update=update,total=total,printLines=printLines,csvRows=[]};
+            update.Click+=ledger.UpdateClicked;accountChoice.SelectedIndexChanged+=ledger.AccountChanged;begin.ValueChanged+=ledger.PeriodChanged;end.ValueChanged+=ledger.PeriodChanged;export.Click+=ledger.ExportClicked;print.Click+=ledger.PrintClicked;form.Shown+=ledger.UpdateClicked;form.ShowDialog(this);await Task.CompletedTask;
         }
         finally{form.Dispose();}
     }
