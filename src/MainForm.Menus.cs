@@ -53,16 +53,16 @@ internal sealed partial class MainForm : Form
         // inserted at index 0.
         ops.DropDownItems.Remove(collectionMenu);
         ops.DropDownItems.Insert(1, collectionMenu);
-        var rep = Root("Rapoarte");
-        rep.Name = "ReportsMenu";
-        Item(rep, "Fisa Furnizor", actions.OpenSupplierStatement);
-        Item(rep, "Fisa Client", actions.OpenCustomerStatement);
+        var reportsMenu = Root("Rapoarte");
+        reportsMenu.Name = "ReportsMenu";
+        Item(reportsMenu, "Fisa Furnizor", actions.OpenSupplierStatement);
+        Item(reportsMenu, "Fisa Client", actions.OpenCustomerStatement);
         var orders = new ToolStripMenuItem("Dispozitii") { Name = "/dispozitii" };
         ops.DropDownItems.Add(orders);
         Item(orders, "Dispozitii de plata", actions.OpenPaymentOrders);
         Item(orders, "Dispozitii de incasare", actions.OpenReceiptOrders);
         var registers = new ToolStripMenuItem("Registre") { Name = "Registers" };
-        rep.DropDownItems.Add(registers);
+        reportsMenu.DropDownItems.Add(registers);
         var cashMenu = new ToolStripMenuItem("Registru de casa") { Name = "/registru-de-casa" };
         registers.DropDownItems.Add(cashMenu);
         Item(cashMenu, "Registru de casa RON", actions.OpenCashRon);
@@ -72,14 +72,14 @@ internal sealed partial class MainForm : Form
         Item(bankMenu, "Registru de banca RON", actions.OpenBankRon);
         Item(bankMenu, "Registru de banca EUR", actions.OpenBankEur);
 
-        var up = Root("Actualizare");
-        Item(up, "Sold initial - clienti / furnizori", OpenOpeningSettlements);
-        Item(up, "Parteneri BO - date curente", OpenBoPartners);
-        Item(up, "Firma", OpenCompany);
-        Item(up, "Conturi proprii - casa / banca", OpenAccounts);
-        Item(up, "Parteneri - setari PLATI", OpenPartnerSettings);
-        Item(up, "Parteneri - centralizator", ShowPartnerSummary);
-        Item(up, "Conturi partener PLATI", OpenPartnerAccounts);
+        var updateMenu = Root("Actualizare");
+        Item(updateMenu, "Sold initial - clienti / furnizori", OpenOpeningSettlements);
+        Item(updateMenu, "Parteneri BO - date curente", OpenBoPartners);
+        Item(updateMenu, "Firma", OpenCompany);
+        Item(updateMenu, "Conturi proprii - casa / banca", OpenAccounts);
+        Item(updateMenu, "Parteneri - setari PLATI", OpenPartnerSettings);
+        Item(updateMenu, "Parteneri - centralizator", ShowPartnerSummary);
+        Item(updateMenu, "Conturi partener PLATI", OpenPartnerAccounts);
 
         var cent = Root("Centralizator");
         Item(cent, "Centralizator pe parteneri", ShowPartnerSummary);
@@ -139,9 +139,9 @@ internal sealed partial class MainForm : Form
 
         // Actualizare, Verificari and Arhivare get their Name before they are moved, so they
         // already carry it when they become submenus of Administrare.
-        up.Name = "/actualizare";
-        menu.Items.Remove(up);
-        admin.DropDownItems.Add(up);
+        updateMenu.Name = "/actualizare";
+        menu.Items.Remove(updateMenu);
+        admin.DropDownItems.Add(updateMenu);
         check.Name = "/verificari";
         menu.Items.Remove(check);
         admin.DropDownItems.Add(check);
@@ -159,7 +159,7 @@ internal sealed partial class MainForm : Form
         // Centralizator becomes a submenu of Rapoarte, which also holds Registre.
         cent.Name = "/centralizator";
         menu.Items.Remove(cent);
-        rep.DropDownItems.Add(cent);
+        reportsMenu.DropDownItems.Add(cent);
         MainMenuStrip = menu;
         
         // Moving Administrare to the front leaves five top-level items: Administrare, Operatii,
