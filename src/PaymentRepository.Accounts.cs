@@ -19,7 +19,7 @@ internal sealed partial class PaymentRepository
  {
   // Refuses to run unless the connection path ends in the isolated fixture database, because the
   // cleanup deletes and rewrites PARAMETRI and PLATI_SETARI rows.
-  if(!vp.EndsWith(@"\Tests\AvizFixture.fdb",StringComparison.OrdinalIgnoreCase))throw new Exception("BO account tests require the isolated fixture.");
+  if(!boDatabase.EndsWith(@"\Tests\AvizFixture.fdb",StringComparison.OrdinalIgnoreCase))throw new Exception("BO account tests require the isolated fixture.");
   // Snapshots the company account and bank parameters so the finally block can reinsert them
   // exactly.
   var original=await Run(ReadStart+"SELECT COD,VALOARE FROM PARAMETRI WHERE COD IN('SOC_CONT','SOC_BANCA');\nROLLBACK;\nQUIT;\n");

@@ -22,7 +22,7 @@ sealed partial class PaymentRepository
     /// </summary>
     public async Task TestAdvancedFeatures()
     {
-        if(!vp.EndsWith(@"\Tests\AvizFixture.fdb",StringComparison.OrdinalIgnoreCase)) throw new Exception("Advanced tests require synthetic fixture.");
+        if(!boDatabase.EndsWith(@"\Tests\AvizFixture.fdb",StringComparison.OrdinalIgnoreCase)) throw new Exception("Advanced tests require synthetic fixture.");
         // The tag is unique on every run, so the account and act it creates can be found again by
         // name or number. The ids stay 0 until each record is created, so the cleanup can run
         // whatever step fails.
@@ -115,17 +115,17 @@ sealed partial class PaymentRepository
     {
         // Picks an unpaid back-office incoming invoice with a positive value that has no local
         // archive row yet, and builds a payment for its full value.
-        var docs=await new BoReader(vp,vq,vr).Load();var existing=await ArchiveDocuments();var source=docs.First(x=>x.Type=="intrare"&&x.Value>0&&x.Paid==0&&!existing.Any(d=>d.BoId==x.Id));long act=0,local=0;var req=new PaymentRequest(source.Partner,1,"TEST",Guid.NewGuid().ToString("N"),DateTime.Today,DateTime.Today,source.Value,"Archive test","","","","",true,new(){new(source.Id,source.Value,source.Value,"RON")});
+        var docs=await new BoReader(boDatabase,boUser,boPassword).Load();var existing=await ArchiveDocuments();var source=docs.First(x=>x.Type=="intrare"&&x.Value>0&&x.Paid==0&&!existing.Any(d=>d.BoId==x.Id));long act=0,local=0;var req=new PaymentRequest(source.Partner,1,"TEST",Guid.NewGuid().ToString("N"),DateTime.Today,DateTime.Today,source.Value,"Archive test","","","","",true,new(){new(source.Id,source.Value,source.Value,"RON")});
         // Saving the payment creates the local invoice row, whose id is kept for cleanup. After
         // archiving, the invoice must drop out of the back-office active list.
-        try{await Save(req,false);var row=(await List(source.Partner,"PLATA")).Single(x=>x["NUMAR"]==req.Number);act=long.Parse(row["ID"]);var arch=await ArchiveDocuments();var doc=arch.Single(x=>x.BoId==source.Id);local=doc.Id;await SetArchived(doc,true);if((await new BoReader(vp,vq,vr).Load()).Any(x=>x.Id==source.Id))throw new Exception("Archived invoice still in active list.");
+        try{await Save(req,false);var row=(await List(source.Partner,"PLATA")).Single(x=>x["NUMAR"]==req.Number);act=long.Parse(row["ID"]);var arch=await ArchiveDocuments();var doc=arch.Single(x=>x.BoId==source.Id);local=doc.Id;await SetArchived(doc,true);if((await new BoReader(boDatabase,boUser,boPassword).Load()).Any(x=>x.Id==source.Id))throw new Exception("Archived invoice still in active list.");
         // Cancelling the archived payment at revision 2 must fail with the "Payment changed"
         // error.
         bool rejected=false;try{await Cancel(act,2);}catch(Exception ex)when(ex.Message.Contains("Payment changed"))
         {rejected=true;}if(!rejected)throw new Exception("Archived payment cancellation accepted.");
         // Reloads the archive list so SetArchived gets the current revision. A stale record would
         // trip the guard.
-        arch=await ArchiveDocuments();await SetArchived(arch.Single(x=>x.Id==doc.Id),false);if(!(await new BoReader(vp,vq,vr).Load()).Any(x=>x.Id==source.Id))throw new Exception("Restored invoice not in active list.");
+        arch=await ArchiveDocuments();await SetArchived(arch.Single(x=>x.Id==doc.Id),false);if(!(await new BoReader(boDatabase,boUser,boPassword).Load()).Any(x=>x.Id==source.Id))throw new Exception("Restored invoice not in active list.");
         // Cancels with the act's current revision, after which the invoice is no longer fully
         // settled and archiving must be refused.
         var paymentRows=await List(source.Partner,"PLATA");var fresh=paymentRows.Single(x=>x["ID"]==act.ToString());await Cancel(act,int.Parse(fresh["REVIZIE"]));bool unpaid=false;try{arch=await ArchiveDocuments();await SetArchived(arch.Single(x=>x.Id==doc.Id),true);}catch(Exception ex)when(ex.Message.Contains("fully settled"))

@@ -32,7 +32,7 @@ internal sealed partial class PaymentRepository
    var accounts=await OwnAccounts();
    // Single throws if the GUID-based name matched no account or several accounts.
    account=accounts.Single(x=>x.Name==name).Id;
-   var docs=await new BoReader(this.vp,this.vq,this.vr).Load();
+   var docs=await new BoReader(this.boDatabase,this.boUser,this.boPassword).Load();
    // First throws when no loaded document has a positive Value, so the test needs at least one
    // such document.
    int supplier=docs.First(x=>x.Value>0).Partner;
@@ -114,7 +114,7 @@ QUIT;
    bool past=false;try{await AddOrder(DateTime.Today.AddDays(-1),name,"PLATA","Test",1,account,"",true,"RON","PF",null,null);}catch(Exception ex)when(ex.Message.Contains("before opening"))
     {past=true;}
    if(!past)throw new Exception("Movement before opening accepted.");
-   var docs=await new BoReader(this.vp,this.vq,this.vr).Load();
+   var docs=await new BoReader(this.boDatabase,this.boUser,this.boPassword).Load();
    var supplier=docs.First(x=>x.Value>1);
    // Number is the name without its five-character "TEST-" prefix plus "P", so it can be found
    // again by NUMAR; the payment has value 3 and is dated today.

@@ -28,7 +28,7 @@ internal sealed partial class PaymentRepository
 		
 		// The test writes and deletes rows, so it refuses any database whose path does not end
 		// with the fixture file.
-		if (!vp.EndsWith("\\Tests\\AvizFixture.fdb", StringComparison.OrdinalIgnoreCase))
+		if (!boDatabase.EndsWith("\\Tests\\AvizFixture.fdb", StringComparison.OrdinalIgnoreCase))
 		{
 			throw new Exception("EUR tests require the synthetic fixture.");
 		}
@@ -63,7 +63,7 @@ internal sealed partial class PaymentRepository
 					docs.Add(id);
 					// Manual documents are addressed by negated ids, so a hit on -id in either RON
 					// list means the EUR invoice leaked into it.
-					bool leaked = (await new BoReader(vp, vq, vr).Load()).Any((Document x) => x.Id == -id);
+					bool leaked = (await new BoReader(boDatabase, boUser, boPassword).Load()).Any((Document x) => x.Id == -id);
 					if (!leaked)
 					{
 						leaked = (await Outgoing()).Any((OutgoingDocument x) => x.Id == -id);

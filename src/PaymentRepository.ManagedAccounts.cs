@@ -64,10 +64,7 @@ internal sealed partial class PaymentRepository
     /// </summary>
     internal const string OpeningSeries = "SOLD_INITIAL";
     string boDatabase, boUser, boPassword;
-    string vp { get => boDatabase; set => boDatabase = value; }
-    string vq { get => boUser; set => boUser = value; }
-    string vr { get => boPassword; set => boPassword = value; }
-    string Database => vp; string User => vq; string Password => vr;
+    string Database => boDatabase; string User => boUser; string Password => boPassword;
 
     /// <summary>
     /// Write prefix: a waiting snapshot transaction that first updates lock row 1, so concurrent

@@ -93,7 +93,7 @@ sealed partial class PaymentRepository
     {
         // The test inserts and then deletes data, so it refuses to run unless the configured
         // database path ends with the test database file.
-        if (!vp.EndsWith(@"\Tests\AvizFixture.fdb", StringComparison.OrdinalIgnoreCase)) throw new Exception("Manual archive test requires synthetic fixture.");
+        if (!boDatabase.EndsWith(@"\Tests\AvizFixture.fdb", StringComparison.OrdinalIgnoreCase)) throw new Exception("Manual archive test requires synthetic fixture.");
         var docs = new List<long>(); var acts = new List<long>();
         var actScope = new ActScope { Repository = this, acts = acts };
         Task<long> SaveInvoice(PaymentRequest r) => actScope.SaveTrackedAsync(r); Task ExcludeInvoice(long id, string direction) => actScope.CancelAsync(id, direction);

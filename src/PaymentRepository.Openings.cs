@@ -26,7 +26,7 @@ public async Task<List<OpeningCandidate>> OpeningPreview(DateTime start)
 // once per direction.
 var existing=(await OpeningEntries()).Select(x=>x.Direction+":"+x.DocumentId).ToHashSet();
 var result=new List<OpeningCandidate>();
-var incoming=await new BoReader(vp,vq,vr).Load();
+var incoming=await new BoReader(boDatabase,boUser,boPassword).Load();
 // invoices and incoming are the same list object, so the AddRange also extends incoming.
 var invoices=incoming;invoices.AddRange(await FxInvoices("PLATA"));
 // Incoming invoices are cut off by their receipt date. Rows whose date does not parse, that are
@@ -77,9 +77,9 @@ return Run(Begin+"EXECUTE BLOCK AS BEGIN IF(NOT EXISTS(SELECT 1 FROM PLATI_ACTE 
 internal async Task TestOpeningCharset()
 {
 // Runs only against this named local database.
-if(vp!="localhost:plati-bo")throw new Exception("Charset regression is restricted to the local project database.");
+if(boDatabase!="localhost:plati-bo")throw new Exception("Charset regression is restricted to the local project database.");
 // Needs a BO invoice (positive id) with more than 2 left to pay, so the 1-unit allocation fits.
-var incoming=(await new BoReader(vp,vq,vr).Load()).First(x=>x.Value-x.Paid>2&&x.Id>0);
+var incoming=(await new BoReader(boDatabase,boUser,boPassword).Load()).First(x=>x.Value-x.Paid>2&&x.Id>0);
 // A unique tag lets the final count find only this run's rows.
 var tag="CHARSET-"+Guid.NewGuid().ToString("N")[..12];
 var request=new PaymentRequest(incoming.Partner,7,OpeningSeries,tag,DateTime.Today,DateTime.Today,1,"Rollback charset regression","","","","",true,new(){new(incoming.Id,incoming.Value,1,"RON")},null,"PLATA",null,"RON");
@@ -98,7 +98,7 @@ Console.WriteLine("PASS NONE/UTF8 charset: consecutive opening series comparison
 internal async Task TestOpening()
 {
 // Runs only on the synthetic fixture file, because it creates and deletes documents.
-if(!vp.EndsWith("\\Tests\\AvizFixture.fdb",StringComparison.OrdinalIgnoreCase))throw new Exception("Opening tests require synthetic AvizFixture.fdb.");
+if(!boDatabase.EndsWith("\\Tests\\AvizFixture.fdb",StringComparison.OrdinalIgnoreCase))throw new Exception("Opening tests require synthetic AvizFixture.fdb.");
 var start=new DateTime(2026,11,1);
 // A different stored start date would make every ApplyOpening guard fail.
 var priorStart=await OpeningStart();if(priorStart.HasValue&&priorStart!=start)throw new Exception("Fixture already has a different opening date.");
@@ -126,18 +126,18 @@ if(rows.Any(x=>x.Invoice.Id==-late)||rows.Single(x=>x.Invoice.Id==-incoming).Bal
 // The preview is rebuilt before each apply because each apply changes the existing set.
 foreach(var doc in new[]{incoming,eur,credit}){var preview=(await OpeningPreview(start)).Single(x=>x.Invoice.Id==-doc);await ApplyOpening(preview,start);var opened=(await OpeningEntries()).Single(x=>x.DocumentId==-doc);acts.Add(opened.Id);}
 // Paid should now be 10 + 111 = 121 for the incoming invoice, and 121 or -121 for the others.
-if((await new BoReader(vp,vq,vr).Load()).Single(x=>x.Id==-incoming).Paid!=121||(await FxInvoices("INCASARE")).Single(x=>x.Id==-eur).Paid!=121||(await new BoReader(vp,vq,vr).Load()).Single(x=>x.Id==-credit).Paid!=-121)throw new Exception("Opening balances not reflected in invoice totals.");
+if((await new BoReader(boDatabase,boUser,boPassword).Load()).Single(x=>x.Id==-incoming).Paid!=121||(await FxInvoices("INCASARE")).Single(x=>x.Id==-eur).Paid!=121||(await new BoReader(boDatabase,boUser,boPassword).Load()).Single(x=>x.Id==-credit).Paid!=-121)throw new Exception("Opening balances not reflected in invoice totals.");
 if(await UnassignedPayments("RON")!=missing)throw new Exception("Opening incorrectly counted as unassigned cash movement.");
 var entries=await OpeningEntries();
 var entry=entries.Single(x=>x.DocumentId==-incoming);
 // Reducing 111 to 50 leaves Paid at 10 + 50 = 60.
-await ReduceOpening(entry,50);if((await new BoReader(vp,vq,vr).Load()).Single(x=>x.Id==-incoming).Paid!=60)throw new Exception("Partial reopening failed.");
+await ReduceOpening(entry,50);if((await new BoReader(boDatabase,boUser,boPassword).Load()).Single(x=>x.Id==-incoming).Paid!=60)throw new Exception("Partial reopening failed.");
 // entry still holds the old revision, so this call must fail on the revision check.
 bool stale=false;try{await ReduceOpening(entry,0);}catch(Exception ex)when(ex.Message.Contains("Sold initial modificat")){stale=true;}
 if(!stale)throw new Exception("Stale opening update accepted.");
 entries=await OpeningEntries();await ReduceOpening(entries.Single(x=>x.DocumentId==-incoming),0);
 // After cancelling, only the real payment of 10 remains.
-if((await new BoReader(vp,vq,vr).Load()).Single(x=>x.Id==-incoming).Paid!=10)throw new Exception("Full reopening lost real payment.");
+if((await new BoReader(boDatabase,boUser,boPassword).Load()).Single(x=>x.Id==-incoming).Paid!=10)throw new Exception("Full reopening lost real payment.");
 // The cancelled act is still returned by OpeningEntries, so its invoice stays excluded.
 if((await OpeningPreview(start)).Any(x=>x.Invoice.Id==-incoming))throw new Exception("Cancelled exception scheduled for closure again.");
 var candidate=(await OpeningPreview(start)).First(x=>x.Invoice.Id>0);

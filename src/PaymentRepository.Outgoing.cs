@@ -14,14 +14,14 @@ namespace Plati;
 internal sealed partial class PaymentRepository
 {
     /// <summary>
-    /// Self-test that runs only when vp ends with the fixture database path. It creates one account
+    /// Self-test that runs only when boDatabase ends with the fixture database path. It creates one account
     /// each for RON cash, EUR cash and EUR bank, then drives orders through reload, ledger, print,
     /// reports, rejections, deactivation and cancellation. The finally block deletes everything the
     /// test created, including after a failure.
     /// </summary>
     public async Task TestCurrencyOrders()
     {
-        if (!vp.EndsWith(@"\Tests\AvizFixture.fdb", StringComparison.OrdinalIgnoreCase))
+        if (!boDatabase.EndsWith(@"\Tests\AvizFixture.fdb", StringComparison.OrdinalIgnoreCase))
             throw new Exception("Disposition currency tests require the synthetic fixture.");
         // The settings are captured before the test so that cleanup can tell whether today's rate
         // key already existed, and removes the rate only if the test added it.

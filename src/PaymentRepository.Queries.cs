@@ -15,7 +15,7 @@ sealed partial class PaymentRepository{
  /// user and password are handed over as ISC_USER and ISC_PASSWORD environment variables rather
  /// than as arguments.
  /// </summary>
- public PaymentRepository(string database,string user,string password){vp=database;vq=user;vr=password;}
+ public PaymentRepository(string database,string user,string password){boDatabase=database;boUser=user;boPassword=password;}
  /// <summary>
  /// Makes an SQL string literal by doubling each embedded single quote, so a'b becomes 'a''b'.
  /// </summary>
@@ -33,7 +33,7 @@ sealed partial class PaymentRepository{
  static string ChangedText(string column,string value)=>$"({column} IS DISTINCT FROM {Q(value)} AND NOT({column} IS NULL AND {Q(value)}=''))";static string N(decimal value)=>value.ToString("0.00",CultureInfo.InvariantCulture);
  public async Task TestOutgoingArchive(){
   // The test saves, cancels and deletes rows, so it refuses any database except the fixture file.
-  if(!vp.EndsWith(@"\Tests\AvizFixture.fdb",StringComparison.OrdinalIgnoreCase))throw new Exception("Outgoing archive test requires synthetic fixture.");
+  if(!boDatabase.EndsWith(@"\Tests\AvizFixture.fdb",StringComparison.OrdinalIgnoreCase))throw new Exception("Outgoing archive test requires synthetic fixture.");
   // The first pass uses only fixture invoices 101 and 102, which may already have settlements
   // recorded locally.
   var items=(await OutgoingArchiveItems()).Where(x=>x.BoId is 101 or 102).ToList();
@@ -171,7 +171,7 @@ sealed partial class PaymentRepository{
  /// The isql path comes from PLATI_ISQL when that variable is set. Input is written as UTF-8
  /// without a byte-order mark, so no BOM bytes reach the script.
  /// </summary>
- async Task<List<Dictionary<string,string>>> Run(string sql){var startInfo=new ProcessStartInfo(Environment.GetEnvironmentVariable("PLATI_ISQL")??@"C:\Program Files\Firebird\Firebird_2_1\bin\isql.exe"){UseShellExecute=false,CreateNoWindow=true,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true,StandardOutputEncoding=Encoding.UTF8,StandardErrorEncoding=Encoding.UTF8};foreach(var x in new[]{"-b","-q","-ch","UTF8",vp})startInfo.ArgumentList.Add(x);startInfo.Environment["ISC_USER"]=vq;startInfo.Environment["ISC_PASSWORD"]=vr;using var process=Process.Start(startInfo)??throw new Exception("Nu se poate porni isql.");
+ async Task<List<Dictionary<string,string>>> Run(string sql){var startInfo=new ProcessStartInfo(Environment.GetEnvironmentVariable("PLATI_ISQL")??@"C:\Program Files\Firebird\Firebird_2_1\bin\isql.exe"){UseShellExecute=false,CreateNoWindow=true,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true,StandardOutputEncoding=Encoding.UTF8,StandardErrorEncoding=Encoding.UTF8};foreach(var x in new[]{"-b","-q","-ch","UTF8",boDatabase})startInfo.ArgumentList.Add(x);startInfo.Environment["ISC_USER"]=boUser;startInfo.Environment["ISC_PASSWORD"]=boPassword;using var process=Process.Start(startInfo)??throw new Exception("Nu se poate porni isql.");
   // Both output streams are read before the script is written, so neither pipe can fill up and
   // block isql.
   var output=process.StandardOutput.ReadToEndAsync();var error=process.StandardError.ReadToEndAsync();

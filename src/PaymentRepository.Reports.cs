@@ -51,7 +51,7 @@ internal sealed partial class PaymentRepository
             versions=(await Run("SET BAIL ON;\nSET LIST ON;\nROLLBACK;\nSET TRANSACTION READ ONLY;\nSELECT VERSION_NO FROM PLATI_SCHEMA_VERSION ORDER BY VERSION_NO;\nROLLBACK;\nQUIT;\n")).Select(x=>int.Parse(x["VERSION_NO"])).ToList();
         var report=EvaluateConnection(metadata,versions);
         // This row is always OK, so it never affects the error check that follows.
-        report.Rows.Add("OK","CONEXIUNE","DESTINATIE",vp);
+        report.Rows.Add("OK","CONEXIUNE","DESTINATIE",boDatabase);
         // The deeper probes run only on a structurally valid database, because they name tables
         // and columns the checks above may have found missing.
         if(!report.Rows.Cast<DataRow>().Any(x=>(string)x["Nivel"]=="EROARE"))

@@ -17,9 +17,9 @@ internal sealed partial class PaymentRepository
 /// </summary>
 public async Task RunRepositoryTestAsync()
 {
- // Unless vp ends with the fixture path (compared case-insensitively), the test throws before
+ // Unless boDatabase ends with the fixture path (compared case-insensitively), the test throws before
  // reading or writing anything.
- if(!vp.EndsWith("\\Tests\\AvizFixture.fdb",StringComparison.OrdinalIgnoreCase))throw new Exception("Cash-limit tests require the isolated fixture.");
+ if(!boDatabase.EndsWith("\\Tests\\AvizFixture.fdb",StringComparison.OrdinalIgnoreCase))throw new Exception("Cash-limit tests require the isolated fixture.");
  // Settings snapshot that the cleanup reinserts after deleting every key starting with CASH.
  var original=await CashSettings();
  // Highest audit ID before the run, or 0 on an empty table; cleanup deletes only LIMITA_NUMERAR

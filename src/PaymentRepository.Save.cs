@@ -40,7 +40,7 @@ namespace Plati;
 {
     // When only allocations are edited, the act's existing details are loaded so that its own
     // earlier amounts count as still available.
-    List<Document> rows=p.Direction=="PLATA"?await new BoReader(vp,vq,vr).Load():(await Outgoing()).Select(x=>new Document(x.Id,x.Partner,"",x.Type,x.Series,x.Number,"","","",x.Value,x.BoReceipts+x.OwnReceipts,"RON")).ToList();rows.AddRange(await FxInvoices(p.Direction));var old=allocationOnly?await Details(existingId):new List<Dictionary<string,string>>();
+    List<Document> rows=p.Direction=="PLATA"?await new BoReader(boDatabase,boUser,boPassword).Load():(await Outgoing()).Select(x=>new Document(x.Id,x.Partner,"",x.Type,x.Series,x.Number,"","","",x.Value,x.BoReceipts+x.OwnReceipts,"RON")).ToList();rows.AddRange(await FxInvoices(p.Direction));var old=allocationOnly?await Details(existingId):new List<Dictionary<string,string>>();
     // Available is value minus paid plus this act's old amount: with value 1000 and 700 paid, 200
     // of it from this act, 500 is available. The first failing line replaces the message and ends
     // the loop.

@@ -63,7 +63,7 @@ internal sealed partial class PaymentRepository
             // Incoming checks a fresh BoReader load and outgoing checks Outgoing(); both compare
             // against -id.
             if (incoming)
-                found = (await new BoReader(Repository.vp, Repository.vq, Repository.vr).Load()).Any(x => x.Id == -id);
+                found = (await new BoReader(Repository.boDatabase, Repository.boUser, Repository.boPassword).Load()).Any(x => x.Id == -id);
             else
                 found = (await Repository.Outgoing()).Any(x => x.Id == -id);
             return found;
