@@ -24,7 +24,7 @@ internal sealed partial class PaymentRepository
 	/// </summary>
 	public async Task TestFx()
 	{
-		int faz = 5;
+		int refundRate = 5;
 		
 		// The test writes and deletes rows, so it refuses any database whose path does not end
 		// with the fixture file.
@@ -236,11 +236,11 @@ internal sealed partial class PaymentRepository
 				ManualInvoice refundDoc = new ManualInvoice(0L, 1, 1, "TEST", "storno", "FX", Guid.NewGuid().ToString("N"), DateTime.Today, DateTime.Today, DateTime.Today, -100m, -21m, "EUR refund", false, false, "EUR");
 				long refundId = await SaveManual(refundDoc);
 				docs.Add(refundId);
-				// -605 is -121 multiplied by faz, the value passed as the last argument here.
+				// -605 is -121 multiplied by refundRate, the value passed as the last argument here.
 				PaymentRequest refund = new PaymentRequest(1, 2, "FX", Guid.NewGuid().ToString("N"), DateTime.Today, DateTime.Today, -605m, "EUR refund in RON", "", "", tag + "RON", "TEST", true, new List<PaymentLine>(1)
 					{
 						new PaymentLine(-refundId, -121m, -121m, "EUR")
-					}, ron, "INCASARE", null, "RON", faz);
+					}, ron, "INCASARE", null, "RON", refundRate);
 				long refundAct = await SaveTracked(refund);
 				if ((await FxInvoices("INCASARE")).Single((Document x) => x.Id == -refundId).Paid != -121m)
 				{
@@ -273,13 +273,13 @@ internal sealed partial class PaymentRepository
 		{
 			// DefaultIfEmpty(0) keeps each IN list non-empty, so the SQL stays valid when a list
 			// has no ids.
-			string ids = string.Join(",", docs.DefaultIfEmpty(0L));
-			string ids2 = string.Join(",", acts.DefaultIfEmpty(0L));
-			string ids3 = string.Join(",", accounts.DefaultIfEmpty(0L));
+			string docIds = string.Join(",", docs.DefaultIfEmpty(0L));
+			string actIds = string.Join(",", acts.DefaultIfEmpty(0L));
+			string accountIds = string.Join(",", accounts.DefaultIfEmpty(0L));
 			// One script with BAIL on: it rolls back any open work, starts a snapshot transaction,
 			// bumps the lock row, then deletes children before parents (audit, allocations, acts,
 			// documents, accounts) and commits once.
-			await Run("SET BAIL ON;\nSET AUTODDL OFF;\nROLLBACK;\nSET TRANSACTION READ WRITE WAIT ISOLATION LEVEL SNAPSHOT;\nUPDATE PLATI_LOCKS SET REVIZIE=REVIZIE+1 WHERE ID=1;\n" + "DELETE FROM PLATI_AUDIT WHERE (OBIECT='PLATI_ACTE' AND OBIECT_ID IN(" + ids2 + ")) OR (OBIECT='PLATI_DOCUMENTE' AND OBIECT_ID IN(" + ids + ")) OR (OBIECT='PLATI_CONTURI' AND OBIECT_ID IN(" + ids3 + "));\n" + "DELETE FROM PLATI_ALOCARI WHERE ACT_ID IN(" + ids2 + ");\n" + "DELETE FROM PLATI_ACTE WHERE ID IN(" + ids2 + ");\n" + "DELETE FROM PLATI_DOCUMENTE WHERE ID IN(" + ids + ");\n" + "DELETE FROM PLATI_CONTURI WHERE ID IN(" + ids3 + ");\nCOMMIT;\nQUIT;\n");
+			await Run("SET BAIL ON;\nSET AUTODDL OFF;\nROLLBACK;\nSET TRANSACTION READ WRITE WAIT ISOLATION LEVEL SNAPSHOT;\nUPDATE PLATI_LOCKS SET REVIZIE=REVIZIE+1 WHERE ID=1;\n" + "DELETE FROM PLATI_AUDIT WHERE (OBIECT='PLATI_ACTE' AND OBIECT_ID IN(" + actIds + ")) OR (OBIECT='PLATI_DOCUMENTE' AND OBIECT_ID IN(" + docIds + ")) OR (OBIECT='PLATI_CONTURI' AND OBIECT_ID IN(" + accountIds + "));\n" + "DELETE FROM PLATI_ALOCARI WHERE ACT_ID IN(" + actIds + ");\n" + "DELETE FROM PLATI_ACTE WHERE ID IN(" + actIds + ");\n" + "DELETE FROM PLATI_DOCUMENTE WHERE ID IN(" + docIds + ");\n" + "DELETE FROM PLATI_CONTURI WHERE ID IN(" + accountIds + ");\nCOMMIT;\nQUIT;\n");
 		}
 	}
 
