@@ -84,7 +84,7 @@ internal sealed partial class PaymentRepository
   var historic=await Movements(current.Id);if(!historic.Any(x=>x.Id==legacy))throw new Exception("Historical BO account lost legacy movement.");
   Console.WriteLine("PASS default account selection/deselection and RON/EUR separation; BO account auto registration/reuse; live bank data; extra manual account; new and saved-IBAN ledger association; no double count; confirmed headers unchanged; changed IBAN retains history");
  }
- finally{string A=string.Join(",",acts.DefaultIfEmpty(0)),I=string.Join(",",accounts.DefaultIfEmpty(0));
+ finally{string actIds=string.Join(",",acts.DefaultIfEmpty(0)),accountIds=string.Join(",",accounts.DefaultIfEmpty(0));
   // Rebuilds INSERT statements from the snapshot; the reader's "<null>" text is turned back into
   // SQL NULL.
   string restore=string.Join("\n",original.Select(x=>$"INSERT INTO PARAMETRI(COD,VALOARE) VALUES({Q(x["COD"])},{(x["VALOARE"]=="<null>"?"NULL":Q(x["VALOARE"]))});"));
@@ -92,7 +92,7 @@ internal sealed partial class PaymentRepository
   // A single transaction removes the audit rows, allocations, acts, document and accounts created
   // here, then replaces all marker and parameter rows with the snapshot. Empty id lists were
   // joined as 0, so the IN clauses stay valid.
-  await Run(Begin.Replace("SET TERM ^ ;\n","")+$"DELETE FROM PLATI_AUDIT WHERE (OBIECT='PLATI_ACTE' AND OBIECT_ID IN({A})) OR (OBIECT='PLATI_DOCUMENTE' AND OBIECT_ID={doc}) OR (OBIECT='PLATI_CONTURI' AND OBIECT_ID IN({I}));DELETE FROM PLATI_ALOCARI WHERE ACT_ID IN({A});DELETE FROM PLATI_ACTE WHERE ID IN({A});DELETE FROM PLATI_DOCUMENTE WHERE ID={doc};DELETE FROM PLATI_CONTURI WHERE ID IN({I});DELETE FROM PLATI_SETARI WHERE CHEIE STARTING WITH 'BO.CONT_FIRMA.' OR CHEIE STARTING WITH 'CONT.IMPLICIT.';{restoreMarkers} DELETE FROM PARAMETRI WHERE COD IN('SOC_CONT','SOC_BANCA');{restore} COMMIT;\nQUIT;\n");}
+  await Run(Begin.Replace("SET TERM ^ ;\n","")+$"DELETE FROM PLATI_AUDIT WHERE (OBIECT='PLATI_ACTE' AND OBIECT_ID IN({actIds})) OR (OBIECT='PLATI_DOCUMENTE' AND OBIECT_ID={doc}) OR (OBIECT='PLATI_CONTURI' AND OBIECT_ID IN({accountIds}));DELETE FROM PLATI_ALOCARI WHERE ACT_ID IN({actIds});DELETE FROM PLATI_ACTE WHERE ID IN({actIds});DELETE FROM PLATI_DOCUMENTE WHERE ID={doc};DELETE FROM PLATI_CONTURI WHERE ID IN({accountIds});DELETE FROM PLATI_SETARI WHERE CHEIE STARTING WITH 'BO.CONT_FIRMA.' OR CHEIE STARTING WITH 'CONT.IMPLICIT.';{restoreMarkers} DELETE FROM PARAMETRI WHERE COD IN('SOC_CONT','SOC_BANCA');{restore} COMMIT;\nQUIT;\n");}
  }
  /// <summary>
  /// Registers the back-office account first, then lists company accounts ordered by kind, name and
@@ -109,7 +109,7 @@ internal sealed partial class PaymentRepository
  {if(string.IsNullOrWhiteSpace(name)||name.Length>100||bank.Length>100||(kind!="CASA"&&kind!="BANCA")||decimal.Round(opening,2)!=opening)throw new Exception("Date cont invalide.");
  // Accounts created here are always RON. A name already used by a company account raises
  // PLATI_VALIDATION, and rollback true runs the whole block as a dry run.
- const string B="SET BAIL ON;\nSET LIST ON;\nSET AUTODDL OFF;\nROLLBACK;\nSET TRANSACTION READ WRITE WAIT ISOLATION LEVEL SNAPSHOT;\nUPDATE PLATI_LOCKS SET REVIZIE=REVIZIE+1 WHERE ID=1;\nSET TERM ^ ;\n";return Run(B+$"EXECUTE BLOCK AS DECLARE VARIABLE A BIGINT; BEGIN IF(EXISTS(SELECT 1 FROM PLATI_CONTURI WHERE ESTE_FIRMA=1 AND CONT={Q(name)})) THEN EXCEPTION PLATI_VALIDATION 'Account already exists'; INSERT INTO PLATI_CONTURI(ESTE_FIRMA,CONT,BANCA,TIP_CONT,MONEDA,SOLD_INITIAL,DATA_SOLD) VALUES(1,{Q(name)},{Q(bank)},{Q(kind)},'RON',{N(opening)},DATE '{since:yyyy-MM-dd}') RETURNING ID INTO :A; INSERT INTO PLATI_AUDIT(UTILIZATOR,OBIECT,OBIECT_ID,ACTIUNE,DETALII) VALUES(CURRENT_USER,'PLATI_CONTURI',:A,'CREARE',{Q($"{kind}; {name}; opening {N(opening)}; {since:yyyy-MM-dd}")}); END^\nSET TERM ; ^\n{(rollback?"ROLLBACK":"COMMIT")};\nQUIT;\n");}
+ return Run(Begin+$"EXECUTE BLOCK AS DECLARE VARIABLE A BIGINT; BEGIN IF(EXISTS(SELECT 1 FROM PLATI_CONTURI WHERE ESTE_FIRMA=1 AND CONT={Q(name)})) THEN EXCEPTION PLATI_VALIDATION 'Account already exists'; INSERT INTO PLATI_CONTURI(ESTE_FIRMA,CONT,BANCA,TIP_CONT,MONEDA,SOLD_INITIAL,DATA_SOLD) VALUES(1,{Q(name)},{Q(bank)},{Q(kind)},'RON',{N(opening)},DATE '{since:yyyy-MM-dd}') RETURNING ID INTO :A; INSERT INTO PLATI_AUDIT(UTILIZATOR,OBIECT,OBIECT_ID,ACTIUNE,DETALII) VALUES(CURRENT_USER,'PLATI_CONTURI',:A,'CREARE',{Q($"{kind}; {name}; opening {N(opening)}; {since:yyyy-MM-dd}")}); END^\nSET TERM ; ^\n{(rollback?"ROLLBACK":"COMMIT")};\nQUIT;\n");}
  /// <summary>
  /// A null direction lists every order, newest first. The LEFT JOIN keeps orders whose account row
  /// is gone; their account id parses to 0 and their currency comes from V.
