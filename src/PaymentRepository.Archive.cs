@@ -57,8 +57,8 @@ sealed partial class PaymentRepository
             // The act amount must still be 200, which proves the injected changes were rolled
             // back.
             if((await LoadPayment(act,1,"CONFIRMAT")).Request.Amount!=200) throw new Exception("Integrity injection was not rolled back.");
-            var af=await LinkDocuments(true);var aviz=af.Single(x=>x.Id==1);
-            var bfs=await LinkDocuments(false);var inv=bfs.Single(x=>x.Id==2);
+            var avizes=await LinkDocuments(true);var aviz=avizes.Single(x=>x.Id==1);
+            var invoices=await LinkDocuments(false);var inv=invoices.Single(x=>x.Id==2);
             // Links the whole value of delivery note 1 to invoice 2, so the note should report as
             // closed with Rest 0.
             await SaveAvizLink(aviz,inv,aviz.Value,false);

@@ -29,9 +29,9 @@ internal sealed partial class PaymentRepository
         var rateKey = CashLimits.RateKey(DateTime.Today);
         // The highest audit id before the test is recorded, or 0 on an empty table, so that
         // cleanup deletes only rate audit entries written after it.
-        var h = await Run("SET BAIL ON;\nSET LIST ON;\nROLLBACK;\nSET TRANSACTION READ ONLY;\n" +
+        var maxAudit = await Run("SET BAIL ON;\nSET LIST ON;\nROLLBACK;\nSET TRANSACTION READ ONLY;\n" +
             "SELECT COALESCE(MAX(ID),0) AS ID FROM PLATI_AUDIT;\nROLLBACK;\nQUIT;\n");
-        var auditBefore = long.Parse(h.Single()["ID"]);
+        var auditBefore = long.Parse(maxAudit.Single()["ID"]);
         // A fresh GUID tag keeps account names unique across runs, so the lookup by name below
         // matches exactly one account.
         var tag = "ORDER-" + Guid.NewGuid().ToString("N");
@@ -82,12 +82,12 @@ internal sealed partial class PaymentRepository
                         // Each order must appear in a report exactly when the report's currency
                         // equals the account's. For example, the EUR account's PLATA order must be
                         // in the EUR report and absent from the RON one.
-                        var ids2 = (await DetailedReport(DetailedReportKind.Orders, direction,
+                        var reportIds = (await DetailedReport(DetailedReportKind.Orders, direction,
                             DateTime.Today, DateTime.Today, false, false, currency))
                             .Master.Rows.Cast<System.Data.DataRow>()
                             .Select(x => (long)x["Cheie"]).ToHashSet();
                         foreach (var order in rows.Where(x => x.Direction == direction))
-                            if (ids2.Contains(order.Id) != (currency == code))
+                            if (reportIds.Contains(order.Id) != (currency == code))
                                 throw new Exception("Disposition report mixes currencies.");
                     }
                 // Three calls must be rejected: the same number repeated, a currency that differs

@@ -177,7 +177,7 @@ internal sealed partial class PaymentRepository
         // history and archive on. Each result must have unique master keys and no detail whose key
         // lacks a master.
         foreach(var code in new[]{"RON","EUR"})foreach(DetailedReportKind kind in Enum.GetValues<DetailedReportKind>())
-            foreach(var dir in new[]{"PLATA","INCASARE"}){var h=await DetailedReport(kind,dir,new DateTime(1900,1,1),new DateTime(2100,12,31),true,true,code);var ids=h.Master.Rows.Cast<DataRow>().Select(x=>(long)x["Cheie"]).ToHashSet();if(ids.Count!=h.Master.Rows.Count||h.Details.Rows.Cast<DataRow>().Any(x=>!ids.Contains((long)x["Cheie"])))throw new Exception("Report duplicate master or orphan detail.");}
+            foreach(var dir in new[]{"PLATA","INCASARE"}){var report=await DetailedReport(kind,dir,new DateTime(1900,1,1),new DateTime(2100,12,31),true,true,code);var ids=report.Master.Rows.Cast<DataRow>().Select(x=>(long)x["Cheie"]).ToHashSet();if(ids.Count!=report.Master.Rows.Count||report.Details.Rows.Cast<DataRow>().Any(x=>!ids.Contains((long)x["Cheie"])))throw new Exception("Report duplicate master or orphan detail.");}
         Console.WriteLine("PASS detailed document/payment/due/disposition report queries in both directions");
     }
 
