@@ -96,8 +96,8 @@ sealed partial class PaymentRepository
         if (!boDatabase.EndsWith(@"\Tests\AvizFixture.fdb", StringComparison.OrdinalIgnoreCase)) throw new Exception("Manual archive test requires synthetic fixture.");
         var docs = new List<long>(); var acts = new List<long>();
         var actScope = new ActScope { Repository = this, acts = acts };
-        Task<long> SaveInvoice(PaymentRequest r) => actScope.SaveTrackedAsync(r); Task ExcludeInvoice(long id, string direction) => actScope.CancelAsync(id, direction);
-        Task<ArchiveDocument> ArchiveDocument(long id) => actScope.FindArchivedAsync(id); Task<bool> ManualDocument(long id, bool incoming) => actScope.IsPendingAsync(id, incoming);
+        Task<long> SaveAct(PaymentRequest r) => actScope.SaveTrackedAsync(r); Task CancelAct(long id, string direction) => actScope.CancelAsync(id, direction);
+        Task<ArchiveDocument> FindArchived(long id) => actScope.FindArchivedAsync(id); Task<bool> IsListed(long id, bool incoming) => actScope.IsPendingAsync(id, incoming);
         try
         {
             // Incoming types (intrare, retur) are settled by PLATA acts and outgoing types by
@@ -110,7 +110,7 @@ sealed partial class PaymentRepository
                 // Base 100 and VAT 21 give a total of 121 times the sign. A GUID number keeps
                 // repeated runs from colliding with earlier invoices.
                 var d = new ManualInvoice(0, 1, 1, "TEST", type, "TEST", Guid.NewGuid().ToString("N"), DateTime.Today, DateTime.Today, DateTime.Today, 100 * sign, 21 * sign, "Archive test", false, false, "RON");
-                long manual = await SaveManual(d); long doc = manual; docs.Add(doc); var scope = new DocumentScope { Acts = actScope, doc = doc, d = d };
+                long doc = await SaveManual(d); docs.Add(doc); var scope = new DocumentScope { Acts = actScope, doc = doc, d = d };
                 await wi(scope.ArchiveDocumentAsync, "fully settled");
                 var payment = new List<PaymentLine> { new(-doc, 121 * sign, 121 * sign, "RON") };
                 decimal paymentSum = 121 * sign; int paymentType = 1;
@@ -126,18 +126,18 @@ sealed partial class PaymentRepository
                 var request = new PaymentRequest(1, paymentType, "TEST", Guid.NewGuid().ToString("N"), DateTime.Today, DateTime.Today, paymentSum, "Archive test", "", "", "", "", false, payment, null, direction, null, "RON", null);
                 // The same request is saved twice: first as a draft, then confirmed under a new
                 // number. Archiving must still be refused while the draft references the document.
-                long draft = await SaveInvoice(request);
-                long confirmed = await SaveInvoice(request with { Number = Guid.NewGuid().ToString("N"), Confirm = true });
+                long draft = await SaveAct(request);
+                long confirmed = await SaveAct(request with { Number = Guid.NewGuid().ToString("N"), Confirm = true });
                 scope.confirmed = confirmed; await wi(scope.ArchiveDocumentAgainAsync, "draft");
                 // The draft is excluded before archiving, so only the confirmed act still
                 // references the document.
-                await ExcludeInvoice(draft, direction);
-                // ArchiveDocument reads the document's current state, and SetArchived applies the
+                await CancelAct(draft, direction);
+                // FindArchived reads the document's current state, and SetArchived applies the
                 // archive flag using that state.
-                var before = await ArchiveDocument(doc); await SetArchived(before, true); scope.before = before;
+                var before = await FindArchived(doc); await SetArchived(before, true); scope.before = before;
                 // Once archived, the invoice must be missing from the manual list and from the
                 // active report but present when the archive flag of DetailedReport is true.
-                if (await ManualDocument(doc, incoming)) throw new Exception("Archived manual invoice visible.");
+                if (await IsListed(doc, incoming)) throw new Exception("Archived manual invoice visible.");
                 await wi(scope.ArchiveBefore, "Document changed");
                 if ((await DetailedReport(DetailedReportKind.Documents, direction, DateTime.Today, DateTime.Today, false, false)).Master.Rows.Cast<DataRow>().Any(scope.IsPendingRow)) throw new Exception("Archived manual invoice in active report.");
                 if (!(await DetailedReport(DetailedReportKind.Documents, direction, DateTime.Today, DateTime.Today, false, true)).Master.Rows.Cast<DataRow>().Any(scope.IsPendingRowAgain)) throw new Exception("Archive report omitted manual invoice.");
@@ -147,12 +147,12 @@ sealed partial class PaymentRepository
                 await wi(scope.UpdateInvoiceAsync, "changed");
                 // The state is read again instead of reusing before, because the earlier
                 // SetArchived changed the document.
-                var refreshed = await ArchiveDocument(doc); await SetArchived(refreshed, false);
-                if (!await ManualDocument(doc, incoming)) throw new Exception("Restored manual invoice absent.");
+                var refreshed = await FindArchived(doc); await SetArchived(refreshed, false);
+                if (!await IsListed(doc, incoming)) throw new Exception("Restored manual invoice absent.");
                 await wi(scope.ArchiveBeforeAgain, "Document changed");
                 // Once the confirmed act is cancelled the invoice is unpaid again, so archiving is refused;
                 // the cleanup below can delete it.
-                await ExcludeInvoice(confirmed, direction);
+                await CancelAct(confirmed, direction);
                 await wi(scope.ArchiveDocumentFinalAsync, "fully settled");
             }
             Console.WriteLine("PASS manual archive/restore in four invoice types; draft/unpaid/stale protection; mixed-act cancellation protection; active/archive reports");
