@@ -102,32 +102,32 @@ internal sealed partial class PaymentRepository
         vz(master,"Stare",typeof(string));vz(master,"Moneda",typeof(string));
         foreach(var c in new[]{"Referinta","Tip","Serie","Numar"})vz(details,c,typeof(string));
         vz(details,"Data",typeof(DateTime));vz(details,"Valoare",typeof(decimal));vz(details,"Stare",typeof(string));
-        string q,rCol,bCol,sumExpr,boPaidExpr,ownPaidExpr,scope;
+        string q,idCol,linkCol,sumExpr,boPaidExpr,ownPaidExpr,scope;
         // Document report: BO invoices use their own IDs as keys, and manual PLATI documents use
         // negated IDs, so both kinds can sit in one master table without key clashes.
         if(kind==DetailedReportKind.Documents)
         {
             // INCASARE reads sales invoices (IESIRI_GEN); every other direction reads purchase
             // invoices (INTRARI_GEN) with net plus VAT as the value.
-            bool outDir=direction=="INCASARE"; string table=outDir?"IESIRI_GEN":"INTRARI_GEN"; rCol=outDir?"ID_IESGEN":"ID_INTRGEN"; bCol=outDir?"BO_IESGEN_ID":"BO_INTRGEN_ID";
+            bool outDir=direction=="INCASARE"; string table=outDir?"IESIRI_GEN":"INTRARI_GEN"; idCol=outDir?"ID_IESGEN":"ID_INTRGEN"; linkCol=outDir?"BO_IESGEN_ID":"BO_INTRGEN_ID";
             sumExpr=outDir?"I.VALOARE_PIES_TOT":"I.VALOARE_PINT_TOT+I.TVA_PINT_TOT";
             // Only sales invoices have BO receipts (CHITANTE) counted as already paid; purchases
             // get zero for that column.
-            boPaidExpr=outDir?$"COALESCE((SELECT SUM(C.VALOARE) FROM CHITANTE C WHERE C.ID_IESGEN=I.{rCol}),0)":"CAST(0 AS DECIMAL(18,2))";
+            boPaidExpr=outDir?$"COALESCE((SELECT SUM(C.VALOARE) FROM CHITANTE C WHERE C.ID_IESGEN=I.{idCol}),0)":"CAST(0 AS DECIMAL(18,2))";
             // Only confirmed PLATI acts in the same direction count toward the paid amount, even
             // when history shows other states in the details.
-            ownPaidExpr=$"COALESCE((SELECT SUM(A.VALOARE) FROM PLATI_ALOCARI A JOIN PLATI_DOCUMENTE D ON D.ID=A.DOCUMENT_ID JOIN PLATI_ACTE G ON G.ID=A.ACT_ID WHERE D.{bCol}=I.{rCol} AND G.SENS='{direction}' AND G.STARE='CONFIRMAT'),0)";
+            ownPaidExpr=$"COALESCE((SELECT SUM(A.VALOARE) FROM PLATI_ALOCARI A JOIN PLATI_DOCUMENTE D ON D.ID=A.DOCUMENT_ID JOIN PLATI_ACTE G ON G.ID=A.ACT_ID WHERE D.{linkCol}=I.{idCol} AND G.SENS='{direction}' AND G.STARE='CONFIRMAT'),0)";
             // For EUR the leading 1=0 excludes all BO invoices, so only manual EUR documents
             // appear. Unless archived is set, invoices whose PLATI document is archived are
             // hidden.
-            scope=$"{(currency=="EUR"?"1=0 AND ":"")}I.IS_VALID='da' AND T.SUBTIP='factura' AND T.TIP IN ({(outDir?"'iesire','storno'":"'intrare','retur'")}) AND {RBounds("I.DATA_DOC",ref start,ref end)}"+(archived?"":$" AND NOT EXISTS(SELECT 1 FROM PLATI_DOCUMENTE D WHERE D.{bCol}=I.{rCol} AND D.ARHIVAT=1)");
+            scope=$"{(currency=="EUR"?"1=0 AND ":"")}I.IS_VALID='da' AND T.SUBTIP='factura' AND T.TIP IN ({(outDir?"'iesire','storno'":"'intrare','retur'")}) AND {RBounds("I.DATA_DOC",ref start,ref end)}"+(archived?"":$" AND NOT EXISTS(SELECT 1 FROM PLATI_DOCUMENTE D WHERE D.{linkCol}=I.{idCol} AND D.ARHIVAT=1)");
             if(partner!=null)scope+=$" AND I.ID_PARTENER={partner.Value}";
             // Purchase invoices are kept only when they have no currency or their currency is RON.
             if(!outDir)scope+=" AND (I.ID_VALUTA IS NULL OR EXISTS(SELECT 1 FROM VALUTE V WHERE V.ID_VALUTA=I.ID_VALUTA AND V.PRESCURTARE='RON'))";
-            q=$"SELECT 'M' AS RAND,I.{rCol} AS CHEIE,P.NUME AS PARTENER,'{direction}' AS SENS,T.TIP AS TIP,I.SERIE_DOC AS SERIE,I.NUMAR_DOC AS NR,I.DATA_DOC AS DATA,I.SCADENTA_DOC AS SCADENTA,{sumExpr} AS VALOARE,{boPaidExpr} AS BO_PAID,{ownPaidExpr} AS OWN_PAID FROM {table} I LEFT JOIN PARTENERI P ON P.ID_PARTENER=I.ID_PARTENER JOIN TIPURI_DOCUMENT T ON T.ID_TIPDOC=I.ID_TIPDOC WHERE {scope} ORDER BY I.DATA_DOC,I.{rCol};\n";
-            q+=$"SELECT 'D' AS RAND,I.{rCol} AS CHEIE,CAST(G.ID AS VARCHAR(30)) AS REF,CASE WHEN G.SERIE='SOLD_INITIAL' AND G.TIP_ACT=7 THEN CAST('SOLD INITIAL' AS VARCHAR(100) CHARACTER SET UTF8) ELSE CAST(TA.DENUMIRE AS VARCHAR(100) CHARACTER SET UTF8) END AS TIP,G.SERIE,G.NUMAR AS NR,G.DATA_ACT AS DATA,A.VALOARE,G.STARE FROM PLATI_ALOCARI A JOIN PLATI_DOCUMENTE D ON D.ID=A.DOCUMENT_ID JOIN PLATI_ACTE G ON G.ID=A.ACT_ID JOIN PLATI_TIP_ACT TA ON TA.ID=G.TIP_ACT JOIN {table} I ON I.{rCol}=D.{bCol} JOIN TIPURI_DOCUMENT T ON T.ID_TIPDOC=I.ID_TIPDOC WHERE {scope} AND G.SENS='{direction}'"+(history?"":" AND G.STARE='CONFIRMAT'")+$" ORDER BY I.{rCol},G.DATA_ACT,G.ID;\n";
+            q=$"SELECT 'M' AS RAND,I.{idCol} AS CHEIE,P.NUME AS PARTENER,'{direction}' AS SENS,T.TIP AS TIP,I.SERIE_DOC AS SERIE,I.NUMAR_DOC AS NR,I.DATA_DOC AS DATA,I.SCADENTA_DOC AS SCADENTA,{sumExpr} AS VALOARE,{boPaidExpr} AS BO_PAID,{ownPaidExpr} AS OWN_PAID FROM {table} I LEFT JOIN PARTENERI P ON P.ID_PARTENER=I.ID_PARTENER JOIN TIPURI_DOCUMENT T ON T.ID_TIPDOC=I.ID_TIPDOC WHERE {scope} ORDER BY I.DATA_DOC,I.{idCol};\n";
+            q+=$"SELECT 'D' AS RAND,I.{idCol} AS CHEIE,CAST(G.ID AS VARCHAR(30)) AS REF,CASE WHEN G.SERIE='SOLD_INITIAL' AND G.TIP_ACT=7 THEN CAST('SOLD INITIAL' AS VARCHAR(100) CHARACTER SET UTF8) ELSE CAST(TA.DENUMIRE AS VARCHAR(100) CHARACTER SET UTF8) END AS TIP,G.SERIE,G.NUMAR AS NR,G.DATA_ACT AS DATA,A.VALOARE,G.STARE FROM PLATI_ALOCARI A JOIN PLATI_DOCUMENTE D ON D.ID=A.DOCUMENT_ID JOIN PLATI_ACTE G ON G.ID=A.ACT_ID JOIN PLATI_TIP_ACT TA ON TA.ID=G.TIP_ACT JOIN {table} I ON I.{idCol}=D.{linkCol} JOIN TIPURI_DOCUMENT T ON T.ID_TIPDOC=I.ID_TIPDOC WHERE {scope} AND G.SENS='{direction}'"+(history?"":" AND G.STARE='CONFIRMAT'")+$" ORDER BY I.{idCol},G.DATA_ACT,G.ID;\n";
             // BO receipt lines are tagged B; the loop below prefixes their reference with CH BO.
-            if(outDir)q+=$"SELECT 'B' AS RAND,I.{rCol} AS CHEIE,CAST(C.ID_CHITANTA AS VARCHAR(30)) AS REF,'CH BO' AS TIP,C.SERIE,C.NUMAR AS NR,C.DATA,C.VALOARE,'BO' AS STARE FROM CHITANTE C JOIN {table} I ON I.{rCol}=C.ID_IESGEN JOIN TIPURI_DOCUMENT T ON T.ID_TIPDOC=I.ID_TIPDOC WHERE {scope} ORDER BY I.{rCol},C.DATA,C.ID_CHITANTA;\n";
+            if(outDir)q+=$"SELECT 'B' AS RAND,I.{idCol} AS CHEIE,CAST(C.ID_CHITANTA AS VARCHAR(30)) AS REF,'CH BO' AS TIP,C.SERIE,C.NUMAR AS NR,C.DATA,C.VALOARE,'BO' AS STARE FROM CHITANTE C JOIN {table} I ON I.{idCol}=C.ID_IESGEN JOIN TIPURI_DOCUMENT T ON T.ID_TIPDOC=I.ID_TIPDOC WHERE {scope} ORDER BY I.{idCol},C.DATA,C.ID_CHITANTA;\n";
             // Manual documents filter on their own currency. Excluded ones appear only with
             // history, and then get the ANULAT state.
             string dscope=$"D.MONEDA={Q(currency)} AND D.SURSA='MANUAL' AND D.TIP IN ({(outDir?"'iesire','storno'":"'intrare','retur'")}) AND {RBounds("D.DATA_DOC",ref start,ref end)}"+(history?"":" AND D.EXCLUS=0")+(archived?"":" AND D.ARHIVAT=0");
@@ -161,11 +161,11 @@ internal sealed partial class PaymentRepository
         // master totals and detail rows agree.
         var rows=await Run(ReadStart.Replace("READ ONLY;","READ ONLY ISOLATION LEVEL SNAPSHOT;")+q+"ROLLBACK;\nQUIT;\n");
         // Rows without a RAND value are skipped.
-        foreach(var r in rows){if(!r.TryGetValue("RAND",out var k))continue; long key=long.Parse(r["CHEIE"]);
+        foreach(var r in rows){if(!r.TryGetValue("RAND",out var tag))continue; long key=long.Parse(r["CHEIE"]);
             // Rest is value minus BO paid minus PLATI paid: 1000 − 300 − 200 gives 500. Orders
             // always get 0. In the document report, a negative key marks a manual document.
-            if(k=="M"){decimal val=wb(r,"VALOARE"),b=wb(r,"BO_PAID"),o=wb(r,"OWN_PAID"); master.Rows.Add(key,wa(r,"PARTENER"),wa(r,"SENS"),wa(r,"TIP"),wa(r,"SERIE"),wa(r,"NR"),wc(r,"DATA"),wc(r,"SCADENTA"),val,b,o,kind==DetailedReportKind.Orders?0m:val-b-o,kind==DetailedReportKind.Documents?(key<0?(wa(r,"EXCLUS")=="1"?"ANULAT":"MANUAL"):"BO"):kind==DetailedReportKind.Orders?(wa(r,"ANULAT")=="1"?"ANULAT":"ACTIV"):wa(r,"STARE"),currency);}
-            else details.Rows.Add(key,(k=="B"?"CH BO ":"")+wa(r,"REF"),wa(r,"TIP"),wa(r,"SERIE"),wa(r,"NR"),wc(r,"DATA"),wb(r,"VALOARE"),wa(r,"STARE"));
+            if(tag=="M"){decimal val=wb(r,"VALOARE"),boPaid=wb(r,"BO_PAID"),ownPaid=wb(r,"OWN_PAID"); master.Rows.Add(key,wa(r,"PARTENER"),wa(r,"SENS"),wa(r,"TIP"),wa(r,"SERIE"),wa(r,"NR"),wc(r,"DATA"),wc(r,"SCADENTA"),val,boPaid,ownPaid,kind==DetailedReportKind.Orders?0m:val-boPaid-ownPaid,kind==DetailedReportKind.Documents?(key<0?(wa(r,"EXCLUS")=="1"?"ANULAT":"MANUAL"):"BO"):kind==DetailedReportKind.Orders?(wa(r,"ANULAT")=="1"?"ANULAT":"ACTIV"):wa(r,"STARE"),currency);}
+            else details.Rows.Add(key,(tag=="B"?"CH BO ":"")+wa(r,"REF"),wa(r,"TIP"),wa(r,"SERIE"),wa(r,"NR"),wc(r,"DATA"),wb(r,"VALOARE"),wa(r,"STARE"));
         }
         string note=kind==DetailedReportKind.Documents?"Perioada dupa data facturii; detaliile includ toate datele actelor asociate. BO si PLATI confirmat sunt separate.":kind==DetailedReportKind.DueInstruments?"Perioada dupa scadenta CEC/BO. Suma actului se totalizeaza o singura data.":kind==DetailedReportKind.Payments||kind==DetailedReportKind.Advances?"Perioada dupa data actului. Rest reprezinta suma nealocata, nu o a doua plata.":"Perioada dupa data dispozitiei. Incasare si plata sunt selectabile separat.";
         return new ReportSnapshot(master,details,"Moneda: "+currency+". "+note);
