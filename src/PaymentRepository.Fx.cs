@@ -121,12 +121,12 @@ internal sealed partial class PaymentRepository
 					// Each account's ledger must hold only its own currency: ±21 on EUR and
 					// ±512.35 on RON, negative for PLATA. The variable is true when either sum
 					// differs.
-					bool ledger = (await Movements(eur)).Sum((LedgerMovement x) => x.Signed) != (direction == "PLATA" ? (-21m) : 21m);
-					if (!ledger)
+					bool ledgerMixed = (await Movements(eur)).Sum((LedgerMovement x) => x.Signed) != (direction == "PLATA" ? (-21m) : 21m);
+					if (!ledgerMixed)
 					{
-						ledger = (await Movements(ron)).Sum((LedgerMovement x) => x.Signed) != ((direction == "PLATA") ? (-512.35m) : 512.35m);
+						ledgerMixed = (await Movements(ron)).Sum((LedgerMovement x) => x.Signed) != ((direction == "PLATA") ? (-512.35m) : 512.35m);
 					}
-					if (ledger)
+					if (ledgerMixed)
 					{
 						throw new Exception("FX native ledgers mixed currencies.");
 					}

@@ -264,15 +264,15 @@ internal sealed partial class PaymentRepository
         // A snapshot keeps both selects on the same data.
         foreach (var r in await Run(ReadStart.Replace("READ ONLY;", "READ ONLY ISOLATION LEVEL SNAPSHOT;") + sql + "ROLLBACK;\nQUIT;\n"))
         {
-            long id = long.Parse(r["ID"]); decimal v = decimal.Parse(r["VALOARE"], CultureInfo.InvariantCulture);
+            long id = long.Parse(r["ID"]); decimal value = decimal.Parse(r["VALOARE"], CultureInfo.InvariantCulture);
             if (r["RAND"] == "M")
             {
-                decimal a = decimal.Parse(r["ASOCIAT"], CultureInfo.InvariantCulture);
+                decimal linked = decimal.Parse(r["ASOCIAT"], CultureInfo.InvariantCulture);
                 // BO_rendezett is always 0. For value 1190 and linked 500, Rest is 690 and the
                 // state PARTIAL; 0 linked gives NEINCHIS and full value INCHIS.
-                master.Rows.Add(id, Value(r, "NUME"), "PLATA", aviz ? "aviz" : "factura", Value(r, "SERIE_DOC"), Value(r, "NUMAR_DOC"), Date(r, "DATA_DOC"), Date(r, "SCADENTA_DOC"), v, 0m, a, v - a, a == 0 ? "NEINCHIS" : a == v ? "INCHIS" : "PARTIAL", "RON");
+                master.Rows.Add(id, Value(r, "NUME"), "PLATA", aviz ? "aviz" : "factura", Value(r, "SERIE_DOC"), Value(r, "NUMAR_DOC"), Date(r, "DATA_DOC"), Date(r, "SCADENTA_DOC"), value, 0m, linked, value - linked, linked == 0 ? "NEINCHIS" : linked == value ? "INCHIS" : "PARTIAL", "RON");
             }
-            else detail.Rows.Add(id, Value(r, "REF"), aviz ? "factura" : "aviz", Value(r, "SERIE"), Value(r, "NUMAR"), Date(r, "DATA_DOC"), v, "ASOCIERE");
+            else detail.Rows.Add(id, Value(r, "REF"), aviz ? "factura" : "aviz", Value(r, "SERIE"), Value(r, "NUMAR"), Date(r, "DATA_DOC"), value, "ASOCIERE");
         }
         return new(master, detail, description);
     }
