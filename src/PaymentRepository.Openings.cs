@@ -48,11 +48,11 @@ if(start.Date<=new DateTime(1900,1,1)||item.ReferenceDate>=start.Date||item.Bala
 // The act is dated the day before start and allocates the whole balance to the single invoice. Its
 // number is "BO:" plus the id, or "MANUAL:" plus the absolute id, which gives the duplicate check
 // below a stable key.
-var x=item.Invoice;var req=new PaymentRequest(x.Partner,7,OpeningSeries,(x.Id>0?"BO:":"MANUAL:")+Math.Abs(x.Id),start.Date.AddDays(-1),start.Date.AddDays(-1),item.Balance,"SOLD INITIAL / "+start.ToString("yyyy-MM-dd"),"","","","",true,new(){new(x.Id,x.Value,item.Balance,x.Currency)},null,item.Direction,null,x.Currency);
+var invoice=item.Invoice;var req=new PaymentRequest(invoice.Partner,7,OpeningSeries,(invoice.Id>0?"BO:":"MANUAL:")+Math.Abs(invoice.Id),start.Date.AddDays(-1),start.Date.AddDays(-1),item.Balance,"SOLD INITIAL / "+start.ToString("yyyy-MM-dd"),"","","","",true,new(){new(invoice.Id,invoice.Value,item.Balance,invoice.Currency)},null,item.Direction,null,invoice.Currency);
 // Picks the date column that the preview compared: DATA_REC for manual incoming, DATA_DOC for
 // manual outgoing, DATA for BO incoming and DATA_DOC for BO outgoing.
-var script=BuildSave(req,false);var reference=x.Id<0?"DATA_REC":item.Direction=="PLATA"?"DATA":"DATA_DOC";if(item.Direction=="INCASARE"&&x.Id<0)reference="DATA_DOC";
-var source=x.Id<0?$"PLATI_DOCUMENTE WHERE ID={-x.Id}":item.Direction=="PLATA"?$"INTRARI_GEN WHERE ID_INTRGEN={x.Id}":$"IESIRI_GEN WHERE ID_IESGEN={x.Id}";
+var script=BuildSave(req,false);var reference=invoice.Id<0?"DATA_REC":item.Direction=="PLATA"?"DATA":"DATA_DOC";if(item.Direction=="INCASARE"&&invoice.Id<0)reference="DATA_DOC";
+var source=invoice.Id<0?$"PLATI_DOCUMENTE WHERE ID={-invoice.Id}":item.Direction=="PLATA"?$"INTRARI_GEN WHERE ID_INTRGEN={invoice.Id}":$"IESIRI_GEN WHERE ID_IESGEN={invoice.Id}";
 // Runs inside the save transaction. It checks that the document date still matches the preview and
 // lies before start, that this invoice has no opening act yet, and that any stored start date
 // equals this one. It then records the start date.

@@ -147,7 +147,7 @@ internal sealed partial class PaymentRepository
         {
             // DefaultIfEmpty(0) turns an empty list into "IN(0)", so the cleanup SQL stays valid
             // when no account was created.
-            var values = string.Join(",", ids.DefaultIfEmpty(0));
+            var accountList = string.Join(",", ids.DefaultIfEmpty(0));
             // Cleanup runs in one snapshot transaction that first bumps lock row 1. Audit rows and
             // CASH.ORDER.<id>. settings are deleted before the orders, because their subqueries
             // look up orders by CONT_ID. Orders go before accounts. The rate key and its
@@ -156,9 +156,9 @@ internal sealed partial class PaymentRepository
             await Run("SET BAIL ON;\nSET AUTODDL OFF;\nROLLBACK;\n" +
 "SET TRANSACTION READ WRITE WAIT ISOLATION LEVEL SNAPSHOT;\n" +
 "UPDATE PLATI_LOCKS SET REVIZIE=REVIZIE+1 WHERE ID=1;\n" +
-$"DELETE FROM PLATI_AUDIT WHERE (OBIECT='PLATI_DISPOZITII' AND OBIECT_ID IN(SELECT ID FROM PLATI_DISPOZITII WHERE CONT_ID IN({values}))) OR (OBIECT='PLATI_CONTURI' AND OBIECT_ID IN({values}));" +
-$"\nDELETE FROM PLATI_SETARI WHERE EXISTS(SELECT 1 FROM PLATI_DISPOZITII D WHERE D.CONT_ID IN({values}) AND PLATI_SETARI.CHEIE STARTING WITH 'CASH.ORDER.'||CAST(D.ID AS VARCHAR(20))||'.');" +
-$"DELETE FROM PLATI_DISPOZITII WHERE CONT_ID IN({values});\nDELETE FROM PLATI_CONTURI WHERE ID IN({values});" +
+$"DELETE FROM PLATI_AUDIT WHERE (OBIECT='PLATI_DISPOZITII' AND OBIECT_ID IN(SELECT ID FROM PLATI_DISPOZITII WHERE CONT_ID IN({accountList}))) OR (OBIECT='PLATI_CONTURI' AND OBIECT_ID IN({accountList}));" +
+$"\nDELETE FROM PLATI_SETARI WHERE EXISTS(SELECT 1 FROM PLATI_DISPOZITII D WHERE D.CONT_ID IN({accountList}) AND PLATI_SETARI.CHEIE STARTING WITH 'CASH.ORDER.'||CAST(D.ID AS VARCHAR(20))||'.');" +
+$"DELETE FROM PLATI_DISPOZITII WHERE CONT_ID IN({accountList});\nDELETE FROM PLATI_CONTURI WHERE ID IN({accountList});" +
 (!oldSettings.ContainsKey(rateKey) ? $"DELETE FROM PLATI_SETARI WHERE CHEIE={Q(rateKey)};DELETE FROM PLATI_AUDIT WHERE OBIECT='PLATI_SETARI' AND ACTIUNE='LIMITA_NUMERAR' AND ID>{auditBefore} AND DETALII STARTING WITH {Q(rateKey)};" : "") + "\nCOMMIT;\nQUIT;\n");
         }
     }
