@@ -62,15 +62,15 @@ sealed partial class PaymentRepository
     static string CashIn(string a) => $"(({a}.SENS='INCASARE' AND {a}.VALOARE>0) OR ({a}.SENS='PLATA' AND {a}.VALOARE<0))";
     string CashCheckSql(DateTime date, decimal amount, string currency, bool payout, string category, string identity, string partner, long excludeAct = 0, string purpose = "GOODS", bool refund = false)
     {
-        var d = $"DATE '{date:yyyy-MM-dd}'";
-        var rate = currency == "RON" ? "1" : CashRate(d);
+        var day = $"DATE '{date:yyyy-MM-dd}'";
+        var rate = currency == "RON" ? "1" : CashRate(day);
         // The new amount is always counted as positive RON, whatever its sign.
         var added = $"CAST({N(Math.Abs(amount))}*({rate}) AS DECIMAL(18,2))";
         // excludeAct stops an act that is being re-saved from counting against itself. The default
         // of 0 excludes nothing.
-        var actCond = $"G.STARE='CONFIRMAT' AND G.TIP_ACT=1 AND G.ID<>{excludeAct} AND G.DATA_ACT={d} AND {(payout ? CashOut("G") : CashIn("G"))}";
-        var orderCond = $"D.ANULAT=0 AND C.TIP_CONT='CASA' AND D.DATA_ACT={d} AND D.SENS='{(payout ? "PLATA" : "INCASARE")}'";
-        var receiptCond = $"{BoCashReceipt("B")} AND B.DATA={d} AND B.VALOARE{(payout ? "<" : ">")}0";
+        var actCond = $"G.STARE='CONFIRMAT' AND G.TIP_ACT=1 AND G.ID<>{excludeAct} AND G.DATA_ACT={day} AND {(payout ? CashOut("G") : CashIn("G"))}";
+        var orderCond = $"D.ANULAT=0 AND C.TIP_CONT='CASA' AND D.DATA_ACT={day} AND D.SENS='{(payout ? "PLATA" : "INCASARE")}'";
+        var receiptCond = $"{BoCashReceipt("B")} AND B.DATA={day} AND B.VALOARE{(payout ? "<" : ">")}0";
         var kind = category;
         // For ADVANCE the advance limit applies. Otherwise the first match wins: PF partner,
         // cash-and-carry partner on a payout, a company set to CASHCARRY on a receipt, then the
