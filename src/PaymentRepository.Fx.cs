@@ -261,8 +261,8 @@ internal sealed partial class PaymentRepository
 				}
 				// Types 3 and 4 (CEC, bilet la ordin) must reject the refund as a EUR act.
 				int[] types = new int[2] { 3, 4 };
-				cs outer = new cs { bhc = this, refund = refund };
-				outer.bhh = outer;
+				RefundOuterScope outer = new RefundOuterScope { Repository = this, refund = refund };
+				outer.Self = outer;
 				for (int k = 0; k < types.Length; k++)
 				{
 					await AssertFxInvalid(new RefundScope { type = types[k], Outer = outer }.SaveRefundAsync, "CEC/BO");

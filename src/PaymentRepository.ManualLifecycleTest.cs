@@ -27,7 +27,7 @@ internal sealed partial class PaymentRepository
                 // example, retur gives incoming true, factor -1 and role PLATA.
                 int sign = type is "retur" or "storno" ? -1 : 1; decimal factor = sign; string role = incoming ? "PLATA" : "INCASARE";
                 var d = new ManualInvoice(0, 1, 1, "TEST", type, "TEST", Guid.NewGuid().ToString("N"), DateTime.Today, DateTime.Today, DateTime.Today, 100m * factor, 21m * factor, "O'Brien / arvíztűrő", false, false, "RON");
-                long id = await SaveManual(d); ids.Add(id); var scope = new dh { bjh = this, id = id };
+                long id = await SaveManual(d); ids.Add(id); var scope = new ManualScope { Repository = this, id = id };
                 // Saving the same unsaved invoice (Id 0) again must be rejected as a duplicate.
                 await Expect(() => SaveManual(d), "Duplicate manual invoice");
                 d = d with { Id = id };
@@ -35,7 +35,7 @@ internal sealed partial class PaymentRepository
                 await SaveManual(d with { Note = "Modified" }); await Expect(() => SaveManual(d), "changed");
                 d = d with { Revision = 2 };
                 // The source total is base plus VAT: (100 + 21) × factor, so retur must read -121.
-                decimal sourceTotal = incoming ? (await new BoReader(Database, User, Password).Load()).Single(scope.bjk).Value : (await Outgoing()).Single(scope.bjl).Value;
+                decimal sourceTotal = incoming ? (await new BoReader(Database, User, Password).Load()).Single(scope.IsIncomingInvoice).Value : (await Outgoing()).Single(scope.IsOutgoingInvoice).Value;
                 if (sourceTotal != 121m * factor) throw new Exception("Manual invoice source total incorrect.");
                 // Only negative incoming invoices use kind 7 with amount 0. Every other case uses
                 // an amount equal to factor.

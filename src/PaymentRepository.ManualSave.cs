@@ -38,19 +38,19 @@ ss=s; ss.AppendLine($"INSERT INTO PLATI_AUDIT(UTILIZATOR,OBIECT,OBIECT_ID,ACTIUN
 var r=(await Run(s.ToString())).Single(x=>x.ContainsKey("NEW_ID")); return long.Parse(r["NEW_ID"]);
 }
 
-private sealed partial class dh {
+private sealed partial class ManualScope {
 /// <summary>
 /// Adds 1 to every line's ExpectedValue before a confirmed save.
 /// </summary>
-internal Task SaveConfirmedWithRaisedExpectation()=>bjh.Save(request with{Confirm=true,Lines=request.Lines.Select(x=>x with{ExpectedValue=x.ExpectedValue+1}).ToList()},true,0,0,false);internal bool HasRequestNumber(Dictionary<string,string>x)=>x["NUMAR"]==request.Number;
-internal async Task SaveInvoice(){await bjh.SaveManual(d);}
+internal Task SaveConfirmedWithRaisedExpectation()=>Repository.Save(request with{Confirm=true,Lines=request.Lines.Select(x=>x with{ExpectedValue=x.ExpectedValue+1}).ToList()},true,0,0,false);internal bool HasRequestNumber(Dictionary<string,string>x)=>x["NUMAR"]==request.Number;
+internal async Task SaveInvoice(){await Repository.SaveManual(d);}
 /// <summary>
 /// Manual documents appear in payment lines under the negated id.
 /// </summary>
-internal bool IsManualLine(PaymentLine x)=>x.DocumentId==-id;internal Task SaveLoadedWithoutLines()=>bjh.Save(loaded.Request with{Lines=new()},false,act,3,true);
-internal bool IsManualRow(DataRow x)=>(long)x["Cheie"]==-id;internal bool IsManualKeyRow(DataRow x)=>(long)x["Cheie"]==-id;internal Task ExcludeInvoice()=>bjh.ExcludeManual(d);
-internal async Task SaveInvoiceAgain(){await bjh.SaveManual(d);}
-internal Task SaveConfirmed()=>bjh.Save(request with{Confirm=true},true,0,0,false);
+internal bool IsManualLine(PaymentLine x)=>x.DocumentId==-id;internal Task SaveLoadedWithoutLines()=>Repository.Save(loaded.Request with{Lines=new()},false,act,3,true);
+internal bool IsManualRow(DataRow x)=>(long)x["Cheie"]==-id;internal bool IsManualKeyRow(DataRow x)=>(long)x["Cheie"]==-id;internal Task ExcludeInvoice()=>Repository.ExcludeManual(d);
+internal async Task SaveInvoiceAgain(){await Repository.SaveManual(d);}
+internal Task SaveConfirmed()=>Repository.Save(request with{Confirm=true},true,0,0,false);
 }
 
 /// <summary>

@@ -12,33 +12,33 @@ namespace Plati;
 
 internal sealed partial class PaymentRepository
 {
-    private sealed partial class cu
+    private sealed partial class RecordScope
     {
         public long id;
 
         /// <summary>
         /// Pending lists hold the negated id, so record 42 matches a document whose Id is -42.
         /// </summary>
-        internal bool bhx(Document x) => x.Id == -id;
+        internal bool IsPendingDocument(Document x) => x.Id == -id;
 
-        internal bool bhy(ArchiveDocument x) => x.Id == id;
+        internal bool IsArchivedDocument(ArchiveDocument x) => x.Id == id;
 
-        internal bool bhz(Document x) => x.Id == -id;
+        internal bool IsPendingDocumentAgain(Document x) => x.Id == -id;
     }
 
-    private sealed class cs { public cs bhh = null!; public PaymentRepository bhc = null!; public PaymentRequest refund = null!; }
+    private sealed class RefundOuterScope { public RefundOuterScope Self = null!; public PaymentRepository Repository = null!; public PaymentRequest refund = null!; }
 
     private sealed class RefundScope
     {
         public int type;
 
-        public cs Outer;
+        public RefundOuterScope Outer;
 
         /// <summary>
         /// Saves a copy of the refund and leaves Outer.refund unchanged; the copy has its currency
         /// set to EUR, its exchange rate cleared and its type taken from this scope.
         /// </summary>
-        internal Task SaveRefundAsync() => Outer.bhh.bhc.Save(Outer.refund with
+        internal Task SaveRefundAsync() => Outer.Self.Repository.Save(Outer.refund with
         {
             Currency = "EUR", ExchangeRate = null, Type = type, Amount = -121
         }, true, 0L, 0, false);
@@ -145,7 +145,7 @@ internal sealed partial class PaymentRepository
         }
     }
 
-    private sealed partial class dh
+    private sealed partial class ManualScope
     {
         public ManualInvoice d;
 
@@ -157,10 +157,10 @@ internal sealed partial class PaymentRepository
 
         public long act;
 
-        public PaymentRepository bjh;
+        public PaymentRepository Repository;
 
-        internal bool bjk(Document x) => x.Id == -id;
+        internal bool IsIncomingInvoice(Document x) => x.Id == -id;
 
-        internal bool bjl(OutgoingDocument x) => x.Id == -id;
+        internal bool IsOutgoingInvoice(OutgoingDocument x) => x.Id == -id;
     }
 }
