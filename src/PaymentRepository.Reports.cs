@@ -95,13 +95,13 @@ internal sealed partial class PaymentRepository
         var _=DirectionSql(direction); if(start.Date>end.Date)throw new Exception("Interval invalid.");
         var master=new DataTable();var details=new DataTable();
         // Both tables share the long Cheie column, which links each detail row to its master row.
-        foreach(var t in new[]{master,details})vz(t,"Cheie",typeof(long));
-        foreach(var c in new[]{"Partener","Sens","Tip","Serie","Numar"})vz(master,c,typeof(string));
-        vz(master,"Data",typeof(DateTime));vz(master,"Scadenta",typeof(DateTime));
-        foreach(var c in new[]{"Valoare","BO_rendezett","PLATI_rendezett","Rest"})vz(master,c,typeof(decimal));
-        vz(master,"Stare",typeof(string));vz(master,"Moneda",typeof(string));
-        foreach(var c in new[]{"Referinta","Tip","Serie","Numar"})vz(details,c,typeof(string));
-        vz(details,"Data",typeof(DateTime));vz(details,"Valoare",typeof(decimal));vz(details,"Stare",typeof(string));
+        foreach(var t in new[]{master,details})t.Columns.Add("Cheie",typeof(long));
+        foreach(var c in new[]{"Partener","Sens","Tip","Serie","Numar"})master.Columns.Add(c,typeof(string));
+        master.Columns.Add("Data",typeof(DateTime));master.Columns.Add("Scadenta",typeof(DateTime));
+        foreach(var c in new[]{"Valoare","BO_rendezett","PLATI_rendezett","Rest"})master.Columns.Add(c,typeof(decimal));
+        master.Columns.Add("Stare",typeof(string));master.Columns.Add("Moneda",typeof(string));
+        foreach(var c in new[]{"Referinta","Tip","Serie","Numar"})details.Columns.Add(c,typeof(string));
+        details.Columns.Add("Data",typeof(DateTime));details.Columns.Add("Valoare",typeof(decimal));details.Columns.Add("Stare",typeof(string));
         string q,idCol,linkCol,sumExpr,boPaidExpr,ownPaidExpr,scope;
         // Document report: BO invoices use their own IDs as keys, and manual PLATI documents use
         // negated IDs, so both kinds can sit in one master table without key clashes.
@@ -164,8 +164,8 @@ internal sealed partial class PaymentRepository
         foreach(var r in rows){if(!r.TryGetValue("RAND",out var tag))continue; long key=long.Parse(r["CHEIE"]);
             // Rest is value minus BO paid minus PLATI paid: 1000 − 300 − 200 gives 500. Orders
             // always get 0. In the document report, a negative key marks a manual document.
-            if(tag=="M"){decimal val=wb(r,"VALOARE"),boPaid=wb(r,"BO_PAID"),ownPaid=wb(r,"OWN_PAID"); master.Rows.Add(key,wa(r,"PARTENER"),wa(r,"SENS"),wa(r,"TIP"),wa(r,"SERIE"),wa(r,"NR"),wc(r,"DATA"),wc(r,"SCADENTA"),val,boPaid,ownPaid,kind==DetailedReportKind.Orders?0m:val-boPaid-ownPaid,kind==DetailedReportKind.Documents?(key<0?(wa(r,"EXCLUS")=="1"?"ANULAT":"MANUAL"):"BO"):kind==DetailedReportKind.Orders?(wa(r,"ANULAT")=="1"?"ANULAT":"ACTIV"):wa(r,"STARE"),currency);}
-            else details.Rows.Add(key,(tag=="B"?"CH BO ":"")+wa(r,"REF"),wa(r,"TIP"),wa(r,"SERIE"),wa(r,"NR"),wc(r,"DATA"),wb(r,"VALOARE"),wa(r,"STARE"));
+            if(tag=="M"){decimal val=DecimalValue(r,"VALOARE"),boPaid=DecimalValue(r,"BO_PAID"),ownPaid=DecimalValue(r,"OWN_PAID"); master.Rows.Add(key,Value(r,"PARTENER"),Value(r,"SENS"),Value(r,"TIP"),Value(r,"SERIE"),Value(r,"NR"),Date(r,"DATA"),Date(r,"SCADENTA"),val,boPaid,ownPaid,kind==DetailedReportKind.Orders?0m:val-boPaid-ownPaid,kind==DetailedReportKind.Documents?(key<0?(Value(r,"EXCLUS")=="1"?"ANULAT":"MANUAL"):"BO"):kind==DetailedReportKind.Orders?(Value(r,"ANULAT")=="1"?"ANULAT":"ACTIV"):Value(r,"STARE"),currency);}
+            else details.Rows.Add(key,(tag=="B"?"CH BO ":"")+Value(r,"REF"),Value(r,"TIP"),Value(r,"SERIE"),Value(r,"NR"),Date(r,"DATA"),DecimalValue(r,"VALOARE"),Value(r,"STARE"));
         }
         string note=kind==DetailedReportKind.Documents?"Perioada dupa data facturii; detaliile includ toate datele actelor asociate. BO si PLATI confirmat sunt separate.":kind==DetailedReportKind.DueInstruments?"Perioada dupa scadenta CEC/BO. Suma actului se totalizeaza o singura data.":kind==DetailedReportKind.Payments||kind==DetailedReportKind.Advances?"Perioada dupa data actului. Rest reprezinta suma nealocata, nu o a doua plata.":"Perioada dupa data dispozitiei. Incasare si plata sunt selectabile separat.";
         return new ReportSnapshot(master,details,"Moneda: "+currency+". "+note);

@@ -110,13 +110,10 @@ sealed partial class PaymentRepository
  /// culture. BETWEEN includes both ends.
  /// </summary>
  static string RBounds(string field,ref DateTime start,ref DateTime end)=>$"{field} BETWEEN DATE '{start:yyyy-MM-dd}' AND DATE '{end:yyyy-MM-dd}'";
- internal static void vz(System.Data.DataTable table,string name,Type type){table.Columns.Add(name,type);}
- internal static string wa(Dictionary<string,string>x,string key)=>x.GetValueOrDefault(key,"")=="<null>"?"":x.GetValueOrDefault(key,"");
  /// <summary>
  /// Empty, "&lt;null&gt;" or unparseable text yields 0.
  /// </summary>
- internal static decimal wb(Dictionary<string,string>x,string key)=>decimal.TryParse(wa(x,key),System.Globalization.NumberStyles.Number,System.Globalization.CultureInfo.InvariantCulture,out var value)?value:0;
- internal static object wc(Dictionary<string,string>x,string key)=>DateTime.TryParse(wa(x,key),System.Globalization.CultureInfo.InvariantCulture,out var date)?date:DBNull.Value;
+ internal static decimal DecimalValue(Dictionary<string,string>x,string key)=>decimal.TryParse(Value(x,key),System.Globalization.NumberStyles.Number,System.Globalization.CultureInfo.InvariantCulture,out var value)?value:0;
  internal static async Task AssertFxInvalid(Func<Task>action,string message)
  {try{await action();}catch(Exception x)when(x.Message.Contains(message)){return;}throw new("Expected FX rejection: "+message);}
  internal static string Field(Dictionary<string,string>x,string k)=>x.GetValueOrDefault(k,"")=="<null>"?"":x.GetValueOrDefault(k,"");
