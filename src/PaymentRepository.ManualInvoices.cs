@@ -111,7 +111,7 @@ sealed partial class PaymentRepository
                 // repeated runs from colliding with earlier invoices.
                 var d = new ManualInvoice(0, 1, 1, "TEST", type, "TEST", Guid.NewGuid().ToString("N"), DateTime.Today, DateTime.Today, DateTime.Today, 100 * sign, 21 * sign, "Archive test", false, false, "RON");
                 long doc = await SaveManual(d); docs.Add(doc); var scope = new DocumentScope { Acts = actScope, doc = doc, d = d };
-                await wi(scope.ArchiveDocumentAsync, "fully settled");
+                await Expect(scope.ArchiveDocumentAsync, "fully settled");
                 var payment = new List<PaymentLine> { new(-doc, 121 * sign, 121 * sign, "RON") };
                 decimal paymentSum = 121 * sign; int paymentType = 1;
                 // A retur of -121 is paired with a new positive intrare of 121 in the same act.
@@ -128,7 +128,7 @@ sealed partial class PaymentRepository
                 // number. Archiving must still be refused while the draft references the document.
                 long draft = await SaveAct(request);
                 long confirmed = await SaveAct(request with { Number = Guid.NewGuid().ToString("N"), Confirm = true });
-                scope.confirmed = confirmed; await wi(scope.ArchiveDocumentAgainAsync, "draft");
+                scope.confirmed = confirmed; await Expect(scope.ArchiveDocumentAgainAsync, "draft");
                 // The draft is excluded before archiving, so only the confirmed act still
                 // references the document.
                 await CancelAct(draft, direction);
@@ -138,22 +138,22 @@ sealed partial class PaymentRepository
                 // Once archived, the invoice must be missing from the manual list and from the
                 // active report but present when the archive flag of DetailedReport is true.
                 if (await IsListed(doc, incoming)) throw new Exception("Archived manual invoice visible.");
-                await wi(scope.ArchiveBefore, "Document changed");
+                await Expect(scope.ArchiveBefore, "Document changed");
                 if ((await DetailedReport(DetailedReportKind.Documents, direction, DateTime.Today, DateTime.Today, false, false)).Master.Rows.Cast<DataRow>().Any(scope.IsPendingRow)) throw new Exception("Archived manual invoice in active report.");
                 if (!(await DetailedReport(DetailedReportKind.Documents, direction, DateTime.Today, DateTime.Today, false, true)).Master.Rows.Cast<DataRow>().Any(scope.IsPendingRowAgain)) throw new Exception("Archive report omitted manual invoice.");
                 var paymentRow = (await List(1, direction)).Single(scope.IsConfirmedPayment); scope.payment = paymentRow;
                 // While the document is archived, cancelling its act and editing it are refused.
-                await wi(scope.CancelConfirmed, type == "retur" ? "Restore linked" : "Payment changed");
-                await wi(scope.UpdateInvoiceAsync, "changed");
+                await Expect(scope.CancelConfirmed, type == "retur" ? "Restore linked" : "Payment changed");
+                await Expect(scope.UpdateInvoiceAsync, "changed");
                 // The state is read again instead of reusing before, because the earlier
                 // SetArchived changed the document.
                 var refreshed = await FindArchived(doc); await SetArchived(refreshed, false);
                 if (!await IsListed(doc, incoming)) throw new Exception("Restored manual invoice absent.");
-                await wi(scope.ArchiveBeforeAgain, "Document changed");
+                await Expect(scope.ArchiveBeforeAgain, "Document changed");
                 // Once the confirmed act is cancelled the invoice is unpaid again, so archiving is refused;
                 // the cleanup below can delete it.
                 await CancelAct(confirmed, direction);
-                await wi(scope.ArchiveDocumentFinalAsync, "fully settled");
+                await Expect(scope.ArchiveDocumentFinalAsync, "fully settled");
             }
             Console.WriteLine("PASS manual archive/restore in four invoice types; draft/unpaid/stale protection; mixed-act cancellation protection; active/archive reports");
         }

@@ -42,7 +42,7 @@ sealed partial class PaymentRepository{
   List<long> acts=new(),created=new();
   try{
    foreach(var source in items){
-    await wl(()=>ArchiveOutgoing(source,true),"fully settled");
+    await Expect(()=>ArchiveOutgoing(source,true),"fully settled");
     decimal balance=source.Balance;
     // The random 32-character number makes the new act findable again by NUMAR in List.
     var request=new PaymentRequest(source.Partner,1,"TEST",Guid.NewGuid().ToString("N"),DateTime.Today,DateTime.Today,balance,"Outgoing archive test","","","","",false,new List<PaymentLine>{new PaymentLine(source.BoId,source.Value,balance,"RON")},null,"INCASARE",null,"RON",null);
@@ -59,18 +59,18 @@ sealed partial class PaymentRepository{
     await Save(confirmed,false,0L,0,false);
     long act=long.Parse((await List(source.Partner,"INCASARE","RON")).Single(x=>x["NUMAR"]==confirmed.Number)["ID"]);
     acts.Add(act);
-    await wl(async()=>await ArchiveOutgoing(await wk(source.BoId),true),"draft");
+    await Expect(async()=>await ArchiveOutgoing(await wk(source.BoId),true),"draft");
     // Revision 1 is passed for the draft, which was saved once and never changed.
     await Cancel(draft,1);
     var current=await wk(source.BoId);
     await ArchiveOutgoing(current,true);
     // After archiving, the invoice must be missing from Outgoing.
     if((await Outgoing()).Any(x=>x.Id==source.BoId))throw new Exception("Archived BO outgoing invoice visible.");
-    await wl(()=>ArchiveOutgoing(current,true),"changed");
+    await Expect(()=>ArchiveOutgoing(current,true),"changed");
     // The 1900–2100 range takes in every document, so any master row whose Cheie equals the
     // invoice id means the archive leaked into the active report.
     if((await DetailedReport(DetailedReportKind.Documents,"INCASARE",new DateTime(1900,1,1),new DateTime(2100,12,31),false,false,"RON",null)).Master.Rows.Cast<DataRow>().Any(x=>(long)x["Cheie"]==source.BoId))throw new Exception("Archived outgoing invoice in active report.");
-    await wl(()=>Cancel(act,2),"Payment changed");
+    await Expect(()=>Cancel(act,2),"Payment changed");
     // Passing false restores the archived invoice.
     await ArchiveOutgoing(await wk(source.BoId),false);
     if(!(await Outgoing()).Any(x=>x.Id==source.BoId))throw new Exception("Restored outgoing invoice absent.");

@@ -125,7 +125,6 @@ sealed partial class PaymentRepository
  internal static async Task Expect(Func<Task>action,string message)
  {try{await action();}catch(Exception x)when(x.Message.Contains(message)){return;}throw new("Expected rejection: "+message);}
  internal static string Get(Dictionary<string,string>x,string k)=>x.GetValueOrDefault(k,"")=="<null>"?"":x.GetValueOrDefault(k,"");
- internal static async Task wi(Func<Task>action,string expected){try{await action();}catch(Exception x)when(x.Message.Contains(expected)){return;}throw new("Expected rejection: "+expected);}
  internal static async Task Wrongful(Func<Task>action,string text){try{await action();}catch(Exception x)when(x.Message.Contains(text)){return;}throw new("Expected disposition rejection: "+text);}
  /// <summary>
  /// Single throws when no archive item, or more than one, has this BoId.
@@ -134,7 +133,7 @@ sealed partial class PaymentRepository
  /// <summary>
  /// wo returns null unless the cleaned text parses as an int under the current culture.
  /// </summary>
- internal static async Task wl(Func<Task>action,string msg){try{await action();}catch(Exception x)when(x.Message.Contains(msg)){return;}throw new("Expected rejection: "+msg);}static string wm(string name,Dictionary<string,string> a)=>a.GetValueOrDefault(name,"")=="<null>"?"":a.GetValueOrDefault(name,"");static string wn(string k,Dictionary<string,string> a)=>a.GetValueOrDefault(k,"")=="<null>"?"":a.GetValueOrDefault(k,"");static int? wo(string k,Dictionary<string,string> a)=>int.TryParse(wn(k,a),out var v)?v:null;
+ static string wm(string name,Dictionary<string,string> a)=>a.GetValueOrDefault(name,"")=="<null>"?"":a.GetValueOrDefault(name,"");static string wn(string k,Dictionary<string,string> a)=>a.GetValueOrDefault(k,"")=="<null>"?"":a.GetValueOrDefault(k,"");static int? wo(string k,Dictionary<string,string> a)=>int.TryParse(wn(k,a),out var v)?v:null;
  /// <summary>
  /// ws reads only the company settings and has no "&lt;null&gt;" mapping. Missing keys print as
  /// empty text.
