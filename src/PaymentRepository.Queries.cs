@@ -52,17 +52,17 @@ sealed partial class PaymentRepository{
     acts.Add(draft);
     // A source with LocalId 0 had no local document before the save, so the id produced by the
     // save is recorded for deletion.
-    if(source.LocalId==0L)created.Add((await wk(source.BoId)).LocalId);
+    if(source.LocalId==0L)created.Add((await ArchiveItem(source.BoId)).LocalId);
     // A second, confirmed act with a new number is saved against the same invoice, so a draft and
     // a confirmed act coexist.
     var confirmed=request with{Confirm=true,Number=Guid.NewGuid().ToString("N")};
     await Save(confirmed,false,0L,0,false);
     long act=long.Parse((await List(source.Partner,"INCASARE","RON")).Single(x=>x["NUMAR"]==confirmed.Number)["ID"]);
     acts.Add(act);
-    await Expect(async()=>await ArchiveOutgoing(await wk(source.BoId),true),"draft");
+    await Expect(async()=>await ArchiveOutgoing(await ArchiveItem(source.BoId),true),"draft");
     // Revision 1 is passed for the draft, which was saved once and never changed.
     await Cancel(draft,1);
-    var current=await wk(source.BoId);
+    var current=await ArchiveItem(source.BoId);
     await ArchiveOutgoing(current,true);
     // After archiving, the invoice must be missing from Outgoing.
     if((await Outgoing()).Any(x=>x.Id==source.BoId))throw new Exception("Archived BO outgoing invoice visible.");
@@ -72,13 +72,13 @@ sealed partial class PaymentRepository{
     if((await DetailedReport(DetailedReportKind.Documents,"INCASARE",new DateTime(1900,1,1),new DateTime(2100,12,31),false,false,"RON",null)).Master.Rows.Cast<DataRow>().Any(x=>(long)x["Cheie"]==source.BoId))throw new Exception("Archived outgoing invoice in active report.");
     await Expect(()=>Cancel(act,2),"Payment changed");
     // Passing false restores the archived invoice.
-    await ArchiveOutgoing(await wk(source.BoId),false);
+    await ArchiveOutgoing(await ArchiveItem(source.BoId),false);
     if(!(await Outgoing()).Any(x=>x.Id==source.BoId))throw new Exception("Restored outgoing invoice absent.");
     // The act's current REVIZIE is read back so the final Cancel uses its real revision.
     var row=(await List(source.Partner,"INCASARE","RON")).Single(x=>x["ID"]==act.ToString());
     await Cancel(act,int.Parse(row["REVIZIE"]));
     // The BO-side paid amount must match the value read before the test.
-    if((await wk(source.BoId)).BoPaid!=source.BoPaid)throw new Exception("BO receipts changed.");
+    if((await ArchiveItem(source.BoId)).BoPaid!=source.BoPaid)throw new Exception("BO receipts changed.");
    }
    // Invoices 103 and 104 must start with no local document and a zero balance. Archiving them has
    // to create a local snapshot (LocalId above 0), which is recorded for cleanup before being
@@ -86,7 +86,7 @@ sealed partial class PaymentRepository{
    foreach(var source in (await OutgoingArchiveItems()).Where(x=>x.BoId is 103 or 104)){
     if(source.LocalId!=0L||source.Balance!=0m)throw new Exception("BO-only archive fixture was changed.");
     await ArchiveOutgoing(source,true);
-    var archived=await wk(source.BoId);
+    var archived=await ArchiveItem(source.BoId);
     created.Add(archived.LocalId);
     if(!archived.Archived||!(archived.LocalId>0L)||(await Outgoing()).Any(x=>x.Id==source.BoId))throw new Exception("BO-only archive snapshot not created.");
     await ArchiveOutgoing(archived,false);
@@ -119,7 +119,7 @@ sealed partial class PaymentRepository{
   foreach(var name in new[]{"Sursa","Tip","Serie","Numar"})table.Columns.Add(name);
   table.Columns.Add("Data",typeof(DateTime));table.Columns.Add("Valoare",typeof(decimal));table.Columns.Add("Stare");
   // Dates and amounts are parsed with the invariant culture, matching the format isql prints.
-  foreach(var row in rows)table.Rows.Add(wm("SURSA",row),wm("TIP",row),wm("SERIE",row),wm("NUMAR",row),DateTime.Parse(row["DATA"],CultureInfo.InvariantCulture),decimal.Parse(row["VALOARE"],CultureInfo.InvariantCulture),wm("STARE",row));
+  foreach(var row in rows)table.Rows.Add(ColumnText("SURSA",row),ColumnText("TIP",row),ColumnText("SERIE",row),ColumnText("NUMAR",row),DateTime.Parse(row["DATA"],CultureInfo.InvariantCulture),decimal.Parse(row["VALOARE"],CultureInfo.InvariantCulture),ColumnText("STARE",row));
   return table;}
  public async Task<DataTable> BoPartners(){
   var rows=await Run("SET BAIL ON;\nSET LIST ON;\nROLLBACK;\nSET TRANSACTION READ ONLY;\nSELECT ID_PARTENER,COD,NUME,CNP_COD_FISC,IS_FURNIZOR,IS_CLIENT,IS_ACTIV,JUDET,LOCALITATE,ADRESA,COD_POSTAL,EMAIL,TELEFON,PERS_CONT,CONT,BANCA,ZILE_SCADENTA,IS_BLOCAT_INTRARE,IS_BLOCAT_IESIRE,OBS,UPD_DATE FROM PARTENERI ORDER BY NUME,ID_PARTENER;\nROLLBACK;\nQUIT;\n");
@@ -136,7 +136,7 @@ sealed partial class PaymentRepository{
   if(rows.Count!=1)throw new Exception("Partener inexistent.");var row=rows[0];
   // A null CFG_ID gives Id 0, which SavePartnerSettings takes as the signal to insert instead of
   // update.
-  return new PartnerSettings(long.TryParse(wn("CFG_ID",row),out var id)?id:0L,partner,wo("BLOCAT",row)==1,wo("ZILE_CREDIT",row),wo("TIP_ACT",row),wn("OBS",row),wn("CONT",row),wn("BANCA",row),wo("ZILE_SCADENTA",row)??0);}
+  return new PartnerSettings(long.TryParse(ColumnText("CFG_ID",row),out var id)?id:0L,partner,ColumnInt("BLOCAT",row)==1,ColumnInt("ZILE_CREDIT",row),ColumnInt("TIP_ACT",row),ColumnText("OBS",row),ColumnText("CONT",row),ColumnText("BANCA",row),ColumnInt("ZILE_SCADENTA",row)??0);}
  public Task SavePartnerSettings(PartnerSettings old,bool blocked,int? days,int? type,string notes,bool rollback=false){
   static string Int(int? x)=>x?.ToString(CultureInfo.InvariantCulture)??"NULL";
   // Null days or type pass, since the patterns do not match null. Otherwise days must fall in

@@ -129,11 +129,11 @@ sealed partial class PaymentRepository
  /// <summary>
  /// Single throws when no archive item, or more than one, has this BoId.
  /// </summary>
- async Task<OutgoingArchiveItem>wk(int id){return (await OutgoingArchiveItems()).Single(x=>x.BoId==id);}
+ async Task<OutgoingArchiveItem>ArchiveItem(int boId){return (await OutgoingArchiveItems()).Single(x=>x.BoId==boId);}
  /// <summary>
- /// wo returns null unless the cleaned text parses as an int under the current culture.
+ /// ColumnInt returns null unless the cleaned text parses as an int under the current culture.
  /// </summary>
- static string wm(string name,Dictionary<string,string> a)=>a.GetValueOrDefault(name,"")=="<null>"?"":a.GetValueOrDefault(name,"");static string wn(string k,Dictionary<string,string> a)=>a.GetValueOrDefault(k,"")=="<null>"?"":a.GetValueOrDefault(k,"");static int? wo(string k,Dictionary<string,string> a)=>int.TryParse(wn(k,a),out var v)?v:null;
+ static string ColumnText(string k,Dictionary<string,string> a)=>a.GetValueOrDefault(k,"")=="<null>"?"":a.GetValueOrDefault(k,"");static int? ColumnInt(string k,Dictionary<string,string> a)=>int.TryParse(ColumnText(k,a),out var v)?v:null;
  /// <summary>
  /// ws reads only the company settings and has no "&lt;null&gt;" mapping. Missing keys print as
  /// empty text.
