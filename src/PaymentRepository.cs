@@ -19,11 +19,11 @@ sealed partial class PaymentRepository
   // result list can be split. If the ID and revision pair matches no
   // order, there is no 'H' row and the method throws. A second 'H' row makes SingleOrDefault
   // throw. Duplicate FIRMA keys make ToDictionary throw.
-  bi head;var rows=await Run(ReadStart.Replace("READ ONLY;","READ ONLY ISOLATION LEVEL SNAPSHOT;")+$"SELECT 'H' AS RAND,D.ID,D.REVIZIE,D.NUMAR,D.DATA_ACT,D.SENS,D.NUME_PERSOANA,D.VALOARE,D.EXPLICATII,D.ANULAT,C.CONT,C.BANCA,C.TIP_CONT,C.MONEDA FROM PLATI_DISPOZITII D LEFT JOIN PLATI_CONTURI C ON C.ID=D.CONT_ID WHERE D.ID={id} AND D.REVIZIE={revision};\n"+CompanySelect+"ROLLBACK;\nQUIT;\n");head.h=rows.SingleOrDefault(x=>x.GetValueOrDefault("RAND")=="H")??throw new("Dispozitia a fost modificata. Actualizati lista.");head.company=MapCompany(rows);
-  // Header values come through wr, and company values through ws, which prefixes "FIRMA.". Missing
+  OrderPrintData head;var rows=await Run(ReadStart.Replace("READ ONLY;","READ ONLY ISOLATION LEVEL SNAPSHOT;")+$"SELECT 'H' AS RAND,D.ID,D.REVIZIE,D.NUMAR,D.DATA_ACT,D.SENS,D.NUME_PERSOANA,D.VALOARE,D.EXPLICATII,D.ANULAT,C.CONT,C.BANCA,C.TIP_CONT,C.MONEDA FROM PLATI_DISPOZITII D LEFT JOIN PLATI_CONTURI C ON C.ID=D.CONT_ID WHERE D.ID={id} AND D.REVIZIE={revision};\n"+CompanySelect+"ROLLBACK;\nQUIT;\n");head.header=rows.SingleOrDefault(x=>x.GetValueOrDefault("RAND")=="H")??throw new("Dispozitia a fost modificata. Actualizati lista.");head.company=MapCompany(rows);
+  // Header values come through HeaderValue, and company values through CompanyValue, which prefixes "FIRMA.". Missing
   // values become empty text. DATA_ACT and VALOARE are parsed with the invariant culture. For
   // example, a VALOARE of "1234.5" prints as 1,234.50 under an en-US current culture.
-  return new(){wr("ANULAT",ref head)=="1"?"ANULAT - NU PRODUCE MISCARE IN REGISTRU":"ACTIV","","Firma: "+ws("NUME",ref head),"Cod fiscal: "+ws("COD_FISCAL",ref head)+" | Reg. com.: "+ws("REG_COM",ref head),"Adresa: "+ws("ADRESA",ref head),"Date firma / cont: valorile curente la generarea fisei.","","DISPOZITIE DE "+wr("SENS",ref head),"Numar: "+wr("NUMAR",ref head)+" | Data: "+DateTime.Parse(wr("DATA_ACT",ref head),System.Globalization.CultureInfo.InvariantCulture).ToString("dd.MM.yyyy"),"Persoana: "+wr("NUME_PERSOANA",ref head),"Valoare: "+decimal.Parse(wr("VALOARE",ref head),System.Globalization.CultureInfo.InvariantCulture).ToString("N2")+" "+wr("MONEDA",ref head),"Cont: "+wr("CONT",ref head)+" | "+wr("TIP_CONT",ref head),"Banca: "+wr("BANCA",ref head),"","Explicatii: "+wr("EXPLICATII",ref head),"","ID: "+wr("ID",ref head)+" | Revizie: "+wr("REVIZIE",ref head),"Fisa de evidenta a dispozitiei in PLATI."};
+  return new(){HeaderValue("ANULAT",ref head)=="1"?"ANULAT - NU PRODUCE MISCARE IN REGISTRU":"ACTIV","","Firma: "+CompanyValue("NUME",ref head),"Cod fiscal: "+CompanyValue("COD_FISCAL",ref head)+" | Reg. com.: "+CompanyValue("REG_COM",ref head),"Adresa: "+CompanyValue("ADRESA",ref head),"Date firma / cont: valorile curente la generarea fisei.","","DISPOZITIE DE "+HeaderValue("SENS",ref head),"Numar: "+HeaderValue("NUMAR",ref head)+" | Data: "+DateTime.Parse(HeaderValue("DATA_ACT",ref head),System.Globalization.CultureInfo.InvariantCulture).ToString("dd.MM.yyyy"),"Persoana: "+HeaderValue("NUME_PERSOANA",ref head),"Valoare: "+decimal.Parse(HeaderValue("VALOARE",ref head),System.Globalization.CultureInfo.InvariantCulture).ToString("N2")+" "+HeaderValue("MONEDA",ref head),"Cont: "+HeaderValue("CONT",ref head)+" | "+HeaderValue("TIP_CONT",ref head),"Banca: "+HeaderValue("BANCA",ref head),"","Explicatii: "+HeaderValue("EXPLICATII",ref head),"","ID: "+HeaderValue("ID",ref head)+" | Revizie: "+HeaderValue("REVIZIE",ref head),"Fisa de evidenta a dispozitiei in PLATI."};
  }
  public async Task ExecuteStartupUpdate(string sql)
  {
@@ -135,9 +135,9 @@ sealed partial class PaymentRepository
  /// </summary>
  static string ColumnText(string k,Dictionary<string,string> a)=>a.GetValueOrDefault(k,"")=="<null>"?"":a.GetValueOrDefault(k,"");static int? ColumnInt(string k,Dictionary<string,string> a)=>int.TryParse(ColumnText(k,a),out var v)?v:null;
  /// <summary>
- /// ws reads only the company settings and has no "&lt;null&gt;" mapping. Missing keys print as
+ /// CompanyValue reads only the company settings and has no "&lt;null&gt;" mapping. Missing keys print as
  /// empty text.
  /// </summary>
- static string wq(string key,ref bd a)=>a.x.GetValueOrDefault(key,"")=="<null>"?"":a.x.GetValueOrDefault(key,"");static string wr(string key,ref bi a)=>a.h.GetValueOrDefault(key,"")=="<null>"?"":a.h.GetValueOrDefault(key,"");static string ws(string key,ref bi a)=>a.company.GetValueOrDefault("FIRMA."+key,"");
- struct bi{public Dictionary<string,string> h,company;} struct bd{public Dictionary<string,string> x;}
+ static string RowValue(string key,ref RowData a)=>a.values.GetValueOrDefault(key,"")=="<null>"?"":a.values.GetValueOrDefault(key,"");static string HeaderValue(string key,ref OrderPrintData a)=>a.header.GetValueOrDefault(key,"")=="<null>"?"":a.header.GetValueOrDefault(key,"");static string CompanyValue(string key,ref OrderPrintData a)=>a.company.GetValueOrDefault("FIRMA."+key,"");
+ struct OrderPrintData{public Dictionary<string,string> header,company;} struct RowData{public Dictionary<string,string> values;}
 }
