@@ -56,19 +56,19 @@ internal sealed partial class PaymentRepository
         var lines = (await Details(id)).Select(l => new PaymentLine(
             long.Parse(l["BO_DOCUMENT_ID"]), decimal.Parse(l["VALOARE_SNAPSHOT"], CultureInfo.InvariantCulture),
             decimal.Parse(l["VALOARE"], CultureInfo.InvariantCulture), l["MONEDA"])).ToList();
-        // Confirm is derived from the state. The optional account ids and the rate pass through Q
+        // Confirm is derived from the state. The optional account ids and the rate pass through Column
         // and TryParse, so a missing or empty column becomes null rather than throwing.
         var request = new PaymentRequest(int.Parse(rows[0]["BO_PARTENER_ID"]), int.Parse(rows[0]["TIP_ACT"]),
-            Q("SERIE"), Q("NUMAR"), DateTime.Parse(Q("DATA_ACT"), CultureInfo.InvariantCulture), DateTime.Parse(Q("DATA_SCAD"), CultureInfo.InvariantCulture),
-            decimal.Parse(rows[0]["VALOARE"], CultureInfo.InvariantCulture), Q("EXPLICATII"), Q("CONT_PART_SNAPSHOT"), Q("BANCA_PART_SNAPSHOT"),
-            Q("CONT_FIRMA_SNAPSHOT"), Q("BANCA_FIRMA_SNAPSHOT"), state == "CONFIRMAT", lines,
-            long.TryParse(Q("CONT_FIRMA_ID"), out var firm) ? firm : null, Q("SENS"), long.TryParse(Q("CONT_PART_ID"), out var sup) ? sup : null,
-            Q("MONEDA"), decimal.TryParse(Q("CURS"), NumberStyles.Number, CultureInfo.InvariantCulture, out var rate) ? rate : null);
+            Column("SERIE"), Column("NUMAR"), DateTime.Parse(Column("DATA_ACT"), CultureInfo.InvariantCulture), DateTime.Parse(Column("DATA_SCAD"), CultureInfo.InvariantCulture),
+            decimal.Parse(rows[0]["VALOARE"], CultureInfo.InvariantCulture), Column("EXPLICATII"), Column("CONT_PART_SNAPSHOT"), Column("BANCA_PART_SNAPSHOT"),
+            Column("CONT_FIRMA_SNAPSHOT"), Column("BANCA_FIRMA_SNAPSHOT"), state == "CONFIRMAT", lines,
+            long.TryParse(Column("CONT_FIRMA_ID"), out var firm) ? firm : null, Column("SENS"), long.TryParse(Column("CONT_PART_ID"), out var partnerAccount) ? partnerAccount : null,
+            Column("MONEDA"), decimal.TryParse(Column("CURS"), NumberStyles.Number, CultureInfo.InvariantCulture, out var rate) ? rate : null);
         return new PaymentEntry(id, revision, state, request);
 
         // Returns an empty string when the column is absent or null (isql prints "<null>"), which
         // is what lets the TryParse calls fall back to null.
-        string Q(string name) => row.GetValueOrDefault(name) is { } value && value != "<null>" ? value : "";
+        string Column(string name) => row.GetValueOrDefault(name) is { } value && value != "<null>" ? value : "";
     }
 
     /// <summary>
