@@ -97,10 +97,10 @@ sealed partial class PaymentRepository{
   }finally{
    // DefaultIfEmpty(0L) keeps each IN list non-empty: no ids give IN(0), not the invalid IN(); ids
    // 5 and 6 give IN(5,6).
-   string w=string.Join(",",acts.DefaultIfEmpty(0L)),h=string.Join(",",created.DefaultIfEmpty(0L));
+   string actIds=string.Join(",",acts.DefaultIfEmpty(0L)),docIds=string.Join(",",created.DefaultIfEmpty(0L));
    // Rows go in this order: audit rows, then allocations that reference acts through ACT_ID, then
    // the acts, then the documents. This runs even when a check has thrown.
-   await Run("SET BAIL ON;\nSET AUTODDL OFF;\nROLLBACK;\nSET TRANSACTION READ WRITE WAIT ISOLATION LEVEL SNAPSHOT;\nUPDATE PLATI_LOCKS SET REVIZIE=REVIZIE+1 WHERE ID=1;\n"+$"DELETE FROM PLATI_AUDIT WHERE (OBIECT='PLATI_ACTE' AND OBIECT_ID IN({w})) OR (OBIECT='PLATI_DOCUMENTE' AND OBIECT_ID IN({h}));\nDELETE FROM PLATI_ALOCARI WHERE ACT_ID IN({w});\nDELETE FROM PLATI_ACTE WHERE ID IN({w});\nDELETE FROM PLATI_DOCUMENTE WHERE ID IN({h});\nCOMMIT;\nQUIT;\n");
+   await Run("SET BAIL ON;\nSET AUTODDL OFF;\nROLLBACK;\nSET TRANSACTION READ WRITE WAIT ISOLATION LEVEL SNAPSHOT;\nUPDATE PLATI_LOCKS SET REVIZIE=REVIZIE+1 WHERE ID=1;\n"+$"DELETE FROM PLATI_AUDIT WHERE (OBIECT='PLATI_ACTE' AND OBIECT_ID IN({actIds})) OR (OBIECT='PLATI_DOCUMENTE' AND OBIECT_ID IN({docIds}));\nDELETE FROM PLATI_ALOCARI WHERE ACT_ID IN({actIds});\nDELETE FROM PLATI_ACTE WHERE ID IN({actIds});\nDELETE FROM PLATI_DOCUMENTE WHERE ID IN({docIds});\nCOMMIT;\nQUIT;\n");
   }}
  /// <summary>
  /// The key's sign picks the source. A positive key is a BO outgoing invoice id; a negative key is
