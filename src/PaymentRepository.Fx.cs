@@ -294,7 +294,7 @@ internal sealed partial class PaymentRepository
 		// only, so drafts and cancelled acts never count. PLATA lists intrare and retur, and
 		// INCASARE lists iesire and storno.
 		string fxSql = ReadStart + $"SELECT D.ID,D.BO_PARTENER_ID,P.NUME,D.TIP,D.SERIE,D.NUMAR,D.DATA_DOC,D.DATA_REC,D.DATA_SCAD,D.VALOARE_SNAPSHOT,COALESCE((SELECT SUM(A.VALOARE) FROM PLATI_ALOCARI A JOIN PLATI_ACTE G ON G.ID=A.ACT_ID WHERE A.DOCUMENT_ID=D.ID AND G.STARE='CONFIRMAT' AND G.SENS='{direction}'),0) AS PAID FROM PLATI_DOCUMENTE D JOIN PARTENERI P ON P.ID_PARTENER=D.BO_PARTENER_ID WHERE D.SURSA='MANUAL' AND D.MONEDA='EUR' AND D.EXCLUS=0 AND D.ARHIVAT=0 AND D.TIP IN({((direction == "PLATA") ? "'intrare','retur'" : "'iesire','storno'")}) ORDER BY D.DATA_DOC,D.ID;\nROLLBACK;\nQUIT;\n";
-		return (await Run(fxSql)).Select((Dictionary<string, string> x) => new Document(-long.Parse(x["ID"]), int.Parse(x["BO_PARTENER_ID"]), Field(x, "NUME"), x["TIP"], Field(x, "SERIE"), Field(x, "NUMAR"), Field(x, "DATA_DOC"), Field(x, "DATA_REC"), Field(x, "DATA_SCAD"), decimal.Parse(x["VALOARE_SNAPSHOT"], CultureInfo.InvariantCulture), decimal.Parse(x["PAID"], CultureInfo.InvariantCulture), "EUR")).ToList();
+		return (await Run(fxSql)).Select((Dictionary<string, string> x) => new Document(-long.Parse(x["ID"]), int.Parse(x["BO_PARTENER_ID"]), Value(x, "NUME"), x["TIP"], Value(x, "SERIE"), Value(x, "NUMAR"), Value(x, "DATA_DOC"), Value(x, "DATA_REC"), Value(x, "DATA_SCAD"), decimal.Parse(x["VALOARE_SNAPSHOT"], CultureInfo.InvariantCulture), decimal.Parse(x["PAID"], CultureInfo.InvariantCulture), "EUR")).ToList();
 	}
 
 	/// <summary>

@@ -22,7 +22,7 @@ sealed partial class PaymentRepository
     /// Builds one script of SELECT statements, one per check, separated by newlines. Each check's
     /// inner query must return a column named ID holding the offending row's key. That query
     /// becomes the derived table X, and the code, level, object and message constants are projected
-    /// beside each ID through F. A check with no offending rows returns nothing, so the result
+    /// beside each ID through Q. A check with no offending rows returns nothing, so the result
     /// holds only problems.
     /// </summary>
     internal static string IntegritySql()
@@ -55,7 +55,7 @@ sealed partial class PaymentRepository
         ("DISPOZITIE_CONT","EROARE","DISPOZITIE","SELECT D.ID FROM PLATI_DISPOZITII D LEFT JOIN PLATI_CONTURI C ON C.ID=D.CONT_ID WHERE C.ID IS NULL OR C.ESTE_FIRMA<>1 OR C.MONEDA NOT IN('RON','EUR') OR D.VALOARE<=0 OR (C.DATA_SOLD IS NOT NULL AND D.DATA_ACT<C.DATA_SOLD)","Dispozitie fara cont propriu valid, suma sau data incompatibila.")};
         // Each statement ends with a semicolon, so the joined text can be placed directly inside a
         // larger script.
-        return string.Join("\n", checks.Select(c => $"SELECT {F(c.Code)} AS COD,{F(c.Level)} AS NIVEL,{F(c.Object)} AS OBIECT,X.ID,{F(c.Message)} AS MESAJ FROM ({c.Sql}) X;"));
+        return string.Join("\n", checks.Select(c => $"SELECT {Q(c.Code)} AS COD,{Q(c.Level)} AS NIVEL,{Q(c.Object)} AS OBIECT,X.ID,{Q(c.Message)} AS MESAJ FROM ({c.Sql}) X;"));
     }
     public async Task<DataTable> Integrity()
     {
@@ -182,13 +182,13 @@ sealed partial class PaymentRepository
 
     /// <summary>
     /// Returns every manual invoice, including excluded and archived ones, newest document date
-    /// first, with ID breaking ties. Nullable text columns are read through Get, and dates are
+    /// first, with ID breaking ties. Nullable text columns are read through Value, and dates are
     /// parsed with the invariant culture.
     /// </summary>
     public async Task<List<ManualInvoice>> ManualInvoices()
     {
         return (await Run(ReadStart + "SELECT D.ID,D.REVIZIE,D.BO_PARTENER_ID,P.NUME,D.TIP,D.SERIE,D.NUMAR,D.DATA_DOC,D.DATA_REC,D.DATA_SCAD,D.BAZA,D.TVA,D.OBS,D.EXCLUS,D.ARHIVAT,D.MONEDA FROM PLATI_DOCUMENTE D JOIN PARTENERI P ON P.ID_PARTENER=D.BO_PARTENER_ID WHERE D.SURSA='MANUAL' ORDER BY D.DATA_DOC DESC,D.ID DESC;\nROLLBACK;\nQUIT;\n"))
-            .Select(x => new ManualInvoice(long.Parse(x["ID"]), int.Parse(x["REVIZIE"]), int.Parse(x["BO_PARTENER_ID"]), Get(x, "NUME"), x["TIP"], Get(x, "SERIE"), Get(x, "NUMAR"), DateTime.Parse(x["DATA_DOC"], CultureInfo.InvariantCulture), DateTime.Parse(x["DATA_REC"], CultureInfo.InvariantCulture), DateTime.Parse(x["DATA_SCAD"], CultureInfo.InvariantCulture), decimal.Parse(x["BAZA"], CultureInfo.InvariantCulture), decimal.Parse(x["TVA"], CultureInfo.InvariantCulture), Get(x, "OBS"), x["EXCLUS"] == "1", x["ARHIVAT"] == "1", x["MONEDA"])).ToList();
+            .Select(x => new ManualInvoice(long.Parse(x["ID"]), int.Parse(x["REVIZIE"]), int.Parse(x["BO_PARTENER_ID"]), Value(x, "NUME"), x["TIP"], Value(x, "SERIE"), Value(x, "NUMAR"), DateTime.Parse(x["DATA_DOC"], CultureInfo.InvariantCulture), DateTime.Parse(x["DATA_REC"], CultureInfo.InvariantCulture), DateTime.Parse(x["DATA_SCAD"], CultureInfo.InvariantCulture), decimal.Parse(x["BAZA"], CultureInfo.InvariantCulture), decimal.Parse(x["TVA"], CultureInfo.InvariantCulture), Value(x, "OBS"), x["EXCLUS"] == "1", x["ARHIVAT"] == "1", x["MONEDA"])).ToList();
     }
 
     /// <summary>

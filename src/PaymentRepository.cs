@@ -116,15 +116,8 @@ sealed partial class PaymentRepository
  internal static decimal DecimalValue(Dictionary<string,string>x,string key)=>decimal.TryParse(Value(x,key),System.Globalization.NumberStyles.Number,System.Globalization.CultureInfo.InvariantCulture,out var value)?value:0;
  internal static async Task AssertFxInvalid(Func<Task>action,string message)
  {try{await action();}catch(Exception x)when(x.Message.Contains(message)){return;}throw new("Expected FX rejection: "+message);}
- internal static string Field(Dictionary<string,string>x,string k)=>x.GetValueOrDefault(k,"")=="<null>"?"":x.GetValueOrDefault(k,"");
- /// <summary>
- /// Doubling apostrophes keeps the text inside one SQL string literal. For example, O'Hara becomes
- /// 'O''Hara'.
- /// </summary>
- internal static string F(string s)=>"'"+s.Replace("'","''")+"'";
  internal static async Task Expect(Func<Task>action,string message)
  {try{await action();}catch(Exception x)when(x.Message.Contains(message)){return;}throw new("Expected rejection: "+message);}
- internal static string Get(Dictionary<string,string>x,string k)=>x.GetValueOrDefault(k,"")=="<null>"?"":x.GetValueOrDefault(k,"");
  internal static async Task Wrongful(Func<Task>action,string text){try{await action();}catch(Exception x)when(x.Message.Contains(text)){return;}throw new("Expected disposition rejection: "+text);}
  /// <summary>
  /// Single throws when no archive item, or more than one, has this BoId.
