@@ -254,8 +254,8 @@ internal sealed partial class PaymentRepository
                 settlements.Rows.Cast<DataRow>().Where(x => (string)x["Sursa"] == "PLATI" && (string)x["Stare"] == "CONFIRMAT").Sum(x => (decimal)x["Valoare"]) != positive.OwnReceipts + 1)
                 throw new("Outgoing settlement pane combined or lost sources.");
             var outgoingReport = await DetailedReport(DetailedReportKind.Documents, "INCASARE", new(1900, 1, 1), new(2100, 12, 31));
-            DataRow oreport = outgoingReport.Master.Rows.Cast<DataRow>().Single(x => (long)x["Cheie"] == positive.Id);
-            if ((decimal)oreport["BO_rendezett"] != positive.BoReceipts || (decimal)oreport["PLATI_rendezett"] != positive.OwnReceipts + 1)
+            DataRow outgoingRow = outgoingReport.Master.Rows.Cast<DataRow>().Single(x => (long)x["Cheie"] == positive.Id);
+            if ((decimal)outgoingRow["BO_rendezett"] != positive.BoReceipts || (decimal)outgoingRow["PLATI_rendezett"] != positive.OwnReceipts + 1)
                 throw new("Outgoing report combined BO and PLATI incorrectly.");
             Console.WriteLine("PASS outgoing report separates BO and own confirmed receipts");
             // Cancelling at revision 2 must restore the original balance.

@@ -25,7 +25,7 @@ internal sealed partial class PaymentRepository
                 bool incoming = type is "intrare" or "retur";
                 // retur and storno negate every amount, and incoming types use the PLATA role. For
                 // example, retur gives incoming true, factor -1 and role PLATA.
-                int sign = type is "retur" or "storno" ? -1 : 1; decimal factor = sign; string role = incoming ? "PLATA" : "INCASARE";
+                decimal factor = type is "retur" or "storno" ? -1 : 1; string role = incoming ? "PLATA" : "INCASARE";
                 var d = new ManualInvoice(0, 1, 1, "TEST", type, "TEST", Guid.NewGuid().ToString("N"), DateTime.Today, DateTime.Today, DateTime.Today, 100m * factor, 21m * factor, "O'Brien / arvíztűrő", false, false, "RON");
                 long id = await SaveManual(d); ids.Add(id); var scope = new ManualScope { Repository = this, id = id };
                 // Saving the same unsaved invoice (Id 0) again must be rejected as a duplicate.
@@ -45,8 +45,8 @@ internal sealed partial class PaymentRepository
                     // A positive incoming invoice offsets the return, so its line of 121 cancels
                     // the return's line of -121 and the lines sum to the request amount of 0.
                     var creditor = d with { Id = 0, Revision = 1, Type = "intrare", Number = Guid.NewGuid().ToString("N"), Base = 100m, Vat = 21m };
-                    long negativeId = await SaveManual(creditor); ids.Add(negativeId);
-                    request = request with { Lines = new() { new PaymentLine(-id, -121m, -1m, "RON"), new PaymentLine(-negativeId, 121m, 1m, "RON") } };
+                    long creditorId = await SaveManual(creditor); ids.Add(creditorId);
+                    request = request with { Lines = new() { new PaymentLine(-id, -121m, -1m, "RON"), new PaymentLine(-creditorId, 121m, 1m, "RON") } };
                 }
                 else request = request with { Lines = new() { new PaymentLine(-id, 121m * factor, factor, "RON") } };
                 // A confirmed save that expects a different invoice value is refused.

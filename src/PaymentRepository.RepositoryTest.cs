@@ -38,7 +38,7 @@ public async Task RunRepositoryTestAsync()
  {
   // Captures both partners' tax codes so the inner finally can put them back whatever the tax-code
   // check does.
-  var test=await Run(ReadStart+$"SELECT ID_PARTENER,CNP_COD_FISC FROM PARTENERI WHERE ID_PARTENER IN({p1},{p2});\nROLLBACK;\nQUIT;\n");
+  var taxCodes=await Run(ReadStart+$"SELECT ID_PARTENER,CNP_COD_FISC FROM PARTENERI WHERE ID_PARTENER IN({p1},{p2});\nROLLBACK;\nQUIT;\n");
   try
   {
    // The two partners are given codes that differ only by the RO prefix, and the 5000 payment for
@@ -52,7 +52,7 @@ public async Task RunRepositoryTestAsync()
   {
    // Run reports SQL NULL as the text <null>, so that value is written back as NULL and every
    // other value goes through Q.
-   string restore=string.Join("",test.Select(x=>$"UPDATE PARTENERI SET CNP_COD_FISC={(x["CNP_COD_FISC"]=="<null>"?"NULL":Q(x["CNP_COD_FISC"]))} WHERE ID_PARTENER={x["ID_PARTENER"]};"));
+   string restore=string.Join("",taxCodes.Select(x=>$"UPDATE PARTENERI SET CNP_COD_FISC={(x["CNP_COD_FISC"]=="<null>"?"NULL":Q(x["CNP_COD_FISC"]))} WHERE ID_PARTENER={x["ID_PARTENER"]};"));
    await Run(Begin.Replace("SET TERM ^ ;\n","")+restore+"COMMIT;\nQUIT;\n");
   }
   // Baseline rules: normal kinds, 5000 per person for payments and receipts, 10000 per day in

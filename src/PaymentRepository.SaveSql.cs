@@ -39,9 +39,9 @@ internal sealed partial class PaymentRepository
       // be later than the act's date, or later than the due date for types 3 and 4. Types 2 to 6
       // need a bank account. ACTIV is not required when allocationOnly is set, so a confirmed
       // payment can still be allocated after its account is deactivated.
-      if(p.FirmAccountId is {} fc) s.AppendLine($"IF (NOT EXISTS(SELECT 1 FROM PLATI_CONTURI WHERE ID={fc} AND ESTE_FIRMA=1 {(allocationOnly?"":"AND ACTIV=1")} AND MONEDA={Q(p.Currency)} AND (DATA_SOLD IS NULL OR DATA_SOLD<=DATE '{(p.Type is 3 or 4?p.Due:p.Date):yyyy-MM-dd}') AND ({p.Type} NOT IN(2,3,4,5,6) OR TIP_CONT='BANCA'))) THEN EXCEPTION PLATI_VALIDATION 'Invalid payment account or date before opening';");
+      if(p.FirmAccountId is {} firmAccountId) s.AppendLine($"IF (NOT EXISTS(SELECT 1 FROM PLATI_CONTURI WHERE ID={firmAccountId} AND ESTE_FIRMA=1 {(allocationOnly?"":"AND ACTIV=1")} AND MONEDA={Q(p.Currency)} AND (DATA_SOLD IS NULL OR DATA_SOLD<=DATE '{(p.Type is 3 or 4?p.Due:p.Date):yyyy-MM-dd}') AND ({p.Type} NOT IN(2,3,4,5,6) OR TIP_CONT='BANCA'))) THEN EXCEPTION PLATI_VALIDATION 'Invalid payment account or date before opening';");
       // The partner account must belong to this same partner, not to the firm.
-      if(p.PartnerAccountId is {} pc) s.AppendLine($"IF(NOT EXISTS(SELECT 1 FROM PLATI_CONTURI WHERE ID={pc} AND ESTE_FIRMA=0 AND BO_PARTENER_ID={p.Partner} {(allocationOnly?"":"AND ACTIV=1")} AND MONEDA={Q(p.Currency)})) THEN EXCEPTION PLATI_VALIDATION 'Invalid partner account';");
+      if(p.PartnerAccountId is {} partnerAccountId) s.AppendLine($"IF(NOT EXISTS(SELECT 1 FROM PLATI_CONTURI WHERE ID={partnerAccountId} AND ESTE_FIRMA=0 AND BO_PARTENER_ID={p.Partner} {(allocationOnly?"":"AND ACTIV=1")} AND MONEDA={Q(p.Currency)})) THEN EXCEPTION PLATI_VALIDATION 'Invalid partner account';");
       // The block applies to money going out: payments, and receipts with a negative amount.
       if(!IsOpening(p) && (!rec||p.Amount<0)) s.AppendLine($"IF (EXISTS(SELECT 1 FROM PLATI_PARTENER_CFG WHERE BO_PARTENER_ID={p.Partner} AND BLOCAT=1)) THEN EXCEPTION PLATI_VALIDATION 'Supplier blocked for payment';");
       // An act is a duplicate when partner, direction, type, series, number and date all match.
