@@ -31,7 +31,7 @@ namespace Plati;
             // The lines' cash sum must share the amount's sign and not exceed it: with amount 100,
             // lines of 60 and 50 sum to 110 and fail. A zero-amount act needs at least two lines,
             // one of them positive, summing to zero.
-            if(p.Lines.Select(x=>x.DocumentId).Distinct().Count()!=p.Lines.Count||p.Lines.Any(x=>x.DocumentId==0||x.DocumentId==-9223372036854775808||x.Amount==0||decimal.Round(x.Amount,2)!=x.Amount)||p.Amount>=0&&(p.Lines.Sum(x=>FxRules.Cash(x,p))>p.Amount||p.Lines.Sum(x=>FxRules.Cash(x,p))<0)||p.Amount<0&&(p.Lines.Sum(x=>FxRules.Cash(x,p))<p.Amount||p.Lines.Sum(x=>FxRules.Cash(x,p))>0)||p.Amount==0&&(p.Lines.Count<2||!p.Lines.Any(x=>x.Amount>0)||p.Lines.Sum(x=>FxRules.Cash(x,p))!=0))throw new Exception("Alocari invalide sau suma alocata depaseste valoarea actului.");}
+            if(p.Lines.Select(x=>x.DocumentId).Distinct().Count()!=p.Lines.Count||p.Lines.Any(x=>x.DocumentId==0||x.DocumentId==long.MinValue||x.Amount==0||decimal.Round(x.Amount,2)!=x.Amount)||p.Amount>=0&&(p.Lines.Sum(x=>FxRules.Cash(x,p))>p.Amount||p.Lines.Sum(x=>FxRules.Cash(x,p))<0)||p.Amount<0&&(p.Lines.Sum(x=>FxRules.Cash(x,p))<p.Amount||p.Lines.Sum(x=>FxRules.Cash(x,p))>0)||p.Amount==0&&(p.Lines.Count<2||!p.Lines.Any(x=>x.Amount>0)||p.Lines.Sum(x=>FxRules.Cash(x,p))!=0))throw new Exception("Alocari invalide sau suma alocata depaseste valoarea actului.");}
         /// <summary>
         /// Only errors whose message contains the allocation text are translated here; all others
         /// propagate unchanged.

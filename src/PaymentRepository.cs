@@ -95,7 +95,7 @@ sealed partial class PaymentRepository
  /// </summary>
  internal static object Date(Dictionary<string,string>x,string k)=>DateTime.TryParse(Value(x,k),System.Globalization.CultureInfo.InvariantCulture,out var value)?value:DBNull.Value;
  /// <summary>
- /// Unlike vt, this indexes directly and throws KeyNotFoundException when the column is absent.
+ /// Unlike Value, this indexes directly and throws KeyNotFoundException when the column is absent.
  /// </summary>
  internal static string V(Dictionary<string,string>x,string k)=>x[k]=="<null>"?"":x[k];
  internal static async Task AssertValidationAsync(Func<Task>action,string expected)
