@@ -120,7 +120,7 @@ internal sealed partial class PaymentRepository
             // For EUR the leading 1=0 excludes all BO invoices, so only manual EUR documents
             // appear. Unless archived is set, invoices whose PLATI document is archived are
             // hidden.
-            scope=$"{(currency=="EUR"?"1=0 AND ":"")}I.IS_VALID='da' AND T.SUBTIP='factura' AND T.TIP IN ({(outDir?"'iesire','storno'":"'intrare','retur'")}) AND {RBounds("I.DATA_DOC",ref start,ref end)}"+(archived?"":$" AND NOT EXISTS(SELECT 1 FROM PLATI_DOCUMENTE D WHERE D.{linkCol}=I.{idCol} AND D.ARHIVAT=1)");
+            scope=$"{(currency=="EUR"?"1=0 AND ":"")}I.IS_VALID='da' AND T.SUBTIP='factura' AND T.TIP IN ({(outDir?"'iesire','storno'":"'intrare','retur'")}) AND {BetweenDates("I.DATA_DOC",ref start,ref end)}"+(archived?"":$" AND NOT EXISTS(SELECT 1 FROM PLATI_DOCUMENTE D WHERE D.{linkCol}=I.{idCol} AND D.ARHIVAT=1)");
             if(partner!=null)scope+=$" AND I.ID_PARTENER={partner.Value}";
             // Purchase invoices are kept only when they have no currency or their currency is RON.
             if(!outDir)scope+=" AND (I.ID_VALUTA IS NULL OR EXISTS(SELECT 1 FROM VALUTE V WHERE V.ID_VALUTA=I.ID_VALUTA AND V.PRESCURTARE='RON'))";
@@ -130,7 +130,7 @@ internal sealed partial class PaymentRepository
             if(outDir)q+=$"SELECT 'B' AS RAND,I.{idCol} AS CHEIE,CAST(C.ID_CHITANTA AS VARCHAR(30)) AS REF,'CH BO' AS TIP,C.SERIE,C.NUMAR AS NR,C.DATA,C.VALOARE,'BO' AS STARE FROM CHITANTE C JOIN {table} I ON I.{idCol}=C.ID_IESGEN JOIN TIPURI_DOCUMENT T ON T.ID_TIPDOC=I.ID_TIPDOC WHERE {scope} ORDER BY I.{idCol},C.DATA,C.ID_CHITANTA;\n";
             // Manual documents filter on their own currency. Excluded ones appear only with
             // history, and then get the ANULAT state.
-            string dscope=$"D.MONEDA={Q(currency)} AND D.SURSA='MANUAL' AND D.TIP IN ({(outDir?"'iesire','storno'":"'intrare','retur'")}) AND {RBounds("D.DATA_DOC",ref start,ref end)}"+(history?"":" AND D.EXCLUS=0")+(archived?"":" AND D.ARHIVAT=0");
+            string dscope=$"D.MONEDA={Q(currency)} AND D.SURSA='MANUAL' AND D.TIP IN ({(outDir?"'iesire','storno'":"'intrare','retur'")}) AND {BetweenDates("D.DATA_DOC",ref start,ref end)}"+(history?"":" AND D.EXCLUS=0")+(archived?"":" AND D.ARHIVAT=0");
             if(partner!=null)dscope+=$" AND D.BO_PARTENER_ID={partner.Value}";
             q+=$"SELECT 'M' AS RAND,-D.ID AS CHEIE,P.NUME AS PARTENER,'{direction}' AS SENS,D.TIP,D.SERIE,D.NUMAR AS NR,D.DATA_DOC AS DATA,D.DATA_SCAD AS SCADENTA,D.VALOARE_SNAPSHOT AS VALOARE,CAST(0 AS DECIMAL(18,2)) AS BO_PAID,COALESCE((SELECT SUM(A.VALOARE) FROM PLATI_ALOCARI A JOIN PLATI_ACTE G ON G.ID=A.ACT_ID WHERE A.DOCUMENT_ID=D.ID AND G.SENS='{direction}' AND G.STARE='CONFIRMAT'),0) AS OWN_PAID,D.EXCLUS FROM PLATI_DOCUMENTE D JOIN PARTENERI P ON P.ID_PARTENER=D.BO_PARTENER_ID WHERE {dscope};\n";
             q+=$"SELECT 'D' AS RAND,-D.ID AS CHEIE,CAST(G.ID AS VARCHAR(30)) AS REF,CASE WHEN G.SERIE='SOLD_INITIAL' AND G.TIP_ACT=7 THEN CAST('SOLD INITIAL' AS VARCHAR(100) CHARACTER SET UTF8) ELSE CAST(TA.DENUMIRE AS VARCHAR(100) CHARACTER SET UTF8) END AS TIP,G.SERIE,G.NUMAR AS NR,G.DATA_ACT AS DATA,A.VALOARE,G.STARE FROM PLATI_DOCUMENTE D JOIN PLATI_ALOCARI A ON A.DOCUMENT_ID=D.ID JOIN PLATI_ACTE G ON G.ID=A.ACT_ID JOIN PLATI_TIP_ACT TA ON TA.ID=G.TIP_ACT WHERE {dscope} AND G.SENS='{direction}'"+(history?"":" AND G.STARE='CONFIRMAT'")+";\n";
@@ -143,7 +143,7 @@ internal sealed partial class PaymentRepository
             if(docs)
             {
                 string dateCol=kind==DetailedReportKind.DueInstruments?"G.DATA_SCAD":"G.DATA_ACT";
-                scope=$"G.MONEDA={Q(currency)} AND G.SENS='{direction}' AND {RBounds(dateCol,ref start,ref end)}"+(kind==DetailedReportKind.DueInstruments?" AND G.TIP_ACT IN(3,4)":"")+(history?"":" AND G.STARE='CONFIRMAT'")+(archived?"":" AND G.ARHIVAT=0");
+                scope=$"G.MONEDA={Q(currency)} AND G.SENS='{direction}' AND {BetweenDates(dateCol,ref start,ref end)}"+(kind==DetailedReportKind.DueInstruments?" AND G.TIP_ACT IN(3,4)":"")+(history?"":" AND G.STARE='CONFIRMAT'")+(archived?"":" AND G.ARHIVAT=0");
                 // Advances are confirmed acts whose value differs from the allocated sum, using
                 // VALOARE_ACT where set. An act of 1000 with 600 allocated shows Rest 400.
                 if(kind==DetailedReportKind.Advances)scope+=" AND G.STARE='CONFIRMAT' AND G.VALOARE<>COALESCE((SELECT SUM(COALESCE(X.VALOARE_ACT,X.VALOARE)) FROM PLATI_ALOCARI X WHERE X.ACT_ID=G.ID),0)";
@@ -154,7 +154,7 @@ internal sealed partial class PaymentRepository
             {
                 // Orders without an account (C.ID null) are counted as RON only. Cancelled orders
                 // appear only with history.
-                q=$"SELECT 'M' AS RAND,D.ID AS CHEIE,D.NUME_PERSOANA AS PARTENER,D.SENS,C.TIP_CONT AS TIP,CAST('' AS VARCHAR(1)) AS SERIE,D.NUMAR AS NR,D.DATA_ACT AS DATA,D.VALOARE,CAST(0 AS DECIMAL(18,2)) AS BO_PAID,CAST(0 AS DECIMAL(18,2)) AS OWN_PAID,D.ANULAT FROM PLATI_DISPOZITII D LEFT JOIN PLATI_CONTURI C ON C.ID=D.CONT_ID WHERE {RBounds("D.DATA_ACT",ref start,ref end)} AND (C.MONEDA={Q(currency)} OR (C.ID IS NULL AND {Q(currency)}='RON')) AND D.SENS='{direction}'"+(history?"":" AND D.ANULAT=0")+" ORDER BY D.DATA_ACT,D.ID;\n";
+                q=$"SELECT 'M' AS RAND,D.ID AS CHEIE,D.NUME_PERSOANA AS PARTENER,D.SENS,C.TIP_CONT AS TIP,CAST('' AS VARCHAR(1)) AS SERIE,D.NUMAR AS NR,D.DATA_ACT AS DATA,D.VALOARE,CAST(0 AS DECIMAL(18,2)) AS BO_PAID,CAST(0 AS DECIMAL(18,2)) AS OWN_PAID,D.ANULAT FROM PLATI_DISPOZITII D LEFT JOIN PLATI_CONTURI C ON C.ID=D.CONT_ID WHERE {BetweenDates("D.DATA_ACT",ref start,ref end)} AND (C.MONEDA={Q(currency)} OR (C.ID IS NULL AND {Q(currency)}='RON')) AND D.SENS='{direction}'"+(history?"":" AND D.ANULAT=0")+" ORDER BY D.DATA_ACT,D.ID;\n";
             }
         }
         // Snapshot isolation makes all the SELECTs in the script read one consistent state, so

@@ -115,7 +115,7 @@ internal sealed partial class PaymentRepository
         string type=rec?"TD.TIP IN ('iesire','storno')":"TD.TIP IN ('intrare','retur')";
         // A purchase invoice must have no currency or the RON currency.
         string fxInvoice=rec?"":" AND (IG.ID_VALUTA IS NULL OR EXISTS(SELECT 1 FROM VALUTE V WHERE V.ID_VALUTA=IG.ID_VALUTA AND V.PRESCURTARE='RON'))";
-        //--- Negative id is a manual local invoice; positive id is a BO invoice/retur allocation.
+        // Negative id is a manual local invoice; positive id is a BO invoice/retur allocation.
         if(l.DocumentId<0)
           s.AppendLine($"D={-l.DocumentId}; V=NULL; SELECT VALOARE_SNAPSHOT FROM PLATI_DOCUMENTE WHERE ID=:D AND SURSA='MANUAL' AND BO_PARTENER_ID={p.Partner} AND TIP IN ({(rec?"'iesire','storno'":"'intrare','retur'")}) AND MONEDA={Q(l.Currency)} AND EXCLUS=0 AND ARHIVAT=0 INTO :V; IF (V IS NULL OR V=0 OR V<>{N(l.ExpectedValue)}) THEN EXCEPTION PLATI_VALIDATION 'Manual invoice changed or unavailable';");
         else

@@ -109,7 +109,7 @@ sealed partial class PaymentRepository
  /// Dates are written as ISO yyyy-MM-dd literals, so the clause does not depend on the current
  /// culture. BETWEEN includes both ends.
  /// </summary>
- static string RBounds(string field,ref DateTime start,ref DateTime end)=>$"{field} BETWEEN DATE '{start:yyyy-MM-dd}' AND DATE '{end:yyyy-MM-dd}'";
+ static string BetweenDates(string field,ref DateTime start,ref DateTime end)=>$"{field} BETWEEN DATE '{start:yyyy-MM-dd}' AND DATE '{end:yyyy-MM-dd}'";
  /// <summary>
  /// Empty, "&lt;null&gt;" or unparseable text yields 0.
  /// </summary>
