@@ -51,7 +51,7 @@ internal sealed class PaymentEditor : Form
     /// </summary>
     private bool accountChoicesLoaded;
     /// <summary>
-    /// Fallback texts from company and partner settings, written back into cf/bf and cp/bp when a
+    /// Fallback texts from company and partner settings, written back into the firm and partner account and bank boxes when a
     /// new act returns to the first, non-account list item.
     /// </summary>
     private string boFirmAccount = "";
@@ -59,8 +59,8 @@ internal sealed class PaymentEditor : Form
     private string boPartnerAccount = "";
     private string boPartnerBank = "";
     private readonly ComboBox partnerAccounts = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 240 }, firmAccounts = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 240 }, type = new() { DropDownStyle = ComboBoxStyle.DropDownList, Width = 155 };
-    private readonly TextBox series = new() { Width = 65, MaxLength = 25 }, number = new() { Width = 100, MaxLength = 40 }, explanation = new() { Width = 450, MaxLength = 1000 }, cf = new() { Width = 180, MaxLength = 100 }, bf = new() { Width = 120, MaxLength = 100 };
-    private readonly MissingDataTextBox cp = new() { Width = 180, MaxLength = 100 }, bp = new() { Width = 120, MaxLength = 100 };
+    private readonly TextBox series = new() { Width = 65, MaxLength = 25 }, number = new() { Width = 100, MaxLength = 40 }, explanation = new() { Width = 450, MaxLength = 1000 }, firmAccountBox = new() { Width = 180, MaxLength = 100 }, firmBankBox = new() { Width = 120, MaxLength = 100 };
+    private readonly MissingDataTextBox partnerAccountBox = new() { Width = 180, MaxLength = 100 }, partnerBankBox = new() { Width = 120, MaxLength = 100 };
     private readonly DateTimePicker date = new() { Width = 105, Format = DateTimePickerFormat.Short }, due = new() { Width = 105, Format = DateTimePickerFormat.Short };
     /// <summary>
     /// Minimum is lowered in the constructor, since a selection with more returns than invoices
@@ -121,7 +121,7 @@ internal sealed class PaymentEditor : Form
         // Item order matters: request Type is SelectedIndex + 1, so CHITANTA is 1 and COMPENSARE
         // is 7, and a partner setting outside 1..7 falls back to CHITANTA.
         type.Items.AddRange(["CHITANTA", "ORDIN DE PLATA", "CEC", "BILET LA ORDIN", "RIDICARE NUMERAR", "FOAIE VARSAMANT", "COMPENSARE"]); type.SelectedIndex = settings?.Type is >= 1 and <= 7 ? settings.Type.Value - 1 : 0;
-        boPartnerAccount = settings?.Account ?? ""; boPartnerBank = settings?.Bank ?? ""; cp.Text = boPartnerAccount; bp.Text = boPartnerBank;
+        boPartnerAccount = settings?.Account ?? ""; boPartnerBank = settings?.Bank ?? ""; partnerAccountBox.Text = boPartnerAccount; partnerBankBox.Text = boPartnerBank;
         void add(string label, Control control)
         {
             Label heading = new() { Text = label, AutoSize = true, Padding = new Padding(0, 5, 0, 0) };
@@ -142,12 +142,12 @@ internal sealed class PaymentEditor : Form
         // continues from there.
         repartizare.Click += delegate { IncludeCredits(); explanation.Focus(); explanation.SelectAll(); }; top.Controls.Add(repartizare);
         add("Explicatii", explanation); top.SetFlowBreak(explanation, true);
-        Button vendor = new() { Text = "Conturi partener", Width = 130 };
+        Button partnerAccountsButton = new() { Text = "Conturi partener", Width = 130 };
         // The account controls sit in a panel that no shown code makes visible; they still carry
         // the texts saved in the request and are filled by LoadOwnAccounts and
         // SelectDefaultOwnAccount.
         Panel accountDetails = new() { Visible = false };
-        accountDetails.Controls.AddRange([cp, bp, cf, bf, confirmed, accepted, partnerAccounts, firmAccounts, vendor]);
+        accountDetails.Controls.AddRange([partnerAccountBox, partnerBankBox, firmAccountBox, firmBankBox, confirmed, accepted, partnerAccounts, firmAccounts, partnerAccountsButton]);
         Controls.Add(accountDetails);
         // New receipts start confirmed and new payments as drafts; accepted starts checked, so
         // Save's confirmation check passes unless it is cleared.
@@ -196,16 +196,16 @@ internal sealed class PaymentEditor : Form
             if (loadingAccountChoices) return;
             if (partnerAccounts.SelectedItem is OwnAccount own)
             {
-                cp.Text = own.Name; bp.Text = own.Bank;
+                partnerAccountBox.Text = own.Name; partnerBankBox.Text = own.Bank;
             }
             else if (existing is null)
             {
-                cp.Text = boPartnerAccount;
-                bp.Text = boPartnerBank;
+                partnerAccountBox.Text = boPartnerAccount;
+                partnerBankBox.Text = boPartnerBank;
             }
             // Texts copied from a chosen account, or belonging to a confirmed act, are locked, and
             // MoveEnter skips read-only text boxes.
-            cp.ReadOnly = bp.ReadOnly = partnerAccounts.SelectedItem is OwnAccount || existing?.State == "CONFIRMAT";
+            partnerAccountBox.ReadOnly = partnerBankBox.ReadOnly = partnerAccounts.SelectedItem is OwnAccount || existing?.State == "CONFIRMAT";
         };
         firmAccounts.Items.Add("Fara cont atribuit"); firmAccounts.SelectedIndex = 0; firmAccounts.SelectedIndexChanged += delegate
         {
@@ -213,14 +213,14 @@ internal sealed class PaymentEditor : Form
             if (loadingAccountChoices) return;
             if (firmAccounts.SelectedItem is OwnAccount own)
             {
-                cf.Text = own.Name; bf.Text = own.Bank;
+                firmAccountBox.Text = own.Name; firmBankBox.Text = own.Bank;
             }
             else if (existing is null)
             {
-                cf.Text = boFirmAccount;
-                bf.Text = boFirmBank;
+                firmAccountBox.Text = boFirmAccount;
+                firmBankBox.Text = boFirmBank;
             }
-            cf.ReadOnly = bf.ReadOnly = firmAccounts.SelectedItem is OwnAccount || existing?.State == "CONFIRMAT";
+            firmAccountBox.ReadOnly = firmBankBox.ReadOnly = firmAccounts.SelectedItem is OwnAccount || existing?.State == "CONFIRMAT";
         };
         if (edit is not null)
         {
@@ -229,10 +229,10 @@ internal sealed class PaymentEditor : Form
             // Loaded before the type handler is attached below, so setting Tip here does not run
             // SelectDefaultOwnAccount, which returns early for existing entries anyway.
             type.SelectedIndex = r.Type - 1; series.Text = r.Series; number.Text = r.Number; date.Value = r.Date; due.Value = r.Due; amount.Value = r.Amount;
-            explanation.Text = r.Explanation; cp.Text = r.PartnerAccount; bp.Text = r.PartnerBank; cf.Text = r.FirmAccount; bf.Text = r.FirmBank; confirmed.Checked = r.Confirm;
+            explanation.Text = r.Explanation; partnerAccountBox.Text = r.PartnerAccount; partnerBankBox.Text = r.PartnerBank; firmAccountBox.Text = r.FirmAccount; firmBankBox.Text = r.FirmBank; confirmed.Checked = r.Confirm;
             // A confirmed act lets only the allocations change: header and account controls are
             // disabled while the grid and save stay active.
-            if (edit.State == "CONFIRMAT") foreach (Control ctrl in new Control[] { type, series, number, date, due, amount, explanation, cp, bp, cf, bf, confirmed, firmAccounts, partnerAccounts, vendor }) ctrl.Enabled = false;
+            if (edit.State == "CONFIRMAT") foreach (Control ctrl in new Control[] { type, series, number, date, due, amount, explanation, partnerAccountBox, partnerBankBox, firmAccountBox, firmBankBox, confirmed, firmAccounts, partnerAccounts, partnerAccountsButton }) ctrl.Enabled = false;
         }
         type.SelectedIndexChanged += delegate
         {
@@ -263,7 +263,7 @@ internal sealed class PaymentEditor : Form
     /// </summary>
     internal bool MoveEnter(Control current, bool backwards)
     {
-        Control[] order = [type, series, number, date, due, amount, repartizare, explanation, cp, bp, cf, bf, confirmed, accepted, partnerAccounts, firmAccounts, save];
+        Control[] order = [type, series, number, date, due, amount, repartizare, explanation, partnerAccountBox, partnerBankBox, firmAccountBox, firmBankBox, confirmed, accepted, partnerAccounts, firmAccounts, save];
         int index = Array.IndexOf(order, current);
         if (index < 0) return false;
         for (int offset = 1; offset <= order.Length; offset++)
@@ -299,12 +299,12 @@ internal sealed class PaymentEditor : Form
     {
         ShowInTaskbar = false; StartPosition = FormStartPosition.Manual; Location = new Point(-20000, -20000); Show(); Application.DoEvents();
         if (existing is null && !type.Focused) throw new Exception("New payment did not focus Tip.");
-        if (cp.Visible || confirmed.Visible || firmAccounts.Visible) throw new Exception("Account details section remains visible.");
+        if (partnerAccountBox.Visible || confirmed.Visible || firmAccounts.Visible) throw new Exception("Account details section remains visible.");
         amount.Focus();
         if (!InputNavigation.HandleEnter(amount, false) || !repartizare.Focused) throw new Exception("Amount Enter did not reach allocation button.");
         repartizare.PerformClick();
         if (!explanation.Focused) throw new Exception("Allocation did not advance to explanation.");
-        cp.ReadOnly = bp.ReadOnly = cf.ReadOnly = bf.ReadOnly = true;
+        partnerAccountBox.ReadOnly = partnerBankBox.ReadOnly = firmAccountBox.ReadOnly = firmBankBox.ReadOnly = true;
         Control expected = explanation;
         // At most ten steps, so a cycle that never reaches save ends in the failure below instead
         // of looping.
@@ -343,7 +343,7 @@ internal sealed class PaymentEditor : Form
         {
             // Resetting the index makes the handler restore the settings texts first, then Clear
             // empties them.
-            firmAccounts.SelectedIndex = 0; cf.Clear(); bf.Clear(); return;
+            firmAccounts.SelectedIndex = 0; firmAccountBox.Clear(); firmBankBox.Clear(); return;
         }
         // An account of the right kind already chosen is kept, so switching from ORDIN DE PLATA to
         // CEC does not replace it with the default.
@@ -363,7 +363,7 @@ internal sealed class PaymentEditor : Form
         {
             // Set directly because the reset raises no event when the first item was already
             // selected.
-            cf.Text = boFirmAccount; bf.Text = boFirmBank;
+            firmAccountBox.Text = boFirmAccount; firmBankBox.Text = boFirmBank;
         }
     }
 
@@ -396,7 +396,7 @@ internal sealed class PaymentEditor : Form
         List<Document> docs = [new Document(3, 1, "TEST", "intrare", "", "3", "2026-03-01", "", "", 60, 0, "RON"), new Document(1, 1, "TEST", "intrare", "", "1", "2026-01-01", "", "", 50, 10, "RON"), new Document(2, 1, "TEST", "retur", "", "2", "2026-02-01", "", "", -20, 0, "RON"), new Document(99, 2, "OTHER", "intrare", "", "99", "2026-01-01", "", "", 999, 0, "RON")];
         using PaymentEditor f = new(new PaymentRepository("layout-test", "", ""), 1, "TEST", docs);
         // Document 99 belongs to another partner, so only three rows remain.
-        if (f.cp.Text != "" || f.bp.Text != "" || f.amount.Value != 0 || f.grid.Rows.Count != 3) throw new Exception("New payment defaults or partner filter incorrect.");
+        if (f.partnerAccountBox.Text != "" || f.partnerBankBox.Text != "" || f.amount.Value != 0 || f.grid.Rows.Count != 3) throw new Exception("New payment defaults or partner filter incorrect.");
         if (f.confirmed.Checked || !f.accepted.Checked) throw new Exception("New payment must remain a draft until Confirma ciorna.");
         f.TestEnterFlow();
         DataGridViewRow first = f.grid.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToInt64(r.Cells["ID"].Value) == 1), third = f.grid.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToInt64(r.Cells["ID"].Value) == 3), credit = f.grid.Rows.Cast<DataGridViewRow>().Single(r => Convert.ToInt64(r.Cells["ID"].Value) == 2);
@@ -426,7 +426,7 @@ internal sealed class PaymentEditor : Form
         // A draft must keep its saved header texts and amount rather than take settings or
         // defaults.
         PaymentEntry draft = new(10, 1, "CIORNA", new PaymentRequest(1, 1, "", "N", DateTime.Today, DateTime.Today, 7, "", "OLD PART", "OLD BANK", "OLD FIRM", "OLD BANK", false, [])); using PaymentEditor savedDraft = new(new PaymentRepository("layout-test", "", ""), 1, "TEST", docs, edit: draft);
-        if (savedDraft.amount.Value != 7 || savedDraft.cp.Text != "OLD PART" || savedDraft.cf.Text != "OLD FIRM" || savedDraft.confirmed.Checked) throw new Exception("Saved draft headers were overwritten.");
+        if (savedDraft.amount.Value != 7 || savedDraft.partnerAccountBox.Text != "OLD PART" || savedDraft.firmAccountBox.Text != "OLD FIRM" || savedDraft.confirmed.Checked) throw new Exception("Saved draft headers were overwritten.");
         PaymentEntry confirmedEntry = draft with { State = "CONFIRMAT", Request = draft.Request with { Confirm = true, Lines = [new PaymentLine(1, 50, 7, "RON")] } };
         using PaymentEditor confirmed = new(new PaymentRepository("layout-test", "", ""), 1, "TEST", docs, edit: confirmedEntry);
         // The confirmed line of 7 on document 1 leaves Sold at 47, so Integral is unticked yet
@@ -460,7 +460,7 @@ internal sealed class PaymentEditor : Form
         long? selectedPartner = (partnerAccounts.SelectedItem as OwnAccount)?.Id ?? (accountChoicesLoaded ? null : existing?.Request.PartnerAccountId);
         // Current texts are captured before the lists are rebuilt and written back at the end, so
         // a reload keeps manual edits.
-        string draftPartnerAccount = cp.Text, draftPartnerBank = bp.Text, draftOwnAccount = cf.Text, draftOwnBank = bf.Text;
+        string draftPartnerAccount = partnerAccountBox.Text, draftPartnerBank = partnerBankBox.Text, draftOwnAccount = firmAccountBox.Text, draftOwnBank = firmBankBox.Text;
         // Only a new act's first load reads company and partner settings; they replace the
         // captured texts and become the fallbacks used by the list handlers.
         if (!accountChoicesLoaded && existing is null)
@@ -472,7 +472,7 @@ internal sealed class PaymentEditor : Form
             boPartnerAccount = settings.Account; boPartnerBank = settings.Bank; draftPartnerAccount = boPartnerAccount; draftPartnerBank = boPartnerBank; draftOwnAccount = boFirmAccount; draftOwnBank = boFirmBank;
         }
         List<OwnAccount> accounts = await repository.OwnAccounts();
-        var address = await repository.ManagedAccounts(partner);
+        var partnerAccountList = await repository.ManagedAccounts(partner);
         if (!accountChoicesLoaded && existing is null)
         {
             // For COMPENSARE the kind is null, so no account matches and no firm account is
@@ -500,13 +500,13 @@ internal sealed class PaymentEditor : Form
         // the loading flag.
         if (selectedFirm is not null) firmAccounts.SelectedItem = firmAccounts.Items.OfType<OwnAccount>().FirstOrDefault(a => a.Id == selectedFirm) ?? throw new Exception("Contul actului nu mai exista.");
         partnerAccounts.Items.Clear(); partnerAccounts.Items.Add("Cont BO / introdus manual");
-        foreach (OwnAccount account in address.Where(a => a.Currency == "RON" && (a.Active || a.Id == selectedPartner))) partnerAccounts.Items.Add(account);
+        foreach (OwnAccount account in partnerAccountList.Where(a => a.Currency == "RON" && (a.Active || a.Id == selectedPartner))) partnerAccounts.Items.Add(account);
         partnerAccounts.SelectedIndex = 0;
         if (selectedPartner is not null) partnerAccounts.SelectedItem = partnerAccounts.Items.OfType<OwnAccount>().FirstOrDefault(a => a.Id == selectedPartner) ?? throw new Exception("Contul partenerului nu mai exista.");
         // The handlers were suppressed, so texts and read-only states are applied here explicitly.
-        cp.Text = draftPartnerAccount; bp.Text = draftPartnerBank; cf.Text = draftOwnAccount; bf.Text = draftOwnBank;
-        cp.ReadOnly = bp.ReadOnly = partnerAccounts.SelectedItem is OwnAccount || existing?.State == "CONFIRMAT";
-        cf.ReadOnly = bf.ReadOnly = firmAccounts.SelectedItem is OwnAccount || existing?.State == "CONFIRMAT";
+        partnerAccountBox.Text = draftPartnerAccount; partnerBankBox.Text = draftPartnerBank; firmAccountBox.Text = draftOwnAccount; firmBankBox.Text = draftOwnBank;
+        partnerAccountBox.ReadOnly = partnerBankBox.ReadOnly = partnerAccounts.SelectedItem is OwnAccount || existing?.State == "CONFIRMAT";
+        firmAccountBox.ReadOnly = firmBankBox.ReadOnly = firmAccounts.SelectedItem is OwnAccount || existing?.State == "CONFIRMAT";
         accountChoicesLoaded = true;
         }
         finally
@@ -762,7 +762,7 @@ internal sealed class PaymentEditor : Form
             }
             // Lines is read again after a possible amount update, so the saved lines are checked
             // once more; account ids are null when the first list item is selected.
-            PaymentRequest req = new(partner, type.SelectedIndex + 1, series.Text.Trim(), number.Text.Trim(), date.Value.Date, due.Value.Date, amount.Value, explanation.Text, cp.Text, bp.Text, cf.Text, bf.Text, confirmed.Checked, Lines(), (firmAccounts.SelectedItem as OwnAccount)?.Id, receipts ? "INCASARE" : "PLATA", (partnerAccounts.SelectedItem as OwnAccount)?.Id, "RON", null);
+            PaymentRequest req = new(partner, type.SelectedIndex + 1, series.Text.Trim(), number.Text.Trim(), date.Value.Date, due.Value.Date, amount.Value, explanation.Text, partnerAccountBox.Text, partnerBankBox.Text, firmAccountBox.Text, firmBankBox.Text, confirmed.Checked, Lines(), (firmAccounts.SelectedItem as OwnAccount)?.Id, receipts ? "INCASARE" : "PLATA", (partnerAccounts.SelectedItem as OwnAccount)?.Id, "RON", null);
             // Only receipts may have a negative net total.
             if (!receipts && req.Amount < 0) throw new Exception("Total negativ: selectati si facturi de achitat sau debifati retururile.");
             PaymentRepository.Validate(req);
