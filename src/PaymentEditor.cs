@@ -751,11 +751,11 @@ internal sealed class PaymentEditor : Form
             if (series.Text.Trim() == "SOLD_INITIAL") throw new Exception("Folositi Actualizare / Sold initial pentru corectare.");
             // EndEdit commits a value still being typed so Lines reads it.
             grid.EndEdit(); if (confirmed.Checked && !accepted.Checked) throw new Exception("Verificati alocarile si moneda inainte de confirmare. Puteti salva o ciorna.");
-            decimal total = Lines().Sum(x => x.Amount);
+            decimal allocatedTotal = Lines().Sum(x => x.Amount);
             // Magnitudes are compared so negative receipts are covered too: allocations of 50 on
             // an amount of 30 prompt to raise the amount to 50, and declining cancels the save
             // with nothing changed.
-            if (existing?.State != "CONFIRMAT" && Math.Abs(total) > Math.Abs(amount.Value))
+            if (existing?.State != "CONFIRMAT" && Math.Abs(allocatedTotal) > Math.Abs(amount.Value))
             {
                 if (MessageBox.Show(this, Dictionar.T("Alocarile depasesc valoarea actului. Actualizati valoarea actului din alocari?"), Dictionar.T("Confirmare"), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) != DialogResult.Yes) return;
                 AmountFromAllocations();
@@ -769,7 +769,7 @@ internal sealed class PaymentEditor : Form
             // A new confirmed act other than COMPENSARE (Type 7) needs a firm account, normally
             // chosen by SelectDefaultOwnAccount.
             if (existing is null && req.Confirm && req.Type != 7 && req.FirmAccountId is null) throw new Exception("Lipseste contul propriu implicit activ. Setati contul CASA sau BANCA in Administrare / Actualizare / Conturi proprii - casa / banca.");
-            var actionResult = MessageBox.Show(this, Dictionar.T(req.Confirm ? "Finalizati tranzactia?" : "Salvati ciorna? Plata va fi inregistrata numai dupa Confirma ciorna."), Dictionar.T("Confirmare"), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1); if (actionResult != DialogResult.Yes) return;
+            if (MessageBox.Show(this, Dictionar.T(req.Confirm ? "Finalizati tranzactia?" : "Salvati ciorna? Plata va fi inregistrata numai dupa Confirma ciorna."), Dictionar.T("Confirmare"), MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button1) != DialogResult.Yes) return;
             // Save is disabled during the await so a second click cannot send the request again;
             // DialogResult is set only after the repository call returns.
             save.Enabled = false; await repository.Save(req, false, existing?.Id ?? 0, existing?.Revision ?? 0, existing?.State == "CONFIRMAT"); DialogResult = DialogResult.OK;
