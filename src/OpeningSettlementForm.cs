@@ -15,21 +15,21 @@ internal sealed class OpeningSettlementForm : Form
  /// </summary>
  readonly CheckBox includeCancelled=new(){Text="Include anulate",AutoSize=true,Checked=false}; List<OpeningCandidate> preview=[];List<OpeningEntry> entries=[];bool history,busy;readonly bool layoutTest;DateTime previewDate;
  public OpeningSettlementForm(PaymentRepository repository,bool forTest=false){layoutTest=forTest;repo=repository;ColumnVisibility.Register(grid,"opening");Text="Sold initial - clienti / furnizori";Icon=Program.LoadIcon();Width=1250;Height=750;StartPosition=FormStartPosition.CenterParent;
-  var pre=new Button{Text="Previzualizare",AutoSize=true};var his=new Button{Text="Solduri initiale / exceptii",AutoSize=true};var corr=new Button{Text="Anuleaza soldul initial",AutoSize=true};var partial=new Button{Text="Corectare partiala",AutoSize=true};tools.Controls.AddRange([new Label{Text="Data inceperii utilizarii",AutoSize=true},start,pre,apply,his,corr,partial,includeCancelled]);Controls.Add(grid);Controls.Add(status);Controls.Add(tools);
+  var previewButton=new Button{Text="Previzualizare",AutoSize=true};var historyButton=new Button{Text="Solduri initiale / exceptii",AutoSize=true};var cancelButton=new Button{Text="Anuleaza soldul initial",AutoSize=true};var partial=new Button{Text="Corectare partiala",AutoSize=true};tools.Controls.AddRange([new Label{Text="Data inceperii utilizarii",AutoSize=true},start,previewButton,apply,historyButton,cancelButton,partial,includeCancelled]);Controls.Add(grid);Controls.Add(status);Controls.Add(tools);
   // Columns come from anonymous projections, so formats are set after each binding by value type
   // rather than by column name. Closing is refused while busy so an apply loop is not cut off.
   grid.DataBindingComplete+=(_,_)=>{foreach(DataGridViewColumn c in grid.Columns){if(c.ValueType==typeof(decimal))c.DefaultCellStyle.Format="N2";if(c.ValueType==typeof(DateTime))c.DefaultCellStyle.Format="dd.MM.yyyy";}};apply.Enabled=false;FormClosing+=(_,e)=>{if(busy)e.Cancel=true;};status.Text="Intrari: data receptiei. Iesiri: data facturii. Sunt procesate numai datele anterioare inceperii. Fara miscare in casa / banca. Operatiile se salveaza pe factura si pot fi reluate dupa intrerupere.";
   // Skipped in layout tests so no repository call runs; a stored start date locks the picker,
   // keeping later previews on that cutoff.
-  Shown+=async(_,_)=>{if(layoutTest)return;await Guard(async()=>{var d=await repo.OpeningStart();if(d!=null){start.Value=d.Value;start.Enabled=false;}await Preview();});};
+  Shown+=async(_,_)=>{if(layoutTest)return;await Guard(async()=>{var stored=await repo.OpeningStart();if(stored!=null){start.Value=stored.Value;start.Enabled=false;}await Preview();});};
   // A date change drops the preview and disables apply.
-  start.ValueChanged+=(_,_)=>{apply.Enabled=false;preview=[];grid.DataSource=null;};pre.Click+=async(_,_)=>await Guard(Preview);his.Click+=async(_,_)=>await Guard(History);
+  start.ValueChanged+=(_,_)=>{apply.Enabled=false;preview=[];grid.DataSource=null;};previewButton.Click+=async(_,_)=>await Guard(Preview);historyButton.Click+=async(_,_)=>await Guard(History);
   // done grows only after a successful call, so preview[done] is the failing invoice: if the third
   // throws, done is 2 and preview[2] is named. Apply is disabled either way, and history loads
   // only when the whole loop succeeds, since the rethrown error goes to Guard.
-  apply.Click+=async(_,_)=>await Guard(async()=>{if(history||preview.Count==0||previewDate!=start.Value.Date)return;if(Dictionar.Show(this,"Se marcheaza drept decontate facturile afisate, fara miscare de numerar. Continuati?","Sold initial",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;var done=0;try{foreach(var z in preview){await repo.ApplyOpening(z,previewDate);done++;status.Text=$"Sold initial: {done} / {preview.Count}";}}catch(Exception ex){var x=preview[done];throw new Exception($"{done} facturi procesate. Operatia s-a oprit; puteti relua dupa actualizare.\nFactura: {x.Invoice.Series} {x.Invoice.Number}; ID {x.Invoice.Id}; partener {x.Invoice.Name}; {x.Balance:N2} {x.Invoice.Currency}\n"+ex.Message);}finally{apply.Enabled=false;}await History();});
+  apply.Click+=async(_,_)=>await Guard(async()=>{if(history||preview.Count==0||previewDate!=start.Value.Date)return;if(Dictionar.Show(this,"Se marcheaza drept decontate facturile afisate, fara miscare de numerar. Continuati?","Sold initial",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;var done=0;try{foreach(var candidate in preview){await repo.ApplyOpening(candidate,previewDate);done++;status.Text=$"Sold initial: {done} / {preview.Count}";}}catch(Exception ex){var failed=preview[done];throw new Exception($"{done} facturi procesate. Operatia s-a oprit; puteti relua dupa actualizare.\nFactura: {failed.Invoice.Series} {failed.Invoice.Number}; ID {failed.Invoice.Id}; partener {failed.Invoice.Name}; {failed.Balance:N2} {failed.Invoice.Currency}\n"+ex.Message);}finally{apply.Enabled=false;}await History();});
   // The checkbox reloads only in history mode; cancel passes true, partial correction false.
-  includeCancelled.CheckedChanged+=async(_,_)=>{if(history)await Guard(History);};corr.Click+=async(_,_)=>await Guard(()=>Correct(true));partial.Click+=async(_,_)=>await Guard(()=>Correct(false));}
+  includeCancelled.CheckedChanged+=async(_,_)=>{if(history)await Guard(History);};cancelButton.Click+=async(_,_)=>await Guard(()=>Correct(true));partial.Click+=async(_,_)=>await Guard(()=>Correct(false));}
  /// <summary>
  /// Returns at once while another action runs instead of queueing it. Any failure disables apply,
  /// forcing a new preview before the next apply.
@@ -56,13 +56,13 @@ internal sealed class OpeningSettlementForm : Form
   var qa=Environment.GetEnvironmentVariable("PLATI_LANGUAGE_QA");if(qa!=null){Directory.CreateDirectory(qa);StartPosition=FormStartPosition.Manual;Location=new(-30000,-30000);Show();Application.DoEvents();Dictionar.Refresh(this);PerformLayout();using(var bitmap=new Bitmap(Width,Height)){DrawToBitmap(bitmap,new(0,0,Width,Height));bitmap.Save(Path.Combine(qa,"opening-"+Dictionar.Language+".png"));Hide();}}}
  /// <summary>
  /// Needs history mode and a row whose ID cell holds a long; Single throws unless exactly one entry
- /// matches, and Guard shows that error. v stays zero for a full cancel.
+ /// matches, and Guard shows that error. remaining stays zero for a full cancel.
  /// </summary>
  async Task Correct(bool cancel)
- {if(!history||grid.CurrentRow?.Cells["ID"].Value is not long id)return;var s=entries.Single(x=>x.Id==id);decimal v=default;
+ {if(!history||grid.CurrentRow?.Cells["ID"].Value is not long id)return;var entry=entries.Single(x=>x.Id==id);decimal remaining=default;
   // The value starts at the current amount and is bounded by its absolute value, e.g. 111 allows
   // -111 to 111; closing without Accept changes nothing.
-  if(!cancel){using var d=new Form{Text="Corectare partiala",ClientSize=new(470,145),StartPosition=FormStartPosition.CenterParent};var n=new NumericUpDown{DecimalPlaces=2,Minimum=-Math.Abs(s.Amount),Maximum=Math.Abs(s.Amount),Value=s.Amount,Left=20,Top=45,Width=250};d.Controls.Add(new Label{Text="Suma care ramane decontata",AutoSize=true,Left=20,Top=15});d.Controls.Add(n);d.Controls.Add(new Button{Text="Accepta",DialogResult=DialogResult.OK,Left=300,Top=85,Width=120});if(d.ShowDialog(this)!=DialogResult.OK)return;v=n.Value;}
+  if(!cancel){using var dialog=new Form{Text="Corectare partiala",ClientSize=new(470,145),StartPosition=FormStartPosition.CenterParent};var input=new NumericUpDown{DecimalPlaces=2,Minimum=-Math.Abs(entry.Amount),Maximum=Math.Abs(entry.Amount),Value=entry.Amount,Left=20,Top=45,Width=250};dialog.Controls.Add(new Label{Text="Suma care ramane decontata",AutoSize=true,Left=20,Top=15});dialog.Controls.Add(input);dialog.Controls.Add(new Button{Text="Accepta",DialogResult=DialogResult.OK,Left=300,Top=85,Width=120});if(dialog.ShowDialog(this)!=DialogResult.OK)return;remaining=input.Value;}
   if(Dictionar.Show(this,"Corectati soldul initial pentru factura selectata?","Sold initial",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;
-  await repo.ReduceOpening(s,v);await History();}
+  await repo.ReduceOpening(entry,remaining);await History();}
 }
