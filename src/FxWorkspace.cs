@@ -34,13 +34,13 @@ sealed class FxWorkspace:Form
  /// </summary>
  public FxWorkspace(PaymentRepository repository)
  {repo=repository;ColumnVisibility.Register(docs,"fx.docs");ColumnVisibility.Register(acts,"fx.acts");Icon=Program.LoadIcon();Text="EUR - facturi si plati / incasari EUR sau RON";Width=1250;Height=760;StartPosition=FormStartPosition.CenterParent;direction.Items.AddRange(new object[]{"PLATA","INCASARE"});direction.SelectedIndex=0;
- var manual=new Button{Text="Factura EUR noua",Width=145};var editAct=new Button{Text="Act nou",Width=100};var modify=new Button{Text="Modificare / avans",Width=145};var cancel=new Button{Text="Anulare act",Width=110};var details=new Button{Text="Detalii act",Width=100};var print=new Button{Text="Listare act",Width=100};var accounts=new Button{Text="Conturi partener",Width=135};var export=new Button{Text="Export CSV",Width=110};
+ var manual=new Button{Text="Factura EUR noua",Width=145};var newAct=new Button{Text="Act nou",Width=100};var modify=new Button{Text="Modificare / avans",Width=145};var cancel=new Button{Text="Anulare act",Width=110};var details=new Button{Text="Detalii act",Width=100};var print=new Button{Text="Listare act",Width=100};var accounts=new Button{Text="Conturi partener",Width=135};var export=new Button{Text="Export CSV",Width=110};
  // The flow break after the new-act button puts the remaining buttons on a second row of the
  // 90-pixel panel.
- tools.Controls.AddRange(new Control[]{direction,partner,manual,editAct});tools.SetFlowBreak(editAct,true);tools.Controls.AddRange(new Control[]{modify,cancel,details,print,accounts,export,includeCancelled});
+ tools.Controls.AddRange(new Control[]{direction,partner,manual,newAct});tools.SetFlowBreak(newAct,true);tools.Controls.AddRange(new Control[]{modify,cancel,details,print,accounts,export,includeCancelled});
  // The Fill control is added first, so the Top and Bottom controls added later claim their edges
  // before the tabs take the rest.
- var p=new TabPage("Facturi manuale EUR");p.Controls.Add(docs);var p2=new TabPage("Acte EUR / RON cu curs manual");p2.Controls.Add(acts);tabs.TabPages.AddRange(new[]{p,p2});Controls.Add(tabs);Controls.Add(total);Controls.Add(tools);
+ var docsPage=new TabPage("Facturi manuale EUR");docsPage.Controls.Add(docs);var actsPage=new TabPage("Acte EUR / RON cu curs manual");actsPage.Controls.Add(acts);tabs.TabPages.AddRange(new[]{docsPage,actsPage});Controls.Add(tabs);Controls.Add(total);Controls.Add(tools);
  // The partner list is filled inside Guard, so busy is already true when setting SelectedIndex
  // fires SelectedIndexChanged. That handler skips its reload, and the explicit Reload here does
  // the single load. With no partners nothing is selected and Reload returns without filling the
@@ -50,10 +50,10 @@ sealed class FxWorkspace:Form
  // The editor is opened for EUR, and a result in another currency is rejected before saving by the
  // throw, which Guard shows as a message. Selecting the saved partner fires no reload because busy
  // is set, so Reload is called explicitly.
- manual.Click+=async(_,_)=>await Guard(async()=>{var ps=await repo.ManualPartners();using var form=new ManualInvoiceEditor(ps,null,"EUR");if(form.ShowDialog(this)==DialogResult.OK){if(form.Result.Currency!="EUR")throw new Exception("Alegeti EUR in acest modul.");await repo.SaveManual(form.Result);var selected=partner.Items.OfType<CustomerChoice>().FirstOrDefault(x=>x.Id==form.Result.Partner);if(selected!=null)partner.SelectedItem=selected;await Reload();}});
+ manual.Click+=async(_,_)=>await Guard(async()=>{var partners=await repo.ManualPartners();using var form=new ManualInvoiceEditor(partners,null,"EUR");if(form.ShowDialog(this)==DialogResult.OK){if(form.Result.Currency!="EUR")throw new Exception("Alegeti EUR in acest modul.");await repo.SaveManual(form.Result);var selected=partner.Items.OfType<CustomerChoice>().FirstOrDefault(x=>x.Id==form.Result.Partner);if(selected!=null)partner.SelectedItem=selected;await Reload();}});
  // Modify loads the selected act at its shown revision and state, then reuses Edit; a new act
  // passes null to Edit.
- editAct.Click+=async(_,_)=>await Guard(()=>Edit(null));modify.Click+=async(_,_)=>await Guard(async()=>{if(acts.CurrentRow==null)return;var r=acts.CurrentRow;var e=await repo.LoadPayment(Convert.ToInt64(r.Cells["ID"].Value),Convert.ToInt32(r.Cells["REVIZIE"].Value),Convert.ToString(r.Cells["STARE"].Value));await Edit(e);});
+ newAct.Click+=async(_,_)=>await Guard(()=>Edit(null));modify.Click+=async(_,_)=>await Guard(async()=>{if(acts.CurrentRow==null)return;var r=acts.CurrentRow;var entry=await repo.LoadPayment(Convert.ToInt64(r.Cells["ID"].Value),Convert.ToInt32(r.Cells["REVIZIE"].Value),Convert.ToString(r.Cells["STARE"].Value));await Edit(entry);});
  cancel.Click+=async(_,_)=>await Guard(async()=>{if(acts.CurrentRow==null)return;if(Dictionar.Show("Anulati actul? Soldul EUR se redeschide, iar miscarea actului nu mai este activa.","Anulare",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;await repo.Cancel(Convert.ToInt64(acts.CurrentRow.Cells["ID"].Value),Convert.ToInt32(acts.CurrentRow.Cells["REVIZIE"].Value));await Reload();});
  // The details table has fixed string columns, and a key missing from an allocation row becomes an
  // empty cell.
@@ -73,7 +73,7 @@ sealed class FxWorkspace:Form
  {if(partner.SelectedItem is not CustomerChoice p)return;string flow=Convert.ToString(direction.SelectedItem)!;var all=await repo.FxInvoices(flow);source=all.Where(x=>x.Partner==p.Id).ToList();var invoices=DocumentLists.Documents(source);invoices.Columns.Add("Moneda");foreach(DataRow r in invoices.Rows)r["Moneda"]="EUR";docs.DataSource=invoices.DefaultView;if(docs.Columns.Contains("BO_ID"))docs.Columns["BO_ID"].Visible=false;
   // The form may have closed during the awaits. Cancelled acts (STARE 'ANULAT') are hidden unless
   // the checkbox is ticked.
-  var acts2=await repo.FxActs(p.Id,flow);if(IsDisposed)return;acts2.DefaultView.RowFilter=includeCancelled.Checked?"":"STARE <> 'ANULAT'";acts.DataSource=acts2.DefaultView;
+  var actTable=await repo.FxActs(p.Id,flow);if(IsDisposed)return;actTable.DefaultView.RowFilter=includeCancelled.Checked?"":"STARE <> 'ANULAT'";acts.DataSource=actTable.DefaultView;
   // The exchange-rate column shows six decimals, for example 4.976543, and other decimals show
   // two.
   foreach(var grid in new[]{docs,acts})foreach(DataGridViewColumn c in grid.Columns){if(c.ValueType==typeof(decimal))c.DefaultCellStyle.Format=c.Name=="Curs_RON_EUR"?"N6":"N2";if(c.ValueType==typeof(DateTime))c.DefaultCellStyle.Format="dd.MM.yyyy";}
