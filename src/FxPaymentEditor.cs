@@ -55,7 +55,7 @@ if(existing!=null){var r=existing.Request;rate.Value=r.ExchangeRate??0;amount.Va
 // Only for new entries: CHITANTA needs a CASA account, the five bank documents need BANCA, and
 // COMPENSARE clears the firm account. A mismatched account is reset and rebound, which picks that
 // kind's default.
-type.SelectedIndexChanged+=(_,_)=>{if(entry is not null)return;var k=type.SelectedIndex switch{0=>"CASA",>=1 and <=5=>"BANCA",_=>(string?)null};if(k is null){own.SelectedIndex=0;return;}if(own.SelectedItem is not OwnAccount account||account.Kind!=k){own.SelectedIndex=0;BindAccounts();}};
+type.SelectedIndexChanged+=(_,_)=>{if(entry is not null)return;var kind=type.SelectedIndex switch{0=>"CASA",>=1 and <=5=>"BANCA",_=>(string?)null};if(kind is null){own.SelectedIndex=0;return;}if(own.SelectedItem is not OwnAccount account||account.Kind!=kind){own.SelectedIndex=0;BindAccounts();}};
 // The rate applies only to RON; EUR leaves it disabled, and Request then sends no rate. Bad
 // numeric input in the grid shows a message instead of throwing.
 currency.SelectedIndexChanged+=(_,_)=>{rate.Enabled=Convert.ToString(currency.SelectedItem)=="RON";BindAccounts();UpdateTotal();};rate.Enabled=Convert.ToString(currency.SelectedItem)=="RON";rate.ValueChanged+=(_,_)=>UpdateTotal();amount.ValueChanged+=(_,_)=>UpdateTotal();grid.CellEndEdit+=(_,_)=>UpdateTotal();grid.DataError+=(_,e)=>{e.ThrowException=false;Dictionar.Show("Introduceti o valoare numerica.");};
@@ -86,12 +86,12 @@ if(ownSelected is not null)own.SelectedItem=ownSelected;if(otherSelected is not 
 /// the invoice's balance, carry the sign WithinBalance allows, and have at most two decimals, or
 /// the whole read throws.
 /// </summary>
-List<PaymentLine> Lines(){var result=new List<PaymentLine>();foreach(DataGridViewRow row in grid.Rows){if(!decimal.TryParse(Convert.ToString(row.Cells["Alocare_EUR"].Value),NumberStyles.Number,CultureInfo.CurrentCulture,out var amount))throw new Exception("Alocare EUR invalida.");if(amount==0)continue;var d=invoices.Single(x=>x.Id==Convert.ToInt64(row.Cells["ID"].Value));if(!PaymentEditor.WithinBalance(amount,d.Value-d.Paid)||decimal.Round(amount,2)!=amount)throw new Exception("Alocarea EUR depaseste soldul sau are semnul gresit.");result.Add(new(d.Id,d.Value,amount,"EUR"));}return result;}
+List<PaymentLine> Lines(){var result=new List<PaymentLine>();foreach(DataGridViewRow row in grid.Rows){if(!decimal.TryParse(Convert.ToString(row.Cells["Alocare_EUR"].Value),NumberStyles.Number,CultureInfo.CurrentCulture,out var allocation))throw new Exception("Alocare EUR invalida.");if(allocation==0)continue;var d=invoices.Single(x=>x.Id==Convert.ToInt64(row.Cells["ID"].Value));if(!PaymentEditor.WithinBalance(allocation,d.Value-d.Paid)||decimal.Round(allocation,2)!=allocation)throw new Exception("Alocarea EUR depaseste soldul sau are semnul gresit.");result.Add(new(d.Id,d.Value,allocation,"EUR"));}return result;}
 /// <summary>
 /// The entry's stored account names and banks are reused only while the currency is unchanged;
 /// otherwise an unselected account becomes empty text.
 /// </summary>
-PaymentRequest Request(){var o=own.SelectedItem as OwnAccount;var a=other.SelectedItem as OwnAccount;var p=entry?.Request.Currency==Convert.ToString(currency.SelectedItem)?entry?.Request:null;return new PaymentRequest(partner,type.SelectedIndex+1,series.Text.Trim(),number.Text.Trim(),date.Value.Date,due.Value.Date,amount.Value,note.Text,a?.Name??(p?.PartnerAccount??""),a?.Bank??(p?.PartnerBank??""),o?.Name??(p?.FirmAccount??""),o?.Bank??(p?.FirmBank??""),!draftOnly&&confirm.Checked,Lines(),o?.Id,direction,a?.Id,Convert.ToString(currency.SelectedItem)!,Convert.ToString(currency.SelectedItem)=="RON"?rate.Value:null);}
+PaymentRequest Request(){var ownAccount=own.SelectedItem as OwnAccount;var otherAccount=other.SelectedItem as OwnAccount;var stored=entry?.Request.Currency==Convert.ToString(currency.SelectedItem)?entry?.Request:null;return new PaymentRequest(partner,type.SelectedIndex+1,series.Text.Trim(),number.Text.Trim(),date.Value.Date,due.Value.Date,amount.Value,note.Text,otherAccount?.Name??(stored?.PartnerAccount??""),otherAccount?.Bank??(stored?.PartnerBank??""),ownAccount?.Name??(stored?.FirmAccount??""),ownAccount?.Bank??(stored?.FirmBank??""),!draftOnly&&confirm.Checked,Lines(),ownAccount?.Id,direction,otherAccount?.Id,Convert.ToString(currency.SelectedItem)!,Convert.ToString(currency.SelectedItem)=="RON"?rate.Value:null);}
 /// <summary>
 /// Request throws on invalid allocations, so the label shows that message instead of the totals.
 /// Whatever the amount does not cover in allocations is shown as the advance.
