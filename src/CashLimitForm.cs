@@ -50,30 +50,30 @@ sealed class CashLimitForm : Form
         MinimumSize = new Size(800, 650);
         StartPosition = FormStartPosition.CenterParent;
         TabControl tabs = new TabControl { Dock = DockStyle.Fill };
-        TabPage lei = new TabPage("Plafoane RON");
+        TabPage limitsPage = new TabPage("Plafoane RON");
         TabPage partnerPage = new TabPage("Tip partener");
-        TabPage curs = new TabPage("Curs BNR");
-        tabs.TabPages.AddRange(new[] { lei, partnerPage, curs });
+        TabPage ratePage = new TabPage("Curs BNR");
+        tabs.TabPages.AddRange(new[] { limitsPage, partnerPage, ratePage });
         Controls.Add(tabs);
         // With two columns, each label and its input fill one row, so adding them in pairs keeps
         // them aligned.
-        TableLayoutPanel value = new TableLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, ColumnCount = 2, Padding = new Padding(12) };
-        value.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 72));
-        value.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 28));
+        TableLayoutPanel limits = new TableLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true, ColumnCount = 2, Padding = new Padding(12) };
+        limits.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 72));
+        limits.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 28));
         foreach ((string key, string label, decimal legalMax) in CashLimits.Values)
         {
-            value.Controls.Add(new Label { Text = label, AutoSize = true, Padding = new Padding(0, 8, 0, 0) });
+            limits.Controls.Add(new Label { Text = label, AutoSize = true, Padding = new Padding(0, 8, 0, 0) });
             // The minimum is 0.01, so a ceiling can never be zero, and each input starts at its
             // legal maximum until stored values replace it.
             NumericUpDown input = new NumericUpDown { DecimalPlaces = 2, Minimum = 0.01M, Maximum = 100000000, ThousandsSeparator = true, Width = 180, Value = legalMax };
             inputs[key] = input;
-            value.Controls.Add(input);
+            limits.Controls.Add(input);
         }
-        value.Controls.Add(new Label { Text = "Tip societate proprie", AutoSize = true });
+        limits.Controls.Add(new Label { Text = "Tip societate proprie", AutoSize = true });
         company.Items.AddRange(new object[] { "NORMAL", "RETAIL", "CASHCARRY" });
         company.SelectedIndex = 0;
-        value.Controls.Add(company);
-        lei.Controls.Add(value);
+        limits.Controls.Add(company);
+        limitsPage.Controls.Add(limits);
         FlowLayoutPanel people = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new Padding(15) };
         people.Controls.Add(new Label { Text = "Clasificarea se salveaza numai in PLATI; datele BO nu se modifica.", AutoSize = true });
         category.Items.AddRange(new object[] { "NORMAL", "CASHCARRY", "PF" });
@@ -85,7 +85,7 @@ sealed class CashLimitForm : Form
         rates.Controls.Add(new Label { Text = "Cursul oficial BNR de la data operatiei: RON pentru 1 EUR. Nu este cursul comercial al facturii.", MaximumSize = new Size(850, 0), AutoSize = true });
         rates.Controls.AddRange(new Control[] { rateDate, rate });
         rateDate.ValueChanged += (_, _) => LoadRate();
-        curs.Controls.Add(rates);
+        ratePage.Controls.Add(rates);
         Label source = new Label
         {
             Dock = DockStyle.Top,
@@ -94,12 +94,12 @@ sealed class CashLimitForm : Form
             Text = "Legea 70/2015, art. 1, 3, 4, 4^2, 5, 9; verificat 29.10.2026\nSe verifica actele CHITANTA confirmate, dispozitiile CASA si chitantele BO. Ciornele si anulatele nu consuma plafonul. Buget comun pentru toate conturile CASA din baza selectata.\nControlul acopera sursele mentionate; bonurile POS si alte operatii BO nu sunt incluse automat. Soldul final este avertizare; exceptiile legale se verifica separat."
         };
         Controls.Add(source);
-        FlowLayoutPanel path = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 50, Padding = new Padding(8) };
+        FlowLayoutPanel buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 50, Padding = new Padding(8) };
         Button cancel = new Button { Text = "Renunta", AutoSize = true, DialogResult = DialogResult.Cancel };
         Button defaults = new Button { Text = "Valori legale", AutoSize = true };
         Button law = new Button { Text = "Legea 70/2015", AutoSize = true };
-        path.Controls.AddRange(new Control[] { save, defaults, law, cancel });
-        Controls.Add(path);
+        buttons.Controls.AddRange(new Control[] { save, defaults, law, cancel });
+        Controls.Add(buttons);
         CancelButton = cancel;
         defaults.Click += (_, _) =>
         {
