@@ -92,11 +92,11 @@ internal sealed class OrderManagerForm: Form
         Dirty(); Busy(true);
         try
         {
-            var own = await repo.OwnAccounts(); var c = await repo.Orders(direction);
+            var own = await repo.OwnAccounts(); var orders = await repo.Orders(direction);
             // The form may have been closed during the awaits, and touching disposed controls
             // would throw.
             if (IsDisposed) return;
-            accounts = own; items = c; current = true; Filter(selected, sort);
+            accounts = own; items = orders; current = true; Filter(selected, sort);
         }
         catch (Exception ex) { if (!IsDisposed) { Dirty(); Dictionar.Show(this, ex.Message, "Dispozitii"); } }
         finally { if (!IsDisposed) Busy(false); }
@@ -175,10 +175,10 @@ internal sealed class OrderManagerForm: Form
     }
     private async Task PrintSelected()
     {
-        var row = Selected(); if (!current || busy || row is null) return; Busy(true);
+        var order = Selected(); if (!current || busy || order is null) return; Busy(true);
         // The revision is sent along with the Id, so the print request names the exact revision
         // that was loaded.
-        try { var lines = await repo.OrderPrint(row.Id, row.Revision); if (!IsDisposed) PlainPrint.Preview(this, "PLATI - Dispozitie " + row.Number + " / " + row.Currency, lines, false); }
+        try { var lines = await repo.OrderPrint(order.Id, order.Revision); if (!IsDisposed) PlainPrint.Preview(this, "PLATI - Dispozitie " + order.Number + " / " + order.Currency, lines, false); }
         catch (Exception ex) { if (!IsDisposed) Dictionar.Show(this, ex.Message, "Listare"); }
         finally { if (!IsDisposed) Busy(false); }
     }
