@@ -22,8 +22,8 @@ ColumnVisibility.Register(grid,"partners.bo");
 search=new TextBox{Width=260};status=new Label{Dock=DockStyle.Bottom,Height=42};refresh=new Button{Text="Actualizare BO",Width=130};
 
 tools=new FlowLayoutPanel{Dock=DockStyle.Top,Height=44,Padding=new Padding(5)};
-Button setBtn=new Button{Text="Setari PLATI",Width=120},accBtn=new Button{Text="Conturi PLATI",Width=120};
-tools.Controls.AddRange([new Label{Text="Cautare:",AutoSize=true,Padding=new Padding(0,6,0,0)},search,refresh,setBtn,accBtn]);
+Button settingsButton=new Button{Text="Setari PLATI",Width=120},accountsButton=new Button{Text="Conturi PLATI",Width=120};
+tools.Controls.AddRange([new Label{Text="Cautare:",AutoSize=true,Padding=new Padding(0,6,0,0)},search,refresh,settingsButton,accountsButton]);
 
 Controls.Add(grid);Controls.Add(status);Controls.Add(tools);
 search.TextChanged+=(_,_)=>Filter();
@@ -33,8 +33,8 @@ Shown+=async(_,_)=>await Reload();
 // Settings are read fresh from the repository for each opening. If the partner has left the back
 // office, CurrentName throws and only a message is shown. The IsDisposed check covers the form
 // closing while an await is still pending.
-setBtn.Click+=async(_,_)=>{if(Selected()is not{}id)return;tools.Enabled=false;try{var cfg=await repo.GetPartnerSettings(id);using var f=new PartnerSettingsForm(repo,cfg,await CurrentName(id));f.ShowDialog(this);}catch(Exception e){Dictionar.Show(e.Message,"Partener BO");}finally{if(!IsDisposed)tools.Enabled=true;}};
-accBtn.Click+=async(_,_)=>{if(Selected()is not{}id)return;tools.Enabled=false;try{using var f=new AccountManagerForm(repo,id,await CurrentName(id));f.ShowDialog(this);}catch(Exception e){Dictionar.Show(e.Message,"Partener BO");}finally{if(!IsDisposed)tools.Enabled=true;}};
+settingsButton.Click+=async(_,_)=>{if(Selected()is not{}id)return;tools.Enabled=false;try{var cfg=await repo.GetPartnerSettings(id);using var f=new PartnerSettingsForm(repo,cfg,await CurrentName(id));f.ShowDialog(this);}catch(Exception e){Dictionar.Show(e.Message,"Partener BO");}finally{if(!IsDisposed)tools.Enabled=true;}};
+accountsButton.Click+=async(_,_)=>{if(Selected()is not{}id)return;tools.Enabled=false;try{using var f=new AccountManagerForm(repo,id,await CurrentName(id));f.ShowDialog(this);}catch(Exception e){Dictionar.Show(e.Message,"Partener BO");}finally{if(!IsDisposed)tools.Enabled=true;}};
 }
 
 /// <summary>
