@@ -748,7 +748,7 @@ internal sealed class PaymentEditor : Form
     {
         try
         {
-            if (series.Text.Trim() == "SOLD_INITIAL") throw new Exception("Folositi Actualizare / Sold initial pentru corectare.");
+            if (series.Text.Trim() == PaymentRepository.OpeningSeries) throw new Exception("Folositi Actualizare / Sold initial pentru corectare.");
             // EndEdit commits a value still being typed so Lines reads it.
             grid.EndEdit(); if (confirmed.Checked && !accepted.Checked) throw new Exception("Verificati alocarile si moneda inainte de confirmare. Puteti salva o ciorna.");
             decimal allocatedTotal = Lines().Sum(x => x.Amount);
