@@ -55,7 +55,7 @@ if(existing!=null){var r=existing.Request;rate.Value=r.ExchangeRate??0;amount.Va
 // Only for new entries: CHITANTA needs a CASA account, the five bank documents need BANCA, and
 // COMPENSARE clears the firm account. A mismatched account is reset and rebound, which picks that
 // kind's default.
-type.SelectedIndexChanged+=(_,_)=>{if(entry is not null)return;var kind=type.SelectedIndex switch{0=>"CASA",>=1 and <=5=>"BANCA",_=>(string?)null};if(kind is null){own.SelectedIndex=0;return;}if(own.SelectedItem is not OwnAccount account||account.Kind!=kind){own.SelectedIndex=0;BindAccounts();}};
+type.SelectedIndexChanged+=(_,_)=>{if(entry is not null)return;var kind=type.SelectedIndex switch{0=>"CASA",>=1 and <=5=>"BANCA",_=>null};if(kind is null){own.SelectedIndex=0;return;}if(own.SelectedItem is not OwnAccount account||account.Kind!=kind){own.SelectedIndex=0;BindAccounts();}};
 // The rate applies only to RON; EUR leaves it disabled, and Request then sends no rate. Bad
 // numeric input in the grid shows a message instead of throwing.
 currency.SelectedIndexChanged+=(_,_)=>{rate.Enabled=Convert.ToString(currency.SelectedItem)=="RON";BindAccounts();UpdateTotal();};rate.Enabled=Convert.ToString(currency.SelectedItem)=="RON";rate.ValueChanged+=(_,_)=>UpdateTotal();amount.ValueChanged+=(_,_)=>UpdateTotal();grid.CellEndEdit+=(_,_)=>UpdateTotal();grid.DataError+=(_,e)=>{e.ThrowException=false;Dictionar.Show("Introduceti o valoare numerica.");};
