@@ -18,7 +18,7 @@ readonly Button modify=new(){Text="Modificare ciorna",Width=140},reload=new(){Te
 /// <summary>
 /// The keys of a PendingDrafts row, in its column order; Sample fills them by position.
 /// </summary>
-static readonly string[] Keys=["ID","BO_PARTENER_ID","PARTENER","TIP_ACT","SERIE","NUMAR","DATA_ACT","VALOARE","MONEDA","STARE","REVIZIE","ARHIVAT","ALOCAT"];
+static readonly string[] RowKeys=["ID","BO_PARTENER_ID","PARTENER","TIP_ACT","SERIE","NUMAR","DATA_ACT","VALOARE","MONEDA","STARE","REVIZIE","ARHIVAT","ALOCAT"];
 public DraftQueueForm(PaymentRepository repository,string sense,Func<PaymentEntry,string,IWin32Window,Task>? editDraft){
 repo=repository;direction=sense;edit=editDraft;ColumnVisibility.Register(grid,"drafts."+sense);
 Text=(sense=="PLATA"?"Plati":"Incasari")+" - Ciorne operate";Icon=Program.LoadIcon();Size=new(1100,600);MinimumSize=new(800,400);StartPosition=FormStartPosition.CenterParent;
@@ -26,7 +26,7 @@ var top=new FlowLayoutPanel{Dock=DockStyle.Top,Height=42,Padding=new(6)};var clo
 // Without a callback there is nothing to edit with, so the button stays off.
 modify.Enabled=edit!=null;Shown+=async(_,_)=>{if(!testing)await Guard(Reload);};reload.Click+=async(_,_)=>await Guard(Reload);modify.Click+=async(_,_)=>await Guard(Edit);grid.CellDoubleClick+=async(_,e)=>{if(e.RowIndex>=0)await Guard(Edit);};}
 static DataTable Table(IEnumerable<Dictionary<string,string>> rows)=>DocumentLists.Payments(rows,false);
-static List<Dictionary<string,string>> Sample()=>new[]{new[]{"7","1","ȘOIM EXEMPLU SRL","2","OP","101","2026-10-27","121.50","RON","CIORNA","2","0","100"},new[]{"8","2","ALT PARTENER","1","CH","5","2026-10-28","50","EUR","CIORNA","1","0","0"}}.Select(v=>Keys.Zip(v,(k,x)=>(k,x)).ToDictionary(p=>p.k,p=>p.x)).ToList();
+static List<Dictionary<string,string>> Sample()=>new[]{new[]{"7","1","ȘOIM EXEMPLU SRL","2","OP","101","2026-10-27","121.50","RON","CIORNA","2","0","100"},new[]{"8","2","ALT PARTENER","1","CH","5","2026-10-28","50","EUR","CIORNA","1","0","0"}}.Select(v=>RowKeys.Zip(v,(k,x)=>(k,x)).ToDictionary(p=>p.k,p=>p.x)).ToList();
 /// <summary>
 /// The key columns are hidden before Apply, so they never enter the column choices.
 /// </summary>
