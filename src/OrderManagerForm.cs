@@ -122,8 +122,8 @@ internal sealed class OrderManagerForm: Form
     /// account name. Matching ignores case and diacritics, so "serban" finds "Șerban". An empty
     /// query has no words, so All returns true and every row matches.
     /// </summary>
-    internal static bool Matches(CashOrder row, string query, string account) => query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).All(word =>
-        TextSearch.IndexOf(string.Join(" ", row.Number, row.Person, row.Explanation, account), word) >= 0);
+    internal static bool Matches(CashOrder order, string query, string account) => query.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).All(word =>
+        TextSearch.IndexOf(string.Join(" ", order.Number, order.Person, order.Explanation, account), word) >= 0);
 
     private void Filter(long? selected = null, string? sort = null)
     {
