@@ -34,10 +34,10 @@ sealed class FxWorkspace:Form
  /// </summary>
  public FxWorkspace(PaymentRepository repository)
  {repo=repository;ColumnVisibility.Register(docs,"fx.docs");ColumnVisibility.Register(acts,"fx.acts");Icon=Program.LoadIcon();Text="EUR - facturi si plati / incasari EUR sau RON";Width=1250;Height=760;StartPosition=FormStartPosition.CenterParent;direction.Items.AddRange(new object[]{"PLATA","INCASARE"});direction.SelectedIndex=0;
- var manual=new Button{Text="Factura EUR noua",Width=145};var newAct=new Button{Text="Act nou",Width=100};var modify=new Button{Text="Modificare / avans",Width=145};var cancel=new Button{Text="Anulare act",Width=110};var details=new Button{Text="Detalii act",Width=100};var print=new Button{Text="Listare act",Width=100};var accounts=new Button{Text="Conturi partener",Width=135};var export=new Button{Text="Export CSV",Width=110};
+ var newInvoice=new Button{Text="Factura EUR noua",Width=145};var newAct=new Button{Text="Act nou",Width=100};var modify=new Button{Text="Modificare / avans",Width=145};var cancel=new Button{Text="Anulare act",Width=110};var details=new Button{Text="Detalii act",Width=100};var print=new Button{Text="Listare act",Width=100};var accounts=new Button{Text="Conturi partener",Width=135};var export=new Button{Text="Export CSV",Width=110};
  // The flow break after the new-act button puts the remaining buttons on a second row of the
  // 90-pixel panel.
- tools.Controls.AddRange(new Control[]{direction,partner,manual,newAct});tools.SetFlowBreak(newAct,true);tools.Controls.AddRange(new Control[]{modify,cancel,details,print,accounts,export,includeCancelled});
+ tools.Controls.AddRange(new Control[]{direction,partner,newInvoice,newAct});tools.SetFlowBreak(newAct,true);tools.Controls.AddRange(new Control[]{modify,cancel,details,print,accounts,export,includeCancelled});
  // The Fill control is added first, so the Top and Bottom controls added later claim their edges
  // before the tabs take the rest.
  var docsPage=new TabPage("Facturi manuale EUR");docsPage.Controls.Add(docs);var actsPage=new TabPage("Acte EUR / RON cu curs manual");actsPage.Controls.Add(acts);tabs.TabPages.AddRange(new[]{docsPage,actsPage});Controls.Add(tabs);Controls.Add(total);Controls.Add(tools);
@@ -50,7 +50,7 @@ sealed class FxWorkspace:Form
  // The editor is opened for EUR, and a result in another currency is rejected before saving by the
  // throw, which Guard shows as a message. Selecting the saved partner fires no reload because busy
  // is set, so Reload is called explicitly.
- manual.Click+=async(_,_)=>await Guard(async()=>{var partners=await repo.ManualPartners();using var form=new ManualInvoiceEditor(partners,null,"EUR");if(form.ShowDialog(this)==DialogResult.OK){if(form.Result.Currency!="EUR")throw new Exception("Alegeti EUR in acest modul.");await repo.SaveManual(form.Result);var selected=partner.Items.OfType<CustomerChoice>().FirstOrDefault(x=>x.Id==form.Result.Partner);if(selected!=null)partner.SelectedItem=selected;await Reload();}});
+ newInvoice.Click+=async(_,_)=>await Guard(async()=>{var partners=await repo.ManualPartners();using var form=new ManualInvoiceEditor(partners,null,"EUR");if(form.ShowDialog(this)==DialogResult.OK){if(form.Result.Currency!="EUR")throw new Exception("Alegeti EUR in acest modul.");await repo.SaveManual(form.Result);var selected=partner.Items.OfType<CustomerChoice>().FirstOrDefault(x=>x.Id==form.Result.Partner);if(selected!=null)partner.SelectedItem=selected;await Reload();}});
  // Modify loads the selected act at its shown revision and state, then reuses Edit; a new act
  // passes null to Edit.
  newAct.Click+=async(_,_)=>await Guard(()=>Edit(null));modify.Click+=async(_,_)=>await Guard(async()=>{if(acts.CurrentRow==null)return;var r=acts.CurrentRow;var entry=await repo.LoadPayment(Convert.ToInt64(r.Cells["ID"].Value),Convert.ToInt32(r.Cells["REVIZIE"].Value),Convert.ToString(r.Cells["STARE"].Value));await Edit(entry);});
