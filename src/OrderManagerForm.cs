@@ -4,7 +4,7 @@
  * narrows them in memory by currency, date range, cancelled flag and search words before binding
  * them to the grid. Changing the currency or the dates calls Dirty, which empties the list until
  * the next reload. The search box and cancelled checkbox only re-run Filter. Each action checks
- * the current and busy flags, which Buttons also uses to enable or disable the controls.
+ * the current and busy flags, which UpdateButtons also uses to enable or disable the controls.
  */
 using System.Data;
 using System.Globalization;
@@ -49,7 +49,7 @@ internal sealed class OrderManagerForm: Form
         // re-filtering stale rows.
         currency.SelectedIndexChanged += (_, _) => Dirty(); from.ValueChanged += (_, _) => Dirty(); to.ValueChanged += (_, _) => Dirty();
         cancelled.CheckedChanged += (_, _) => Filter(); search.TextChanged += (_, _) => Filter();
-        grid.SelectionChanged += (_, _) => Buttons(); reload.Click += async (_, _) => await LoadRows();
+        grid.SelectionChanged += (_, _) => UpdateButtons(); reload.Click += async (_, _) => await LoadRows();
         add.Click += async (_, _) => await NewOrder(); cancel.Click += async (_, _) => await CancelSelected();
         print.Click += async (_, _) => await PrintSelected(); export.Click += (_, _) => Export();
         Shown += async (_, _) => { if (!testing) await LoadRows(); };
@@ -64,7 +64,7 @@ internal sealed class OrderManagerForm: Form
     /// throws if two loaded orders share an Id.
     /// </summary>
     private CashOrder? Selected() => grid.CurrentRow?.Cells["ID"].Value is long id ? items.SingleOrDefault(x => x.Id == id) : null;
-    private void Buttons()
+    private void UpdateButtons()
     {
         var o = Selected();
         // A new order is only allowed when an active account exists in the selected currency.
@@ -73,12 +73,12 @@ internal sealed class OrderManagerForm: Form
         print.Enabled = current && !busy && o is not null;
         export.Enabled = current && !busy && grid.Rows.Count > 0;
     }
-    private void Dirty() { current = false; items = []; grid.DataSource = null; summary.Text = "Actualizati lista pentru moneda si perioada selectate."; Buttons(); }
+    private void Dirty() { current = false; items = []; grid.DataSource = null; summary.Text = "Actualizati lista pentru moneda si perioada selectate."; UpdateButtons(); }
     /// <summary>
     /// Disabling the top panel and the grid during awaits stops the filters and selection from
     /// changing under a running operation.
     /// </summary>
-    private void Busy(bool value) { busy = value; top.Enabled = !value; grid.Enabled = !value; Buttons(); }
+    private void Busy(bool value) { busy = value; top.Enabled = !value; grid.Enabled = !value; UpdateButtons(); }
 
     private async Task LoadRows()
     {
@@ -143,7 +143,7 @@ internal sealed class OrderManagerForm: Form
         // The count includes cancelled rows when they are shown, but the active count and the
         // total use only non-cancelled orders.
         summary.Text = $"Dispozitii: {rows.Count} | Active: {rows.Count(x => !x.Cancelled)} | Total activ: {rows.Where(x => !x.Cancelled).Sum(x => x.Amount):N2} {Code}\nAnulatele sunt istorice si nu produc miscari. " + (accounts.Any(x => x.Active && x.Currency == Code) ? "Moneda dispozitiei este moneda contului." : "Nu exista cont activ in aceasta moneda. Istoricul ramane disponibil.");
-        Buttons();
+        UpdateButtons();
     }
 
     private async Task NewOrder()
