@@ -44,15 +44,15 @@ internal sealed partial class PaymentRepository
 		Task CancelTracked(long act, string direction) => scope.CancelAsync(act, direction);
 		try
 		{
-				string[] currencies = new string[2] { "RON", "EUR" };
+				string[] currencies = new[] { "RON", "EUR" };
 				foreach (string code in currencies)
 				{
 					await SaveManagedAccount(null, null, tag + code, "TEST", "BANCA", 1000m, DateTime.Today, true, code);
-					accounts.Add((await ManagedAccounts()).Single((OwnAccount x) => x.Name == tag + code).Id);
+					accounts.Add((await ManagedAccounts()).Single(x => x.Name == tag + code).Id);
 				}
 				long ron = accounts[0];
 				long eur = accounts[1];
-				string[] directions = new string[2] { "PLATA", "INCASARE" };
+				string[] directions = new[] { "PLATA", "INCASARE" };
 				foreach (string direction in directions)
 				{
 					// The invoice type follows the direction, intrare for PLATA and iesire for
@@ -63,10 +63,10 @@ internal sealed partial class PaymentRepository
 					docs.Add(id);
 					// Manual documents are addressed by negated ids, so a hit on -id in either RON
 					// list means the EUR invoice leaked into it.
-					bool leaked = (await new BoReader(boDatabase, boUser, boPassword).Load()).Any((Document x) => x.Id == -id);
+					bool leaked = (await new BoReader(boDatabase, boUser, boPassword).Load()).Any(x => x.Id == -id);
 					if (!leaked)
 					{
-						leaked = (await Outgoing()).Any((OutgoingDocument x) => x.Id == -id);
+						leaked = (await Outgoing()).Any(x => x.Id == -id);
 					}
 					if (leaked)
 					{
@@ -98,14 +98,14 @@ internal sealed partial class PaymentRepository
 					long crossId = await SaveTracked(cross);
 					// FxInvoices counts only confirmed acts, so the draft must leave the paid
 					// amount at the native 21.
-					if ((await FxInvoices(direction)).Single((Document x) => x.Id == -id).Paid != 21m)
+					if ((await FxInvoices(direction)).Single(x => x.Id == -id).Paid != 21m)
 					{
 						throw new Exception("FX draft reduced invoice balance.");
 					}
 					await ConfirmDraft(crossId, 1);
 					// After confirming, paid is 21 + 50 = 71. After the edit below it is 21 + 100
 					// = 121.
-					if ((await FxInvoices(direction)).Single((Document x) => x.Id == -id).Paid != 71m)
+					if ((await FxInvoices(direction)).Single(x => x.Id == -id).Paid != 71m)
 					{
 						throw new Exception("Partial FX confirmation incorrect.");
 					}
@@ -114,17 +114,17 @@ internal sealed partial class PaymentRepository
 					{
 						Lines = new List<PaymentLine>(1) { new PaymentLine(-id, 121m, 100m, "EUR") }
 					}, false, crossId, 2, true);
-					if ((await FxInvoices(direction)).Single((Document x) => x.Id == -id).Paid != 121m)
+					if ((await FxInvoices(direction)).Single(x => x.Id == -id).Paid != 121m)
 					{
 						throw new Exception("Native EUR paid balance incorrect.");
 					}
 					// Each account's ledger must hold only its own currency: ±21 on EUR and
 					// ±512.35 on RON, negative for PLATA. The variable is true when either sum
 					// differs.
-					bool ledgerMixed = (await Movements(eur)).Sum((LedgerMovement x) => x.Signed) != (direction == "PLATA" ? (-21m) : 21m);
+					bool ledgerMixed = (await Movements(eur)).Sum(x => x.Signed) != (direction == "PLATA" ? (-21m) : 21m);
 					if (!ledgerMixed)
 					{
-						ledgerMixed = (await Movements(ron)).Sum((LedgerMovement x) => x.Signed) != ((direction == "PLATA") ? (-512.35m) : 512.35m);
+						ledgerMixed = (await Movements(ron)).Sum(x => x.Signed) != ((direction == "PLATA") ? (-512.35m) : 512.35m);
 					}
 					if (ledgerMixed)
 					{
@@ -142,14 +142,14 @@ internal sealed partial class PaymentRepository
 					{
 						throw new Exception("FX allocation amounts mixed.");
 					}
-					if ((await Integrity()).Rows.Cast<DataRow>().Any((DataRow x) => (string)x["COD"] == "FX_AMOUNT"))
+					if ((await Integrity()).Rows.Cast<DataRow>().Any(x => (string)x["COD"] == "FX_AMOUNT"))
 					{
 						throw new Exception("Correct FX rate flagged inconsistent.");
 					}
 					// The script lowers the RON side by 0.01 inside a transaction, reads the
 					// FX_AMOUNT rows, and rolls back, so the tampering never persists.
 					List<Dictionary<string, string>> bad = await Run(Begin.Replace("SET TERM ^ ;\n", "") + "UPDATE PLATI_ALOCARI SET VALOARE_ACT=VALOARE_ACT-0.01 WHERE ACT_ID=" + crossId + ";\n" + "SELECT 'FX_AMOUNT' AS COD,'EROARE' AS NIVEL,'ALOCARE' AS OBIECT,A.ID,A.VALOARE,A.VALOARE_ACT,G.CURS,'Suma in moneda actului nu corespunde cursului manual.' AS MESAJ FROM PLATI_ALOCARI A JOIN PLATI_DOCUMENTE D ON D.ID=A.DOCUMENT_ID JOIN PLATI_ACTE G ON G.ID=A.ACT_ID WHERE D.MONEDA='EUR' AND G.MONEDA='RON' AND G.CURS IS NOT NULL AND G.CURS>0;\nROLLBACK;\nQUIT;\n");
-					if (!IntegrityTable(bad).Rows.Cast<DataRow>().Any((DataRow x) => (string)x["COD"] == "FX_AMOUNT"))
+					if (!IntegrityTable(bad).Rows.Cast<DataRow>().Any(x => (string)x["COD"] == "FX_AMOUNT"))
 					{
 						throw new Exception("Incorrect FX cash amount not detected.");
 					}
@@ -178,12 +178,12 @@ internal sealed partial class PaymentRepository
 					}
 					// The report keys manual invoices by their negated id. The EUR report must
 					// show 121 settled and nothing left, counted in euros.
-					DataRow row = (await DetailedReport(DetailedReportKind.Documents, direction, DateTime.Today, DateTime.Today, false, false, "EUR")).Master.Rows.Cast<DataRow>().Single((DataRow x) => (long)x["Cheie"] == -id);
+					DataRow row = (await DetailedReport(DetailedReportKind.Documents, direction, DateTime.Today, DateTime.Today, false, false, "EUR")).Master.Rows.Cast<DataRow>().Single(x => (long)x["Cheie"] == -id);
 					if ((decimal)row["PLATI_rendezett"] != 121m || (decimal)row["Rest"] != 0m)
 					{
 						throw new Exception("EUR report uses payment currency instead of invoice currency.");
 					}
-					row = (await DetailedReport(DetailedReportKind.Payments, direction, DateTime.Today, DateTime.Today, false, false, "RON")).Master.Rows.Cast<DataRow>().Single((DataRow x) => (long)x["Cheie"] == crossId);
+					row = (await DetailedReport(DetailedReportKind.Payments, direction, DateTime.Today, DateTime.Today, false, false, "RON")).Master.Rows.Cast<DataRow>().Single(x => (long)x["Cheie"] == crossId);
 					if ((decimal)row["PLATI_rendezett"] != 512.35m)
 					{
 						throw new Exception("RON act report sums native EUR instead of RON.");
@@ -210,24 +210,24 @@ internal sealed partial class PaymentRepository
 					}, true, crossId, 2), "Invalid payment account");
 					// The lookup is by the manual invoice's id, and the archived item must report
 					// EUR.
-					ArchiveDocument fx = (await ArchiveDocuments()).Single((ArchiveDocument x) => x.Id == id);
+					ArchiveDocument fx = (await ArchiveDocuments()).Single(x => x.Id == id);
 					if (fx.Currency != "EUR")
 					{
 						throw new Exception("Archive currency missing.");
 					}
 					await SetArchived(fx, true);
-					if ((await FxInvoices(direction)).Any((Document x) => x.Id == -id))
+					if ((await FxInvoices(direction)).Any(x => x.Id == -id))
 					{
 						throw new Exception("EUR archive did not remove active invoice.");
 					}
 					List<ArchiveDocument> old = await ArchiveDocuments();
 					// Restores the archived manual invoice; without this, the Single lookup after
 					// cancellation would throw.
-					await SetArchived(old.Single((ArchiveDocument x) => x.Id == id), false);
+					await SetArchived(old.Single(x => x.Id == id), false);
 					await CancelTracked(crossId, direction);
 					await CancelTracked(nativeId, direction);
 					// Cancelling both acts must bring paid back to 0.
-					if ((await FxInvoices(direction)).Single((Document x) => x.Id == -id).Paid != 0m)
+					if ((await FxInvoices(direction)).Single(x => x.Id == -id).Paid != 0m)
 					{
 						throw new Exception("FX cancellation did not restore native debt.");
 					}
@@ -242,7 +242,7 @@ internal sealed partial class PaymentRepository
 						new PaymentLine(-refundId, -121m, -121m, "EUR")
 					}, ron, "INCASARE", null, "RON", refundRate);
 				long refundAct = await SaveTracked(refund);
-				if ((await FxInvoices("INCASARE")).Single((Document x) => x.Id == -refundId).Paid != -121m)
+				if ((await FxInvoices("INCASARE")).Single(x => x.Id == -refundId).Paid != -121m)
 				{
 					throw new Exception("FX refund sign incorrect.");
 				}
@@ -260,7 +260,7 @@ internal sealed partial class PaymentRepository
 					throw new Exception("Signed FX half-cent rounding incorrect.");
 				}
 				// Types 3 and 4 (CEC, bilet la ordin) must reject the refund as a EUR act.
-				int[] types = new int[2] { 3, 4 };
+				int[] types = new[] { 3, 4 };
 				RefundOuterScope outer = new RefundOuterScope { Repository = this, refund = refund };
 				outer.Self = outer;
 				for (int k = 0; k < types.Length; k++)
